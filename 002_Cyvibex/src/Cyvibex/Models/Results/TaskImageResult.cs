@@ -1,0 +1,50 @@
+using Cyvibex.Models.Results;
+using Cyvibex.Utils;
+using SimpleJSON;
+
+namespace Cyvibex.Models.Results
+{
+    #region TaskImage Result
+    /// <summary>
+    /// Image task state: a single text value.
+    /// </summary>
+    public class TaskImageResult : TaskResult
+    {
+        #region Variables
+        public string text;
+        #endregion
+
+        public TaskImageResult()
+        {
+
+        }
+
+        public TaskImageResult(int taskId_)
+        {
+            this.taskId = taskId_;
+        }
+
+        #region TaskResult Overrided Functions
+        public override void UpdateFromJson(string json)
+        {
+            base.UpdateFromJson(json);
+            JSONNode root = JSONNode.Parse(json);
+            JSONNode result = root["result"];
+
+            if (result != null)
+            {
+                // A missing "text" reads as an empty string.
+                this.text = result["text"].Value;
+            }
+        }
+
+        public override string ToJson()
+        {
+            JSONNode root = JSONNode.Parse(base.ToJson());
+            root["result"]["text"] = this.text;
+            return root.ToString();
+        }
+        #endregion
+    }
+    #endregion
+}

@@ -1,0 +1,29 @@
+using System.Linq;
+using System.Text;
+using System;
+
+namespace Cyvibex.Utils{
+  /// <summary>
+  /// Builds short random IDs from A–Z, a–z and 0–9.
+  /// </summary>
+  public class SunId{
+    static readonly int defLen = 11;
+    /// <summary>
+    /// Each of the 62 symbols is used at most once, so an ID never repeats a character and len
+    /// above 62 still yields 62 characters; len of zero or less gives 11.
+    /// </summary>
+    public static string GetUUID(int len = 0)
+    {
+      StringBuilder builder = new StringBuilder();
+      Enumerable
+        .Range(65, 26)
+          .Select(e => ((char)e).ToString())
+          .Concat(Enumerable.Range(97, 26).Select(e => ((char)e).ToString()))
+          .Concat(Enumerable.Range(0, 10).Select(e => e.ToString()))
+        .OrderBy(e => Guid.NewGuid())
+        .Take(len > 0 ? len : defLen)
+        .ToList().ForEach(e => builder.Append(e));
+        return builder.ToString();                                  
+    }
+  }
+}
