@@ -1,10 +1,8 @@
 using DG.Tweening;
 using Cyvibex;
 using Cyvibex.Handlers;
-using Cyvibex.Logs;
 using Cyvibex.Models.Tasks;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.TaskScripts.Common.TaskUtils;
 using Cyvibex.Utils;
 using System.Collections;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using Cyvibex.Controllers;
 using Cyvibex.Utils;
 using Cyvibex.Models;
 using Cyvibex.Models.TaskParts;
-using Cyvibex.Pools;
 using Cyvibex.IO;
 using Cyvibex.TaskScripts;
 

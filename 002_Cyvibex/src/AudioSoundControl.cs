@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Audio;
 
-using Cyvibex.Pools;
 
 /// <summary>
 /// Holds the app's sound effect clips and its mixer groups. It plays non-streamed clips as the

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Cyvibex.Pools;
 
 /// <summary>
 /// Animates three speaker-wave sprites from the output level, or blinks them while background audio

@@ -4,7 +4,7 @@ using Cyvibex.Handlers;
 using Cyvibex.L10n;
 using Cyvibex.Models.Results;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.TaskScripts.Common.TaskUtils;
+using static Cyvibex.TaskScripts.Common.TaskUtils;
 using Cyvibex.Utils;
 using System;
 using System.Collections;

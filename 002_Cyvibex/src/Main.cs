@@ -1,12 +1,10 @@
 using UnityEngine;
 using System;
 using Cyvibex.Models;
-using Cyvibex.Models.Account;
 using Cyvibex.Models.Results;
 using Cyvibex.Scenes;
 using Cyvibex.L10n;
 using Cyvibex.Common;
-using Cyvibex.Common.Settings;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;

@@ -11,7 +11,6 @@ using Cyvibex.TaskScripts.Common;
 using Cyvibex.L10n;
 using Spine;
 using AnimationState = Spine.AnimationState;
-using static UnityEngine.GraphicsBuffer;
 using System.Linq;
 using static SkeletAnimControl;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 using DG.Tweening;
-using MiniJSON;
 using Cyvibex.Utils;
 using Cyvibex.L10n;
 using Cyvibex.Handlers;

@@ -1,6 +1,5 @@
 using Cyvibex.Handlers;
 using Cyvibex.Models;
-using Cyvibex.Net.Backend;
 using UnityEngine;
 using Cyvibex.Common;
 using System;

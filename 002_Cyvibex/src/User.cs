@@ -10,6 +10,7 @@ using DG.Tweening;
 using System.IO;
 using static ExtensionMethods;
 using static DBUtils;
+using Handlers;
 using SimpleJSON;
 using System.IO.Compression;
 
@@ -22,7 +23,6 @@ using Cyvibex.Common;
 using Cyvibex.Models.Tasks;
 using Cyvibex.Models.Results;
 using Cyvibex.Controllers;
-using Cyvibex.Utils.Crashlytics;
 using Cyvibex.Handlers;
 using Cyvibex.L10n;
 using Cyvibex.Scenes;

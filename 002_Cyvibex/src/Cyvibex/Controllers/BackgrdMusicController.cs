@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Cyvibex.Utils;
 using Cyvibex.IO;
-using Cyvibex.Localization;
 using Cyvibex.Common;
 using Handlers;
 using UnityEngine;

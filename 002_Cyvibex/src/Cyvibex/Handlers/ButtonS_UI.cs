@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DG.Tweening;
 using DG.Tweening.Core;
-using DG.Tweening.Plugins.Options;
 using Cyvibex.Common;
 using Cyvibex.TaskScripts.Common;
 using Cyvibex.Utils;

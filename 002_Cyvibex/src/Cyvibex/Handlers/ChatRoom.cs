@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Cyvibex.Utils;
-using Cyvibex.Clockwork;
 using Cyvibex.L10n;
 using Cyvibex.TaskScripts.Common;
 using DG.Tweening;

@@ -8,14 +8,9 @@ using Cyvibex.Common;
 using Cyvibex.IO;
 using Cyvibex.L10n;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.UI;
 using Cyvibex.Utils;
-using Data;
-using UI.Controls;
-using WebFunctions;
 using Cyvibex.Scenes;
 
-using static Cyvibex.Common.Constants;
 using static Cyvibex.Common.Settings;
 using static Cyvibex.Common.Features;
 using static Cyvibex.L10n.Localization;

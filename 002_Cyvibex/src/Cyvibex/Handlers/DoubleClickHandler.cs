@@ -1,4 +1,3 @@
-using Cyvibex.Manager;
 using System;
 using UnityEngine;
 

@@ -9,12 +9,10 @@ using Cyvibex.Utils;
 using Cyvibex.Common;
 using Cyvibex.Scenes;
 using Cyvibex.Models;
-using Cyvibex.Analytics;
 using Cyvibex.Models.Tasks;
 using Cyvibex.Models.Results;
 using Cyvibex.TaskScripts;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.Explorer;
 
 namespace Cyvibex.Handlers
 {

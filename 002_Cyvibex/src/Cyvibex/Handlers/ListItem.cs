@@ -9,7 +9,6 @@ using Cyvibex.TaskScripts.Common;
 using Cyvibex.Handlers;
 using static Cyvibex.Utils.ColorUtils;
 using static Cyvibex.Handlers.UTextCreate;
-using static Cyvibex.TaskScripts.Common.TaskUtils;
 using static Cyvibex.Utils.TextUtils;
 using Anchor = Cyvibex.TaskScripts.Common.TaskUtils.Anchor;
 

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using Cyvibex.Utils;
-using static Cyvibex.Handlers.UTextCreate;
 using static Cyvibex.Utils.ColorUtils;
-using static Cyvibex.TaskScripts.Common.TaskUtils;
 
 namespace Cyvibex.Handlers
 {

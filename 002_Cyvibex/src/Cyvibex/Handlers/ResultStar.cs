@@ -2,7 +2,6 @@ using DG.Tweening;
 using Cyvibex.TaskScripts.Common;
 using Cyvibex.Utils;
 using UnityEngine;
-using static Cyvibex.Utils.SunSprite;
 
 namespace Cyvibex.Handlers
 {

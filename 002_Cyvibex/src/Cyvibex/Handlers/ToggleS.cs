@@ -1,6 +1,6 @@
 using System;
 using DG.Tweening;
-using Cyvibex.TaskScripts.Common.TaskUtils;
+using static Cyvibex.TaskScripts.Common.TaskUtils;
 using Cyvibex.Utils;
 using UnityEngine;
 

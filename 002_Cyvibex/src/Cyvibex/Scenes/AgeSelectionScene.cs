@@ -1,19 +1,14 @@
 using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
-using CoroutineHelperNameSpace;
 using DG.Tweening;
 using Cyvibex.Common;
 using Cyvibex.Handlers;
 using Cyvibex.Handlers.WheelG;
 using Cyvibex.L10n;
 using Cyvibex.Models;
-using Cyvibex.Net.Backend;
-using Cyvibex.Update;
 using Cyvibex.Utils;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.Scenes.GameTaskS;
-using Cyvibex.Scenes.ColorsGameTask;
 
 namespace Cyvibex.Scenes
 {

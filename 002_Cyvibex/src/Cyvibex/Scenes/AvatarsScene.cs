@@ -10,8 +10,6 @@ namespace Cyvibex.Scenes
    using Cyvibex.Utils;
    using System.Collections.Generic;
    using UnityEngine;
-   using ItemData = CyvibexController.ItemData;
-   using TItemAnswerType = TaskScripts.Common.SunItemBase.TItemAnswerType;
    using static CyvibexController;
    
    public class AvatarsScene : TaskScript

@@ -9,7 +9,6 @@ using tk2dRuntime.TileMap;
 using Cyvibex.Handlers;
 using Cyvibex.TaskScripts;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.TaskScripts.Quiz;
 using Cyvibex.IO;
 using Cyvibex.L10n;
 using Cyvibex.Models;

@@ -11,7 +11,6 @@ using Cyvibex.Models.Tasks;
 using Cyvibex.TaskBehaviours;
 using Cyvibex.TaskScripts;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.Tasks;
 using Cyvibex.Utils;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -11,10 +11,9 @@ using Cyvibex.Models;
 using Cyvibex.Models.Results;
 using Cyvibex.Models.TaskParts;
 using Cyvibex.Models.Tasks;
-using Cyvibex.Net.Backend;
+using static Cyvibex.Net.Backend;
 using Cyvibex.TaskScripts;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.TaskScripts.MovingCamera;
 using Cyvibex.Utils;
 using Spine;
 using Spine.Unity;
@@ -228,7 +227,7 @@ protected override void SetText(storyImage storyImg) {
     }
 }
 
-protected override void SetBubbles(Area areaData, int i) {
+protected override void SetBubbles(Task.Area areaData, int i) {
     bubbleObj = areaData.oArea;
     var t = bubbleObj.GetComponentInChildren<ISunText>();
     t.SetShadow(new Color(0, 0, 0, 0), new Vector2());

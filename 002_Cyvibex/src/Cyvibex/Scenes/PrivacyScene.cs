@@ -4,9 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using DG.Tweening;
-using Cyvibex.AssetBundles;
-using Cyvibex.Auth;
-using Cyvibex.Database;
 using Cyvibex.Handlers;
 using Cyvibex.IO;
 using Cyvibex.L10n;

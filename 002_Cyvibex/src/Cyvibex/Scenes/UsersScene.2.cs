@@ -14,15 +14,9 @@ using ugui = UnityEngine.UI;
 using Firebase.Database;
 using Firebase;
 using Firebase.Storage;
-using SunTouch;
-using NativeGalleryNamespace;
 using Handlers;
-using static WeedGerminator.UITools;
 using static Cyvibex.TaskScripts.Common.TaskUtils;
 using static UnityEngine.Mathf;
-using static Cyvibex.STransform.ObjectCreator;
-using static Cyvibex.IO.IOUtils;
-using ST = Cyvibex.SunTasks.SunTasks;
 using Debug = Cyvibex.Utils.Dbg;
 
 namespace Cyvibex.Scenes {

@@ -14,8 +14,6 @@ using Cyvibex.Controllers;
 using SimpleJSON;
 using Cyvibex.L10n;
 using Cyvibex.TaskScripts.Common;
-using Assets.Scripts.Utils;
-using Cyvibex.Net.API;
 using Cyvibex;
 using static UnityEngine.UI.Image;
 

@@ -12,10 +12,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using Cyvibex.IO;
 using ICSharpCode.SharpZipLib.Zip;
-using Cyvibex.Models.NewspaperClip;
 using Cyvibex.Models.Results;
 using Cyvibex.L10n;
-using Vectrosity;
 using UnityEngine.EventSystems;
 using TMPro;
 

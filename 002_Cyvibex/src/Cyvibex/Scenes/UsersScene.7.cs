@@ -12,7 +12,6 @@ using UnityEngine.UI;
 using Cyvibex.Common;
 using Cyvibex.Handlers;
 using Cyvibex.IO;
-using Cyvibex.Map;
 using Task = Cyvibex.Models.Tasks.Task;
 
 namespace Cyvibex.Scenes

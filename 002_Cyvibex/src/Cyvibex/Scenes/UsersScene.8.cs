@@ -11,13 +11,9 @@ using Cyvibex.Models.Tasks;
 using Cyvibex.Handlers;
 using Cyvibex.IO;
 using Cyvibex.L10n;
-using Cyvibex.P2p;
-using Cyvibex.TaskScripts.ChooseImage;
 using Cyvibex.Utils;
-using Cyvibex.Video;
 using Cyvibex.TaskScripts.Common;
 
-using NativeGalleryNamespace;
 
 namespace Cyvibex.Scenes
 {

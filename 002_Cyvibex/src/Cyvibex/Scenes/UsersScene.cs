@@ -16,7 +16,6 @@ using static Cyvibex.Handlers.ListS_UI;
 using static Cyvibex.Scenes.ActivationCodeScene;
 using static Cyvibex.Scenes.SettingsScene;
 using static Cyvibex.TaskScripts.Common.TaskUtils;
-using static Cyvibex.Utils.SunInputText;
 using static CyvibexController;
 
 namespace Cyvibex.Scenes

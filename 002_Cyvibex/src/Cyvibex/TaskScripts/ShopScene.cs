@@ -5,7 +5,6 @@ using Cyvibex.Controllers;
 using Cyvibex.Handlers;
 using Cyvibex.Models.Tasks;
 using Cyvibex.Models.TaskParts;
-using Cyvibex.Models.CommonParts;
 using Cyvibex.Utils;
 using Cyvibex.Common;
 using Cyvibex.TaskScripts.Common;

@@ -1,11 +1,9 @@
 using UnityEngine;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.TaskScripts.Common.TaskUtils;
 using Cyvibex.Common;
 using Cyvibex.Models.Tasks;
 using Cyvibex.Models.Results;
 using Cyvibex.Utils;
-using I2.Loc;
 using Cyvibex.IO;
 
 namespace Cyvibex.TaskScripts {

@@ -1,5 +1,4 @@
 using Firebase.Extensions;
-using SimpleFirebaseUnity;
 using Cyvibex.Controllers;
 using Cyvibex.Handlers;
 using Cyvibex.IO;

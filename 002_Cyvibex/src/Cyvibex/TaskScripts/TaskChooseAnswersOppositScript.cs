@@ -198,7 +198,7 @@ namespace Cyvibex.TaskScripts
                     }
                     else
                     {
-                        Cyvibex.CyvibexController.soundControl.PlayRandomAudio(Cyvibex.CyvibexController.soundControl.bells, "bell_");
+                        CyvibexController.soundControl.PlayRandomAudio(CyvibexController.soundControl.bells, "bell_");
                     }
                 }
             

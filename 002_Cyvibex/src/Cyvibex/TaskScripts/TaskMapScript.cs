@@ -3,12 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.TaskScripts.Common.TaskUtils;
+using static Cyvibex.TaskScripts.Common.TaskUtils;
 using Cyvibex.Common;
 using Cyvibex.Models.Tasks;
 using Cyvibex.Models.Results;
 using Cyvibex.Utils;
-using I2.Loc;
 
 namespace Cyvibex.TaskScripts {
 

@@ -9,11 +9,8 @@ using Cyvibex.IO;
 using Cyvibex.Models.Tasks;
 using Cyvibex.Models.Results;
 using Cyvibex.Models.TaskParts;
-using Cyvibex.NotifyService;
 using Cyvibex.TaskScripts.Common;
 using Cyvibex.Utils;
-using Cyvibex.Utils.Audio;
-using SunUnityUI;
 
 namespace Cyvibex.TaskScripts
 {

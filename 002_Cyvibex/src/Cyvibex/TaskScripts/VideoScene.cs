@@ -2,7 +2,6 @@ using UnityEngine;
 using Cyvibex.IO;
 using Cyvibex.Common;
 using Cyvibex.Utils;
-using Cyvibex.Extensions;
 using Cyvibex.Models;
 using Cyvibex.Models.Results;
 using Cyvibex.Handlers;

@@ -5,8 +5,6 @@ using System;
 using Cyvibex.Utils;
 using Cyvibex.Common;
 using Cyvibex.Models;
-using static Cyvibex.TaskScripts.Common.LessonDataProvider;
-using static Cyvibex.TaskScripts.Common.LessonDataProvider.NaviModes;
 
 namespace Cyvibex.Utils {
     public class ABTesting : CyvibexController {

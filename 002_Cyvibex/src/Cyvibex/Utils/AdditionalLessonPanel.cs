@@ -1,5 +1,4 @@
 using UnityEngine;
-using Cyvibex.TaskScripts.Common.TaskUtils;
 using Cyvibex.Handlers;
 using Cyvibex.Controllers;
 using Cyvibex.L10n;

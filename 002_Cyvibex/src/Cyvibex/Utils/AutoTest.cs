@@ -14,12 +14,8 @@ namespace Cyvibex.Utils
     using Cyvibex.Models.Results;
 	using Cyvibex.TaskScripts;
 	using Cyvibex.TaskScripts.Common;
-	using Cyvibex.TaskScripts.Common.TaskUtils;
 	using Cyvibex.Models.Tasks;
-	using Cyvibex.UserSettings;
 	using Cyvibex.Handlers;
-	using Cyvibex._3D.Character;
-	using Cyvibex._3D.Interactive;
 
 	public class AutoTest : CyvibexController
 	{

@@ -4,7 +4,6 @@ using Cyvibex.Controllers;
 using Cyvibex.Handlers;
 using Cyvibex.IO;
 using Cyvibex.L10n;
-using Cyvibex.Models.Account;
 using Cyvibex.TaskScripts.Common;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using Cyvibex.TaskScripts.Common;
 using Cyvibex.Handlers;
 using UnityEngine;
 using static Cyvibex.Utils.UTextCreate;
-using static Cyvibex.ParentalMachineScripts.ProfileFormLoader;
 using static Cyvibex.Utils.ColorUtils;
 
 namespace Cyvibex.Utils {

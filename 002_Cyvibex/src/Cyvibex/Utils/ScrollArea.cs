@@ -84,7 +84,7 @@ namespace Cyvibex.Utils
                 title = UTextCreate.CreateUiTextGO(_trf.gameObject, "titleText", true);
                 title.TextContainerSize = new Vector2(_areaSize.x * 0.9f  - (_settingsBtn != null? _settingsBtn.Size.x + padding:0), hasSubtitle ? _titleProp.titleHeight/2: _titleProp.titleHeight);
 
-                title.color = _titleProp.color = _titleProp.color==default? cyvibexColors[CyvibexColors.TextDefault] :_titleProp.color;
+                title.color = _titleProp.color = _titleProp.color==default? ColorUtils.cyvibexColors[CyvibexColors.TextDefault] :_titleProp.color;
             }
 
             title.FontSize(46, 15);
@@ -100,7 +100,7 @@ namespace Cyvibex.Utils
                 {
                     subtitle = UTextCreate.CreateUiTextGO(_trf.gameObject, "subtitleText", true);
                     subtitle.TextContainerSize = new Vector2(_areaSize.x * 0.9f,_titleProp.titleHeight/2);
-                    subtitle.color = _titleProp.color = _titleProp.color==default? cyvibexColors[CyvibexColors.TextDefault] :_titleProp.color;
+                    subtitle.color = _titleProp.color = _titleProp.color==default? ColorUtils.cyvibexColors[CyvibexColors.TextDefault] :_titleProp.color;
                     subtitle.fontStyle=FontStyle.Normal;
                 }
 
@@ -159,7 +159,7 @@ namespace Cyvibex.Utils
                 if (_settingsBtn==null)
                 {
                     _settingsBtn = SunSprite.CreateSpriteFromCollection("Settings", _trf, sizeDef, "FrameCollection", "gearIcon");
-                    _settingsBtn.Color = cyvibexColors[CyvibexColors.Brown];
+                    _settingsBtn.Color = ColorUtils.cyvibexColors[CyvibexColors.Brown];
                     _settingsBtn.gameObject.AddComponent<ButtonS>();
                 }
                 _settingsBtn.GetComponent<ButtonS>().SubscribeOnButtonClick(callback);
@@ -280,7 +280,7 @@ namespace Cyvibex.Utils
                 scroller = scrollingHelper.SetScrollController(DirectionMode.Vertical, viewSize, true,true, contentExt, 0, areaObj, isBotProtect, isTopProtect );
             }
 
-            scrollingHelper.ShowLines(_topLine, _bottomLine, cyvibexColors[CyvibexColors.BrownTransp]);
+            scrollingHelper.ShowLines(_topLine, _bottomLine, ColorUtils.cyvibexColors[CyvibexColors.BrownTransp]);
 
             viewHeight = viewSize.y;
         }

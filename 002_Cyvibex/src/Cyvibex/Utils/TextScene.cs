@@ -1,8 +1,6 @@
 using Cyvibex.Common;
 using Cyvibex.Scenes;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.TaskScripts.Data;
-using Cyvibex.TaskScripts.Games;
 using System;
 using System.Collections;
 using System.Collections.Generic;

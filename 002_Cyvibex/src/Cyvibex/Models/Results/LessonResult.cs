@@ -17,7 +17,6 @@ using Cyvibex.Common;
 using Cyvibex.Models.Tasks;
 using Cyvibex.TaskScripts;
 using Cyvibex.TaskScripts.Common;
-using Cyvibex.TaskScripts.SystemTasks;
 
 namespace Cyvibex.Models.Results {
 	/// <summary>

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Cyvibex.Models;
-using Cyvibex.Models.TaskDetails;
 using SimpleJSON;
 using Cyvibex.Models.Results;
 

@@ -1,6 +1,5 @@
 using Cyvibex.Models.Results;
 using Cyvibex.Models;
-using Cyvibex.Enums;
 using Cyvibex.Utils;
 using System.Collections.Generic;
 using SimpleJSON;

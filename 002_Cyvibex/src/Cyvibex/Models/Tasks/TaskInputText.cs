@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using SimpleJSON;
 using System.Collections.Generic;
-using Cyvibex.UI.Controls.MyItemsMultiButton;
 using System.Threading.Tasks;
 using Cyvibex.Utils;
 

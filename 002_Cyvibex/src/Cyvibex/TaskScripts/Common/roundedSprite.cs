@@ -1,4 +1,3 @@
-using Cyvibex.TaskScripts.Answers;
 using UnityEngine;
 
 namespace Cyvibex.TaskScripts.Common

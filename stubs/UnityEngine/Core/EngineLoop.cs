@@ -1,0 +1,129 @@
+// The host's side of the engine (not a Unity API) and a stand-in for Unity's UnityEngine.Time: the frame loop
+// that runs Start/Update/coroutines/LateUpdate/destroys; game time advances 1/60 s per frame without sleeping.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public static class EngineLoop
+	{
+		public const float FrameSeconds = 1f / 60f;
+		static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+		static readonly List<Coroutine> coroutines = new List<Coroutine>();
+		static readonly List<(Object obj, float due)> destroyQueue = new List<(Object, float)>();
+		static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
+		static readonly List<AsyncOperation> watched = new List<AsyncOperation>();
+		internal static bool InEndOfFrame;
+
+		public static event Action OnFrame;
+
+		internal static void Register(MonoBehaviour mb) => behaviours.Add(mb);
+		internal static void Unregister(MonoBehaviour mb) => behaviours.Remove(mb);
+		internal static void Watch(AsyncOperation op) { if (!watched.Contains(op)) watched.Add(op); }
+		internal static void AddCoroutine(Coroutine co) => coroutines.Add(co);
+		internal static void ScheduleDestroy(Object obj, float delay) => destroyQueue.Add((obj, Time.time + Math.Max(0f, delay)));
+
+		public static void Post(Action a) { if (a != null) posted.Enqueue(a); }
+
+		public static void Frame()
+		{
+			Time.Advance(FrameSeconds);
+			while (posted.TryDequeue(out var a)) Guard(a);
+
+			var snapshot = behaviours.ToArray();
+			foreach (var mb in snapshot) if (!mb.started && mb.Runnable) mb.RunStart();
+			snapshot = behaviours.ToArray();
+			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("FixedUpdate");
+			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("Update");
+
+			int frame = Time.frameCount;
+			foreach (var co in coroutines.ToArray())
+				if (co.CanResume(frame)) co.Step();
+
+			foreach (var mb in behaviours.ToArray()) if (mb.started && mb.Runnable) mb.Call("LateUpdate");
+
+			Guard(() => OnFrame?.Invoke());
+			foreach (var op in watched.ToArray())
+				Guard(() => { if (op.PollCompleted()) watched.Remove(op); });
+
+			InEndOfFrame = true;
+			try
+			{
+				foreach (var co in coroutines.ToArray())
+					if (!co.finished && co.endOfFrame >= 0 && co.endOfFrame <= frame) co.Step();
+			}
+			finally { InEndOfFrame = false; }
+
+			coroutines.RemoveAll(c => c.finished);
+			Input.EndFrame();
+			ProcessDestroys();
+		}
+
+		static void ProcessDestroys()
+		{
+			if (destroyQueue.Count == 0) return;
+			var due = destroyQueue.FindAll(d => d.due <= Time.time);
+			destroyQueue.RemoveAll(d => d.due <= Time.time);
+			foreach (var d in due) Guard(() => Object.DestroyNow(d.obj));
+		}
+
+		public static void Run(int frames)
+		{
+			for (int i = 0; i < frames; i++) Frame();
+		}
+
+		public static bool RunUntil(Func<bool> done, int maxFrames)
+		{
+			for (int i = 0; i < maxFrames; i++)
+			{
+				if (done()) return true;
+				Frame();
+			}
+			return done();
+		}
+
+		public static void Reset()
+		{
+			GameObject.DestroyAllForReset();
+			Resources.ClearCache();
+			behaviours.Clear();
+			coroutines.Clear();
+			destroyQueue.Clear();
+			watched.Clear();
+			while (posted.TryDequeue(out _)) { }
+			Time.ResetClock();
+			Input.ResetState();
+			SceneManagement.SceneManager.ResetScenes();
+		}
+
+		static void Guard(Action a)
+		{
+			try { a(); }
+			catch (Exception e) { Debug.LogException(e); }
+		}
+	}
+
+	public static class Time
+	{
+		static float unscaled;
+		public static float time { get; private set; }
+		public static float deltaTime { get; private set; }
+		public static float realtimeSinceStartup => unscaled;
+		public static float timeScale { get; set; } = 1f;
+		public static int frameCount { get; private set; }
+
+		internal static void Advance(float dt)
+		{
+			frameCount++;
+			unscaled += dt;
+			deltaTime = dt * timeScale;
+			time += deltaTime;
+		}
+
+		internal static void ResetClock()
+		{
+			unscaled = 0; time = 0; deltaTime = 0; frameCount = 0; timeScale = 1f;
+		}
+	}
+}

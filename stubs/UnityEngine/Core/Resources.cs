@@ -1,0 +1,123 @@
+// Stand-in for Unity's UnityEngine.Resources and TextAsset (no asset database here): text assets are read from
+// the folder in UNITY_RESOURCES_PATH (else <app folder>/Resources); art asked for by type is a blank placeholder,
+// a prefab is an empty GameObject kept out of the scene until instantiated.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+
+namespace UnityEngine
+{
+	public class TextAsset : Object
+	{
+		readonly byte[] data;
+		public TextAsset() : this("") { }
+		public TextAsset(string text) { data = Encoding.UTF8.GetBytes(text ?? ""); }
+		internal TextAsset(byte[] bytes) { data = bytes; }
+		public string text => Encoding.UTF8.GetString(data);
+		public byte[] bytes => data;
+		public override string ToString() => text;
+	}
+
+	public static class Resources
+	{
+		static readonly string[] textExtensions = { ".json", ".txt", ".bytes", ".csv", ".xml", ".html", ".htm", ".yaml", ".md" };
+		static readonly string[] imageExtensions = { ".png", ".jpg", ".jpeg" };
+		static readonly string[] audioExtensions = { ".wav", ".mp3", ".ogg" };
+		static readonly Dictionary<(string, Type), Object> cache = new Dictionary<(string, Type), Object>();
+
+		static string Root
+		{
+			get
+			{
+				var env = Environment.GetEnvironmentVariable("UNITY_RESOURCES_PATH");
+				return string.IsNullOrEmpty(env) ? Path.Combine(AppContext.BaseDirectory, "Resources") : env;
+			}
+		}
+
+		internal static void ClearCache() { lock (cache) cache.Clear(); }
+
+		// The file for a Resources path: an exact name, or the name with any extension.
+		static string FindFile(string path)
+		{
+			var full = Path.Combine(Root, path.Replace('\\', '/'));
+			var dir = Path.GetDirectoryName(full);
+			if (!Directory.Exists(dir)) return null;
+			if (File.Exists(full) && Path.HasExtension(full)) return full;
+			var name = Path.GetFileName(full);
+			return Directory.EnumerateFiles(dir, name + ".*").Where(f => !f.EndsWith(".meta")).OrderBy(f => f).FirstOrDefault();
+		}
+
+		public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
+		public static Object Load(string path) => Load(path, typeof(Object));
+		public static Object Load(string path, Type type)
+		{
+			if (string.IsNullOrEmpty(path)) return null;
+			lock (cache)
+			{
+				if (cache.TryGetValue((path, type), out var hit) && hit) return hit;
+				var obj = Create(path, type);
+				if (obj != null) { obj.name = Path.GetFileName(path); cache[(path, type)] = obj; }
+				return obj;
+			}
+		}
+
+		static Object Create(string path, Type type)
+		{
+			var file = FindFile(path);
+			string ext = file == null ? "" : Path.GetExtension(file).ToLowerInvariant();
+			if (type == typeof(Object))
+			{
+				// Without a type, the file decides what the asset is.
+				if (file == null) return null;
+				type = textExtensions.Contains(ext) ? typeof(TextAsset) : imageExtensions.Contains(ext) ? typeof(Texture2D)
+					: audioExtensions.Contains(ext) ? typeof(AudioClip) : ext == ".prefab" ? typeof(GameObject) : null;
+				if (type == null) return null;
+			}
+			if (type == typeof(TextAsset)) return file != null ? new TextAsset(File.ReadAllBytes(file)) : null;
+			if (type == typeof(GameObject)) return new GameObject(Path.GetFileName(path), true, typeof(Transform));
+			if (type == typeof(Texture2D) && imageExtensions.Contains(ext))
+			{
+				var tex = new Texture2D(2, 2);
+				if (tex.LoadImage(File.ReadAllBytes(file))) return tex;
+			}
+			if (type == typeof(AudioClip) && audioExtensions.Contains(ext))
+			{
+				var clip = AudioClip.FromFileBytes(Path.GetFileName(path), File.ReadAllBytes(file), AudioType.UNKNOWN, false);
+				if (clip != null) return clip;
+			}
+			return Placeholder(type);
+		}
+
+		// A blank object of a stand-in asset type (texture, sprite, clip, material...).
+		static Object Placeholder(Type type)
+		{
+			if (type.IsAbstract || !typeof(Object).IsAssignableFrom(type)) return null;
+			const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+			var ctors = type.GetConstructors(all).OrderBy(c => c.GetParameters().Length).ToList();
+			var sized = ctors.FirstOrDefault(c => c.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(int), typeof(int) }));
+			if (sized != null) ctors.Insert(0, sized);
+			foreach (var c in ctors)
+			{
+				try
+				{
+					var args = c.GetParameters().Select(p => p.ParameterType == typeof(int) ? (object)4 : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
+					return (Object)c.Invoke(args);
+				}
+				catch (TargetInvocationException) { }
+			}
+			return (Object)RuntimeHelpers.GetUninitializedObject(type);
+		}
+
+		public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation(true);
+
+		public static void UnloadAsset(Object assetToUnload)
+		{
+			lock (cache)
+				foreach (var key in cache.Where(kv => ReferenceEquals(kv.Value, assetToUnload)).Select(kv => kv.Key).ToList()) cache.Remove(key);
+		}
+	}
+}
