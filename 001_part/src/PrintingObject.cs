@@ -14,12 +14,13 @@ public class PrintingObject : MonoBehaviour {
 	void OnDestroy () {
 	}
 
+	// The desktop browser opens the page and prints it from there.
 	public void PrintURL (string url) {
-
+		Application.OpenURL (url);
 	}
 
 	public void ShareURL (string url, string text) {
-
+		PlatformAPIs.Share (string.IsNullOrEmpty (text) ? url : text + " " + url);
 	}
 
 	/// <summary>

@@ -269,7 +269,7 @@ public class AnswerItems : CyvibexController
     {        
         // The flying result star is skipped for the God4Kids flavor. Only the row animation runs
         // there.
-        if (AppConfig.flavor != AppConfig.Flavor.God4Kids)
+        if (AppConfig.flavor != AppConfig.Flavor.ElriRa)
         {                  
             rs = ResultStar.Create(_LessonScene.transform, 0f);
             rs.transform.localPosition = new Vector3(0f, doneStarPosY, donePanelPosZ + 10f);

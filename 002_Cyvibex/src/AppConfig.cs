@@ -8,7 +8,7 @@ using Cyvibex.Common;
 public static class AppConfig
 {
 	public enum LessonIconShape { Quad, HRect, MapPin, VRect }
-	public enum Flavor { CyviBex, ElriRa, MTStories, BibleTime, CyviBex_ZH }
+	public enum Flavor { CyviBex, ElriRa, MTStories, BibleTime, CyviBex_ZH, PBSKIDS }
 
 	public static LessonIconShape lessonIconShape = LessonIconShape.Quad;
 	public static Flavor flavor = Flavor.CyviBex;

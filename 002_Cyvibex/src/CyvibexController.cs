@@ -108,6 +108,7 @@ public class CyvibexController : MonoBehaviourS
     public static int additionalScoreOnOpenLesson { get { return Features.GetInt("diamondsOnOpenLesson", 50); } }
 
     public const float TOLERANCE = 0.0001f;
+    public const float defaultAnimDuration = 0.5f;
     public static float doneStarPosY;
 
     //platform
@@ -1139,7 +1140,7 @@ public class CyvibexController : MonoBehaviourS
                 }
             }
 
-            if (User.IsUserPBS)
+            if (User.IsUserVELVATIX)
             {
                 if (User.DisplayUserName)
                 {
@@ -1195,7 +1196,7 @@ public class CyvibexController : MonoBehaviourS
 
         if (mainScript != null)
         {
-            ScenesCtrl.SetUpSceneAndSendEvent(developerMode ? ScenesCtrl.SceneEnum.DebugScene : ScenesCtrl.SceneEnum.SettingsScene);
+            ScenesCtrl.SetUpSceneAndSendEvent(developerMode ? ScenesCtrl.SceneEnum.DeveloperSettingsScene : ScenesCtrl.SceneEnum.SettingsScene);
             if (AppConfig.EnableHomeSceneBorder) {
                 SetFlavorFrame(settingsScenePosZ - padding * 0.8f);
             }
@@ -1513,7 +1514,15 @@ public class CyvibexController : MonoBehaviourS
         YellowDisabled,
         Gray,
         Black,
-        Brown
+        Brown,
+        White,
+        Pink,
+        PinkL,
+        Purple,
+        BlueTransp,
+        RedTransp,
+        Default,
+        Alternative
     }
 
     public enum ButtonTypes
@@ -1597,7 +1606,11 @@ public class CyvibexController : MonoBehaviourS
         Star,
         FindLetter,
         Voiceover,
-        Zoom
+        Zoom,
+        Teacher,
+        SharePic,
+        SaveToDisk,
+        ContestGodKids
     }
 
     public enum DifficultySelectorColors
@@ -1704,7 +1717,29 @@ public class CyvibexController : MonoBehaviourS
         LSS_back,
         LSS_done,
         LSS_uncovered,
-        LSS_selector
+        LSS_selector,
+        LSS_doneStar,
+        LSS_doneStar4Kids,
+        ThumbDownloaded,
+        ThumbText,
+        HeatCustom_5,
+        Transparent,
+        BtnShadow,
+        ButtonBlueFace,
+        Orange,
+        OrangeS,
+        DarkOrange,
+        DarkGreen,
+        GreenDk,
+        VeryLightGreen,
+        OverlayGreenBg,
+        GreyBrown,
+        Gray0,
+        RedText,
+        YellowText,
+        LightYellow,
+        MainUI,
+        SelGlow
     }
 
     public enum SystemLesson

@@ -196,7 +196,7 @@ public class DBUtils {
     public static string ChatRoomId(int lessonNum, int userId = 0) {
         return lessonNum
             + (Settings.ApiServer == Settings.ApiServerEnum.Staging ? "stage" : "")
-            + (User.IsUserPBS && (!User.IsTeacher || userId > 0) ? "_class_user:" + (userId > 0 ? userId : User.UserID) : "");
+            + (User.IsUserVELVATIX && (!User.IsTeacher || userId > 0) ? "_class_user:" + (userId > 0 ? userId : User.UserID) : "");
     }
 
     public static int LessonNumFromRoomId(string roomId) {
@@ -524,7 +524,7 @@ public class DBUtils {
         }
         if (currentUser != null) {
             if (User.DBID != currentUser.Id) {
-                if (User.IsUserPBS && !User.IsTeacher) {
+                if (User.IsUserVELVATIX && !User.IsTeacher) {
                     User.AddActivity(User.ActivityType.Logout, -1, -1, -1, false);
                 }
                 Logout();
@@ -1745,7 +1745,7 @@ public class DBUtils {
                     }
 
                     //Migration to new log Item count format
-                    if (User.IsUserPBS && !User.IsTeacher && int.TryParse(item.Key, out int logItemN) && logItemN < 100) {
+                    if (User.IsUserVELVATIX && !User.IsTeacher && int.TryParse(item.Key, out int logItemN) && logItemN < 100) {
                         string path = classesRoot + currentUser.school_class_id + "/students_activity/" + currentUser.class_user_id;
                         BaseRoot.Child(path + "/activity_log" + "/" + logItemN).SetValueAsync(null).ContinueWithOnMainThread(
                         t => {
@@ -2219,7 +2219,7 @@ public class DBUtils {
     }
 
     public static void GetRoomsForStudent(int classId, int studentId, Action<DBChatRoom[]> callback) {
-        if (BaseRoot != null && User.IsUserPBS && studentId > 0 && classId > 0) {
+        if (BaseRoot != null && User.IsUserVELVATIX && studentId > 0 && classId > 0) {
             ShowWaitingSprite();
             string path = classesRoot + classId + "/students_activity/" + studentId + "/last_messages";
             BaseRoot.Child(path).OrderByChild("updated_at").GetValueAsync().ContinueWithOnMainThread(async task => {
@@ -2791,7 +2791,7 @@ public class DBUtils {
     }
 
     public static Task<DBMessage> InsertMessage(DBChatRoom room, string text, int taskId, string from = "", DBMessage.MessageType type = DBMessage.MessageType.Text, DBMessage.MessageFlag controlFlag = DBMessage.MessageFlag.None, string pathToMedia = "", DBMessage reply = null) {
-        if (BaseRoot == null || room == null || (CyvibexController.taskResultChatMode && !User.IsUserPBS)) {
+        if (BaseRoot == null || room == null || (CyvibexController.taskResultChatMode && !User.IsUserVELVATIX)) {
             return null;
         }
         string roomPath = NewPathToMessages(room);
@@ -2870,7 +2870,7 @@ public class DBUtils {
     }
 
     public static Task<DBMessage> UpdateMessage(DBMessage msg, bool updateDate = true) {
-        if (BaseRoot == null || CyvibexController.taskResultChatMode && !User.IsUserPBS) {
+        if (BaseRoot == null || CyvibexController.taskResultChatMode && !User.IsUserVELVATIX) {
             return null;
         }
 
@@ -2906,7 +2906,7 @@ public class DBUtils {
 
     public static DBMessage SetMessageViewed(DBMessage msg) {
         msg.is_viewed = true;
-        if (BaseRoot == null || currentRoom == null || (CyvibexController.taskResultChatMode && !User.IsUserPBS)) {
+        if (BaseRoot == null || currentRoom == null || (CyvibexController.taskResultChatMode && !User.IsUserVELVATIX)) {
             return msg;
         }
 
@@ -2921,7 +2921,7 @@ public class DBUtils {
     }
 
     public static void DeleteMessages(DBChatRoom room, DBMessage[] msgs, Action<Task> callback = null) {
-        if (BaseRoot != null && (!CyvibexController.taskResultChatMode || User.IsUserPBS)) {
+        if (BaseRoot != null && (!CyvibexController.taskResultChatMode || User.IsUserVELVATIX)) {
             Dictionary<string, object> deleteValues = new Dictionary<string, object>();
             foreach (DBMessage m in msgs) {
                 deleteValues[m.Id] = null;
@@ -2939,7 +2939,7 @@ public class DBUtils {
     }
 
     public static void DeleteMessages(DBChatRoom room, int taskId, Action<Task> callback = null) {
-        if (BaseRoot != null && (!CyvibexController.taskResultChatMode || User.IsUserPBS)) {
+        if (BaseRoot != null && (!CyvibexController.taskResultChatMode || User.IsUserVELVATIX)) {
             room.currentTaskId = taskId;
             string path = NewPathToMessages(room);
             BaseRoot.Child(path).SetValueAsync(null).ContinueWithOnMainThread(task => {
@@ -2947,7 +2947,7 @@ public class DBUtils {
                     callback(task);
                 }
             });
-            if (User.IsUserPBS) {
+            if (User.IsUserVELVATIX) {
                 path = classesRoot + currentUser.school_class_id + "/students_activity/" + currentUser.class_user_id;
                 path += LessonStateNode(room.lessonNum) + "/tasks/" + taskId;
                 BaseRoot.Child(path).SetValueAsync(null);
@@ -2960,13 +2960,13 @@ public class DBUtils {
     }
 
     public static void DeleteAllMessages(DBChatRoom room, Action<Task> callback = null) {
-        if (BaseRoot != null && (!CyvibexController.taskResultChatMode || User.IsUserPBS)) {
+        if (BaseRoot != null && (!CyvibexController.taskResultChatMode || User.IsUserVELVATIX)) {
             BaseRoot.Child(NewPathToMessages(room)).SetValueAsync(null).ContinueWithOnMainThread(task => {
                 if (callback != null) {
                     callback(task);
                 }
             });
-            if (User.IsUserPBS) {
+            if (User.IsUserVELVATIX) {
                 string sPath = classesRoot + currentUser.school_class_id + "/students_activity/" + currentUser.class_user_id;
                 sPath += LessonStateNode(room.lessonNum) + "/tasks";
                 BaseRoot.Child(sPath).SetValueAsync(null);

@@ -694,7 +694,7 @@ public class Lesson
    {
       TagProp[] tagsPropToSort = null;
       
-      if (User.IsUserPBS)
+      if (User.IsUserVELVATIX)
       {
          tagsPropToSort = User.GetSortedTags();
       }
@@ -753,7 +753,7 @@ public class Lesson
       }
 
       // Tags with no published visible lesson move to the end. PBS users do not see them at all.
-      if (!User.IsUserPBS && emptyTags.Count > 0)
+      if (!User.IsUserVELVATIX && emptyTags.Count > 0)
       {
          sortedTags = sortedTags.Concat(emptyTags).ToList();
       }
@@ -770,7 +770,7 @@ public class Lesson
 
    public bool IsVisibleByLevel(int level)
    {
-      return IsVisibleByLevelEx(level) && (!User.IsUserPBS || isVisibleForUser);
+      return IsVisibleByLevelEx(level) && (!User.IsUserVELVATIX || isVisibleForUser);
    }
 
    bool IsVisibleByLevelEx(int level)
@@ -1511,7 +1511,7 @@ public class Lesson
    {
       // Grouped lessons are never offered as next. For PBS users the lesson must also be assigned
       // and not locked.
-      return (l != null && l.published && l.IsMinAppVersionSuitable && l.IsVisible && l.groupedLessons == null && l.IsPurchased && (!User.IsUserPBS || (l.isVisibleForUser && !User.IsLessonLocked(l.number))));
+      return (l != null && l.published && l.IsMinAppVersionSuitable && l.IsVisible && l.groupedLessons == null && l.IsPurchased && (!User.IsUserVELVATIX || (l.isVisibleForUser && !User.IsLessonLocked(l.number))));
    }
 
    public bool IsNew
@@ -1958,7 +1958,7 @@ public class Lesson
          }
       }
 
-      bool localRes = (AreAllFilesForAssetTypePresent(AssetType.jsonFile, null) && AreAllFilesForAssetTypePresent(AssetType.assetsAmount, null) && (User.IsUserPBS ? AreAllFilesForAssetTypePresent(AssetType.jsonResult, null) : true));
+      bool localRes = (AreAllFilesForAssetTypePresent(AssetType.jsonFile, null) && AreAllFilesForAssetTypePresent(AssetType.assetsAmount, null) && (User.IsUserVELVATIX ? AreAllFilesForAssetTypePresent(AssetType.jsonResult, null) : true));
 
       // A failed full check also clears the stored downloaded flag.
       if (!localRes)
@@ -4341,7 +4341,7 @@ public class Lesson
          Lesson l = lessons_[i];
          if (l.published && l.IsVisibleAtLeastAtSomeLevel)
          {
-            if (User.IsUserPBS && User.visibleLessonsForCurUser != null && User.visibleLessonsForCurUser.Contains(l.number))
+            if (User.IsUserVELVATIX && User.visibleLessonsForCurUser != null && User.visibleLessonsForCurUser.Contains(l.number))
             {
                l.SetVisibleForUser(true);
             }

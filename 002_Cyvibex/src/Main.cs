@@ -839,7 +839,7 @@ public class Main : AppStateController
             LoadingProgress.Instance.DownloadAndShowUbmSplash();
         }
 
-        if (AppConfig.flavor != ApplicationProfile.Store) {
+        if (AppConfig.flavor != AppConfig.Flavor.CyviBex) {
             Settings.DeveloperMode = true;
         }
         CyvibexController.isStandalone = true;
@@ -855,7 +855,7 @@ public class Main : AppStateController
 		yield return StartCoroutine(GetLanguagesJsonIe());
 		// Runs only for store builds updated to a version whose Build number is from 639 up to,
 		// but not including, 700.
-		if (AppConfig.flavor == ApplicationProfile.Store && isFreshAppUpdate) {
+		if (AppConfig.flavor == AppConfig.Flavor.CyviBex && isFreshAppUpdate) {
 			System.Version v;
 			// If parsing fails, v stays null and reading v.Build throws.
 			System.Version.TryParse(Settings.APP_VERSION, out v);
@@ -1038,7 +1038,7 @@ public class Main : AppStateController
         // Migrations run only for store builds that already held data; each sets its flags only
         // when it finishes without an exception, so a failed migration runs again on the next
         // launch.
-        if (!isFreshAppInstall && AppConfig.flavor == ApplicationProfile.Store) {
+        if (!isFreshAppInstall && AppConfig.flavor == AppConfig.Flavor.CyviBex) {
             if (!Settings.IsScoresMigrated) {
                 yield return StartCoroutine(setTargetProgressAndWait(30f));
                 yield return CoroutineUtils.StartThrowingCoroutine(this, Scores.MigrateAllFromLessons(true), (ex) => {

@@ -167,7 +167,7 @@ namespace Handlers
             _panel = SunSprite.CreateSpriteFromCollection("Panel", transform, new Vector2(_btnSize.x + padding, _btnSize.y + padding),
                 "FrameCollection", "circleR40", true, false, 0.5f, 0.6f, TaskUtils.Anchor.LowerCenter, false);
             
-            _panel.Color = ColorUtils.cyvibexColors[AppConfig.flavor == AppConfig.Flavor.God4Kids
+            _panel.Color = ColorUtils.cyvibexColors[AppConfig.flavor == AppConfig.Flavor.ElriRa
                 ? CyvibexColors.DarkOrange
                 : CyvibexColors.DarkGreen];
 
@@ -177,7 +177,7 @@ namespace Handlers
             _title.TextContainerSize = new Vector2((_btnSize.x + padding) * 5, 0);
             _title.transf.localPosition = new Vector3(0, _title.TextContainerSize.y / 2 + _btnSize.y + 2 * padding, -1);
             _title.horizontalOverflow = HorizontalWrapMode.Overflow;
-            _title.color = ColorUtils.cyvibexColors[AppConfig.flavor == AppConfig.Flavor.God4Kids
+            _title.color = ColorUtils.cyvibexColors[AppConfig.flavor == AppConfig.Flavor.ElriRa
                 ? CyvibexColors.Yellow
                 : CyvibexColors.DarkOrange];
 

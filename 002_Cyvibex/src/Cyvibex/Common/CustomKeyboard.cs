@@ -8,7 +8,7 @@ namespace Cyvibex.Common
     using System.Collections.Generic;
     using Cyvibex.TaskScripts.Common;
 
-    public class CustomKeyboard : CyvibexController
+    public class CustomKeyboard : CyvibexController, ISimpleKeyboard
     {
         public enum KeybType
         {

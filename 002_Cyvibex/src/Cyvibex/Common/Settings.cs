@@ -91,7 +91,7 @@ namespace Cyvibex.Common
 			minAppVersion.UpdateFromVersionString(Features.mustUpdateVersionString);
 			exactAppVersion.UpdateFromVersionString(Features.mustUpdateVersExactlyString);
 
-			if (User.IsUserPBS)
+			if (User.IsUserVELVATIX)
 				minAppVersion.UpdateFromVersionString(Features.mustUpdateVersionPbsString);
 
 			return appVersion.EqualsOrLessThan(minAppVersion) || appVersion.Equals(exactAppVersion);

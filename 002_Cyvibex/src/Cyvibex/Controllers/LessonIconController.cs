@@ -307,7 +307,7 @@ namespace Cyvibex.Controllers
         /// </summary>
         public Status TrySetAvailable(int lessonScore)
         {
-            bool isPbsLocked = User.IsUserPBS && User.IsLessonLocked(lesson.number) && !User.IsTeacher;
+            bool isPbsLocked = User.IsUserVELVATIX && User.IsLessonLocked(lesson.number) && !User.IsTeacher;
             if ((CyvibexController.IsLessonLockedMode && !Settings.HasFlag(Settings.UnlockAllLessons) && AppConfig.isAdventureMode && lessonScore <= 0 && !isDonePrev && tagNamePrev == tagName && !lesson.isStickersScene)
                 || (!lesson.IsPurchased && lessonScore <= 0 && !User.IsTeacher)
                 || isPbsLocked)
@@ -316,8 +316,8 @@ namespace Cyvibex.Controllers
             }
             if (lesson.WasDownloaded || lessonScore > 0)
             {
-                if (User.IsUserPBS && verified) return Status.Verified;
-                if (User.IsUserPBS && submitted) return Status.Submitted;
+                if (User.IsUserVELVATIX && verified) return Status.Verified;
+                if (User.IsUserVELVATIX && submitted) return Status.Submitted;
                 return Status.Available;
             }
             else
@@ -364,7 +364,7 @@ namespace Cyvibex.Controllers
                 SetScore(lessonScore);
 
                 //check PBS
-                if (User.IsUserPBS)
+                if (User.IsUserVELVATIX)
                 {
                     if (verified)
                     {
@@ -452,7 +452,7 @@ namespace Cyvibex.Controllers
 
                 // For PBS users CheckPBSLessonState writes the label, so the plain label is set
                 // only for other users.
-                if (User.IsUserPBS)
+                if (User.IsUserVELVATIX)
                 {
                     CheckPBSLessonState();
                 }

@@ -464,7 +464,7 @@ namespace Cyvibex.Controllers
 
             // The God4Kids flavor takes the frame and status sprites from its own collection. The
             // title plate always uses FrameCollection.
-            string sColName = AppConfig.flavor == AppConfig.Flavor.God4Kids ? "LessonsIconsCollection_G4k" : "LessonsIconsCollection";
+            string sColName = AppConfig.flavor == AppConfig.Flavor.ElriRa ? "LessonsIconsCollection_G4k" : "LessonsIconsCollection";
             SunSprite sunSprFrame = SunSprite.CreateSpriteFromCollection("Frame", tr, prefSize, sColName, "pin_icon");
             sunSprFrame.transform.localPosition = new Vector3(0F, 0F, 0F);
 

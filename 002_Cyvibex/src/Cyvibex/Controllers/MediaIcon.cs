@@ -311,7 +311,7 @@ namespace Cyvibex.Controllers
             counter.transform.localPosition = new Vector3(prefSize.x / 2 - 25, prefSize.y / 2 - 25, -1);
 
             var lockListenSize = new Vector2(70, 70);
-            var lockListenSprite = Utils.SunSprite.CreateSpriteFromCollection("lock",  frameSprite.transform, lockListenSize,  AppConfig.flavor == AppConfig.Flavor.God4Kids ? "LessonsIconsCollection_G4k" : "LessonsIconsCollection", "icon-lock");
+            var lockListenSprite = Utils.SunSprite.CreateSpriteFromCollection("lock",  frameSprite.transform, lockListenSize,  AppConfig.flavor == AppConfig.Flavor.ElriRa ? "LessonsIconsCollection_G4k" : "LessonsIconsCollection", "icon-lock");
             lockListenSprite.transform.localPosition = new Vector3(prefSize.x / 2 - lockListenSize.x * 0.3f, prefSize.y / 2 - lockListenSize.y * 0.3f, -1.5f);
 
             Vector2 sizePriceLabel = new Vector2(100, 30);
@@ -337,7 +337,7 @@ namespace Cyvibex.Controllers
             unlistenedMarkerIcon.Color = ColorUtils.cyvibexColors[CyvibexColors.Red];
             unlistenedMarkerIcon.transform.localPosition = new Vector3(0, 0, -0.1f);
 
-            var buttonType = (ButtonTypes)(Application.platform == RuntimePlatform.Android ? (int)ButtonTypes.Share_Android : (int)ButtonTypes.Share);
+            var buttonType = (ButtonTypes)(Application.platform == RuntimePlatform.Android ? (int)ButtonTypes.ShareAndroid : (int)ButtonTypes.ShareiOS);
             var offset = Vector2.one * padding * 4;
             var sub = new Vector3(-prefSize.x * 0.5f + offset.x * 0.5f, prefSize.y * 0.5f - offset.y * 0.5f, -padding * 0.1f);
             shareBtn = ButtonS_UI.CreateButtonS(this.transform, sub, buttonType, offset, ButtonColors.Red, "", 0, false, "");

@@ -384,8 +384,8 @@ namespace Cyvibex.Controllers {
                         } else {
                             if (tasksIndices[i] > 0) { // If not first
                                 Models.Results.TaskResult prevTR = Models.Results.LessonResult.GetTaskResult(_lesson.GetTaskByIndex(tasksIndices[i - 1]));
-                                // A predecessor counts as finished when its status is above Zero.
-                                if (prevTR != null && prevTR.status > TaskResult.Status.Zero) // Prev one is done
+                                // A predecessor counts as finished when its status is above Opened.
+                                if (prevTR != null && prevTR.status > TaskResult.Status.Opened) // Prev one is done
                                     doneStatus = DoneStatus.Open;
                                 else
                                     doneStatus = DoneStatus.Locked;
@@ -402,12 +402,12 @@ namespace Cyvibex.Controllers {
                         } else {
                             Models.Results.TaskResult prevTR = Models.Results.LessonResult.GetTaskResult(_lesson.GetTaskByIndex(tasksIndices[i - 1])); // For all the rest
                             if (task.HasResult) { // { theoretical }  task has a result/
-                                if (prevTR != null && prevTR.status > TaskResult.Status.Zero)
+                                if (prevTR != null && prevTR.status > TaskResult.Status.Opened)
                                     doneStatus = DoneStatus.Viewed;
                                 else
                                     doneStatus = DoneStatus.Locked;
                             } else {
-                                if (prevTR != null && prevTR.status > TaskResult.Status.Zero)
+                                if (prevTR != null && prevTR.status > TaskResult.Status.Opened)
                                     doneStatus = DoneStatus.Open;
                                 else
                                     doneStatus = DoneStatus.Locked;
@@ -488,7 +488,7 @@ namespace Cyvibex.Controllers {
                     Models.Tasks.Task lastTask = CyvibexController._LessonScene.lesson.GetTaskByIndex(lastTaskIdx);
                     bool isTaskRoundDone = false;
                     Models.Results.TaskResult lastTaskRes = lastTask != null ? Models.Results.LessonResult.GetTaskResult(lastTask) : null;
-                    if (lastTaskRes != null && lastTaskRes.status > TaskResult.Status.Zero) {
+                    if (lastTaskRes != null && lastTaskRes.status > TaskResult.Status.Opened) {
                         isTaskRoundDone = true;
                     }
                     if (lessonResult.isDone) {

@@ -55,7 +55,7 @@ namespace Cyvibex.Handlers
 			sprIndicator = indBorderSpr.transform.Find("Indicator").GetComponent<tk2dSlicedSprite>();
 
 			starTrf = indBorderSpr.transform.Find("StarTL");
-			starTrf.GetComponent<tk2dSlicedSprite>().SetSprite(AppConfig.flavor == AppConfig.Flavor.God4Kids ? "diamond_final": "star64px");
+			starTrf.GetComponent<tk2dSlicedSprite>().SetSprite(AppConfig.flavor == AppConfig.Flavor.ElriRa ? "diamond_final": "star64px");
 
 			indBorderDefHeight = indBorderSpr.dimensions.y;
 			indBorderCollider = indBorderSpr.gameObject.AddComponent<BoxCollider>();

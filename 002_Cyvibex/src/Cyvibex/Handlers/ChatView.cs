@@ -275,9 +275,9 @@ namespace Cyvibex.Handlers
                 EnableBottomPanel = value;
                 if (value)
                 {
-                    // && binds tighter than ||, so this reads: not task-result mode, or (IsUserPBS
+                    // && binds tighter than ||, so this reads: not task-result mode, or (IsUserVELVATIX
                     // and not a teacher).
-                    if (!taskResultChatMode || User.IsUserPBS && !User.IsTeacher)
+                    if (!taskResultChatMode || User.IsUserVELVATIX && !User.IsTeacher)
                     {
                         float dx = 0f, dy = 0f;
                         Vector2 emojiSize = new Vector2(80f, 80f);

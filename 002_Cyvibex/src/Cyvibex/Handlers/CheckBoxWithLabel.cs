@@ -1,7 +1,6 @@
 using System;
 using Cyvibex.Utils;
 using UnityEngine;
-using static UIText;
 using Cyvibex.Common;
 using Cyvibex.TaskScripts.Common;
 

@@ -58,7 +58,7 @@ namespace Cyvibex.Handlers
                 textPanel = SunSprite.CreateSpriteFromCollection("RewardPanel", borderDiamond.transform, new Vector2(2f * size.x, (isTwoRows ? 0.75f : 0.65f) * size.y), "FrameCollection", "circleR40", false, false, 0.5f, 0.4f, TaskScripts.Common.TaskUtils.Anchor.MiddleCenter, false);
                 textPanel.Color = borderDiamond.Color;
                 var txtContSize = (safeAspect > 0.66 ? 0.4f : 0.5f) * ScreenWidth;
-                var txt = UIText.UTextCreate.CreateUiTextGO(textPanel.gameObject, "RewardText");
+                var txt = UTextCreate.CreateUiTextGO(textPanel.gameObject, "RewardText");
                 txt.transf.localPosition = new Vector3(0, 0, -0.1f);
                 txt.color = ColorUtils.cyvibexColors[CyvibexColors.TextInverse];
                 txt.alignment = TextAnchor.MiddleCenter;
@@ -98,7 +98,7 @@ namespace Cyvibex.Handlers
                 }
             }
 
-            var txtSc = UIText.UTextCreate.CreateUiTextGO(diamond.gameObject, "ScoreText");
+            var txtSc = UTextCreate.CreateUiTextGO(diamond.gameObject, "ScoreText");
             txtSc.color = ColorUtils.HexToColor("1C334B", "");
             txtSc.alignment = TextAnchor.LowerRight;
             txtSc.TextContainerSize = size;

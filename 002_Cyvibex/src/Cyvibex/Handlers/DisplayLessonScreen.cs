@@ -263,7 +263,7 @@ namespace Cyvibex.Handlers
 			// Progress is a percentage; it is compared against 67 and askRatingPercentage further
 			// on.
 			float lessonProgress = LessonResult.GetProgress(_lesson.number);
-			if (User.IsUserPBS) 
+			if (User.IsUserVELVATIX) 
 				User.AddActivity(_lesson.isSystem || _lesson.isSynthetic ? User.ActivityType.Quiz : User.ActivityType.Lesson, _lesson.number, (int)lessonProgress);
 			if (isResultScreen) InitResultScreen(lessonProgress);
 			else InitInfo(lessonProgress);
@@ -666,7 +666,7 @@ namespace Cyvibex.Handlers
 
 			ButtonS_UI sbmtBtn = ButtonS_UI.CreateButtonS (submitDialogPanel.transform, 
 				new Vector3 (0, btnSize.y / 2f - submitDialogPanel.Size.y / 2f + CyvibexController.padding, -0.1f), 
-				submitted ? CyvibexController.ButtonTypes.Cancel : CyvibexController.ButtonTypes.Ok,
+				submitted ? CyvibexController.ButtonTypes.Close : CyvibexController.ButtonTypes.CheckMark,
 				btnSize, submitted ? CyvibexController.ButtonColors.Red : CyvibexController.ButtonColors.Blue, 
 				Localization.Translate(submitted ? "Cancel" : "Submit"), 0, false, "");
 
@@ -1318,9 +1318,9 @@ namespace Cyvibex.Handlers
 				new Vector3 (posX, posY, -10), CyvibexController.ButtonTypes.Heart,
 				buttonSize, g4k ? CyvibexController.ButtonColors.Red : CyvibexController.ButtonColors.Blue, g4k ? Localization.Translate ("RateLessonBtn") : "", 12, false, "");
 
-			rateButton.ButtonCaptionTextColor = g4k ? CyvibexController.CyvibexColors.LightBlue : CyvibexController.CyvibexColors.Orange;
-			rateButton.BorderColor = ColorUtils.cyvibexColors [g4k ? CyvibexController.CyvibexColors.LightBlue : CyvibexController.CyvibexColors.Orange];
-			rateButton.IconSprite.Color = ColorUtils.cyvibexColors [g4k || needVolunteers ? CyvibexController.CyvibexColors.LightBlue : CyvibexController.CyvibexColors.Orange];
+			rateButton.ButtonCaptionTextColor = g4k ? CyvibexController.CyvibexColors.BlueLight : CyvibexController.CyvibexColors.Orange;
+			rateButton.BorderColor = ColorUtils.cyvibexColors [g4k ? CyvibexController.CyvibexColors.BlueLight : CyvibexController.CyvibexColors.Orange];
+			rateButton.IconSprite.Color = ColorUtils.cyvibexColors [g4k || needVolunteers ? CyvibexController.CyvibexColors.BlueLight : CyvibexController.CyvibexColors.Orange];
 			rateButton.IconSprite.transform.eulerAngles = new Vector3(0, 0, 6);
 			rateButton.ButtonColor = ColorUtils.cyvibexColors [g4k ? CyvibexController.CyvibexColors.Transparent : CyvibexController.CyvibexColors.DefaultBackground];
 			if (Features.HasFlag("shakeRateButton") && LessonResult.currentLessonResult != null && LessonResult.currentLessonResult.ratingAskedCount == 0)
@@ -1647,13 +1647,13 @@ namespace Cyvibex.Handlers
 					TaskResult result = lastTask != null ? LessonResult.GetTaskResult (lastTask) : null;
 
 					// Back is disabled when the last task has no result or its status is no better
-					// than ShowedCorrectAlternative.
-					if (result == null || result.status <= TaskResult.Status.ShowedCorrectAlternative)
+					// than FullyViewed.
+					if (result == null || result.status <= TaskResult.Status.FullyViewed)
 						CyvibexController._NavigationBar.DisableBackButton ();
 				}
 
 				// These users see only the submit dialog; everyone else gets the result effects.
-				if (User.IsUserPBS && _lesson.AllowSubmit)
+				if (User.IsUserVELVATIX && _lesson.AllowSubmit)
 				{
 					if (!User.IsTeacher && !_lesson.isVerified)
 					{
@@ -1672,7 +1672,7 @@ namespace Cyvibex.Handlers
 				else
 					CyvibexController._NavigationBar.SetLessonInfoMode();
 
-				if (User.IsUserPBS && User.isNeedShowSubmitDialog(_lesson.AllowSubmit, _lesson.isSubmitted, _lesson.isVerified))
+				if (User.IsUserVELVATIX && User.isNeedShowSubmitDialog(_lesson.AllowSubmit, _lesson.isSubmitted, _lesson.isVerified))
 					ShowSubmitDialog (_lesson.isSubmitted);
 			}
 

@@ -169,7 +169,7 @@ namespace Cyvibex.Handlers
                 }
                 task.historyStr += "ReplayT";
 
-                if (User.IsUserPBS)
+                if (User.IsUserVELVATIX)
                 {
                     int progress = (int)LessonResult.GetProgress(task.lesson.number);
                     User.AddActivity(User.ActivityType.ReplayTask, task.lesson.number, progress,
@@ -287,10 +287,10 @@ namespace Cyvibex.Handlers
                 float repeatLoopDelay = 0f;
                 if (ShowRewardAndDonePanelCo == null)
                 {
-                    // While results are loading, the reward step is skipped and only the done
-                    // state is shown.
+                    // While results are loading, the reward step is skipped: the done panel opens as
+                    // from the up button.
                     ShowRewardAndDonePanelCo = StartCoroutine(TransitionScreen.Instance.ShowRewardAndDonePanel(
-                        isResultLoading ? CyvibexController.ShowDoneMode.DoneAndSkipReward : CyvibexController.ShowDoneMode.Done,
+                        isResultLoading ? CyvibexController.ShowDoneMode.UpButtonClick : CyvibexController.ShowDoneMode.Default,
                         taskScript, -100, repeatLoopDelay));
                 }
             }
@@ -527,7 +527,7 @@ namespace Cyvibex.Handlers
 
                 // For users with submittable lessons, a replay deletes the chat only if the lesson
                 // has one, and clears the submit and verify flags.
-                if (User.IsUserPBS)
+                if (User.IsUserVELVATIX)
                 {
                     if (_lesson.AllowSubmit)
                     {
@@ -794,7 +794,7 @@ namespace Cyvibex.Handlers
                 if (isSaveResult && ShowRewardAndDonePanelCo == null)
                 {
                     CyvibexController.ShowDoneMode showDoneMode = isThmbnailEffect ?
-                        CyvibexController.ShowDoneMode.DoneThumbnail : CyvibexController.ShowDoneMode.DoneSimple;
+                        CyvibexController.ShowDoneMode.ThumbnailEffect : CyvibexController.ShowDoneMode.Default;
                     // None and ForceOverlay transitions skip the done panel but still run the
                     // coroutine, so the wait keeps the same order of steps.
                     if (transMode == CyvibexController.TransitionMode.None || transMode == CyvibexController.TransitionMode.ForceOverlay)
@@ -911,7 +911,7 @@ namespace Cyvibex.Handlers
                         TaskResult tResult = LessonResult.GetTaskResult(_lesson.GetTaskByIndex(prevTaskIdx));
                         if (tResult != null)
                         {
-                            if ((tResult.status < TaskResult.Status.Viewed && isPreroll == false) ||
+                            if ((tResult.status < TaskResult.Status.FullyViewed && isPreroll == false) ||
                                 (iTaskCurrentIdxLast != prevTaskIdx && tResult.status == TaskResult.Status.FullyViewed))
                             {
                                 inxTask = prevTaskIdx;
@@ -1007,7 +1007,7 @@ namespace Cyvibex.Handlers
             if (isPostroll)
             {
                 TaskResult tResult = LessonResult.GetTaskResult(_lesson.GetTaskByIndex(inxTask));
-                isViewed = tResult != null && tResult.status >= TaskResult.Status.Viewed;
+                isViewed = tResult != null && tResult.status >= TaskResult.Status.FullyViewed;
             }
             return !isViewed;
         }
@@ -1161,7 +1161,7 @@ namespace Cyvibex.Handlers
         {
             // Before leaving, eligible users are asked to submit unsubmitted work. The coroutine
             // waits here until a button is pressed.
-            if (User.IsUserPBS && User.isNeedShowSubmitDialog(_lesson.AllowSubmit, false, _lesson.isVerified) && !_lesson.isSubmitted &&
+            if (User.IsUserVELVATIX && User.isNeedShowSubmitDialog(_lesson.AllowSubmit, false, _lesson.isVerified) && !_lesson.isSubmitted &&
                 _lesson.CurrentTaskScript.screenType == TaskScript.ScreenType.Task)
             {
                 string[] btNames = new string[] { Localization.Translate("Submit"), Localization.Translate("NO") };
@@ -1252,7 +1252,7 @@ namespace Cyvibex.Handlers
                 {
                     CyvibexController.LoadLesson(nextLesson.number, false);
                 }
-                if (User.IsUserPBS)
+                if (User.IsUserVELVATIX)
                 {
                     User.ForceUploadPrefs();
                 }
@@ -1280,7 +1280,7 @@ namespace Cyvibex.Handlers
                 if (task != null && task.HasResult)
                 {
                     TaskResult taskResult = LessonResult.GetTaskResult(task);
-                    if (taskResult != null && taskResult.status >= TaskResult.Status.Viewed)
+                    if (taskResult != null && taskResult.status >= TaskResult.Status.FullyViewed)
                     {
                         return true;
                     }

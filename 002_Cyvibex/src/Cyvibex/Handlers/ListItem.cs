@@ -8,7 +8,7 @@ using Cyvibex.Utils;
 using Cyvibex.TaskScripts.Common;
 using Cyvibex.Handlers;
 using static Cyvibex.Utils.ColorUtils;
-using static Cyvibex.Handlers.UTextCreate;
+using static UTextCreate;
 using static Cyvibex.Utils.TextUtils;
 using Anchor = Cyvibex.TaskScripts.Common.TaskUtils.Anchor;
 

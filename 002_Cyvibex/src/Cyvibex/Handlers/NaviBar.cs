@@ -36,7 +36,7 @@ namespace Cyvibex.Handlers {
 		/// front of the bar otherwise. ShowPanel restores this depth after HidePanel has pushed the
 		/// player back.
 		/// </summary>
-		static float mediaPlayerZPos = AppConfig.flavor == AppConfig.Flavor.God4Kids ? 
+		static float mediaPlayerZPos = AppConfig.flavor == AppConfig.Flavor.ElriRa ? 
 				borderFramePosZ + 90 : naviBarPosZ + 12;
 
 		static NaviBar		instance				= null;
@@ -172,11 +172,11 @@ namespace Cyvibex.Handlers {
 				buttonScripts[1].SubscribeOnButtonClick(OnClickAnyBtns);
 			
 				buttonScripts[2] = ButtonS_UI.CreateButtonS(panelSpr.transform, new Vector3(00, 0, -1), 
-					AppConfig.flavor == AppConfig.Flavor.God4Kids ? ButtonTypes.Replay : ButtonTypes.Up, buttonSize);
+					AppConfig.flavor == AppConfig.Flavor.ElriRa ? ButtonTypes.Replay : ButtonTypes.Up, buttonSize);
 				buttonScripts[2].Id = 2;
 				buttonScripts[2].SubscribeOnButtonClick(OnClickAnyBtns);
 				
-				if (AppConfig.flavor != AppConfig.Flavor.God4Kids)
+				if (AppConfig.flavor != AppConfig.Flavor.ElriRa)
 					// Button Up animation to down
 					buttonUpRotateHandler = buttonScripts[2].SetRotateble(new Vector3(0, 0, 0), 
 						new Vector3(0, 0, 180), Ease.InOutSine);
@@ -211,7 +211,7 @@ namespace Cyvibex.Handlers {
 				homeButtonDefPosInFirstAndResult = buttonScripts[1].transform.position;
 				// The hint button is slot 3 in the God4Kids flavor and slot 1 otherwise.
 				// HintButtonScrt and the Task mode use the same mapping.
-				hintButtonDefPos = buttonScripts[AppConfig.flavor == AppConfig.Flavor.God4Kids ? 3 : 1].transform.position;
+				hintButtonDefPos = buttonScripts[AppConfig.flavor == AppConfig.Flavor.ElriRa ? 3 : 1].transform.position;
 				distButtonAudioPos = fwdButtonDefPos;
 				distButtonAudioPos.x -= paddingB + buttonSize.x / 2 + padding * 0.5f;
 				distButtonAudioPos.y -= padding / 2;
@@ -358,7 +358,7 @@ namespace Cyvibex.Handlers {
 		public ButtonS_UI FwdButtonScrt  => buttonScripts[4];
 		public ButtonS_UI HintButtonScrt {
 			get {
-				return buttonScripts[AppConfig.flavor == AppConfig.Flavor.God4Kids ? 3 : 1];
+				return buttonScripts[AppConfig.flavor == AppConfig.Flavor.ElriRa ? 3 : 1];
 			}
 		}
 
@@ -384,7 +384,7 @@ namespace Cyvibex.Handlers {
 				FillButtonsPosArrayByDefValues();
 
 				buttonScripts[0].ButtonType = ButtonTypes.Backward;
-				if (AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+				if (AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 					buttonScripts[1].ButtonType = ButtonTypes.Replay;
 					buttonScripts[2].ButtonType = ButtonTypes.Home;
 					buttonScripts[3].ButtonType = DefaultHintBtn;
@@ -417,7 +417,7 @@ namespace Cyvibex.Handlers {
 
 				switch (mode) {
 					case NaviMode.None:
-						if (AppConfig.flavor == AppConfig.Flavor.God4Kids)
+						if (AppConfig.flavor == AppConfig.Flavor.ElriRa)
 							buttonScripts[2].ButtonType = ButtonTypes.Home;
 						else {
 							buttonScripts[2].ButtonType = ButtonTypes.Group;
@@ -442,7 +442,7 @@ namespace Cyvibex.Handlers {
 							// Button Back
 							buttonScripts[0].EnableButtonUI();
 
-							var LessonMode = User.IsUserPBS && (_lesson.isSubmitted || _lesson.isVerified);
+							var LessonMode = User.IsUserVELVATIX && (_lesson.isSubmitted || _lesson.isVerified);
 							var isBibleText = task?.tags != null && task.tags.Contains("bible_text");
 
 							// The hint is enabled only with a task that is neither Bible text nor
@@ -452,7 +452,7 @@ namespace Cyvibex.Handlers {
 								!(isBibleText | LessonMode) &&
 								(string.IsNullOrEmpty(task.simpleTextHint) == false || (task.hintsProp != null && task.hintsProp.Count > 0))
 								: false;
-							var hintBtnIdx = AppConfig.flavor == AppConfig.Flavor.God4Kids ? 3 : 1;
+							var hintBtnIdx = AppConfig.flavor == AppConfig.Flavor.ElriRa ? 3 : 1;
 							buttonScripts[hintBtnIdx].EnableButtonUI(isHintButtonEnable);
 
 							SetButtonsTaskSync();
@@ -463,7 +463,7 @@ namespace Cyvibex.Handlers {
 							}
 
 							if (task != null) {
-								if (AppConfig.flavor != AppConfig.Flavor.God4Kids) {
+								if (AppConfig.flavor != AppConfig.Flavor.ElriRa) {
 									buttonScripts[3].EnableButtonUI(task.isAllowBgMusic);
 									// Music off in settings while the task allows music shows the
 									// music button as off, not disabled.
@@ -489,7 +489,7 @@ namespace Cyvibex.Handlers {
 							buttonScripts[4].EnableButtonUI(!b4timer.IsTimerRun);
 							SetButtonForwardDefault();
 						}
-						else if (AppConfig.flavor != AppConfig.Flavor.God4Kids) {
+						else if (AppConfig.flavor != AppConfig.Flavor.ElriRa) {
 							// In Pause, back is enabled only after the first thumbnail, and
 							// forward only before the last one.
 							buttonScripts[0].EnableButtonUI(CyvibexController._LessonScene.thumbnailsWidget.CurrentSelectedIdx > 0);
@@ -544,7 +544,7 @@ namespace Cyvibex.Handlers {
 
 					case NaviMode.Done:
 						buttonScripts[0].EnableButtonUI();
-						if (AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+						if (AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 							buttonScripts[1].ButtonType = ButtonTypes.Replay;
 							buttonScripts[1].EnableButtonUI();
 						} else {
@@ -565,7 +565,7 @@ namespace Cyvibex.Handlers {
 					case NaviMode.LResult:
 						b4timer.SetCircleTimer(-1, false);
 						buttonScripts[0].EnableButtonUI();
-						if (AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+						if (AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 							buttonScripts[1].ButtonType = ButtonTypes.Home;
 							buttonScripts[2].ButtonType = ButtonTypes.Replay;
 							buttonScripts[2].EnableButtonUI(CyvibexController._LessonNavigation.IsAnyViewedTask());
@@ -601,7 +601,7 @@ namespace Cyvibex.Handlers {
 
 					case NaviMode.LInfo:
 						DisableBackButton();
-						if (AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+						if (AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 							buttonScripts[1].ButtonType = ButtonTypes.Replay;
 							// The navigation object may not exist yet on the info screen. In that
 							// case replay stays disabled.
@@ -680,7 +680,7 @@ namespace Cyvibex.Handlers {
 		}
 		
 		public void EnableReplayBtn() {
-			if (AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+			if (AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 				var task = taskScript ? taskScript.CurrentTask : null;
 				if (task != null && task.isAnimatedStory == false && task.type != "slideshow") {
 					var val = taskScript.CurrStatus > 0;
@@ -1000,14 +1000,14 @@ namespace Cyvibex.Handlers {
 							
 							// Outside the God4Kids flavor, the player is brought forward in depth
 							// while it is shown.
-							if (AppConfig.flavor != AppConfig.Flavor.God4Kids)
+							if (AppConfig.flavor != AppConfig.Flavor.ElriRa)
 								CyvibexController.backgrdMusicController.mediaPlayer.transform.localPosition += 
 									new Vector3(0, 0, -590);
 							// In God4Kids, the score stars move up 80 with the player and back
 							// down 80 when it returns automatically.
 							CyvibexController.backgrdMusicController.mediaPlayer.MoveWithAutoBack(pos, delegate {
 								// Move words lower
-								if (AppConfig.flavor == AppConfig.Flavor.God4Kids && 
+								if (AppConfig.flavor == AppConfig.Flavor.ElriRa && 
 									CyvibexController._LessonScene.LessonScreen != null && 
 									CyvibexController._LessonScene.LessonScreen.LessonScoreStars != null) {
 									pos = CyvibexController._LessonScene.LessonScreen.LessonScoreStars.transform.localPosition;
@@ -1015,7 +1015,7 @@ namespace Cyvibex.Handlers {
 								}
 							});
 
-							if (AppConfig.flavor == AppConfig.Flavor.God4Kids && 
+							if (AppConfig.flavor == AppConfig.Flavor.ElriRa && 
 								CyvibexController._LessonScene.LessonScreen != null && 
 								CyvibexController._LessonScene.LessonScreen.LessonScoreStars != null) {
 								pos = CyvibexController._LessonScene.LessonScreen.LessonScoreStars.transform.localPosition;
@@ -1029,7 +1029,7 @@ namespace Cyvibex.Handlers {
 							*/
 							CyvibexController.backgrdMusicController.mediaPlayer.transform.DOLocalMoveY(-CyvibexController.ScreenHeight / 2 - CyvibexController.backgrdMusicController.mediaPlayer.Size.y - CyvibexController.padding, 0.3f).SetEase(Ease.OutSine);
 
-							if (AppConfig.flavor == AppConfig.Flavor.God4Kids && 
+							if (AppConfig.flavor == AppConfig.Flavor.ElriRa && 
 								CyvibexController._LessonScene.LessonScreen != null && 
 								CyvibexController._LessonScene.LessonScreen.LessonScoreStars != null) {
 								var pos = CyvibexController._LessonScene.LessonScreen.LessonScoreStars.transform.localPosition;

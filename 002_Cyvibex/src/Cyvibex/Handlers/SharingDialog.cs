@@ -374,7 +374,7 @@ namespace Cyvibex.Handlers
 				DialogM.SubscribeToButtonClick(PrivacyDialogClick);
 			}
 			else {
-				picSharingPrivacyDialogDestination = AppConfig.flavor == AppConfig.Flavor.God4Kids ? shareType.SaveToDisk : shareType.BackendOnly;
+				picSharingPrivacyDialogDestination = AppConfig.flavor == AppConfig.Flavor.ElriRa ? shareType.SaveToDisk : shareType.BackendOnly;
 			}
 
 			// This must mirror the branches above. Only the consent-pending branch leaves without
@@ -521,14 +521,14 @@ namespace Cyvibex.Handlers
 
 			// The contest path asks for the captcha only once, only outside the shop, and never
 			// for the God4Kids flavor.
-			if (!captchaWasShownForUs && !isShareFromShop && !dontShowCaptchaForTask && AppConfig.flavor != AppConfig.Flavor.God4Kids) {
+			if (!captchaWasShownForUs && !isShareFromShop && !dontShowCaptchaForTask && AppConfig.flavor != AppConfig.Flavor.ElriRa) {
 				ShowCaptcha((s) => { if (s) captchaWasShownForUs = true; });
 			}
 			else {
-				picSharingPrivacyDialogDestination = isShareFromShop ? shareType.SaveToDisk : (AppConfig.flavor == AppConfig.Flavor.God4Kids ? shareType.SaveToDisk : shareType.BackendOnly);
+				picSharingPrivacyDialogDestination = isShareFromShop ? shareType.SaveToDisk : (AppConfig.flavor == AppConfig.Flavor.ElriRa ? shareType.SaveToDisk : shareType.BackendOnly);
 				// When consent is still missing, the captcha path is taken again. That leads into
 				// the privacy dialog through OnCaptchaOkButtonClick.
-				if (isShareFromShop || Settings.isPictureSendUsAllowed || AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+				if (isShareFromShop || Settings.isPictureSendUsAllowed || AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 					DoShareIt(picSharingPrivacyDialogDestination);
 				}
 				else {
@@ -667,10 +667,10 @@ namespace Cyvibex.Handlers
 				if (!isEmail) {
 					messageBody += Localization.Translate("TryThisInApp") + "\n";
 					messageBody += Localization.Translate("AppName") + " ";
-					if (AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+					if (AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 						messageBody += AppConfig.getAppUrl;
 					}
-					else if (AppConfig.flavor == AppConfig.Flavor.Cyvibex) {
+					else if (AppConfig.flavor == AppConfig.Flavor.CyviBex) {
 						messageBody += "http://applink.example/app" + (Settings.Language.Equals("ru") ? ".ru" : ".en");
 					}
 				}

@@ -216,7 +216,7 @@ namespace Cyvibex.Handlers
                     break;
                 case State.Done:
                     // Done uses a separate star colour for the God4Kids flavor.
-                    iconC = ColorUtils.cyvibexColors[ AppConfig.flavor == AppConfig.Flavor.God4Kids ? CyvibexController.CyvibexColors.LSS_doneStar4Kids : CyvibexController.CyvibexColors.LSS_doneStar ];
+                    iconC = ColorUtils.cyvibexColors[ AppConfig.flavor == AppConfig.Flavor.ElriRa ? CyvibexController.CyvibexColors.LSS_doneStar4Kids : CyvibexController.CyvibexColors.LSS_doneStar ];
                     borderC = ColorUtils.cyvibexColors[CyvibexController.CyvibexColors.LSS_border];
                     backC = ColorUtils.cyvibexColors[CyvibexController.CyvibexColors.LSS_done];
                     break;

@@ -310,7 +310,11 @@ namespace Cyvibex.IO
             localPath = path;
             fileTs = ts;
             instHash.Add(path, this);
-            DoDownloadTextureCo = StartCoroutine(DoDownloadTexture(url, callback));
+            DoDownloadTextureCo = StartCoroutine(DoDownloadTextures(new[] { url }, new Texture2D[1], (t, e) => {
+                Texture2D tex = string.IsNullOrEmpty(e[0]) ? t[0] : null;
+                callback?.Invoke(tex);
+                otherCallbacks?.ForEach(c => c(tex));
+            }));
             return true;
         }
         public void StartDownloadAudio(string url, Storage.AudioCallback callback)
@@ -427,7 +431,7 @@ namespace Cyvibex.IO
                     if (!CheckNoWaitNeededAndLock())
                         yield return StartCoroutine(WaitBeforeDownload());
                     Debug.Log("Downloading " + url);
-                    Dictionary<string, string> htParams = User.IsUserPBS ? Backend.GetTokenHeaders() : null;
+                    Dictionary<string, string> htParams = User.IsUserVELVATIX ? Backend.GetTokenHeaders() : null;
                     using (UnityWebRequest www = UnityWebRequestTexture.GetTexture(url))
                     {
                         if (htParams != null)

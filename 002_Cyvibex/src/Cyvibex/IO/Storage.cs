@@ -38,7 +38,7 @@ namespace Cyvibex.IO {
                     tmpServer = "foobar.example";
                 } else if ((Settings.ApiServer == Settings.ApiServerEnum.Production
 					&& (Settings.DisableCloudFlare || Settings.DisableCache))) {
-                    tmpServer = DownloadScript.allApiHosts[4];
+                    tmpServer = DownloadScript.ApiHostNoCf;
                 } else if (Settings.ApiServer == Settings.ApiServerEnum.Local) {
                     tmpServer = "localhost:3000";
                 } else if (Settings.ApiServer == Settings.ApiServerEnum.Staging) {
@@ -215,7 +215,7 @@ namespace Cyvibex.IO {
             return GetUrlFromPath(path + GetUrlSuffixForTimestamp(ts));
         }
 
-        public static string GetUrlSuffixForTimestamp(ulong ts, bool noCache = false) {
+        public static string GetUrlSuffixForTimestamp(ulong ts = 0, bool noCache = false) {
             return "?file_ts=" + ts +
                 ((Settings.DisableCache || noCache) ? "03330" + UnityEngine.Random.Range(100000, 777777).ToString() : "")
             ;

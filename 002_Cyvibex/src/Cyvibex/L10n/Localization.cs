@@ -682,7 +682,7 @@ namespace Cyvibex.L10n {
 
 			var downScript = DownloadScript.InstantiateDownload (Settings.DownloadMethodEnum.UnityWebReq);
 			refreshInProgress = true;
-			downScript.StartDownloadStringAsZip (url, Storage.GetUrlSuffixForTimestamp ((ulong)remoteTs, isOnLastBranch : false), false, (tsvStr, err) =>  {
+			downScript.StartDownloadStringAsZip (url, Storage.GetUrlSuffixForTimestamp ((ulong)remoteTs, noCache : false), false, (tsvStr, err) =>  {
 				bool isInitNeeded = false;
 				if (string.IsNullOrEmpty (tsvStr) || !VerifyTsvFile (tsvStr, !string.IsNullOrEmpty (lang))) {
 					Dbg.LogDevWarning ("Failed to update new app texts. Received <<" + TextUtils.Truncate4Log (tsvStr) + ">> from URL: " + url, "Failed to update new app texts", "FailedGetNewAppTexts");
@@ -805,7 +805,7 @@ namespace Cyvibex.L10n {
 								// TryInstallFlags never downloads.
 								flagFileName = string.IsNullOrEmpty(flag) ? "flag-" + clientName + ".png" + "?" + "0" : flagFileName;
 
-								Language lg = new Language(clientName, clientShortName, flagName, flagFileName, fullNameEn, devOnly ? Language.Availability.Dev : Language.Availability.Regular);
+								Language lg = new Language(clientName, clientShortName, flagName, flagFileName, fullNameEn, devOnly ? Language.Availability.Dev : Language.Availability.Normal);
 								string volunteerNeeded = loc ["need_volunteers"].Value;
 								if (!string.IsNullOrEmpty (volunteerNeeded)) {
 									if (volunteerNeeded == "voiceover") {
@@ -881,11 +881,11 @@ namespace Cyvibex.L10n {
 				}
 			}
 
-			availableLangShortCodes = codesRegular[(int)Language.Availability.Regular].ToArray ();
-			availableLangFullCodes = codesRegularFull[(int)Language.Availability.Regular].ToArray ();
-			localizedLocalesNames = localesRegular[(int)Language.Availability.Regular].ToArray ();
-			englishFullNames = fullenRegular[(int)Language.Availability.Regular].ToArray ();
-			_needVolunteers = volunteersRegular [(int)Language.Availability.Regular].ToArray ();
+			availableLangShortCodes = codesRegular[(int)Language.Availability.Normal].ToArray ();
+			availableLangFullCodes = codesRegularFull[(int)Language.Availability.Normal].ToArray ();
+			localizedLocalesNames = localesRegular[(int)Language.Availability.Normal].ToArray ();
+			englishFullNames = fullenRegular[(int)Language.Availability.Normal].ToArray ();
+			_needVolunteers = volunteersRegular [(int)Language.Availability.Normal].ToArray ();
 			//not really used DEV
 			availableDevLangShortCodes = codesRegular[(int)Language.Availability.Dev].ToArray ();
 			availableDevLangFullCodes = codesRegularFull[(int)Language.Availability.Dev].ToArray ();
@@ -912,7 +912,7 @@ namespace Cyvibex.L10n {
 
 			// The flag list must keep the combined regular-then-dev order, because it is later
 			// matched to language codes by index.
-			string[] newFlagsFileNames = langFlagsFileNames[(int)(Language.Availability.Regular)].Concat(langFlagsFileNames[(int)(Language.Availability.Dev)]).ToArray();
+			string[] newFlagsFileNames = langFlagsFileNames[(int)(Language.Availability.Normal)].Concat(langFlagsFileNames[(int)(Language.Availability.Dev)]).ToArray();
 
 			List<string> curFlagsFileNames = null;
 			if (langugesFlagsFileNames != null) {

@@ -190,7 +190,7 @@ namespace Cyvibex.Scenes
                     instance = new GameObject("Home").AddComponent<HomeScene>();
                     instance.Init();
                     instance.RefreshScene(_isCurrenStateHidden); // Create current mode
-                    if (User.IsUserPBS)
+                    if (User.IsUserVELVATIX)
                     {
                         User.AddActivity(User.ActivityType.Home);
                     }
@@ -269,7 +269,7 @@ namespace Cyvibex.Scenes
         public void RefreshIconsOnLevelOfDiffChanged(bool tryUploadLvl = true)
         {
             Lesson.sortedTagsProp = null; // reset to regenerate according to LevelOfDifficulty
-            if (User.IsUserPBS)
+            if (User.IsUserVELVATIX)
             {
                 User.SetAlwUnlokedLessonsForCurLvl(); // регенерация с учетом уровня     
                 Settings.UserAgeString = Settings.GetAgeFromLevelOfDifficulty(Settings.LevelOfDifficulty).ToString();
@@ -281,7 +281,7 @@ namespace Cyvibex.Scenes
             StoreScrollerPosition();
             RecreateIcons(true);
             Resources.UnloadUnusedAssets();
-            if (User.IsUserPBS)
+            if (User.IsUserVELVATIX)
             {
                 UpdateLessonIconMarkers();
             }
@@ -384,8 +384,8 @@ namespace Cyvibex.Scenes
                     listButtons.Add(CyvibexController.ButtonTypes.Achievement);
                 }
 
-                listButtons.Add(User.IsUserPBS ? CyvibexController.ButtonTypes.Teacher : CyvibexController.ButtonTypes.Shop);
-                if (AppConfig.isLessonsIndexesBtn && !User.IsUserPBS)
+                listButtons.Add(User.IsUserVELVATIX ? CyvibexController.ButtonTypes.Teacher : CyvibexController.ButtonTypes.Shop);
+                if (AppConfig.isLessonsIndexesBtn && !User.IsUserVELVATIX)
                 {
                     listButtons.Add(CyvibexController.ButtonTypes.ListSearch);
                 }
@@ -403,7 +403,7 @@ namespace Cyvibex.Scenes
                 {
                     listButtons.Add(CyvibexController.ButtonTypes.Info);
                 }
-                listButtons.Add(User.IsUserPBS ? CyvibexController.ButtonTypes.Teacher : CyvibexController.ButtonTypes.Shop);
+                listButtons.Add(User.IsUserVELVATIX ? CyvibexController.ButtonTypes.Teacher : CyvibexController.ButtonTypes.Shop);
                 if (AppConfig.EnableChatList && CyvibexController.enableChat)
                 {
                     listButtons.Add(CyvibexController.ButtonTypes.Chat);
@@ -494,7 +494,7 @@ namespace Cyvibex.Scenes
                 {
                     listBtns.Add(CyvibexController.ButtonTypes.Info);
                 }
-                listBtns.Add(User.IsUserPBS ? CyvibexController.ButtonTypes.Shop : CyvibexController.ButtonTypes.Teacher);
+                listBtns.Add(User.IsUserVELVATIX ? CyvibexController.ButtonTypes.Shop : CyvibexController.ButtonTypes.Teacher);
                 listBtns.Add(CyvibexController.ButtonTypes.Settings);
                 btnsCount = listBtns.Count;
                 bottombarGroupedButtons = new ButtonS_UI[btnsCount];
@@ -637,7 +637,7 @@ namespace Cyvibex.Scenes
         /// </summary>
         public void UpdateLessonIconMarkers()
         {
-            if (DBUtils.currentUser != null && User.IsUserPBS && !User.IsTeacher)
+            if (DBUtils.currentUser != null && User.IsUserVELVATIX && !User.IsTeacher)
             {
                 Dictionary<int, MarkerFlag> markers = new Dictionary<int, MarkerFlag>();
                 foreach (KeyValuePair<int, User.LessonState> lsp in User.LessonStates)
@@ -793,7 +793,7 @@ namespace Cyvibex.Scenes
                 case CyvibexController.ButtonTypes.UserBoy:
                 case CyvibexController.ButtonTypes.Teacher:
                     {
-                        if (User.IsUserPBS)
+                        if (User.IsUserVELVATIX)
                         {
                             CyvibexController.LoadUsersScene(User.ActivCode);
                         }
@@ -947,7 +947,7 @@ namespace Cyvibex.Scenes
             if (settingsBtnScript != null)
             {
                 CyvibexController.ButtonColors cl = Settings.DeveloperMode
-                ? CyvibexController.ButtonColors.GreenL
+                ? CyvibexController.ButtonColors.GreenLight
                 : CyvibexController.ButtonColors.Red;
                 settingsBtnScript.FadeButtonColor(cl, 0.5f);
             }
@@ -1190,7 +1190,7 @@ namespace Cyvibex.Scenes
 
             DialogM.DestroyObj();
 
-            if (!User.IsUserPBS && DBUtils.currentUser != null &&
+            if (!User.IsUserVELVATIX && DBUtils.currentUser != null &&
                 DBUtils.currentUser.type == DBUser.UserType.Anonymous)
             {
                 DBUtils.AskToRegiser();
@@ -1764,7 +1764,7 @@ namespace Cyvibex.Scenes
             else
             {
                 CyvibexController.ButtonColors cl = Settings.DeveloperMode
-                    ? CyvibexController.ButtonColors.GreenL
+                    ? CyvibexController.ButtonColors.GreenLight
                     : CyvibexController.ButtonColors.Red;
                 settingsBtnScript.FadeButtonColor(cl, 0.5f);
             }
@@ -2172,7 +2172,7 @@ namespace Cyvibex.Scenes
                     }
                 }, isImg ? isWasTagImgNew : isWasTagBgrNew, false, tick);
             }
-            else if (AppConfig.flavor == AppConfig.Flavor.PelsaviaKids)
+            else if (AppConfig.flavor == AppConfig.Flavor.PBSKIDS)
             {
                 Texture2D tex;
                 if (tagName.Contains("Christmas"))
@@ -2403,7 +2403,7 @@ namespace Cyvibex.Scenes
             return sprite.transform;
         }
 
-        bool isBreakByBTCourse => AppConfig.isBreakByBTCourse || User.IsUserPBS;
+        bool isBreakByBTCourse => AppConfig.isBreakByBTCourse || User.IsUserVELVATIX;
         Cyvibex.Utils.SunSprite CreateTagHeader(Transform pTrfm, int groupIdx, List<int> lessonsIds, int fontSize, string btCourse, Lesson.TagProp tagProp, Color color, out ButtonS_UI submitBtn, 
             float posZ = -1.0f, bool isHidden = false)
         {
@@ -2494,7 +2494,7 @@ namespace Cyvibex.Scenes
 
 
                 //Submit button
-                if (User.IsUserPBS && lessonsIds != null)
+                if (User.IsUserVELVATIX && lessonsIds != null)
                 {
                     // The Submit button appears only for a student in a PBS group whose lessons
                     // all have a score. It starts disabled until something else enables it.
@@ -2931,7 +2931,7 @@ namespace Cyvibex.Scenes
                             lCtrl.isDone = Scores.currLangScores.GetLessonScoresAndIsDoneForCurrLevel(lesson.number).isDone; //lessonNum
                             iconCtrls[iconCreateIdx] = lCtrl;
 
-                            if (User.IsUserPBS && iconCtrls[iconCreateIdx].isDone && User.forUnlockLessons.Contains(lesson.number))
+                            if (User.IsUserVELVATIX && iconCtrls[iconCreateIdx].isDone && User.forUnlockLessons.Contains(lesson.number))
                             {
                                 User.forUnlockLessons.Remove(lesson.number);
                             }
@@ -3203,7 +3203,7 @@ namespace Cyvibex.Scenes
                         }
                     });
                 }
-                else if (User.IsUserPBS)
+                else if (User.IsUserVELVATIX)
                 {
                     Lesson.DownloadFirstAvailableLesson();
                 }
@@ -3680,7 +3680,7 @@ namespace Cyvibex.Scenes
                         else
                         {
                             int iconIdx = LessonVisibleIdxForAnimHelper();
-                            if (iconIdx >= 0 && AppConfig.flavor == AppConfig.Flavor.PelsaviaKids && !User.IsUserPBS)
+                            if (iconIdx >= 0 && AppConfig.flavor == AppConfig.Flavor.PBSKIDS && !User.IsUserVELVATIX)
                             {
                                 // Scrolls to the suggested lesson at most once per session, after
                                 // 20 s without scrolling (4 s in autotest). The hand shows once

@@ -159,7 +159,7 @@ namespace Cyvibex.Scenes
 			// alone trigger no save. Both branches save the same way.
 			if (isBackground && taskObj != null)
 			{
-				if (User.IsUserPBS)
+				if (User.IsUserVELVATIX)
 				{
 					LessonResult.SaveTaskResultToLocal();
 				}
@@ -241,7 +241,7 @@ namespace Cyvibex.Scenes
 				ScorePanel.ShowLessonProgressInd(true);
 				CyvibexController.backgrdMusicController.FixMusicOnState();
 			}
-			if (User.IsUserPBS && !User.IsTeacher && !lesson.isSystem )
+			if (User.IsUserVELVATIX && !User.IsTeacher && !lesson.isSystem )
 			{
 				// Flags are fetched from the database only when the activity listener is neither
 				// running nor starts and the lesson is not verified yet. In every other case the
@@ -389,7 +389,7 @@ namespace Cyvibex.Scenes
 				}
 			}
 
-			if (User.IsUserPBS && lesson.HasChat && !User.IsTeacher)
+			if (User.IsUserVELVATIX && lesson.HasChat && !User.IsTeacher)
 			{
 				DBUtils.GetChatRoomForLesson(lesson);
 			}
@@ -930,9 +930,9 @@ namespace Cyvibex.Scenes
 				TaskResult taskGrpResult = LessonResult.GetTaskResult(groupTask);
 				if (taskGrpResult != null)
 				{
-					// An Error status in the child is stored on the group as FullyViewed, so an
-					// error never counts as the group's result. Only Done adds the group's points.
-					taskGrpResult.status = taskScript.CurrStatus == TaskResult.Status.Error
+					// A child still at Opened is stored on the group as FullyViewed, as the group has been
+					// seen. Only Done adds the group's points.
+					taskGrpResult.status = taskScript.CurrStatus == TaskResult.Status.Opened
 						? TaskResult.Status.FullyViewed
 						: taskScript.CurrStatus;
 					if (taskGrpResult.status == TaskResult.Status.Done)
@@ -983,7 +983,7 @@ namespace Cyvibex.Scenes
 			{
 				// A student in a verified lesson that allows submitting has each task they leave
 				// forced to Done, so the results line up with the verification.
-				if (User.IsUserPBS && !User.IsTeacher && lesson.AllowSubmit && lesson.isVerified && task != null &&
+				if (User.IsUserVELVATIX && !User.IsTeacher && lesson.AllowSubmit && lesson.isVerified && task != null &&
 				    LessonResult.currentLessonResult != null)
 				{
 					taskScript.CurrStatus = TaskResult.Status.Done;

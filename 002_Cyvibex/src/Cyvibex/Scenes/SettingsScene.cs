@@ -16,7 +16,7 @@ namespace Cyvibex.Scenes
         /// <summary>
         /// List buttons are white in the God4Kids flavor and purple in all others.
         /// </summary>
-        CyvibexController.ButtonColors btnListColor = AppConfig.flavor == AppConfig.Flavor.God4Kids ? 
+        CyvibexController.ButtonColors btnListColor = AppConfig.flavor == AppConfig.Flavor.ElriRa ? 
                                     CyvibexController.ButtonColors.White : CyvibexController.ButtonColors.Purple;
         private bool soundOn = false;
         string languageLast = string.Empty;
@@ -239,7 +239,7 @@ namespace Cyvibex.Scenes
                  }, btnListColor);
             }
 
-            if (AppConfig.flavor == AppConfig.Flavor.God4Kids)
+            if (AppConfig.flavor == AppConfig.Flavor.ElriRa)
             {
                 // Holds the unlock flag as it was when the scene opened, so OnChangeUnlockStatus
                 // can tell whether it changed.
@@ -283,7 +283,7 @@ namespace Cyvibex.Scenes
             }
             // Resetting results and exiting the app are offered only in standalone builds, and not
             // for PBS users.
-            if (CyvibexController.isStandalone && !User.IsUserPBS)
+            if (CyvibexController.isStandalone && !User.IsUserVELVATIX)
             {
                 buttLocPos.y -= CyvibexController.padding * 0.25f;
                 var title1 = Localization.Translate("ResetAllResults");

@@ -9,7 +9,6 @@ using System.Linq;
 using Cyvibex.Common;
 using Cyvibex.L10n;
 using Cyvibex.IO;
-using Cyvibex.Scenes.Authorization;
 using Cyvibex.Controllers;
 using Cyvibex.Utils;
 using Cyvibex.TaskScripts;
@@ -682,7 +681,7 @@ namespace Cyvibex.Scenes
                                 }
 
                                 bgBtn = SunSprite.CreateSpriteFromAtlas("Btn", activityList.transform, new Vector3(activityListPanel.Size.x - CyvibexController.padding, tH + CyvibexController.padding / 2.0f, 1.0f), "ButtonIconsAtlas", "circleR40", true, false, 0.5f, 0.2f, TaskUtils.Anchor.MiddleCenter, false);
-                                bgBtn.Color = ColorUtils.buttonColors[(id % 2 == 0 ? CyvibexController.ButtonColors.BlueL : CyvibexController.ButtonColors.PinkL)] * new Vector4(1.0f, 1.0f, 1.0f, 0.35f);
+                                bgBtn.Color = ColorUtils.buttonColors[(id % 2 == 0 ? CyvibexController.ButtonColors.BlueLight : CyvibexController.ButtonColors.PinkL)] * new Vector4(1.0f, 1.0f, 1.0f, 0.35f);
                                 bgBtn.transform.localPosition = new Vector3(0.0f, lessonDescr.transf.localPosition.y - CyvibexController.padding / 4.0f, -0.01f);
                                 SetLessonBtnCallback(item.lessonNum, lc, bgBtn.gameObject);
                                 

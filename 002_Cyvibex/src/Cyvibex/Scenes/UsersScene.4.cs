@@ -13,7 +13,6 @@ using Cyvibex.Models.Results;
 using DG.Tweening;
 using Cyvibex.Common;
 using Cyvibex.Panels;
-using Cyvibex.SceneObjects;
 
 namespace Cyvibex.Scenes
 {

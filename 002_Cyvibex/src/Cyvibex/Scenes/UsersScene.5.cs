@@ -126,7 +126,7 @@ namespace Cyvibex.Scenes
                 // for PBS Master only
                 if (isPBSmaster && _prevSceneMode == SceneMode.Password)
                 {
-                    User.SetUserNameAndId("Supervisor", User.PBSMasterId);
+                    User.SetUserNameAndId("Supervisor", User.VELVATIXMasterId);
                     AddUserActCode(_userActCode);
                     //-----------------------------------------------------
                     Settings.PartnerId = "partner_PBS";

@@ -286,7 +286,7 @@ namespace Cyvibex.Scenes {
           // has to be set before LoginClassUser.
           _userActCode = User.schoolsData[User.SchoolId].code;
           User.SetUserActivCode(_userActCode);
-          User.SetUserNameAndId("Supervisor", User.PBSMasterId);
+          User.SetUserNameAndId("Supervisor", User.VELVATIXMasterId);
           CyvibexController.ShowWaitingIndicator();
           DBUtils.LoginClassUser(user => {
             isUserLoggedIn = true;

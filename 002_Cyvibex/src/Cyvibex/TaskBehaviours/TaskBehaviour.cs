@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Helpers;
 using Cyvibex.Common;
 using Cyvibex.Controllers;
 using Cyvibex.Handlers;
@@ -202,7 +201,7 @@ namespace Cyvibex.TaskBehaviours
 			{
 				// Music counts as playing only when switched on and the output volume is not too
 				// low.
-				data.Add("isMusicPlaying", Settings.MusicOn && !Helpers.PlatformAPIs.isOutputVolumeTooLow());
+				data.Add("isMusicPlaying", Settings.MusicOn && !PlatformAPIs.isOutputVolumeTooLow());
 				data.Add("isMusicDefault", CyvibexController.backgrdMusicController.backgrdAudioPath == BackgrdMusicController.DEFAULT_MUSIC_PATH);
 			}
 

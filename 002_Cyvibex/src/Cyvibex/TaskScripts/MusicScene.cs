@@ -73,7 +73,7 @@ namespace Cyvibex.TaskScripts
 				closeBtn.SubscribeOnButtonClick(OnCloseBtn);
 				CyvibexController.backgrdMusicController.SubscribeOnMediaPlayerButtons(button =>
 				{
-					if (button == CyvibexController.ButtonTypes.Next || button == CyvibexController.ButtonTypes.Previous)
+					if (button == CyvibexController.ButtonTypes.Next || button == CyvibexController.ButtonTypes.Prev)
 					{
 						PlayAndSelectIconByPath(CyvibexController.backgrdMusicController.GetPlaylistCurAudioPath());
 					}
@@ -705,7 +705,7 @@ namespace Cyvibex.TaskScripts
 			// Each purchased track is saved as "Id:position;", with the position formatted "N2" or
 			// "0". For example, "a1:12.50;b2:0;".
 			foreach (var m in mediaList) if (m.isPurchased) ida += m.Id + ":" + (m.pausedAt > 0 ? m.pausedAt.ToString("N2") : "0") + ";";
-			if (currStatus == TaskResult.Status.NotSet)
+			if (currStatus == TaskResult.Status.Opened)
 			{
 				bShowStarScoreOnExit = true;
 				currStatus = TaskResult.Status.FullyViewed;

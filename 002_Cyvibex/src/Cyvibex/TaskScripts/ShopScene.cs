@@ -113,7 +113,7 @@ namespace Cyvibex.TaskScripts {
 		}
 
 		public override void OnCreateAnswers() {
-			currStatus = currStatusFromResult = TaskResult.Status.Learned;
+			currStatus = currStatusFromResult = TaskResult.Status.FullyViewed;
 			BackgroundImageScript.DestroyGO();
 			string bgAudioPath = CyvibexController.backgrdMusicController.backgrdAudioPath;
 			for(int i = 0; i < answerObjects.Length; i++) {
@@ -239,8 +239,8 @@ namespace Cyvibex.TaskScripts {
 			//Extended media player, which is defined in App-Config, can be as box below, instead of local left, top and right-button
 			if(CyvibexController.backgrdMusicController.mediaPlayer != null) {
 				CyvibexController.backgrdMusicController.mediaPlayer.SetMode(global::Handlers.MediaPlayer.ViewMode.Full);
-				CyvibexController.ButtonTypes theType = CyvibexController.backgrdMusicController.PlayingListMode == BackgrdMusicController.MusicType.All ?
-						CyvibexController.ButtonTypes.LoopAll : CyvibexController.ButtonTypes.LoopOne;
+				CyvibexController.ButtonTypes theType = CyvibexController.backgrdMusicController.PlayingListMode == BackgrdMusicController.PlayMode.All ?
+						CyvibexController.ButtonTypes.Loop : CyvibexController.ButtonTypes.LoopOne;
 				CyvibexController.backgrdMusicController.mediaPlayer.LoopButtonType = theType;
 				CyvibexController.backgrdMusicController.mediaPlayer.transform.localPosition =
 					new Vector3(0, -CyvibexController.ScreenHeight / 2, CyvibexController.dialogPosZ);
@@ -253,7 +253,7 @@ namespace Cyvibex.TaskScripts {
 				//Navigation-button at the top-left
 				ButtonS_UI.CreateButtonS(transform, new Vector3(-(CyvibexController.ScreenWidth - sizeB.x) / 2 + CyvibexController.padding,
 						(CyvibexController.ScreenHeight - sizeB.y) / 2 - CyvibexController.padding, zPos), CyvibexController.ButtonTypes.Backward,
-						sizeB, CyvibexController.ButtonColors.Yellow, "", AppConfig.flavor == AppConfig.Flavor.God4Kids ? 20 : 0 ).
+						sizeB, CyvibexController.ButtonColors.Yellow, "", AppConfig.flavor == AppConfig.Flavor.ElriRa ? 20 : 0 ).
 					SubscribeOnButtonClick((string name) => {
 							//Navigation Back in ShopScene
 							//Addition because of TasksStack Lesson features...
@@ -271,7 +271,7 @@ namespace Cyvibex.TaskScripts {
 				//Shop-button for millions of ShopScenes (as close-button for shop)
 				ButtonS_UI.CreateButtonS(transform, new Vector3((CyvibexController.ScreenWidth - sizeB.x) / 2 - CyvibexController.padding, 
 						(CyvibexController.ScreenHeight - sizeB.y) / 2 - CyvibexController.padding, zPos), CyvibexController.ButtonTypes.Close,
-						sizeB, CyvibexController.ButtonColors.Yellow, "", AppConfig.flavor == AppConfig.Flavor.God4Kids ? 20 : 0).
+						sizeB, CyvibexController.ButtonColors.Yellow, "", AppConfig.flavor == AppConfig.Flavor.ElriRa ? 20 : 0).
 					SubscribeOnButtonClick((int n) => {
 							//navi
 							CyvibexController._LessonNavigation.GoHome();

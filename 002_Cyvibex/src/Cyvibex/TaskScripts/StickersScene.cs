@@ -315,7 +315,7 @@ namespace Cyvibex.TaskScripts
         }
         public override void OnCreateAnswers() 
         {
-            currStatus = currStatusFromResult = TaskResult.Status.NotChecked;
+            currStatus = currStatusFromResult = TaskResult.Status.Opened;
         }
 
         public override void RunTask(bool isNavigationEnable = true) 

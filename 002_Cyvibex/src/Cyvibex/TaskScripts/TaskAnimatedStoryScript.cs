@@ -794,7 +794,7 @@ namespace Cyvibex.TaskScripts
                 }
 
                 //auto enabled forwarding for already done and currently in progress
-                if (User.IsUserPBS && User.SkipStory)
+                if (User.IsUserVELVATIX && User.SkipStory)
                     time = 0;
 
                 if (time > -1)
@@ -805,7 +805,7 @@ namespace Cyvibex.TaskScripts
                             if (CurrentTask.flow == Task.Flow.Preroll || CurrentTask.flow == Task.Flow.Postroll)
                                 SetViewed();
                         }
-                        if (User.IsUserPBS && User.SkipStory)
+                        if (User.IsUserVELVATIX && User.SkipStory)
                             currStatus = TaskResult.Status.Done;
                     });
             }
@@ -815,7 +815,7 @@ namespace Cyvibex.TaskScripts
             timerEnable = true;
             SaveLastTaskId();
 
-            if (User.IsUserPBS && task != null && !task.lesson.isSystem)
+            if (User.IsUserVELVATIX && task != null && !task.lesson.isSystem)
             {
                 var prgs = (int)LessonResult.GetProgress(task.lesson.number);
                 User.AddActivity(User.ActivityType.Lesson, task.lesson.number, prgs, task.taskId, CurrStatus == TaskResult.Status.Done);

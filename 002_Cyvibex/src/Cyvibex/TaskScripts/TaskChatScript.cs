@@ -52,7 +52,7 @@ namespace Cyvibex.TaskScripts
 
             if (task == null) { return; }
 
-            if (User.IsUserPBS) {
+            if (User.IsUserVELVATIX) {
                 task.noCongrats = true;
             }
 
@@ -134,7 +134,7 @@ namespace Cyvibex.TaskScripts
             }
 
             try {
-                if (CyvibexController.taskResultChatMode && (!User.IsUserPBS || User.IsTeacher)) {
+                if (CyvibexController.taskResultChatMode && (!User.IsUserVELVATIX || User.IsTeacher)) {
                     DBUser u = (DBUser)DBUtils.currentUser;
 
                     if (DBUtils.currentUser == null) {
@@ -189,12 +189,12 @@ namespace Cyvibex.TaskScripts
 
             if (chatType == ChatType.InputText || chatType == ChatType.InputTextSimulation) {
                 flags |= ChatView.Flag.EditSelf;
-                if (!CyvibexController.taskResultChatMode || (User.IsUserPBS && !User.IsTeacher)) {
+                if (!CyvibexController.taskResultChatMode || (User.IsUserVELVATIX && !User.IsTeacher)) {
                     flags |= ChatView.Flag.Reply;
                 }
             }
 
-            if (CyvibexController.taskResultChatMode && (!User.IsUserPBS || User.IsTeacher)) {
+            if (CyvibexController.taskResultChatMode && (!User.IsUserVELVATIX || User.IsTeacher)) {
                 chat = ChatView.Init<ChatRoom>(
                     l.number.ToString(), goSize, transform, menOffset, new Color(), flags);
 
@@ -308,7 +308,7 @@ namespace Cyvibex.TaskScripts
             chat.BottomAreaColor = ColorUtils.cyvibexColors[CyvibexController.CyvibexColors.ShadeWhite];
 
             chat.SubscribeOnScrollToEdges(delegate (bool top) {
-                if (top && !fetchedAllMessages && !(CyvibexController.taskResultChatMode && !User.IsUserPBS) && !User.IsTeacher) {
+                if (top && !fetchedAllMessages && !(CyvibexController.taskResultChatMode && !User.IsUserVELVATIX) && !User.IsTeacher) {
                     DBUtils.SyncRoom(DBUtils.currentRoom, true);
                     DBUtils.GetMessages(DBUtils.currentRoom, DBUtils.defaultMessagesLimit, long.MinValue, DBUtils.onNewMessageEndAt,
                         msgs => {
@@ -369,7 +369,7 @@ namespace Cyvibex.TaskScripts
                 }
             }
 
-            if (CyvibexController.taskResultChatMode && (!User.IsUserPBS || User.IsTeacher)) {
+            if (CyvibexController.taskResultChatMode && (!User.IsUserVELVATIX || User.IsTeacher)) {
                 if (result == null) {
                     OnLoadMessages(new DBMessage[] { TRCreateMessage(task.title, ChatMessage.Direction.In, DBMessage.MessageType.Text) });
                 }
@@ -390,7 +390,7 @@ namespace Cyvibex.TaskScripts
                     msgs => {
                         fetchedAllMessages = msgs.Length < DBUtils.defaultMessagesLimit;
 
-                        if (User.IsUserPBS) {
+                        if (User.IsUserVELVATIX) {
                             CheckIfMessagesHasCorrectMarker(msgs, (hasCorrectMarker) => {
                                 OnLoadMessages(msgs, hasCorrectMarker);
                             });
@@ -464,7 +464,7 @@ namespace Cyvibex.TaskScripts
             bool needMessageRemoving = false;
             bool isInputTextOrSim = chatType == ChatType.InputText && questions.Count > 0;
 
-            if (User.IsUserPBS && currStatus != TaskResult.Status.Done && hasCorrectMarker) {
+            if (User.IsUserVELVATIX && currStatus != TaskResult.Status.Done && hasCorrectMarker) {
                 MarkAsCorrect(hasCorrectMarker);
             }
 
@@ -531,7 +531,7 @@ namespace Cyvibex.TaskScripts
                 if (!chat.Flags.HasFlag(ChatView.Flag.Reply))
                     chat.ScrollToMessage(questionMessageId);
             } else if (!hasCorrectMarker){
-                currStatus = result != null && (int)result.status < (int)TaskResult.Status.Answered ? TaskResult.Status.Opened : currStatus;
+                currStatus = result != null && (int)result.status < (int)TaskResult.Status.FullyViewed ? TaskResult.Status.Opened : currStatus;
 
                 // find last message from ChatView
                 if (chat.MessagesCount > 0) {
@@ -746,7 +746,7 @@ namespace Cyvibex.TaskScripts
                     }
                 }
 
-                if (CyvibexController.taskResultChatMode && (!User.IsUserPBS || User.IsTeacher)) {
+                if (CyvibexController.taskResultChatMode && (!User.IsUserVELVATIX || User.IsTeacher)) {
                     TRAddMessage(message, null, dir, type, path_to_media, callback);
                     return;
                 }
@@ -792,7 +792,7 @@ namespace Cyvibex.TaskScripts
                 DBUtils.UpdateMessage(dbm);
             }
 
-            if (User.IsUserPBS && !User.IsTeacher && currStatus != TaskResult.Status.Done) {
+            if (User.IsUserVELVATIX && !User.IsTeacher && currStatus != TaskResult.Status.Done) {
                 NaviBar.Instance.DisableFwdButtonTimer();
                 NaviBar.Instance.EnableFwdButton(true);
             } else if (msg.Trim().Length > 1 && currStatus != TaskResult.Status.Done) {  // do not regonize empty message
@@ -851,7 +851,7 @@ namespace Cyvibex.TaskScripts
             };
 
 
-            if (CyvibexController.taskResultChatMode && !User.IsUserPBS) {
+            if (CyvibexController.taskResultChatMode && !User.IsUserVELVATIX) {
                 List<DBMessage> dbms = new List<DBMessage>();
 
                 for (int i = 0; i < chat.MessagesCount; i++) {
@@ -886,7 +886,7 @@ namespace Cyvibex.TaskScripts
                     if (m.Flags.HasFlag(DBMessage.MessageFlag.TaskUtil)) {
                         chat.GetMessage(m.Id).MessageColor = m.Flags.HasFlag(DBMessage.MessageFlag.Correct) ? correctMsgColor : incorrectMsgColor;
 
-                        if (m.Flags.HasFlag(DBMessage.MessageFlag.Correct) && User.IsUserPBS && currStatus != TaskResult.Status.Done)
+                        if (m.Flags.HasFlag(DBMessage.MessageFlag.Correct) && User.IsUserVELVATIX && currStatus != TaskResult.Status.Done)
                             MarkAsCorrect(true);
                     }
                 }

@@ -145,7 +145,7 @@ namespace Cyvibex.TaskScripts {
 
         protected override void RunAnimOnStart() {
             //anim scroll
-            if (scroller != null && currStatus == TaskResult.Status.NotViewed) {
+            if (scroller != null && currStatus == TaskResult.Status.Opened) {
                 ScrollAnimOnStart(() => {
                     base.RunAnimOnStart();
                 });

@@ -31,7 +31,7 @@ namespace Cyvibex.TaskScripts
 		/// <summary>
 		/// Seconds of the face-up preview; UpdateThis counts it down before play starts.
 		/// </summary>
-		float prepareTime = AppConfig.flavor == AppConfig.Flavor.God4Kids ? 3 : 5;
+		float prepareTime = AppConfig.flavor == AppConfig.Flavor.ElriRa ? 3 : 5;
 		float playTime = 30f;
 		float timeScaler = 1f;
 

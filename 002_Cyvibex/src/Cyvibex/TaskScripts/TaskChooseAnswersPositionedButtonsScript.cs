@@ -71,7 +71,7 @@ namespace Cyvibex.TaskScripts
             // The entry animation plays only for a task not yet started, and only one coroutine at
             // a time; otherwise the end-of-animation step runs at once so later setup still
             // happens.
-            if (currStatus <= TaskResult.Status.Not_Started && RunAnimOnStartCo == null)
+            if (currStatus <= TaskResult.Status.Opened && RunAnimOnStartCo == null)
                 RunAnimOnStartCo = StartCoroutine(RunAnimOnStartIe());
             else
                 OnEndAnimOfStart();
@@ -365,9 +365,8 @@ namespace Cyvibex.TaskScripts
                 tResult.answerIds = answers;
             }
 
-            // Only raises the status, so a task already at Correct or above is never downgraded to
-            // Done.
-            if (currStatus < TaskResult.Status.Correct && isCorrectAllAnswers)
+            // Only raises the status: a task already Done keeps it.
+            if (currStatus < TaskResult.Status.Done && isCorrectAllAnswers)
             {
                 bShowStarScoreOnExit = true;
                 currStatus = TaskResult.Status.Done;

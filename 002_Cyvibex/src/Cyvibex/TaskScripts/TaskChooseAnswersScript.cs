@@ -85,7 +85,7 @@ namespace Cyvibex.TaskScripts {
 			// most 6 answers, which gives 12 buttons after pairing.
 			if (this.task.view == TaskChooseAnswers.View.ImagePairs) {
 				TaskUtils.ShuffleArray<Answer>(this.task.answers);
-				if (AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+				if (AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 					if (answersLength > 8) answersLength	= 8;
 				} else {
 					switch (Cyvibex.Common.Settings.LevelOfDifficulty) {

@@ -334,7 +334,7 @@ namespace Cyvibex.TaskScripts
         {
             // The intro scroll nudge runs only for tasks still to do. The base start animation
             // always runs, either after the scroll or immediately.
-            if (scroller != null && currStatus == Models.Results.TaskResult.Status.ToDo)
+            if (scroller != null && currStatus == Models.Results.TaskResult.Status.Opened)
             {
                 ScrollAnimOnStart(() =>
                 {

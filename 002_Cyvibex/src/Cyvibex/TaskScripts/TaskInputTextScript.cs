@@ -351,7 +351,7 @@ namespace Cyvibex.TaskScripts
             {
                 // Only a task not yet started gets the 5 second view timer; other saved statuses
                 // keep their state.
-                if (result.status == TaskResult.Status.NotStarted)
+                if (result.status == TaskResult.Status.Opened)
                 {
                     frwButtonTScript.SetCircleTimer(5, false, CyvibexController.ButtonTypes.NoIcon).OnEndTimer(() =>
                     {
@@ -438,7 +438,7 @@ namespace Cyvibex.TaskScripts
             result.text = this.sunInputText.Text;
 
             // save status
-            if (this.sunInputText.Text.Length > 10 && currStatus <= TaskResult.Status.Queued)
+            if (this.sunInputText.Text.Length > 10 && currStatus <= TaskResult.Status.FullyViewed)
             {
                 this.isCorrectAllAnswers = true;
                 this.currStatus = TaskResult.Status.Done;

@@ -22,8 +22,8 @@ namespace Cyvibex.TaskScripts
     public class TaskMiniGameScript : TaskScript
     {
         private TaskMiniGame task;
-        private Cyvibex.Models.Tasks.Task.Area workArea = null;
-        private Cyvibex.Models.Tasks.Task.Area workArea2 = null;
+        private Cyvibex.Models.Tasks.Task.Area workArea;
+        private Cyvibex.Models.Tasks.Task.Area workArea2;
         private ButtonS_UI startBtn;
         private TaskMiniGameResult result;
         private int newBestRes;
@@ -371,7 +371,7 @@ namespace Cyvibex.TaskScripts
             {
                 // Any earlier progress clears the forward-button timer; a task with no result gets
                 // 15.
-                if (CurrStatus > TaskResult.Status.None)
+                if (CurrStatus > TaskResult.Status.Opened)
                 {
                     frwButtonTScript.SetCircleTimer(0);
                 }

@@ -123,7 +123,7 @@ namespace Cyvibex.TaskScripts {
 		protected bool isVisibleNavigationBar = true;
 		protected bool isCanAnimHelper = true;
 
-		protected static float[] logTimeouts = AppConfig.flavor == AppConfig.Flavor.God4Kids ? new float[] { 2f, 15f, 30f } :
+		protected static float[] logTimeouts = AppConfig.flavor == AppConfig.Flavor.ElriRa ? new float[] { 2f, 15f, 30f } :
 			new float[] { 2f, 5f, 7f, 14f, 28f, 60f, 120f };
 
 		private Coroutine CheckForTaskSetCo;
@@ -691,7 +691,7 @@ namespace Cyvibex.TaskScripts {
 				// remeber task Id to correct resume after restart
 				SaveLastTaskId();
 
-				if((User.IsUserPBS && !currentTask.lesson.isSystem)) {
+				if((User.IsUserVELVATIX && !currentTask.lesson.isSystem)) {
 					int lessonProgress = (int) LessonResult.GetProgress(currentTask.lesson.number);
 					User.AddActivity(User.ActivityType.Lesson, currentTask.lesson.number,
 						lessonProgress, currentTask.taskId, CurrStatus == TaskResult.Status.Done);
@@ -948,7 +948,7 @@ namespace Cyvibex.TaskScripts {
 				DiamondScorePanel.Instance.HidePanel ();
 			}
 			SharingDialog.titleTextForSend = currentTask != null ? CurrentTask.title : "Screenshot";
-			if(AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+			if(AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 				SharingDialog.CreateTakeScreenshootAndSave ();
 			} else {
 				SharingDialog.CreateAndShow (null, false, scrShotBounds);
@@ -1059,7 +1059,7 @@ namespace Cyvibex.TaskScripts {
 				if(scrollToPart) {
 					flags |= BibleHintPanel.Flag.ScrollToPart;
 				}
-				if(AppConfig.flavor == AppConfig.Flavor.God4Kids) {
+				if(AppConfig.flavor == AppConfig.Flavor.ElriRa) {
 					flags |= BibleHintPanel.Flag.HideBibleLabel;
 				}
 				BibleHintPanel.Instance.CreateObj (transform, posY, panelHeight, Color.white, flags);
@@ -1166,7 +1166,7 @@ namespace Cyvibex.TaskScripts {
 				if(currentTask != null && currentTask.isAnimatedStory) {
 					return false; // fix story immediately after send lesson for verification
 				}
-				return _lesson != null && !_lesson.isSystem && User.IsUserPBS && (_lesson.isSubmitted || _lesson.isVerified);
+				return _lesson != null && !_lesson.isSystem && User.IsUserVELVATIX && (_lesson.isSubmitted || _lesson.isVerified);
 			}
 		}
 

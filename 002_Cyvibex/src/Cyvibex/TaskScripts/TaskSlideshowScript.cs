@@ -551,7 +551,7 @@ namespace Cyvibex.TaskScripts
             // whole audio, in whole seconds.
             if (!isBtnTimerSetted)
             {
-                if (CurrStatus <= Cyvibex.Models.Results.TaskResult.Status.TimeViewed && CyvibexController.voiceOverAudio.audioSource != null && !float.IsNaN(CyvibexController.voiceOverAudio.audioSource.duration))
+                if (CurrStatus <= Cyvibex.Models.Results.TaskResult.Status.FullyViewed && CyvibexController.voiceOverAudio.audioSource != null && !float.IsNaN(CyvibexController.voiceOverAudio.audioSource.duration))
                 {
                     if (AppConfig.DisableFwdBtnUntilDoneSlideShow)
                     {
@@ -1376,7 +1376,7 @@ namespace Cyvibex.TaskScripts
                         || string.IsNullOrEmpty(task.voiceoverAudioPath)
                     )
                     ? Cyvibex.Models.Results.TaskResult.Status.Done
-                    : Cyvibex.Models.Results.TaskResult.Status.TimeViewed;
+                    : Cyvibex.Models.Results.TaskResult.Status.FullyViewed;
             }
             SaveCurrentResult(result);
         }

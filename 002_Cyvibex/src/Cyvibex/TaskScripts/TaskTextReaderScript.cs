@@ -416,7 +416,7 @@ namespace Cyvibex.TaskScripts
 
             textViewer.UpdateTextViewer();
 
-            if (User.IsUserPBS && task.isBibleText)
+            if (User.IsUserVELVATIX && task.isBibleText)
             {
                 textViewer.SyncDBScrollPos();
             }
@@ -504,7 +504,7 @@ namespace Cyvibex.TaskScripts
                 }
             }
 
-            if (User.IsUserPBS && currStatus != TaskResult.Status.Done)
+            if (User.IsUserVELVATIX && currStatus != TaskResult.Status.Done)
             {
                 // The task becomes Done once the reader scrolls to the bottom; a bible text is
                 // Done at once.

@@ -231,7 +231,7 @@ namespace Cyvibex.TaskScripts
 
             // Any save with purchased items counts as a full view, and a star score is then shown
             // on exit.
-            if (this.currStatus == TaskResult.Status.NotStarted)
+            if (this.currStatus == TaskResult.Status.Opened)
             {
                 this.bShowStarScoreOnExit = true;
                 this.currStatus = TaskResult.Status.FullyViewed;

@@ -203,7 +203,7 @@ namespace Cyvibex.Utils
 
       // This flavor slides the panel up from below the screen; the others slide it in from the
       // right edge.
-      if ( AppConfig.flavor == AppConfig.Flavor.God4Kids )
+      if ( AppConfig.flavor == AppConfig.Flavor.ElriRa )
       {
         hiddenPos = new Vector3( 0, -CyvibexController.ScreenHeight / 2 - _size.y / 2, CyvibexController.borderFramePosZ + resizeBtnHeight );
         shownPos = new Vector3( 0, posY, CyvibexController.borderFramePosZ + 10 );
@@ -976,7 +976,7 @@ namespace Cyvibex.Utils
         isPlayingBv = false;
       }
 
-      if ( textViewer != null && IsPanelShown && User.IsUserPBS )
+      if ( textViewer != null && IsPanelShown && User.IsUserVELVATIX )
         textViewer.SyncDBScrollPos();
     }
 
@@ -1122,7 +1122,7 @@ namespace Cyvibex.Utils
     protected override void OnDestroy()
     {
       // Teacher scroll sync is removed on destroy so a stale position is not kept for the lesson.
-      if ( User.IsUserPBS && User.IsTeacher )
+      if ( User.IsUserVELVATIX && User.IsTeacher )
         DBUtils.RemoveBiblePanelScrollPos( Main.lastActiveLesson );
       base.OnDestroy();
       CyvibexController.voiceOverAudio4BibleHint.StopAudio();
@@ -1168,7 +1168,7 @@ namespace Cyvibex.Utils
         wasHidden = false;
         NaviBar.Instance.SubscribeOnNaviButtons( OnNavigationButton,false );
 
-        if ( textViewer != null && User.IsUserPBS && User.IsTeacher )
+        if ( textViewer != null && User.IsUserVELVATIX && User.IsTeacher )
           textViewer.SyncDBScrollPos();
       }
       else if ( state == DraggingHandler.StateOfShow.Hidden )
@@ -1198,7 +1198,7 @@ namespace Cyvibex.Utils
         Vector3 pos = new Vector3( bibleIconHiddenPos, 0, bibleIconSpr.transform.localPosition.z );
         bibleIconSpr.transform.DOLocalMove( pos, 0.3f );
         CyvibexController.soundControl.PlayRandomAudio( CyvibexController.soundControl.pageFlip, "pageFlip_", 0.75f );
-        if ( textViewer != null && User.IsUserPBS && User.IsTeacher )
+        if ( textViewer != null && User.IsUserVELVATIX && User.IsTeacher )
           DBUtils.RemoveBiblePanelScrollPos( CyvibexController._LessonScene.lesson.number );
       }
     }

@@ -101,7 +101,7 @@ namespace Cyvibex.Utils
 
             tog.SubscribeOnToggling(() =>
             {
-                note3Text.color = ColorUtils.cyvibexColors[(tog.State == ToggleS.States.On) ? CyvibexColors.Blue : CyvibexColors.GreyText];
+                note3Text.color = ColorUtils.cyvibexColors[(tog.State == ToggleS.States.On) ? CyvibexColors.Blue : CyvibexColors.TextDisabled];
             });
 
             offsetY -= (tog.Size.y + 2 * padding);

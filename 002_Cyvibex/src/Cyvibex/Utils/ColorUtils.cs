@@ -44,7 +44,15 @@ namespace Cyvibex.Utils
                 {ButtonColors.YellowDisabled,HexToColor("#ba9242ff")},
                 {ButtonColors.Gray,HexToColor("#87827bff")},
                 {ButtonColors.Black,HexToColor("#333333ff")},
-                {ButtonColors.Brown,HexToColor("#85654Eff")}
+                {ButtonColors.Brown,HexToColor("#85654Eff")},
+                {ButtonColors.White,HexToColor("#ffffffff")},
+                {ButtonColors.Pink,HexToColor("#f06292ff")},
+                {ButtonColors.PinkL,HexToColor("#f8a5c2ff")},
+                {ButtonColors.Purple,HexToColor("#8e5ec8ff")},
+                {ButtonColors.BlueTransp,HexToColor("#3eb3df80")},
+                {ButtonColors.RedTransp,HexToColor("#e0693480")},
+                {ButtonColors.Default,HexToColor("#e06934ff")}, //same as red
+                {ButtonColors.Alternative,HexToColor("#3eb3dfff")} //same as blue
             };
 
             cyvibexColors = new Dictionary<CyvibexColors, UnityEngine.Color>() {
@@ -111,7 +119,31 @@ namespace Cyvibex.Utils
                 {CyvibexColors.LSS_border,HexToColor("#85654Eff")}, //same as brown
                 {CyvibexColors.LSS_icon,HexToColor("#85654Eff")}, //same as brown
                 {CyvibexColors.LSS_uncovered,HexToColor("#87827bff")} ,//same as warmGray
-                {CyvibexColors.LSS_selector,HexToColor("#87827bff")} //same as warmGray
+                {CyvibexColors.LSS_selector,HexToColor("#87827bff")}, //same as warmGray
+                {CyvibexColors.LSS_doneStar,HexToColor("#fced1eff")}, //same as LSS_done
+                {CyvibexColors.LSS_doneStar4Kids,HexToColor("#e57528ff")},
+
+                {CyvibexColors.ThumbDownloaded,HexToColor("#FFFFFF")},
+                {CyvibexColors.ThumbText,HexToColor("#FFFFFF")},
+                {CyvibexColors.HeatCustom_5,HexToColor("#ff9f37ff")},
+
+                {CyvibexColors.Transparent,HexToColor("#00000000")},
+                {CyvibexColors.BtnShadow,HexToColor("#00000040")},
+                {CyvibexColors.ButtonBlueFace,HexToColor("#3eb3dfff")},
+                {CyvibexColors.Orange,HexToColor("#f28c28ff")},
+                {CyvibexColors.OrangeS,HexToColor("#e57528ff")},
+                {CyvibexColors.DarkOrange,HexToColor("#d2691eff")},
+                {CyvibexColors.DarkGreen,HexToColor("#1f5e10ff")},
+                {CyvibexColors.GreenDk,HexToColor("#23691bff")},
+                {CyvibexColors.VeryLightGreen,HexToColor("#b8f5a0ff")},
+                {CyvibexColors.OverlayGreenBg,HexToColor("#8fd16aff")},
+                {CyvibexColors.GreyBrown,HexToColor("#8a7d70ff")},
+                {CyvibexColors.Gray0,HexToColor("#808080ff")},
+                {CyvibexColors.RedText,HexToColor("#d83a1eff")},
+                {CyvibexColors.YellowText,HexToColor("#f0b502ff")},
+                {CyvibexColors.LightYellow,HexToColor("#fff6c2ff")},
+                {CyvibexColors.MainUI,HexToColor("#85654Eff")}, //same as brown
+                {CyvibexColors.SelGlow,HexToColor("#fff6a0ff")}
             };
 
             scoreColors = new Dictionary<ScoreColors, UnityEngine.Color>() {
@@ -143,7 +175,7 @@ namespace Cyvibex.Utils
         /// </summary>
         public static void UpdateColorTheme() {
             bool isBibleTime = AppConfig.flavor == AppConfig.Flavor.BibleTime;
-            bool isGod4Kids = AppConfig.flavor == AppConfig.Flavor.God4Kids;
+            bool isGod4Kids = AppConfig.flavor == AppConfig.Flavor.ElriRa;
 
             buttonColors[ButtonColors.Red] = HexToColor(isGod4Kids ? "E73958" : isBibleTime ? "ffffffff" : "e25700");
             buttonColors[ButtonColors.RedDisabled] = HexToColor(isGod4Kids ? "815460" : isBibleTime ? "ffffff90" : "B5795F");
@@ -174,9 +206,6 @@ namespace Cyvibex.Utils
             cyvibexColors[CyvibexColors.TextInverse] = cyvibexColors[CyvibexColors.White];
             cyvibexColors[CyvibexColors.TextHeader] = cyvibexColors[CyvibexColors.Brown];
 
-            // HeatCustom_5 and ThumbDownloaded are read here but are not added in the static
-            // constructor, so those keys must already be in the dictionary when this runs or the
-            // indexer throws KeyNotFoundException.
             cyvibexColors[CyvibexColors.ThumbBorder] = cyvibexColors[isBibleTime ? CyvibexColors.HeatCustom_5 : CyvibexColors.ThumbDownloaded];
             cyvibexColors[CyvibexColors.ThumbSelectedBorder] = isGod4Kids ? cyvibexColors[CyvibexColors.Red] : isBibleTime ? HexToColor("#eeeeee") : cyvibexColors[CyvibexColors.White];
 

@@ -3,7 +3,7 @@ using DG.Tweening;
 using Cyvibex.TaskScripts.Common;
 using Cyvibex.Handlers;
 using UnityEngine;
-using static Cyvibex.Utils.UTextCreate;
+using static UTextCreate;
 using static Cyvibex.Utils.ColorUtils;
 
 namespace Cyvibex.Utils {
@@ -145,7 +145,7 @@ namespace Cyvibex.Utils {
                 buttonOk.ButtonWidth = _buttonSize.x;
             }
             buttonCancel = ButtonS_UI.CreateButtonS(dialogPanel.transform, Vector3.zero,
-                cancelButtonType, _buttonSize, cancelButtonType == ButtonTypes.NoIcon ? ButtonColors.Grey : ButtonColors.White, buttonCancelText);
+                cancelButtonType, _buttonSize, cancelButtonType == ButtonTypes.NoIcon ? ButtonColors.Gray : ButtonColors.White, buttonCancelText);
             buttonCancel.SubscribeOnButtonClick(n => {
                 if (callbackCancel != null) {
                     callbackCancel();

@@ -46,7 +46,7 @@ namespace Cyvibex.Utils
         {
             // Database listeners are removed only for PBS users; the auth and .info listeners
             // below are removed for everyone.
-            if (User.IsUserPBS)
+            if (User.IsUserVELVATIX)
             {
                 DBUtils.UnsubscribeClassActivity();
                 DBUtils.UnsubscribeStudentActivity();
@@ -114,7 +114,7 @@ namespace Cyvibex.Utils
 
                     // PBS teachers skip the forced token refresh on sign-in; everyone else is
                     // validated against the server immediately.
-                    if (!User.IsUserPBS || !User.IsTeacher)
+                    if (!User.IsUserVELVATIX || !User.IsTeacher)
                     {
                         CheckTokenRevocation(senderAuth, true);
                     }

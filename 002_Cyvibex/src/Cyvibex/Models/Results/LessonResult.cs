@@ -812,7 +812,7 @@ namespace Cyvibex.Models.Results {
 			}
 			if (isSave) {
 				PlayGamesScript.SetAchivements();
-				if (User.IsUserPBS) {
+				if (User.IsUserVELVATIX) {
 					int progress = (int) GetProgress(lessonNo);
 					int taskId = -1;
 					bool isTaskDone = false;
@@ -1122,7 +1122,7 @@ namespace Cyvibex.Models.Results {
 			}));
 
 			Dbg.Log("#=> Start Dnld Scores Result path = " + userScoresJsonPath + "”.", Color.cyan);
-			DownloadScript dScriptScores = DownloadScript.InstantiateDownload(DownloadScript.DownType.filesList);
+			DownloadScript dScriptScores = DownloadScript.InstantiateDownload(2);
 			string url = Storage.GetUrlFromPath(userScoresJsonPath);
 			if (url.StartsWith("http:")) {
 				url = url.Replace("http:", "https:");

@@ -1019,7 +1019,7 @@ namespace Cyvibex.Models.Tasks{
 				handByTask = defTmp;
 				hintHelpByTask = Features.taskTypesForHand.Contains(taskView) ? (int)Features.taskTypesForHand[taskView] : defTmp;
 				// For this flavor the hand limit is forced to zero, so the hand is never shown.
-				if (AppConfig.flavor == AppConfig.Flavor.God4Kids)
+				if (AppConfig.flavor == AppConfig.Flavor.ElriRa)
 				    handByTask = hintHelpByTask = 0;
 			}
 			// The chosen list must be loaded by LoadTasksViews first, or every view counts as new.

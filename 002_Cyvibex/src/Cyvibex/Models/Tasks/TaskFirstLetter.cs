@@ -22,7 +22,7 @@ namespace Cyvibex.Models.Tasks
 
 			JSONNode data = obj["data"];
 			// Chat is only forced for PBS users with ForceChat set.
-			if (User.IsUserPBS && User.ForceChat && data["chat"] != null && data["chat"].IsBoolean && data["chat"].AsBool)
+			if (User.IsUserVELVATIX && User.ForceChat && data["chat"] != null && data["chat"].IsBoolean && data["chat"].AsBool)
 			{
 				viewStr = "chat";
 			}

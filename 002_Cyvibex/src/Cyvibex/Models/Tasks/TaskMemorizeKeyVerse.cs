@@ -150,7 +150,7 @@ namespace Cyvibex.Models.Tasks
 			}
             // The chat view is set only after view has been picked, so the enum keeps the earlier
             // value while the thumbnail changes to chat.
-            if (User.IsUserPBS && User.ForceChat && jAll["chat"] != null && jAll["chat"].IsBoolean && jAll["chat"].AsBool == true)
+            if (User.IsUserVELVATIX && User.ForceChat && jAll["chat"] != null && jAll["chat"].IsBoolean && jAll["chat"].AsBool == true)
                 viewStr = "chat";
         }
     }

@@ -34,7 +34,7 @@ namespace Cyvibex.Models.Tasks {
 			}
 			JSONNode jSpine = jAll ["spine"];
 			if (jSpine != null && !jSpine.IsNull)
-				this.storySpine = new TaskParts.prSpine (this, jSpine);
+				this.storySpine = new TaskParts.prSpine (this, jSpine, null);
 
 			JSONNode jAnimPointer = jAll ["anim_pointer"];
 			if (jAnimPointer != null && !jAnimPointer.IsNull) {

@@ -216,7 +216,7 @@ namespace Cyvibex.Models.Tasks {
             }
 
 			// Changes only viewStr, which picks the chat thumbnail; the view enum stays as it is.
-			if (User.IsUserPBS && User.ForceChat && jData["chat"] != null && jData["chat"].IsBoolean && jData["chat"].AsBool == true)
+			if (User.IsUserVELVATIX && User.ForceChat && jData["chat"] != null && jData["chat"].IsBoolean && jData["chat"].AsBool == true)
                 viewStr = "chat";
 
             // Any string other than "words" gives the inline line view.

@@ -1,0 +1,332 @@
+using System;
+using System.Collections.Generic;
+using Cyvibex.TaskScripts.Common;
+using DG.Tweening;
+using UnityEngine;
+using UnityEngine.U2D;
+
+namespace Cyvibex.Utils
+{
+	/// <summary>
+	/// The app's basic sprite: a child object of a given size whose anchor point sits at its origin. It shows
+	/// a 2D Toolkit sprite of a collection, a sprite of an atlas, or a texture, and may carry 3D/2D box colliders
+	/// of the same rectangle.
+	/// </summary>
+	public class SunSprite : MonoBehaviour
+	{
+		/// <summary>Atlases loaded from Resources/Atlases, by name.</summary>
+		public static Dictionary<string, SpriteAtlas> sprAtlases = new Dictionary<string, SpriteAtlas>();
+		static readonly Dictionary<string, tk2dSpriteCollectionData> collections = new Dictionary<string, tk2dSpriteCollectionData>();
+
+		protected Renderer sprRenderer;
+		protected tk2dSlicedSprite tkSprite;
+		MeshFilter meshFilter;
+		BoxCollider collider3d;
+		BoxCollider2D collider2d;
+		Vector2 size;
+		Color color = Color.white;
+		TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter;
+		Texture2D texture;
+		string spriteName;
+		string atlasName;
+		bool flipX, flipY;
+		bool originalProportion;
+
+		public SpriteRenderer SprRenderer => sprRenderer as SpriteRenderer;
+		public BoxCollider Collider3d => collider3d;
+		public string SpriteName => spriteName;
+
+		public Vector2 Size
+		{
+			get { return size; }
+			set { size = value; Rebuild(); }
+		}
+
+		public Color Color
+		{
+			get { return color; }
+			set { color = value; ApplyColor(); }
+		}
+
+		public float Alpha
+		{
+			get { return color.a; }
+			set { color.a = value; ApplyColor(); }
+		}
+
+		public bool FlipX
+		{
+			get { return flipX; }
+			set { flipX = value; ApplyFlip(); }
+		}
+
+		public bool FlipY
+		{
+			get { return flipY; }
+			set { flipY = value; ApplyFlip(); }
+		}
+
+		public static SunSprite CreateSpriteFromCollection(string name, Transform parentTrf, Vector2 size, string collectionName, string spriteName,
+			bool isCollider3d = false, bool isCollider2d = false, float border = 0f, float colorBrightness = 1f,
+			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
+		{
+			return CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName, isCollider3d, isCollider2d,
+				Vector4.one * border, colorBrightness, anchor, originalProportion);
+		}
+
+		/// <summary>The border gives the nine-slice margins (left, bottom, right, top) as parts of the sprite's size.</summary>
+		public static SunSprite CreateSpriteFromCollection(string name, Transform parentTrf, Vector2 size, string collectionName, string spriteName,
+			bool isCollider3d, bool isCollider2d, Vector4 border, float colorBrightness = 1f,
+			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
+		{
+			var spr = NewSprite<SunSprite>(name, parentTrf);
+			if (!collections.TryGetValue(collectionName ?? "", out var data))
+				collections[collectionName ?? ""] = data = new tk2dSpriteCollectionData();
+			spr.tkSprite = spr.gameObject.AddComponent<tk2dSlicedSprite>();
+			spr.tkSprite.Collection = data;
+			spr.tkSprite.SetBorder(border.x, border.y, border.z, border.w);
+			spr.atlasName = collectionName;
+			spr.sprRenderer = spr.gameObject.AddComponent<SpriteRenderer>();
+			spr.Init(size, spriteName, isCollider3d, isCollider2d, colorBrightness, anchor, originalProportion);
+			return spr;
+		}
+
+		public static SunSprite CreateSpriteFromAtlas(string name, Transform parentTrf, Vector2 size, string atlasName, string spriteName,
+			bool isCollider3d = false, bool isCollider2d = false, float border = 0f, float colorBrightness = 1f,
+			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
+		{
+			return CreateSpriteFromAtlas(name, parentTrf, size, atlasName, spriteName, isCollider3d, isCollider2d,
+				Vector4.one * border, colorBrightness, anchor, originalProportion);
+		}
+
+		/// <summary>An atlas sprite drawn sliced to the size; the border is kept by the atlas' sprite itself.</summary>
+		public static SunSprite CreateSpriteFromAtlas(string name, Transform parentTrf, Vector2 size, string atlasName, string spriteName,
+			bool isCollider3d, bool isCollider2d, Vector4 border, float colorBrightness = 1f,
+			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
+		{
+			var spr = NewSprite<SunSprite>(name, parentTrf);
+			var sr = spr.gameObject.AddComponent<SpriteRenderer>();
+			sr.drawMode = SpriteDrawMode.Sliced;
+			spr.sprRenderer = sr;
+			spr.atlasName = atlasName;
+			spr.Init(size, spriteName, isCollider3d, isCollider2d, colorBrightness, anchor, originalProportion);
+			return spr;
+		}
+
+		/// <summary>An atlas sprite; without a sprite name the object's name is the sprite's.</summary>
+		public static SunSprite CreateSprite(string name, Transform parentTrf, Vector2 size, string atlasName, string spriteName = null)
+		{
+			return CreateSpriteFromAtlas(name, parentTrf, size, atlasName, string.IsNullOrEmpty(spriteName) ? name : spriteName);
+		}
+
+		public static SunSprite CreateSpriteFromTexture(string name, Transform parentTrf, Vector2 size, Texture2D texture,
+			bool isCollider3d = false, bool isCollider2d = false, float border = 0, float roundEdges = 0,
+			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
+		{
+			var spr = NewSprite<SunSprite>(name, parentTrf);
+			spr.originalProportion = originalProportion;
+			spr.CreateSprite(texture, parentTrf, size, isCollider3d, isCollider2d, roundEdges, null, anchor);
+			return spr;
+		}
+
+		/// <summary>A texture drawn with the named shader (an empty name keeps the default one).</summary>
+		public static SunSprite CreateSpriteFromTexture(string name, Transform parentTrf, Vector2 size, Texture2D texture,
+			bool isCollider3d, bool isCollider2d, float border, float roundEdges, TaskUtils.Anchor anchor, string shaderName)
+		{
+			var spr = NewSprite<SunSprite>(name, parentTrf);
+			spr.CreateSprite(texture, parentTrf, size, isCollider3d, isCollider2d, roundEdges, shaderName, anchor);
+			return spr;
+		}
+
+		/// <summary>A texture from Resources by its path.</summary>
+		public static SunSprite CreateSpriteFromTexture(string name, Transform parentTrf, Vector2 size, string textureResourcePath,
+			bool isCollider3d = false, bool isCollider2d = false, float border = 0, float roundEdges = 0,
+			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
+		{
+			return CreateSpriteFromTexture(name, parentTrf, size, Resources.Load<Texture2D>(textureResourcePath), isCollider3d, isCollider2d,
+				border, roundEdges, anchor, originalProportion);
+		}
+
+		static T NewSprite<T>(string name, Transform parentTrf) where T : SunSprite
+		{
+			var go = new GameObject(string.IsNullOrEmpty(name) ? "SunSpriteObj" : name);
+			go.transform.SetParent(parentTrf, false);
+			return go.AddComponent<T>();
+		}
+
+		/// <summary>
+		/// Shows the texture on this object: through the renderer it already has (a mesh quad for a
+		/// MeshRenderer), else through a sliced sprite renderer.
+		/// </summary>
+		protected void CreateSprite(Texture2D texture, Transform parentTrf, Vector2 size, bool isCollider3d, bool isCollider2d,
+			float roundEdges, string shaderName, TaskUtils.Anchor anchor)
+		{
+			if (transform.parent != parentTrf) transform.SetParent(parentTrf, false);
+			sprRenderer = GetComponent<Renderer>();
+			if (sprRenderer is MeshRenderer)
+				meshFilter = GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
+			else if (sprRenderer == null)
+				sprRenderer = gameObject.AddComponent<SpriteRenderer>();
+			var mat = new Material(Shader.Find(string.IsNullOrEmpty(shaderName) ? "Unlit/Transparent" : shaderName));
+			// A rounded shader takes the corner radius as a part of the shorter side.
+			mat.SetFloat("_Radius", roundEdges);
+			sprRenderer.material = mat;
+			this.texture = texture;
+			Init(size, texture != null ? texture.name : null, isCollider3d, isCollider2d, 1f, anchor, originalProportion);
+		}
+
+		/// <summary>Replaces the material by the one at the Resources path, keeping the texture and colour.</summary>
+		protected void SetMaterial(string materialPath)
+		{
+			var mat = Resources.Load<Material>(materialPath);
+			if (mat == null) return;
+			sprRenderer.material = new Material(mat);
+			ApplyTexture();
+			ApplyColor();
+		}
+
+		void Init(Vector2 size, string spriteName, bool isCollider3d, bool isCollider2d, float colorBrightness, TaskUtils.Anchor anchor, bool originalProportion)
+		{
+			this.originalProportion = originalProportion;
+			this.anchor = anchor;
+			color = new Color(colorBrightness, colorBrightness, colorBrightness, 1f);
+			if (isCollider3d) collider3d = gameObject.AddComponent<BoxCollider>();
+			if (isCollider2d) collider2d = gameObject.AddComponent<BoxCollider2D>();
+			if (texture != null) ApplyTexture();
+			else SetSprite(spriteName);
+			this.size = size;
+			Rebuild();
+			ApplyColor();
+		}
+
+		/// <summary>Shows another sprite of the same collection or atlas.</summary>
+		public void SetSprite(string name)
+		{
+			spriteName = name;
+			if (tkSprite != null)
+			{
+				tkSprite.SetSprite(name ?? "");
+				return;
+			}
+			var sr = SprRenderer;
+			if (sr == null || texture != null || string.IsNullOrEmpty(atlasName)) return;
+			if (!sprAtlases.TryGetValue(atlasName, out var atlas) || atlas == null)
+				sprAtlases[atlasName] = atlas = Resources.Load<SpriteAtlas>("Atlases/" + atlasName);
+			sr.sprite = atlas != null ? atlas.GetSprite(name) : null;
+			Rebuild();
+		}
+
+		public void SetTexture(Texture2D tex)
+		{
+			texture = tex;
+			spriteName = tex != null ? tex.name : null;
+			ApplyTexture();
+			Rebuild();
+		}
+
+		public void SetTexture(string textureResourcePath)
+		{
+			SetTexture(Resources.Load<Texture2D>(textureResourcePath));
+		}
+
+		/// <summary>Repeats the texture: tiling.x/.y times across; a zero part repeats it in proportion to the other.</summary>
+		public void SetTilingTexture(Texture2D tex, Vector2 tiling)
+		{
+			SetTexture(tex);
+			if (tex == null || sprRenderer == null) return;
+			tex.wrapMode = TextureWrapMode.Repeat;
+			float aspect = size.y > 0 && tex.height > 0 ? size.x / size.y * tex.height / tex.width : 1f;
+			if (tiling.y == 0) tiling.y = tiling.x / aspect;
+			if (tiling.x == 0) tiling.x = tiling.y * aspect;
+			sprRenderer.material.SetTextureScale("_MainTex", tiling);
+		}
+
+		public void SetAnchor(TaskUtils.Anchor newAnchor)
+		{
+			anchor = newAnchor;
+			Rebuild();
+		}
+
+		/// <summary>Tweens the alpha to the value, then calls back.</summary>
+		public Tweener DoFade(float alpha, float duration, Action callback = null)
+		{
+			DOTween.Kill(this);
+			var t = DOTween.To(() => Alpha, a => Alpha = a, alpha, duration).SetTarget(this);
+			if (callback != null) t.OnComplete(() => callback());
+			return t;
+		}
+
+		void ApplyTexture()
+		{
+			if (sprRenderer == null) return;
+			sprRenderer.material.mainTexture = texture;
+			var sr = SprRenderer;
+			if (sr != null)
+				sr.sprite = texture == null ? null : Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.one * 0.5f, 1f);
+		}
+
+		/// <summary>The drawn size: the given one, or the largest of the picture's proportion that fits it.</summary>
+		Vector2 DrawnSize()
+		{
+			if (!originalProportion || texture == null || texture.width == 0 || texture.height == 0) return size;
+			float scale = Mathf.Min(size.x / texture.width, size.y / texture.height);
+			return new Vector2(texture.width * scale, texture.height * scale);
+		}
+
+		void Rebuild()
+		{
+			Vector2 drawn = DrawnSize();
+			Vector2 center = TaskUtils.AnchorCenter(anchor, drawn);
+			if (tkSprite != null)
+			{
+				tkSprite.anchor = (tk2dBaseSprite.Anchor)Enum.Parse(typeof(tk2dBaseSprite.Anchor), anchor.ToString());
+				tkSprite.dimensions = drawn;
+			}
+			if (meshFilter != null) meshFilter.mesh = TaskUtils.BuildQuad(drawn.x, drawn.y, anchor);
+			var sr = SprRenderer;
+			if (sr != null)
+			{
+				sr.drawMode = SpriteDrawMode.Sliced;
+				sr.size = drawn;
+				if (sr.sprite != null && sr.sprite.texture != null)
+				{
+					// The pivot puts the anchor point of the picture at the origin.
+					var tex = sr.sprite.texture;
+					var pivot = new Vector2(0.5f - center.x / Mathf.Max(drawn.x, 1e-6f), 0.5f - center.y / Mathf.Max(drawn.y, 1e-6f));
+					sr.sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), pivot, 1f);
+				}
+			}
+			if (collider3d != null)
+			{
+				collider3d.center = new Vector3(center.x, center.y, collider3d.center.z);
+				collider3d.size = new Vector3(drawn.x, drawn.y, collider3d.size.z);
+			}
+			if (collider2d != null)
+			{
+				collider2d.offset = center;
+				collider2d.size = drawn;
+			}
+			ApplyFlip();
+		}
+
+		void ApplyColor()
+		{
+			if (tkSprite != null) tkSprite.color = color;
+			var sr = SprRenderer;
+			if (sr != null) sr.color = color;
+			else if (sprRenderer != null) sprRenderer.material.color = color;
+		}
+
+		void ApplyFlip()
+		{
+			if (tkSprite != null)
+			{
+				tkSprite.FlipX = flipX;
+				tkSprite.FlipY = flipY;
+				return;
+			}
+			var s = transform.localScale;
+			transform.localScale = new Vector3(flipX ? -Mathf.Abs(s.x) : Mathf.Abs(s.x), flipY ? -Mathf.Abs(s.y) : Mathf.Abs(s.y), s.z);
+		}
+	}
+}
