@@ -132,6 +132,36 @@ public class CyvibexController : MonoBehaviourS
 		Stretch
 	}
 
+    /// <summary>How a texture is laid on a sprite: once over it, or repeated across it.</summary>
+    public enum UV_Mapping { Stretch, Tile }
+
+    /// <summary>Device classes by screen diagonal: phones, 9.7" tablets, and larger tablets.</summary>
+    public enum Device { Phone, iPad9, iPadPro }
+    public static Device device
+    {
+        get
+        {
+            float inches = Mathf.Sqrt(Screen.width * Screen.width + Screen.height * Screen.height) / Screen.dpi;
+            return inches < 7f ? Device.Phone : inches < 10.5f ? Device.iPad9 : Device.iPadPro;
+        }
+    }
+    /// <summary>Half the width of the designed (safe, at most 3:4 in landscape) screen area set by InitSafeArea.</summary>
+    public static float halfOfDesignedScreenWidthDependsOnWidth { get { return ScreenWidth / 2; } }
+
+    /// <summary>Symbols shown as button captions.</summary>
+    public static class ButtonSymbols
+    {
+        public const string Window = "\u2750";
+    }
+    /// <summary>Type index of a wide (horizontal) caption-only button.</summary>
+    public static readonly int buttonHor = (int)ButtonTypes.NoIcon;
+    /// <summary>The loading screen's object while it exists, else null.</summary>
+    public static Transform LoadingScreenCanvas { get { GameObject go = LoadingProgress.IsInstance; return go != null ? go.transform : null; } }
+    public const float modalTextFontSizeMax = 45;
+    public const float modalTextFontSizeMin = 10;
+    /// <summary>The font size ButtonS_UI gives every caption.</summary>
+    public const float ButtonCaptionFontMax = 45;
+
 	public static Fit GetFitFromString(string fitStr)
 	{
 		Fit fit = Fit.Best;
@@ -405,7 +435,7 @@ public class CyvibexController : MonoBehaviourS
 	/// rebuilds the inset overlays. Other code reads these statics, so this must run before any
 	/// layout and again after each resize.
 	/// </summary>
-	public static void InitSafeArea(bool DoReCreate, bool isVideoMode = false)
+	public static void InitSafeArea(bool DoReCreate = false, bool isVideoMode = false)
 	{
 		SafeAreaHelper.SimDevice simDevisies = Settings.HasFlag("SimulateSafeArea") ? SafeAreaHelper.SimDevice.iPhoneX : SafeAreaHelper.SimDevice.None;
         // Safe-area rect is a fraction of the screen (0..1); when safe areas are disabled by
@@ -725,7 +755,7 @@ public class CyvibexController : MonoBehaviourS
 			IsDisableDevPanel = true;
 		}
 
-		if (Settings.HasFlag(Settings.TorrerenMode))
+		if (Settings.HasFlag(Settings.AdjmalMode))
 		{
 			IsDisableBiblePanel = IsDisableDevPanel = true;
 		}
@@ -1001,7 +1031,7 @@ public class CyvibexController : MonoBehaviourS
 	/// callback(true). If the effect was destroyed in the meantime (for example by DoStopEffects),
 	/// it calls callback(false).
 	/// </summary>
-	public IEnumerator EffectStarsFlyCo(Transform parentTransf, EffectCallback callback)
+	public IEnumerator EffectStarsFlyCo(Transform parentTransf, EffectCallback callback = null)
 	{
 		customParticles = CustomParticles.CreateInstance(parentTransf != null ? parentTransf : mainScript.transform, "Textures/star");
 		oStarsEffect = customParticles.gameObject;
@@ -1087,7 +1117,7 @@ public class CyvibexController : MonoBehaviourS
 		}
 	}
 	
-	public static void SetScreenAutoRotation(bool value, bool forceLandscape = false)
+	public static void SetScreenAutoRotation(bool value = true, bool forceLandscape = false)
 	{
 		// When auto-rotation is on for everything, requests to disable it are ignored.
 		if (isAutoRotationAllowedForAll && !value) 

@@ -2585,7 +2585,7 @@ public class DBUtils {
             }
             if (room.type == DBChatRoom.ChatRoomType.Public && room.last_update > 0)
                 groupParam["last_update"] = room.last_update;
-            if (!string.IsNullOrEmpty(room.owner) && room.type != DBChatRoom.ChatRoomType.LessonTask)
+            if (!string.IsNullOrEmpty(room.owner) && room.type != DBChatRoom.ChatRoomType.Task)
                 groupParam["owner"] = room.owner;
             if (room.lessonNum > 0)
                 groupParam["lesson_num"] = room.lessonNum;
@@ -2648,7 +2648,7 @@ public class DBUtils {
             roomPath += room.Id + "/" + (string.IsNullOrEmpty(room.locale) ? CurrentLocale : room.locale) + (room.currentTaskId > 0 ? "/" + room.currentTaskId : "");
         } else {
             roomPath += room.Id;
-            if (room.type == DBChatRoom.ChatRoomType.LessonTask) {
+            if (room.type == DBChatRoom.ChatRoomType.Task) {
                 roomPath += "/" + currentUser.Id + "/" + (string.IsNullOrEmpty(room.locale) ? CurrentLocale : room.locale);
             } else if (room.type == DBChatRoom.ChatRoomType.Private) {
                 roomPath += "/" + currentUser.Id;

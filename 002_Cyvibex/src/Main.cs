@@ -1705,7 +1705,7 @@ public class Main : AppStateController
     /// that language's entry is removed. The download callback checks the table, so a cancelled
     /// result is then discarded.
     /// </summary>
-    public void CancelUpdateLessonsJson(string language) {
+    public void CancelUpdateLessonsJson(string language = null) {
         HomeScene.ClearNewLessonsJson();
         if(string.IsNullOrEmpty(language)) {
             Debug.Log("Cancelling " + updatingL1Table.Count.ToString() + " downloads of level1.json for all languages");

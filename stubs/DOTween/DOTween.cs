@@ -50,11 +50,18 @@ namespace DG.Tweening
 
         internal static void Add(Tween t)
         {
-            if (!hooked) { hooked = true; EngineLoop.OnFrame += Update; }
+            if (!hooked) { hooked = true; EngineLoop.OnFrame += Update; EngineLoop.OnReset += Clear; }
             running.Add(t);
         }
 
         internal static void Remove(Tween t) => running.Remove(t);
+
+        // EngineLoop.Reset: every tween is dropped without its callbacks.
+        static void Clear()
+        {
+            foreach (Tween t in running.ToArray()) t.KillQuietly();
+            running.Clear();
+        }
 
         // Active top-level tweens whose target is the given object (a snapshot, safe to kill while walking it).
         internal static List<Tween> Matching(object target)

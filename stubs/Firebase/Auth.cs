@@ -22,7 +22,10 @@ namespace Firebase.Auth
             get
             {
                 if (defaultInstance == null)
+                {
                     defaultInstance = new FirebaseAuth();
+                    UnityEngine.EngineLoop.OnReset += defaultInstance.ClearForReset;
+                }
                 return defaultInstance;
             }
         }
@@ -74,6 +77,16 @@ namespace Firebase.Auth
                     "The password is invalid or the user does not have a password."));
             SetCurrent(user);
             return Task.FromResult(user);
+        }
+
+        // EngineLoop.Reset: no accounts, nobody signed in, no subscribers.
+        void ClearForReset()
+        {
+            lock (sync)
+                accountsByEmail.Clear();
+            CurrentUser = null;
+            StateChanged = null;
+            IdTokenChanged = null;
         }
 
         public void SignOut()

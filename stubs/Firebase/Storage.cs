@@ -26,7 +26,10 @@ namespace Firebase.Storage
             get
             {
                 if (defaultInstance == null)
+                {
                     defaultInstance = new FirebaseStorage();
+                    UnityEngine.EngineLoop.OnReset += defaultInstance.Files.Clear;
+                }
                 return defaultInstance;
             }
         }

@@ -26,6 +26,17 @@ namespace Firebase.Database
             internal List<KeyValuePair<string, object>> LastChildren;
         }
 
+        // EngineLoop.Reset: an empty tree and no listeners.
+        internal void Clear()
+        {
+            lock (sync)
+            {
+                data.Clear();
+                foreach (Listener l in listeners) l.Active = false;
+                listeners.Clear();
+            }
+        }
+
         // ---- reading
 
         object Find(string[] path)

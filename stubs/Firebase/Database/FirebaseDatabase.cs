@@ -25,7 +25,10 @@ namespace Firebase.Database
             get
             {
                 if (defaultInstance == null)
+                {
                     defaultInstance = new FirebaseDatabase("https://in-memory-database.local");
+                    UnityEngine.EngineLoop.OnReset += defaultInstance.Store.Clear;
+                }
                 return defaultInstance;
             }
         }

@@ -17,6 +17,8 @@ namespace UnityEngine
 		internal static bool InEndOfFrame;
 
 		public static event Action OnFrame;
+		// Plug-in stand-ins (DOTween's tweens, Firebase's in-memory stores) drop their state here on Reset.
+		internal static event Action OnReset;
 
 		internal static void Register(MonoBehaviour mb) => behaviours.Add(mb);
 		internal static void Unregister(MonoBehaviour mb) => behaviours.Remove(mb);
@@ -95,6 +97,7 @@ namespace UnityEngine
 			Time.ResetClock();
 			Input.ResetState();
 			SceneManagement.SceneManager.ResetScenes();
+			OnReset?.Invoke();
 		}
 
 		static void Guard(Action a)

@@ -65,7 +65,7 @@ namespace UnityEngine
 			if (index < 0 || index >= children.Count) throw new UnityException("Transform child out of bounds");
 			return children[index];
 		}
-		bool IsChildOf(Transform p)
+		public bool IsChildOf(Transform p)
 		{
 			for (var t = this; t != null; t = t.parentField) if (t == p) return true;
 			return false;

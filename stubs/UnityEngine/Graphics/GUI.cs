@@ -30,6 +30,7 @@ namespace UnityEngine
         public static GUISkin skin { get => skinField ??= new GUISkin(); set => skinField = value; }
         public static Color color { get; set; } = Color.white;
 
+        public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
     }
 

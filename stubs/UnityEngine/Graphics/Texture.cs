@@ -107,6 +107,17 @@ namespace UnityEngine
         // No GPU upload here: the pixel array is the texture.
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+
+        // New size; the old pixels are dropped (blank until set).
+        public bool Resize(int width, int height)
+        {
+            if (width <= 0 || height <= 0) return false;
+            widthField = width;
+            heightField = height;
+            pixels = new Color32[width * height];
+            return true;
+        }
 
         // Reads from the screen / active render target. Nothing is drawn here, so the area reads as black.
         public void ReadPixels(Rect source, int destX, int destY)

@@ -288,7 +288,7 @@ namespace Cyvibex.Common
 			return MatchingKey(flags, flag) != null;
 		}
 
-		public static int GetInt(string key, int defaultValue)
+		public static int GetInt(string key, int defaultValue = 0)
 		{
 			string matchedKey = MatchingKey(numbers, key);
 			if (matchedKey != null)

@@ -1081,7 +1081,7 @@ namespace Cyvibex.Controllers
                     // can be told apart from failures.
                     Cyvibex.IO.DownloadScript.ReportWWWErrorIfNeeded(url,
                         uwr.error, "audio, TO=" + iteration + " done=" + uwr.isDone);
-                    DownloadScript.DownloadFailedCheckNetworkMessage("music download error", showMessageToUser: true);
+                    DownloadScript.DownloadFailedCheckNetworkMessage("music download error", onHomeSceneOnly: false);
                     PlayStreamAudioCo = null;
                 }
             }

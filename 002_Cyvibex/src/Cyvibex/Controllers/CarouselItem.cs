@@ -96,7 +96,7 @@ namespace Cyvibex.Controllers
         public void SetColorEffectByAngle()
         {
             if (!isColorEffect && !isFadeEffect) return;
-            float front = 1f - Mathf.Abs(Mathf.DeltaAngle(0, angle)) / 180f;
+            float front = 1f - (angle > 180 ? 360 - angle : angle) / 180f;
             float c = isColorEffect ? Mathf.Lerp(0.5f, 1f, front) : 1f;
             SetColorEffect(new Color(c, c, c, isFadeEffect ? front : 1f));
         }

@@ -578,10 +578,10 @@ namespace Cyvibex.Controllers
                                 Storage.GetLocalImageFileAndResize(filePath, null, false);
                             }
 
-                            if (Settings.IntValueForKey("y7", "l" + lesson.number, defIfKeyMissing: -1) < 1) Settings.IntValueForKey("y7", "l" + lesson.number, 1);
+                            if (Settings.IntValueForKey("y7", "l" + lesson.number, value: -1) < 1) Settings.IntValueForKey("y7", "l" + lesson.number, 1);
                         }
                     }
-                } else if (Settings.IntValueForKey("y7", "l" + lesson.number, defIfKeyMissing: -1) == 1) {
+                } else if (Settings.IntValueForKey("y7", "l" + lesson.number, value: -1) == 1) {
                     Settings.IntValueForKey("y7", "l" + lesson.number, 0);
                 }
             }
@@ -1206,7 +1206,7 @@ namespace Cyvibex.Controllers
             // Within the first two days after install, old lesson assets may be cleared after 2
             // hours; after that, after 48 hours.
             float clearDelay = Main.DaysSinceInstall() > 2 ? 48 : 2; // used as hours
-            ClearAssets.CheckIfNeedClearLessonAssets(delay: 500, lowBoundaryDelayHour: clearDelay);
+            ClearAssets.CheckIfNeedClearLessonAssets(freeSpaceTreshold: 500, ageTreshold: clearDelay);
 
             yield break;
 

@@ -908,7 +908,7 @@ namespace Cyvibex.Controllers
                             }
                             if (priceLabelPrice > 0)
                             {
-                                ScoreFly.Show(transform.parent, "-" + priceLabelPrice, transform.position, delay: -1, color: Color.cyan);
+                                ScoreFly.Show(transform.parent, "-" + priceLabelPrice, transform.position, height: -1, color: Color.cyan);
                                 DiamondScorePanel.Instance.AddAdditionalScore(-priceLabelPrice);
                                 Scores.currLangScores.CurrentLangTotalAdditionalScore -= priceLabelPrice;
                             }

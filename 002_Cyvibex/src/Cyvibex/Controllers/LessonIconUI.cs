@@ -112,7 +112,7 @@ namespace Cyvibex.Controllers
                     result.x = ScreenWidth - IconPaddingX * 2f;
                     result.y = 100f;
                 }
-                else if (AppConfig.lessonIconShape == AppConfig.LessonIconShape.Round)
+                else if (AppConfig.lessonIconShape == AppConfig.LessonIconShape.VRect)
                 {
                     result.x = 205f;
                     result.y = 235.75f;
@@ -138,7 +138,7 @@ namespace Cyvibex.Controllers
                 {
                     return padding * 0.8f;
                 }
-                if (AppConfig.lessonIconShape == AppConfig.LessonIconShape.Round)
+                if (AppConfig.lessonIconShape == AppConfig.LessonIconShape.VRect)
                 {
                     return padding * 2.5f;
                 }
@@ -165,7 +165,7 @@ namespace Cyvibex.Controllers
                 {
                     return -padding * 0.1f;
                 }
-                if (AppConfig.lessonIconShape == AppConfig.LessonIconShape.Round)
+                if (AppConfig.lessonIconShape == AppConfig.LessonIconShape.VRect)
                 {
                     return -padding * 0.8f;
                 }
@@ -189,7 +189,7 @@ namespace Cyvibex.Controllers
                 {
                     return padding * 1f;
                 }
-                if (AppConfig.lessonIconShape == AppConfig.LessonIconShape.Round)
+                if (AppConfig.lessonIconShape == AppConfig.LessonIconShape.VRect)
                 {
                     return padding * 4f;
                 }

@@ -253,7 +253,7 @@ namespace Cyvibex.Handlers
 			DiamondCount = diamondCustomTextures.Length;
 		}
 
-		public void InitCrystallCountAndPosition(List<float> timestamps, float timeLength, List<int> framesWithClickAmim)
+		public void InitCrystallCountAndPosition(List<float> timestamps, float timeLength, List<int> framesWithClickAmim = null)
 		{
 			// An empty list returns here, before DiamondCount or the old markers change. The null
 			// check below therefore never sees an empty list.

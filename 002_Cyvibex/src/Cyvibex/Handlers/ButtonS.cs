@@ -31,6 +31,14 @@ namespace Cyvibex.Handlers
         private bool _enabled = true;
         public bool Enabled { get { return _enabled; } set { _enabled = value; } }
 
+        /// <summary>Enables the button; a ButtonS_UI also fades its body, icon and caption back.</summary>
+        public void EnableButtonUI()
+        {
+            var ui = this as ButtonS_UI;
+            if (ui != null) ui.EnableButtonUI(true);
+            else Enabled = true;
+        }
+
         /// <summary>While developer mode is on, such a button takes presses even when disabled.</summary>
         public bool EnabledInDeveloperMode { get; set; }
 

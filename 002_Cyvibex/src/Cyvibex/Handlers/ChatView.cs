@@ -622,7 +622,7 @@ namespace Cyvibex.Handlers
             inputPanel.Color = Color.clear;
 
             sunInputText = SunInputText.CreateNewObj("SunInputText", inputPanel.transform, inputSize,
-                new Vector3(-40f, -inputBoxMargin/2, -20f), anchor: TextAnchor.MiddleLeft, flag: inputTextFlags);
+                new Vector3(-40f, -inputBoxMargin/2, -20f), textAlignment: TextAnchor.MiddleLeft, flags: inputTextFlags);
             sunInputText.CharCountMax = 4000;
             sunInputText.Id = 0;
             sunInputText.selectEffect = true;
@@ -1214,7 +1214,7 @@ namespace Cyvibex.Handlers
             });
             chat.SubscribeOnConfirmButton((messageId, msg, mode, replyMsg) =>
             {
-                if (mode == ChatRoom.ConfirmMode.Add)
+                if (mode == ChatRoom.ConfirmMode.Send)
                 {
                     int reserved = 0;
                     DBMessage.MessageFlag f = DBMessage.MessageFlag.None;

@@ -152,7 +152,7 @@ namespace Cyvibex.Handlers
             seq.Insert(0.8f, diamondBlink.transform.DORotate(new Vector3(0, 0, 180f), 8f, RotateMode.Fast));
         }
 
-        public static void AddScore(int itemScore, bool isFlyShow, Vector3 pos)
+        public static void AddScore(int itemScore, bool isFlyShow = false, Vector3 pos = default(Vector3))
         {
             var position = pos;
 
@@ -161,7 +161,7 @@ namespace Cyvibex.Handlers
 
             if (isFlyShow)
             {
-                ScoreFly.Show(objectsTrf, (itemScore > 0 ? "+" : "") + itemScore, position, delay: -1f, Color.yellow);
+                ScoreFly.Show(objectsTrf, (itemScore > 0 ? "+" : "") + itemScore, position, height: -1f, Color.yellow);
             }
         }
 

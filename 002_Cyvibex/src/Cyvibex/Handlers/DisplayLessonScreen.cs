@@ -160,7 +160,7 @@ namespace Cyvibex.Handlers
 			// Both the private copy and the inherited flag are set, because base-class code and
 			// other scripts read isResultScreen while this class reads _isResultScreen.
 			_isResultScreen = this.isResultScreen = isResultScreen;
-			screenType = isResultScreen?ScreenType.DisplayLesson : ScreenType.DisplayLessonIntro;
+			screenType = isResultScreen?ScreenType.ResultInfo : ScreenType.LessonInfo;
 
 			CyvibexController._LessonScene.infoStr = " L:" + _lesson.number;
 
@@ -264,7 +264,7 @@ namespace Cyvibex.Handlers
 			// on.
 			float lessonProgress = LessonResult.GetProgress(_lesson.number);
 			if (User.IsUserVELVATIX) 
-				User.AddActivity(_lesson.isSystem || _lesson.isSynthetic ? User.ActivityType.Quiz : User.ActivityType.Lesson, _lesson.number, (int)lessonProgress);
+				User.AddActivity(_lesson.isSystem || _lesson.isSynthetic ? User.ActivityType.SysScene : User.ActivityType.Lesson, _lesson.number, (int)lessonProgress);
 			if (isResultScreen) InitResultScreen(lessonProgress);
 			else InitInfo(lessonProgress);
 
@@ -675,7 +675,7 @@ namespace Cyvibex.Handlers
 				_lesson.isSubmitted = !submitted;
 
 				DBUtils.UpdateStudentLessonFlags (DBUtils.ChatRoomId (_lesson.number), null, _lesson.isSubmitted, false);
-				User.AddActivity (_lesson.isSubmitted ? User.ActivityType.Submitted : User.ActivityType.NotSubmitted, _lesson.number, lessonProgress);
+				User.AddActivity (_lesson.isSubmitted ? User.ActivityType.SubmitLesson : User.ActivityType.CancelSubmit, _lesson.number, lessonProgress);
 
 				Destroy (submitDialogPanel.gameObject);
 				submitDialogPanel = null;

@@ -1162,7 +1162,7 @@ namespace Cyvibex.Handlers
             // Before leaving, eligible users are asked to submit unsubmitted work. The coroutine
             // waits here until a button is pressed.
             if (User.IsUserVELVATIX && User.isNeedShowSubmitDialog(_lesson.AllowSubmit, false, _lesson.isVerified) && !_lesson.isSubmitted &&
-                _lesson.CurrentTaskScript.screenType == TaskScript.ScreenType.Task)
+                _lesson.CurrentTaskScript.screenType == TaskScript.ScreenType.task)
             {
                 string[] btNames = new string[] { Localization.Translate("Submit"), Localization.Translate("NO") };
                 string question = Localization.Translate("SubmitQuestion");

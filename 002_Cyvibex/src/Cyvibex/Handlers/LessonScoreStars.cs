@@ -326,7 +326,7 @@ namespace Cyvibex.Handlers {
                     // Marker type priority: an animated story wins first, then a task carrying the
                     // lesson's maximum points (only when that maximum is above zero), then a
                     // "chat" view, else the default type.
-                    var oStar = new TaskNaviStar((t.isAnimatedStory ? TaskNaviStar.Type.Animation : (maxPointCount > 0 && t.points == maxPointCount) ? TaskNaviStar.Type.MaxPointTask : t.viewStr == "chat" ? TaskNaviStar.Type.Message : TaskNaviStar.Type.Default),
+                    var oStar = new TaskNaviStar((t.isAnimatedStory ? TaskNaviStar.Type.Animation : (maxPointCount > 0 && t.points == maxPointCount) ? TaskNaviStar.Type.MaxPoints : t.viewStr == "chat" ? TaskNaviStar.Type.Chat : TaskNaviStar.Type.Default),
                             lineWidth, taskIcon2WidthHeight, t.taskId, tasksHasStarsIdxs[i], t.points, OnScoreStarClick);
                     oStar.Obj.transform.SetParent(markerTemplates[i].transform.parent);
                     oStar.Obj.transform.localPosition = markerTemplates[i].transform.localPosition;
@@ -673,7 +673,7 @@ namespace Cyvibex.Handlers {
                     // the lesson allows any order, or developer or teacher mode is on.
                     var unlocked = prevTaskDone || lesson.completionOreder == Lesson.CompletionOrder.AnyTask || Settings.DeveloperMode || IsTeacherMode;
                     taskNaviStars[markerIdx].Unlocked = unlocked;
-                    taskNaviStars[markerIdx].SetStatus(unlocked ? TaskNaviStar.State.Visible : TaskNaviStar.State.Hidden);
+                    taskNaviStars[markerIdx].SetStatus(unlocked ? TaskNaviStar.State.Visible : TaskNaviStar.State.New);
                 } //if
             }
 
@@ -741,7 +741,7 @@ namespace Cyvibex.Handlers {
                             // 3, step 1, 10 markers gives 0.3.
                             positions.Add((float)t * (oRowInfo.count / gradientKeyCount) / oRowInfo.count);
                             colors.Add(ColorUtils.cyvibexColors[
-                                taskStatus != TaskNaviStar.State.Hidden 
+                                taskStatus != TaskNaviStar.State.New 
                                     ? CyvibexController.CyvibexColors.OverlayGreenBg 
                                     : CyvibexController.CyvibexColors.LSS_uncovered]);
                         }

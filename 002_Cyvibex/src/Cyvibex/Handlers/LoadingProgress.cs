@@ -392,7 +392,7 @@ namespace Cyvibex.Handlers
             callback?.Invoke();
         }
 
-        public void DownloadAndShowUbmSplash(string beachId, bool isShowProgressByTimer, float delay = 0)
+        public void DownloadAndShowUbmSplash(string beachId = null, bool isShowProgressByTimer = false, float delay = 0)
         {
             // The static flag makes the partner splash download and hold run once per app session.
             if (isBeachSplashWasShown)

@@ -851,8 +851,8 @@ namespace Cyvibex.Handlers {
 
 		public bool IsVisible => isVisible;
 
-		public void SetVisible(bool value) {
-			if (value) {
+		public void SetVisible(bool? value = null) {
+			if (value ?? !isVisible) {
 				isVisible = true;
 				ShowPanel(0);
 			}

@@ -602,7 +602,7 @@ namespace Cyvibex.Handlers
 				// An empty message counts as success. Texture writes never set it, so they always
 				// show the saved message.
 				if (!string.IsNullOrEmpty(saveFileMsg)) {
-					Dbg.LogDevWarning(saveFileMsg, "Save to disk failed", "MediaSaveToDisk", silent:true);
+					Dbg.LogDevWarning(saveFileMsg, "Save to disk failed", "MediaSaveToDisk", forceShowOnScreen:false);
 				}
 				else {
 					MessageBox.Show(Localization.Translate("FileSavedToAppFolder"));

@@ -10,6 +10,7 @@ namespace Cyvibex.Handlers
         public enum State
         {
             New,
+            Visible, // unlocked, not viewed yet
             FullyViewed,
             Done
         }

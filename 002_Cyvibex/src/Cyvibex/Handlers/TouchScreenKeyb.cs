@@ -123,11 +123,11 @@ namespace Cyvibex.Handlers {
 
             if (fontColor != default(Color))
             {
-                Color32 col = ColorUtils.argb((int)(fontColor.a*255), (int)(fontColor.r * 255), (int)(fontColor.g * 255), (int)(fontColor.b * 255));
+                Color32 col = new Color32((byte)(fontColor.r * 255), (byte)(fontColor.g * 255), (byte)(fontColor.b * 255), (byte)(fontColor.a * 255));
             }
             else
             {
-                Color32 col = ColorUtils.argb(255, 150, 150, 255);
+                Color32 col = new Color32(150, 150, 255, 255);
             }
 
             TouchScreenKeyboard.hideInput = hideInput;

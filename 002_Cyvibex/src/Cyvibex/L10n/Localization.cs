@@ -231,7 +231,7 @@ namespace Cyvibex.L10n {
 		/// On failure everything is rebuilt from the stored or bundled files, and the timestamp is
 		/// reset to 0 so the next check downloads again.
 		/// </summary>
-		public static void SafeInit(string lang, string remoteTexts = "", long remoteTs = 0) {
+		public static void SafeInit(string lang = null, string remoteTexts = "", long remoteTs = 0) {
 			string preloadedPath = pathForFileDirectory + AppTextsFileNameByLang(lang);
 			if (Init (lang, remoteTexts)) { //extended sucseffuly
 				if (!string.IsNullOrEmpty (remoteTexts)) {
@@ -571,7 +571,7 @@ namespace Cyvibex.L10n {
 			}
 			return av_name;
 		}
-		public static string AppTextsFileNameByLang(string lang) {
+		public static string AppTextsFileNameByLang(string lang = null) {
 			return appTextsNameKey + "." + (String.IsNullOrEmpty(lang) ? "any" : ToFullCode(lang)) + ".tsv";
 		}
 
@@ -680,7 +680,7 @@ namespace Cyvibex.L10n {
 			long remoteTs = GetAppTextsFileRemoteTs(lang);
 			string url = Storage.GetUrlFromPath (preloadedPath);
 
-			var downScript = DownloadScript.InstantiateDownload (Settings.DownloadMethodEnum.UnityWebReq);
+			var downScript = DownloadScript.InstantiateDownload ();
 			refreshInProgress = true;
 			downScript.StartDownloadStringAsZip (url, Storage.GetUrlSuffixForTimestamp ((ulong)remoteTs, noCache : false), false, (tsvStr, err) =>  {
 				bool isInitNeeded = false;
@@ -760,7 +760,7 @@ namespace Cyvibex.L10n {
 		}
 
 		// just update flags, install_languages should be called separately
-		public static bool UpdateLangugesJson(string langsJsonStr, bool isNeedCheckToDwnlFlags) {
+		public static bool UpdateLangugesJson(string langsJsonStr, bool isNeedCheckToDwnlFlags = false) {
 			if (string.IsNullOrEmpty (langsJsonStr)) {
 				Dbg.LogWarning ("Language JSON is EMPTY !!!");
 				return false;
@@ -1016,7 +1016,7 @@ namespace Cyvibex.L10n {
 			
 		public static void DownloadLangFlagFile(string flagFileName, System.Action<bool> callback) {
 			string url = Storage.GetUrlFromPath(Storage.GetLanguagesFlagsPath () + flagFileName);
-			var downScript = DownloadScript.InstantiateDownload (Settings.DownloadMethodEnum.UnityWebReqBytes);
+			var downScript = DownloadScript.InstantiateDownload ();
 			downScript.StartDownloadBytes (url, (flagBytes) => {
 				string pathStr = Storage.GetPathFromUrl(url);
 				// A failed download writes nothing, leaving any earlier file as it was.

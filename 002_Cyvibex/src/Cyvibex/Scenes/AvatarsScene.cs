@@ -2,6 +2,7 @@ namespace Cyvibex.Scenes
 {
    using Cyvibex.Common;
    using Cyvibex.Handlers;
+   using Cyvibex.Handlers.WheelG;
    using Cyvibex.L10n;
    using Cyvibex.Models.TaskParts;
    using Cyvibex.Models.Tasks;

@@ -7,6 +7,7 @@ using Cyvibex.Utils;
 using UnityEngine;
 using Cyvibex.TaskScripts.Common;
 using Cyvibex.Handlers;
+using Cyvibex.Handlers.WheelG;
 
 namespace Cyvibex.Scenes
 {

@@ -183,7 +183,7 @@ namespace Cyvibex.Scenes {
     }
 
     /// <summary>
-    /// Builds one list row per non-archived user, sorted by UniqueName with ordinal comparison so
+    /// Builds one list row per non-archived user, sorted by name with ordinal comparison so
     /// the order is the same on every device and locale. Users with no entry in statsList still get
     /// a row with id 0, no log items and no lesson states, and show "N/A".
     /// </summary>
@@ -199,7 +199,7 @@ namespace Cyvibex.Scenes {
           userList.Add(user);
         }
       }
-      if (userList.Count > 1) userList.Sort((a, b) => string.Compare(a.UniqueName, b.UniqueName, StringComparison.Ordinal));
+      if (userList.Count > 1) userList.Sort((a, b) => string.Compare(a.name, b.name, StringComparison.Ordinal));
 
       var iconSize = new Vector2(64,64);
 

@@ -410,7 +410,7 @@ namespace Cyvibex.Scenes
                                                                                              bgSize, 45.0f,
                                                                                              ButtonsScript.ButtonsPlacementMode.OneColumn2Rows,
                                                                                              btColors,
-                                                                                             new Vector2(old.hand.rect.width, old.hand.rect.height),
+                                                                                             HandHelper.size,
                                                                                              new Vector3(0.0f, -descr.TextContainerSize.y / 2.0f - bgSize.y, -2), 
                                                                                              new Vector2(confPlane.Size.x, confPlane.Size.y - 3 * bgSize.y),
                                                                                              new Vector2(0, CyvibexController.padding),
@@ -519,7 +519,7 @@ namespace Cyvibex.Scenes
                                                                             bgSize, 45.0f,
                                                                             ButtonsScript.ButtonsPlacementMode.OneColumn2Rows,
                                                                             btColors,
-                                                                            new Vector2(old.hand.rect.width, old.hand.rect.height),
+                                                                            HandHelper.size,
                                                                             new Vector3(0.0f, -descr.TextContainerSize.y / 2.0f - bgSize.y, -2), 
                                                                             new Vector2(confPlane.Size.x, confPlane.Size.y - 3 * bgSize.y),
                                                                             new Vector2(0, CyvibexController.padding),
@@ -610,7 +610,7 @@ namespace Cyvibex.Scenes
 
                                     if(lc != DBUtils.CurrentLocale)
                                     {
-                                        flagSpr = CreateFlag(activityList.transform, lc);
+                                        flagSpr = CreateFlag(activityList.transform, lc, 18.0f);
                                         // Records the text length before the progress line is
                                         // added, giving the index of the last title character that
                                         // the flag is later aligned to.

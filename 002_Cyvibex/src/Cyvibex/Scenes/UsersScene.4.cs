@@ -13,6 +13,7 @@ using Cyvibex.Models.Results;
 using DG.Tweening;
 using Cyvibex.Common;
 using Cyvibex.Panels;
+using TMPro;
 
 namespace Cyvibex.Scenes
 {
@@ -128,6 +129,7 @@ namespace Cyvibex.Scenes
             ShowShortLessonMap(stIdTmp, lessonNum, locale, callback);
         }
 
+#if USERSSCENE4_REPEAT // a repeat of ShowShortLessonMap(int, int, string, Action) in UsersScene.7.cs, which is the one built
         private void ShowShortLessonMap(int selStudentId, int lessonNum, string locale, Action<int, int, bool, bool> callback)
         {
 
@@ -263,6 +265,7 @@ namespace Cyvibex.Scenes
                 });
             }
         }
+#endif
 
         private void UpdateShortLessonMap(List<Tuple<int, bool>> taskStatuses, Dictionary<int, User.TaskState> taskStates)
         {

@@ -194,7 +194,7 @@ namespace Cyvibex.Scenes
                         else
                         {
                             // Set student and user data and exit users screen
-                            SelectUserAndExit();
+                            SelectUserAndExit(true);
                         }
                     }
                 }
@@ -333,7 +333,7 @@ namespace Cyvibex.Scenes
         /// Sets the scene mode, loads or downloads the class and user data, then builds the list.
         /// Uploads and downloads still in progress are waited for first.
         /// </summary>
-        void ShowList(SceneMode sceneMode, bool forceUpdate, bool stopAllDnld)
+        void ShowList(SceneMode sceneMode, bool forceUpdate = false, bool stopAllDnld = false)
         {
             // -1 means no class was ever stored. In that case the requested mode is overridden to
             // ClassSelect, because user lists need a class.
@@ -587,7 +587,7 @@ namespace Cyvibex.Scenes
                     items.Sort((x, y) => string.Compare(x.name, y.name));
 
                 listItems = ListS_UI.CreateListS(viewSize,
-                    _sceneMode == SceneMode.ClassSelect ? ListItem.Flag.MultiLine : ListItem.Flag.Selectable | ListItem.Flag.Editable,
+                    ListItem.Flag.None,
                     OnClickListItem, OnDblClickListItem, OnLongClickListItem);
                 listItems.transform.SetParent(listParent);
                 listItems.transform.localPosition = new Vector3(0f, -0.5f * CyvibexController.padding, -1f);
@@ -728,7 +728,7 @@ namespace Cyvibex.Scenes
                 // backend returns an id above -1.
                 EditNameDlg("", new List<int>(), (string newName, int[] lvl) =>
                 {
-                    if (!string.IsNullOrEmpty(newName) && !IsUserNameExist(newName, 0))
+                    if (!string.IsNullOrEmpty(newName) && !IsNameTaken(newName, 0))
                     {
                         User.AddNewUserOnBackend(newName, lvl, (int userIdFromBackend) =>
                         {
@@ -769,7 +769,7 @@ namespace Cyvibex.Scenes
                                 {
                                     EditNameDlg(up.name, up.lvl.ToList(), (string newName, int[] lvl) =>
                                     {
-                                        if (!string.IsNullOrEmpty(newName) && !IsUserNameExist(newName, up.id))
+                                        if (!string.IsNullOrEmpty(newName) && !IsNameTaken(newName, up.id))
                                         {
                                             User.UpdateUserOnBackend(up.id, newName, lvl, (bool isSuccess) =>
                                             {

@@ -308,7 +308,7 @@ namespace Cyvibex.Scenes {
       }
     }
 
-    public void OnClickCancelBtn(int idx) {
+    public void OnClickCancelBtn(int idx = -1) {
       // Leaving the password screen, or the school list while signed in as teacher, removes
       // whichever password input is active (web view or native field) and returns to the previous
       // mode.

@@ -34,6 +34,7 @@ namespace Cyvibex.Scenes
 
         private Vector2 panelSize;
         private Vector2 viewSize;
+        private Vector2 TextContainerSizeDef => new Vector2(viewSize.x, 100f);
 
         private WebViewScreen webViewScreen;
         private SunInputText inputPassword;
@@ -234,7 +235,7 @@ namespace Cyvibex.Scenes
                     homeBackgroundObj.Color = teacherColor;
                     ShowStatsScreen();
                 } else {
-                    SceneMode newmode = forceShowClasses ? SceneMode.UsersList : SceneMode.LessonsList;
+                    SceneMode newmode = forceShowClasses ? SceneMode.ClassSelect : SceneMode.UserSelect;
                     ShowList(newmode, false, forceShowClasses || stopAllDnld);
                 }
             }
@@ -304,7 +305,7 @@ namespace Cyvibex.Scenes
                 ShowPasswordScreen(toInput, pre, delegate (bool good) { if (good) SetLanguagesControl(); });
             }
         }
-        private void ShowSchoolsScreen(bool refreshListFromBackand) {
+        private void ShowSchoolsScreen(bool refreshListFromBackand = true) {
             SetSceneMode(SceneMode.SchoolsSelect);
 
             // Entering school selection cancels all lesson downloads, since they belong to the
@@ -488,7 +489,7 @@ namespace Cyvibex.Scenes
         private void TeacherSettings() {
             bool isToShowLanguage = Features.HasFlag("enableTeacherSettingsLngFlg");
             Vector2 size = new Vector2(viewSize.x, 400f);
-            teacherSettingsPanel = SunSprite.CreateSpriteFromAtlas("Settings", transform, size, "ButtonIconsAtlas", "panelCircle", pivot: 0.5f, anchor: Anchor.UpperCenter);
+            teacherSettingsPanel = SunSprite.CreateSpriteFromAtlas("Settings", transform, size, "ButtonIconsAtlas", "panelCircle", border: 0.5f, anchor: Anchor.UpperCenter);
             float pos = 0f;
 
             var txt = UTextCreate.CreateUiTextGO(teacherSettingsPanel.gameObject, "SettingsTitle");
@@ -555,7 +556,7 @@ namespace Cyvibex.Scenes
 
                 pos += tWH + CyvibexController.padding;
 
-                flag.gameObject.AddComponent<ButtonS>().SubscribeOnButtonClick((n) => ShowLanguageScreen(SceneMode.TeacherStats));
+                flag.gameObject.AddComponent<ButtonS>().SubscribeOnButtonClick((n) => SetLanguagesControl());
             }
 
             // The panel height is fitted to the rows laid out above plus one padding.

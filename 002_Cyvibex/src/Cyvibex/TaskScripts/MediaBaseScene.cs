@@ -347,7 +347,7 @@ public class MediaBaseScene : TaskScript
 		var cs = oWorkArea.GetComponent<BoxCollider>().size;
 		Vector2 bcs = cs;
 		scroller = iconsConteinerObj.AddComponent<ScrollingHelper>();
-		scroller.SetScrollController(CyvibexController.DirectionMode.Vertical, bcs, true, contentOut : CyvibexController.padding * 15);
+		scroller.SetScrollController(CyvibexController.DirectionMode.Vertical, bcs, true, contentPadding : CyvibexController.padding * 15);
 	}
 	void Update ()
 	{

@@ -568,7 +568,7 @@ namespace Cyvibex.TaskScripts
 			// playing. The same track already playing just updates the icons.
 			if (audioPath != CyvibexController.backgrdMusicController.backgrdAudioPath || CyvibexController.backgroundAudio.audioSource == null || !CyvibexController.backgroundAudio.audioSource.isPlaying)
 			{
-				PlayStreamAudioCo = CyvibexController.backgrdMusicController.PlayStreamAudio(audioPath, isSetPause, isNewClip, isStory, mediaList[playedMediaIdx].isPurchased);
+				PlayStreamAudioCo = CyvibexController.backgrdMusicController.PlayStreamAudio(audioPath, isSetPause, isNewClip, isStory, mediaList[playedMediaIdx].isPurchased, CyvibexController.backgrdMusicController.PlayingListMode == BackgrdMusicController.PlayMode.One);
 			}
 			else
 			{

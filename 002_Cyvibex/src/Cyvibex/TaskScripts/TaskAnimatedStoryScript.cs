@@ -830,7 +830,7 @@ namespace Cyvibex.TaskScripts
         /// <param name="lpos"></param>
         /// <param name="idx"></param>
         /// <param name="isStart"></param>
-        protected float GetBgImageScaleAndPos(out Vector3 lpos, int idx, bool isStart)
+        protected float GetBgImageScaleAndPos(out Vector3 lpos, int idx = 0, bool isStart = true)
         {
             Vector2 start_pos;
             if (!isStart)

@@ -220,8 +220,8 @@ namespace Cyvibex.TaskScripts
 			tDrawMenu.transform.parent = transform;
 			sctDrawMenu = tDrawMenu.GetComponent<DrawPanel>();
 
-			DrawPanel.PanelMode pm = (task.menuMode == TaskColorizeImage.MenuMode.PencilFirst ? DrawPanel.PanelMode.drawingFirst :
-					   (task.menuMode == TaskColorizeImage.MenuMode.BucketFirst ? DrawPanel.PanelMode.coloringFirst : DrawPanel.PanelMode.defaultBrushes));
+			DrawPanel.PanelMode pm = (task.menuMode == TaskColorizeImage.MenuMode.PencilFirst ? DrawPanel.PanelMode.pencilFirst :
+					   (task.menuMode == TaskColorizeImage.MenuMode.BucketFirst ? DrawPanel.PanelMode.bucketFirst : DrawPanel.PanelMode.basic));
 
 			if (task.drawingOnly)
 				pm = DrawPanel.PanelMode.drawingOnly;

@@ -125,7 +125,7 @@ namespace Cyvibex.TaskScripts
                 return;
             }
 
-            isCustomKeyboard = task.keyboardType != Settings.KeyboardType.Touch;
+            isCustomKeyboard = task.keyboardType != CustomKeyboard.KeybType.None;
             isZoomMode = task.isZoomMode;
             Main.SendEvent("TaskCrossword", new Dictionary<string, object> { { "CustomKeyboard", isCustomKeyboard } });
 
@@ -1863,7 +1863,7 @@ namespace Cyvibex.TaskScripts
                 MessageBox.ShowAsPanel(Localization.Translate("NotEnoughPoints"), panelBotPos, messageBoxPos, "", Localization.Translate("Cancel"));
             }
 
-            DiamondScorePanel.Instance.SetVisibilityMode(DiamondScorePanel.VisibilityModes.WithDiamonds);
+            DiamondScorePanel.Instance.SetVisibilityMode(DiamondScorePanel.ALWAYS_VISIBLE);
             DiamondScorePanel.Instance.AddAdditionalScore(0);
         }
 

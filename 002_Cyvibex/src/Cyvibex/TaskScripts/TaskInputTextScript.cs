@@ -154,7 +154,7 @@ namespace Cyvibex.TaskScripts
             // (menu / keyb) text
             sunInputText = SunInputText.CreateNewObj("SunInputText", this.transform, new Vector2(CyvibexController.ScreenWidth, windowScrollAreaHeight),
                 new Vector3(0, WindowScrollAreaYpos, -1), TextAnchor.UpperLeft,
-                alwaysShowCursor: true, fontSize: 40, type: SunInputText.Flag.Multiline);
+                pen: true, fontSize: 40, flags: SunInputText.Flag.Multiline);
             // The inkpot is found only after the input is created, so these handlers check that it
             // exists before animating it.
             sunInputText.SubscribeOnAnimNextEvent(() =>

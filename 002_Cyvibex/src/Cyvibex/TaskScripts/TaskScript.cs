@@ -264,11 +264,11 @@ namespace Cyvibex.TaskScripts {
 
 		protected void SetScorePanels(bool isForceHide = false) {
 
-			DiamondScorePanel.Instance.SetVisibilityMode(IsMovieMode ? DiamondScorePanel.VisibilityMode.HideAlways :
-				DiamondScorePanel.VisibilityMode.Normal);
+			DiamondScorePanel.Instance.SetVisibilityMode(IsMovieMode ? DiamondScorePanel.NEVER_VISIBLE :
+				DiamondScorePanel.VISIBLE_ON_NEW_SCORE);
 
-			StarScorePanel.Instance.SetVisibilityMode(IsMovieMode ? StarScorePanel.VisibilityMode.HideAlways :
-				StarScorePanel.VisibilityMode.Normal);
+			StarScorePanel.Instance.SetVisibilityMode(IsMovieMode ? StarScorePanel.NEVER_VISIBLE :
+				StarScorePanel.VISIBLE_ON_NEW_SCORE);
 
 			if(!IsMovieMode) {
 				float midPoint = ScreenHeight / 2f;
@@ -942,7 +942,7 @@ namespace Cyvibex.TaskScripts {
 		public virtual void OnExitTask() {
 		}
 
-		public virtual void ShowShareDialogForPicture(Bounds scrShotBounds, bool isAfterGoFwd) {
+		public virtual void ShowShareDialogForPicture(Bounds scrShotBounds = default(Bounds), bool isAfterGoFwd = false) {
 			// hide scorePanel if forwaid was pressed
 			if(DiamondScorePanel.Instance != null) {
 				DiamondScorePanel.Instance.HidePanel ();

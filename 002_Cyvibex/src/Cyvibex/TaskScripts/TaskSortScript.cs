@@ -6,6 +6,7 @@ using Cyvibex.Models.Tasks;
 using Cyvibex.Models.Results;
 using Cyvibex.TaskScripts.Common;
 using Cyvibex.IO;
+using Cyvibex.Utils;
 
 namespace Cyvibex.TaskScripts
 {

@@ -52,7 +52,7 @@ namespace Cyvibex.Utils
         // The word count is taken again at each send because the viewer is rebuilt when text or
         // font changes.
         foreach ( TextViewer.Paragraph par in textViewer.ParagraphsList )
-          if ( par.type == TextViewer.Paragraph.Type.String )
+          if ( par.type == TextViewer.ParagraphType.Text )
             _wordsCount += par.words.Count;
         Dictionary<string, object> values = new Dictionary<string, object>
         {
@@ -925,7 +925,7 @@ namespace Cyvibex.Utils
       {
         foreach ( var par in textViewer.ParagraphsList )
         {
-          if ( par.type == TextViewer.Paragraph.Type.String && par.markSelections.Count > 0 )
+          if ( par.type == TextViewer.ParagraphType.Text && par.markSelections.Count > 0 )
           {
             // Takes the last verse that starts at or before the first paragraph holding a
             // highlight, skipping parts with no reference. The break means only the first

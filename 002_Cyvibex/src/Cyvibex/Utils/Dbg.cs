@@ -12,7 +12,7 @@ namespace Cyvibex.Utils{
       if(Common.Settings.HasFlag(Cyvibex.Common.Settings.EnableDebugLogs)) Log(logTxt, color);
     }
     public static void Log(string logTxt){Log(logTxt, Color.black);}
-    public static void LogDevWarning(string logTxt, string errorTxt, string errorKey, bool forceShowOnScreen = false){
+    public static void LogDevWarning(string logTxt, string errorTxt, string errorKey = "", bool forceShowOnScreen = false){
       // The "<show_on_screen>" prefix goes only into the console line; it is stripped again before
       // logTxt is sent as "addText", so the event never carries the marker.
       logTxt = forceShowOnScreen ? "<show_on_screen>" + logTxt : logTxt;

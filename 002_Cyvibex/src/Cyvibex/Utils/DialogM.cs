@@ -1025,7 +1025,7 @@ namespace Cyvibex.Utils
         /// Disable BackButtonExitButton and tak all Screen.
         /// </summary>
         public static void CreatePopup(Transform parentTrf,
-            Vector2 size, string msg, float duration, Action<bool> callback)
+            Vector2 size, string msg, float duration = 2f, Action<bool> callback = null)
         {
             // Does nothing while another dialog is shown. The popup starts half a screen above the
             // centre.

@@ -25,5 +25,21 @@ namespace Cyvibex.Utils{
         .ToList().ForEach(e => builder.Append(e));
         return builder.ToString();                                  
     }
+
+    public enum UUIDVersion { Sequential }
+
+    /// <summary>
+    /// A Sequential ID starts with the creation time (UTC ticks as 11 base-62 digits, in ASCII order)
+    /// followed by a random GetUUID(), so IDs sort by creation time under ordinal comparison.
+    /// </summary>
+    public static string GetUUID(UUIDVersion version)
+    {
+      const string digits = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
+      char[] time = new char[defLen];
+      long ticks = DateTime.UtcNow.Ticks;
+      for (int i = defLen - 1; i >= 0; i--, ticks /= digits.Length)
+        time[i] = digits[(int)(ticks % digits.Length)];
+      return new string(time) + GetUUID();
+    }
   }
 }

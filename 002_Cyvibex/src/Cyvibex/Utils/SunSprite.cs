@@ -31,10 +31,45 @@ namespace Cyvibex.Utils
 		string atlasName;
 		bool flipX, flipY;
 		bool originalProportion;
+		Vector2? pivot;
+		CyvibexController.UV_Mapping uvType;
+		Tweener fadeOutTween;
 
 		public SpriteRenderer SprRenderer => sprRenderer as SpriteRenderer;
 		public BoxCollider Collider3d => collider3d;
 		public string SpriteName => spriteName;
+		public int ItemId { get; set; }
+		/// <summary>Called back when a fade-out has ended.</summary>
+		public TweenInfo tweenInfo { get; } = new TweenInfo();
+
+		public Texture2D Texture
+		{
+			get { return texture; }
+			set { SetTexture(value); UvType = uvType; }
+		}
+
+		/// <summary>Tile repeats the texture across in its own proportion (once down); Stretch draws it once over the size.</summary>
+		public CyvibexController.UV_Mapping UvType
+		{
+			get { return uvType; }
+			set
+			{
+				uvType = value;
+				if (texture == null || sprRenderer == null) return;
+				if (value == CyvibexController.UV_Mapping.Tile) SetTilingTexture(texture, new Vector2(0f, 1f));
+				else sprRenderer.material.SetTextureScale("_MainTex", Vector2.one);
+			}
+		}
+
+		/// <summary>The helper that sizes this sprite and its colliders by the width alone.</summary>
+		public ColliderHelper CollHelper
+		{
+			get
+			{
+				var h = GetComponent<ColliderHelper>();
+				return h != null ? h : gameObject.AddComponent<ColliderHelper>();
+			}
+		}
 
 		public Vector2 Size
 		{
@@ -88,6 +123,27 @@ namespace Cyvibex.Utils
 			spr.atlasName = collectionName;
 			spr.sprRenderer = spr.gameObject.AddComponent<SpriteRenderer>();
 			spr.Init(size, spriteName, isCollider3d, isCollider2d, colorBrightness, anchor, originalProportion);
+			return spr;
+		}
+
+		/// <summary>
+		/// The factory as one part of the app calls it: useCollider gives a 3D collider. markAsStatic and
+		/// createCanvas (a static-batching mark and an own UI canvas) and the sortingOrder have no part here.
+		/// sortingOrder is a double only to keep this overload apart from the float-border one.
+		/// </summary>
+		public static SunSprite CreateSpriteFromCollection(string name, Transform parentTrf, Vector2 size, string collectionName, string spriteName,
+			bool markAsStatic, bool createCanvas, double sortingOrder, float colorBrightness = 1f,
+			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool useCollider = false)
+		{
+			return CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName, useCollider, false, 0f, colorBrightness, anchor);
+		}
+
+		/// <summary>A sprite whose point center (parts 0..1 of its size from the lower left corner) sits at its origin.</summary>
+		public static SunSprite CreateSpriteFromCollection(string name, Transform parentTrf, Vector2 size, string collectionName, string spriteName, Vector2 center)
+		{
+			var spr = CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName);
+			spr.pivot = center;
+			spr.Rebuild();
 			return spr;
 		}
 
@@ -256,6 +312,36 @@ namespace Cyvibex.Utils
 			return t;
 		}
 
+		/// <summary>Fades out after the delay, then hides the object and calls tweenInfo's callback.</summary>
+		public void FadeOut(float delay = 0f, float duration = 0.3f)
+		{
+			StopFadeOutTween();
+			fadeOutTween = DOTween.To(() => Alpha, a => Alpha = a, 0f, duration).SetDelay(delay).SetTarget(this);
+			fadeOutTween.OnComplete(() =>
+			{
+				fadeOutTween = null;
+				HideObject();
+				tweenInfo.Complete();
+			});
+		}
+
+		public void StopFadeOutTween()
+		{
+			fadeOutTween.Kill();
+			fadeOutTween = null;
+		}
+
+		public void HideObject()
+		{
+			gameObject.SetActive(false);
+		}
+
+		/// <summary>Colours a label by its number: hues a golden angle apart, so neighbouring numbers differ.</summary>
+		public void SetLabelByColorNum(int num)
+		{
+			Color = Color.HSVToRGB(Mathf.Repeat(num * 0.618034f, 1f), 0.6f, 0.95f);
+		}
+
 		void ApplyTexture()
 		{
 			if (sprRenderer == null) return;
@@ -276,7 +362,8 @@ namespace Cyvibex.Utils
 		void Rebuild()
 		{
 			Vector2 drawn = DrawnSize();
-			Vector2 center = TaskUtils.AnchorCenter(anchor, drawn);
+			Vector2 center = pivot.HasValue ? new Vector2((0.5f - pivot.Value.x) * drawn.x, (0.5f - pivot.Value.y) * drawn.y)
+				: TaskUtils.AnchorCenter(anchor, drawn);
 			if (tkSprite != null)
 			{
 				tkSprite.anchor = (tk2dBaseSprite.Anchor)Enum.Parse(typeof(tk2dBaseSprite.Anchor), anchor.ToString());
@@ -327,6 +414,30 @@ namespace Cyvibex.Utils
 			}
 			var s = transform.localScale;
 			transform.localScale = new Vector3(flipX ? -Mathf.Abs(s.x) : Mathf.Abs(s.x), flipY ? -Mathf.Abs(s.y) : Mathf.Abs(s.y), s.z);
+		}
+
+		public class TweenInfo
+		{
+			Action onComplete;
+
+			public void SetOnComplete(Action callback) { onComplete = callback; }
+
+			internal void Complete()
+			{
+				var cb = onComplete;
+				onComplete = null;
+				cb?.Invoke();
+			}
+		}
+
+		/// <summary>Sets the sprite's width, which also sizes its colliders.</summary>
+		public class ColliderHelper : MonoBehaviour
+		{
+			public float width
+			{
+				get { return GetComponent<SunSprite>().Size.x; }
+				set { var spr = GetComponent<SunSprite>(); spr.Size = new Vector2(value, spr.Size.y); }
+			}
 		}
 	}
 }

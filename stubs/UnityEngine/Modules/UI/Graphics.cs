@@ -69,6 +69,7 @@ namespace UnityEngine.UI
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
         public float lineSpacing { get; set; } = 1f;
+        public bool alignByGeometry { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
 

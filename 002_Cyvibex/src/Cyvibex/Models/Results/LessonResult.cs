@@ -822,7 +822,7 @@ namespace Cyvibex.Models.Results {
 						TaskResult r = GetTaskResult(task1);
 						isTaskDone = r != null ? r.IsDone() : false;
 					}					
-					User.AddActivity(lesson.isSystem ? User.ActivityType.SYSTEM : User.ActivityType.LESSON,
+					User.AddActivity(lesson.isSystem ? User.ActivityType.SysScene : User.ActivityType.Lesson,
 						lessonNo, progress, taskId, isTaskDone);
 				}
 			}

@@ -112,6 +112,7 @@ namespace Cyvibex.Models.Tasks{
 		{
             None = 0,
             FitCantRead = 1, //лесенка
+            Normal = 2, //обычное задание (не для тех, кто не читает)
             Quiz = 16
         }
         public ModeFlag Mode { get; set; }
@@ -734,28 +735,28 @@ namespace Cyvibex.Models.Tasks{
 							areas[i].areaImageFit = tmpNode.AsArray[i]["bg_fit"].Value;
 						tmpStr = tmpNode.AsArray[i]["bg_color"].Value;
 						if (!string.IsNullOrEmpty(tmpStr))
-							areas[i].bgColor = CommonUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
+							areas[i].bgColor = ColorUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
 						tmpStr = tmpNode.AsArray[i]["font_color"].Value;
 						if (!string.IsNullOrEmpty(tmpStr))
-							areas[i].fontColor = CommonUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
+							areas[i].fontColor = ColorUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
 						tmpStr = tmpNode.AsArray[i]["items_bg_image"].Value;
 						if (!string.IsNullOrEmpty(tmpStr))
 							areas[i].itemsBgImagePath = lesson.rasterImagesPath + tmpStr;
 						tmpStr = tmpNode.AsArray[i]["items_bg_color"].Value;
 						if (!string.IsNullOrEmpty(tmpStr))
-							areas[i].itemsBgColor = CommonUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
+							areas[i].itemsBgColor = ColorUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
 
 						tmpStr = tmpNode.AsArray[i]["highlighted_items_bg_color"].Value;
 						if (!string.IsNullOrEmpty(tmpStr))
-							areas[i].selectedItemsBgColor = CommonUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
+							areas[i].selectedItemsBgColor = ColorUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
 						
 						tmpStr = tmpNode.AsArray[i]["items_font_color"].Value;
 						if (!string.IsNullOrEmpty(tmpStr)) 
-							areas[i].itemsFontColor = CommonUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
+							areas[i].itemsFontColor = ColorUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
 
 						tmpStr = tmpNode.AsArray[i]["highlighted_items_font_color"].Value;
 						if (!string.IsNullOrEmpty(tmpStr)) {
-							areas[i].selectedItemsFontColor = CommonUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
+							areas[i].selectedItemsFontColor = ColorUtils.GetColorFromRGBAstr(tmpStr, this.taskId.ToString());
 						} else {
 							// Without a highlighted colour the normal one is doubled per channel
 							// and clamped, e.g. 0.3,0.6,0.8 gives 0.6,1,1; a clear colour leaves
@@ -771,7 +772,7 @@ namespace Cyvibex.Models.Tasks{
 							areas[i].itemsFontEffectType = tmpStr;
 						tmpStr = tmpNode.AsArray[i]["items_font_effect_color"].Value;
 						if (!string.IsNullOrEmpty(tmpStr))
-							areas[i].itemsFontEffectColor = CommonUtils.GetColorFromRGBAstr(tmpStr);
+							areas[i].itemsFontEffectColor = ColorUtils.GetColorFromRGBAstr(tmpStr);
 						tmpStr = tmpNode.AsArray[i]["items_spacing"].Value;
 						areas[i].itemsSpacing = GetSizeFromStr(tmpStr);
 						tmpStr = tmpNode.AsArray[i]["items_padding"].Value;
@@ -790,7 +791,7 @@ namespace Cyvibex.Models.Tasks{
 						areas[i].itemsGridCols = tmpNode.AsArray[i]["items_grid_cols"].AsInt;
 						tmpStr = tmpNode.AsArray[i]["items_grid_bg_color"].Value;
 						if (!string.IsNullOrEmpty(tmpStr))
-							areas[i].itemsGridBgColor = CommonUtils.GetColorFromRGBAstr(tmpStr);
+							areas[i].itemsGridBgColor = ColorUtils.GetColorFromRGBAstr(tmpStr);
 						if (tmpNode.AsArray[i]["main"] != null) 
 							areas[i].isMain = tmpNode.AsArray[i]["main"].AsBool;
 						areas[i].typeNum = tmpNode.AsArray[i]["type_num"].AsInt;

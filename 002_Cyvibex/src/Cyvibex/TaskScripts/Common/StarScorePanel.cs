@@ -13,6 +13,7 @@ namespace Cyvibex.TaskScripts.Common
     /// </summary>
     public class StarScorePanel : ScorePanel
     {
+        const float spWidth = 116f; // panel width, as the diamond score panel
         /// <summary>
         /// Lazily created singleton; DestroyInstance resets it to null so the next Instance access
         /// builds a fresh panel object.

@@ -3,7 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using Cyvibex.Utils;
 using DG.Tweening;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using static CyvibexController;
 
 namespace Cyvibex.TaskScripts.Common
@@ -184,7 +186,7 @@ namespace Cyvibex.TaskScripts.Common
 		public static SunSprite CreateCustomPanel(Transform parent, Vector3 pos, Vector2 size, string spriteName, float radiusScale = 1f,
 			Anchor anchor = Anchor.MiddleCenter, float border = 0.5f)
 		{
-			var panel = SunSprite.CreateSpriteFromCollection("Panel", parent, size, "FrameCollection", spriteName, false, false,
+			var panel = SunSprite.CreateSpriteFromCollection("Panel", parent, size, "FrameCollection", spriteName, true, false,
 				border * radiusScale, 1f, anchor);
 			panel.transform.localPosition = pos;
 			return panel;
@@ -478,6 +480,580 @@ namespace Cyvibex.TaskScripts.Common
 		{
 			Resources.UnloadUnusedAssets();
 			GC.Collect();
+		}
+
+		static GameObject itemAreaPref;
+
+		/// <summary>
+		/// The template of an answer item: a rounded white frame sprite with a box collider, an ItemAnim and a hidden
+		/// "highlightSprite" of the same shape behind it. One shared template, parked off screen; callers copy it.
+		/// </summary>
+		public static GameObject CreateItemAreaPref()
+		{
+			if (itemAreaPref != null) return itemAreaPref;
+			var spr = SunSprite.CreateSpriteFromCollection("ItemArea", null, Vector2.one * 128f, "FrameCollection", "primitiv_9s", true, false, 0.45f);
+			itemAreaPref = spr.gameObject;
+			itemAreaPref.AddComponent<ItemAnim>();
+			itemAreaPref.transform.localPosition = new Vector3(-ScreenHeight, ScreenHeight * 2f, 0f);
+			var hl = SunSprite.CreateSpriteFromCollection("highlightSprite", itemAreaPref.transform, Vector2.one * 136f, "FrameCollection", "primitiv_9s", false, false, 0.45f);
+			hl.transform.localPosition = new Vector3(0f, 0f, 0.1f);
+			hl.Color = new Color(1f, 0.85f, 0.2f, 1f);
+			hl.gameObject.SetActive(false);
+			return itemAreaPref;
+		}
+
+		/// <summary>Gives an item (a copy of a frame template) its size in scene units: sliced sprite(s), collider, colour.</summary>
+		static void SetItemSize(GameObject go, Vector2 size, Color color)
+		{
+			var ss = go.GetComponent<tk2dSlicedSprite>();
+			if (ss != null)
+			{
+				ss.dimensions = new Vector2(size.x / ss.scale.x, size.y / ss.scale.y);
+				ss.color = color;
+				var hl = go.transform.Find("highlightSprite");
+				var hs = hl != null ? hl.GetComponent<tk2dSlicedSprite>() : null;
+				// The highlight stays the same few units larger than the item.
+				if (hs != null) hs.dimensions = ss.dimensions + Vector2.one * padding * 0.25f / ss.scale.x;
+			}
+			var box = go.GetComponent<BoxCollider>();
+			if (box == null) box = go.AddComponent<BoxCollider>();
+			box.center = Vector3.zero;
+			box.size = new Vector3(size.x, size.y, 0.2f);
+			if (go.GetComponent<ItemAnim>() == null) go.AddComponent<ItemAnim>();
+		}
+
+		static GameObject CopyItem(GameObject pref, Transform parent, string name, Vector3 pos)
+		{
+			var go = UnityEngine.Object.Instantiate(pref);
+			go.name = name;
+			go.SetActive(true);
+			go.transform.SetParent(parent, false);
+			go.transform.localPosition = pos;
+			return go;
+		}
+
+		/// <summary>
+		/// Copies of the background as a rows x cols grid of cells filling the area inside the padding, with the spacing
+		/// between. Circles and squares get square cells. imageMask clips each cell's picture with a mask (over the
+		/// upper three quarters when the cells also carry a text).
+		/// </summary>
+		public static GameObject[] CreateAreasGrid(int rows, int cols, GameObject parentArea, Vector2 padding, Vector2 spacing, bool imageMask,
+			Models.Tasks.TaskChooseAnswers.ItemType itemType, Color color, GameObject background, string[] names = null, bool isAreaText = false)
+		{
+			Vector2 area = GetObjSize(parentArea);
+			var cell = new Vector2((area.x - 2f * padding.x - (cols - 1) * spacing.x) / cols, (area.y - 2f * padding.y - (rows - 1) * spacing.y) / rows);
+			if (itemType != Models.Tasks.TaskChooseAnswers.ItemType.Rect) cell = Vector2.one * Mathf.Min(cell.x, cell.y);
+			var objs = new GameObject[rows * cols];
+			for (int i = 0; i < objs.Length; i++)
+			{
+				int r = i / cols, c = i % cols;
+				var pos = new Vector3((c - (cols - 1) / 2f) * (cell.x + spacing.x), ((rows - 1) / 2f - r) * (cell.y + spacing.y), -1f);
+				objs[i] = CopyItem(background, parentArea.transform, names != null && i < names.Length ? names[i] : "Area_" + i, pos);
+				SetItemSize(objs[i], cell, color);
+				if (imageMask)
+				{
+					var maskSize = isAreaText ? new Vector2(cell.x, cell.y * 0.75f) : cell;
+					CreateTK2DMask("ImageMask", objs[i].transform, maskSize, new Vector3(0f, (cell.y - maskSize.y) / 2f, -0.5f));
+				}
+			}
+			return objs;
+		}
+
+		/// <summary>
+		/// count copies of the background of itemSize in rows from the top of the parent's area, as many in a row as the
+		/// width takes, the rows centred.
+		/// </summary>
+		public static GameObject[] CreateSquarePlaceholders(GameObject background, int count, Vector2 itemSize, Transform parent, Vector2 parentSize,
+			Vector2 padding, Vector2 spacing, Color color, Models.Tasks.TaskChooseAnswers.ItemType itemType)
+		{
+			if (itemType == Models.Tasks.TaskChooseAnswers.ItemType.Circle) itemSize = Vector2.one * Mathf.Min(itemSize.x, itemSize.y);
+			int cols = Mathf.Clamp((int)((parentSize.x - 2f * padding.x + spacing.x) / (itemSize.x + spacing.x)), 1, Mathf.Max(count, 1));
+			var objs = new GameObject[count];
+			for (int i = 0; i < count; i++)
+			{
+				int r = i / cols, c = i % cols, inRow = Mathf.Min(cols, count - r * cols);
+				var pos = new Vector3((c - (inRow - 1) / 2f) * (itemSize.x + spacing.x),
+					parentSize.y / 2f - padding.y - itemSize.y / 2f - r * (itemSize.y + spacing.y), -1f);
+				objs[i] = CopyItem(background, parent, "Item_" + i, pos);
+				SetItemSize(objs[i], itemSize, color);
+			}
+			return objs;
+		}
+
+		/// <summary>
+		/// A column of full-width panels (copies of the background) from the top of the parent's area, one per text,
+		/// each as high as its text needs, up to linesMax lines, with the text aligned inside.
+		/// </summary>
+		public static GameObject[] CreateTextPanels(GameObject background, Transform parent, Vector2 parentSize, Vector2 padding, string[] texts,
+			Color color, Anchor alignment, int linesMax)
+		{
+			float lineH = padding.y > 0 ? Mathf.Max(padding.y, CyvibexController.padding * 1.5f) : CyvibexController.padding * 1.5f;
+			float w = parentSize.x - 2f * padding.x, y = parentSize.y / 2f - padding.y;
+			int charsPerLine = Mathf.Max(1, (int)((w - 2f * padding.x) / (lineH * 0.5f)));
+			var objs = new GameObject[texts.Length];
+			for (int i = 0; i < texts.Length; i++)
+			{
+				string text = texts[i] ?? "";
+				int lines = Mathf.Clamp(Mathf.CeilToInt(text.Length / (float)charsPerLine), 1, Mathf.Max(linesMax, 1));
+				var size = new Vector2(w, lines * lineH + padding.y);
+				objs[i] = CopyItem(background, parent, "TextPanel_" + i, new Vector3(0f, y - size.y / 2f, -1f));
+				SetItemSize(objs[i], size, color);
+				var t = UTextCreate.CreateUiTextGO(objs[i], "Text", true);
+				t.Init(new Vector2(w - 2f * padding.x, lines * lineH), lineH * 0.4f, lineH * 0.8f, CyvibexController.defaultBlackColor, text,
+					AnchorToTextAlignment(alignment));
+				t.transf.localPosition = new Vector3(0f, 0f, -1f);
+				y -= size.y + padding.y;
+			}
+			return objs;
+		}
+
+		/// <summary>
+		/// Fills the item objects (in the order of idxs when given) with their picture and text: a background picture
+		/// fills the item, another picture keeps its proportion (or fills the shape) above a text strip. Text anchors
+		/// (parts 0..1 of the item) put the text over the picture there; square items show their text on a panel above
+		/// them when selected; isTextBubble writes it in a bubble under the picture. isCheckMark adds the "Checkbox":
+		/// a tint over filled squares, else a check box at the upper right corner.
+		/// </summary>
+		public static void CreateImageTextPlholder(GameObject[] objs, Texture2D[] textures, string[] texts, Color[] colors, Color textColor, float padding,
+			int[] idxs, bool isBgTextures, bool isCheckMark = false, Vector2[] textAnchors = null, bool isTextBubble = false,
+			Models.Tasks.TaskChooseAnswers.ItemType itemType = Models.Tasks.TaskChooseAnswers.ItemType.Rect, bool sharedBackground = false, bool isFillShape = false)
+		{
+			bool square = itemType == Models.Tasks.TaskChooseAnswers.ItemType.Square;
+			for (int i = 0; i < objs.Length; i++)
+			{
+				int k = idxs != null && i < idxs.Length ? idxs[i] : i;
+				var obj = objs[i];
+				Vector2 size = GetObjSize(obj);
+				var ss = obj.GetComponent<tk2dSlicedSprite>();
+				if (ss != null && colors != null && colors.Length > 0) ss.color = colors[sharedBackground ? 0 : Mathf.Min(k, colors.Length - 1)];
+				string text = texts != null && k < texts.Length ? texts[k] : null;
+				bool textStrip = !string.IsNullOrEmpty(text) && textAnchors == null && !square && !isBgTextures;
+				float textH = textStrip ? padding * 2f : 0f;
+				Texture2D tex = textures != null && k < textures.Length ? textures[k] : null;
+				if (tex != null)
+				{
+					var imgSize = isBgTextures ? size : new Vector2(size.x - padding, size.y - padding - textH);
+					var img = SunSprite.CreateSpriteFromTexture("Image", obj.transform, imgSize, tex, false, false, 0f,
+						itemType == Models.Tasks.TaskChooseAnswers.ItemType.Circle ? 0.5f : 0f, Anchor.MiddleCenter, !isBgTextures && !isFillShape);
+					img.transform.localPosition = new Vector3(0f, textH / 2f, -1f);
+				}
+				if (!string.IsNullOrEmpty(text))
+				{
+					if (square) TextPanel.CreatePanel(obj.transform, size, text, textColor).DoFade(0f, 0f);
+					else if (isTextBubble)
+						CreateBubble(text, new Vector2(size.x - padding, padding * 2f), "Caption", obj.transform, -2f, false, padding * 0.5f, padding,
+							Vector4.one * padding * 0.25f, "", Color.white, textColor, textColor, false, Anchor.UpperCenter)
+							.transform.localPosition = new Vector3(0f, -size.y / 2f, -2f);
+					else
+					{
+						var t = UTextCreate.CreateUiTextGO(obj, "Text", true);
+						var tSize = textStrip ? new Vector2(size.x - padding, textH) : new Vector2(size.x - padding, size.y / 3f);
+						t.Init(tSize, padding * 0.5f, padding, textColor, text);
+						// An anchor (0,0) .. (1,1) is a point of the item from its lower left corner.
+						Vector2 p = textAnchors != null && k < textAnchors.Length ? new Vector2((textAnchors[k].x - 0.5f) * size.x, (textAnchors[k].y - 0.5f) * size.y)
+							: new Vector2(0f, -size.y / 2f + textH / 2f + padding * 0.25f);
+						t.transf.localPosition = new Vector3(p.x, p.y, -2f);
+					}
+				}
+				if (isCheckMark)
+				{
+					bool tint = square && isFillShape;
+					var check = SunSprite.CreateSpriteFromCollection("Checkbox", obj.transform, tint ? size : Vector2.one * padding * 2f,
+						tint ? "FrameCollection" : "OptionCollection", tint ? "primitiv_9s" : "checkbox-off", false, false, tint ? 0.45f : 0f);
+					if (tint) check.Color = Color.clear;
+					check.transform.localPosition = tint ? new Vector3(0f, 0f, -3f) : new Vector3(size.x / 2f - padding, size.y / 2f - padding, -3f);
+				}
+			}
+		}
+
+		/// <summary>Into each area a copy of the circle prefab scaled to the area, showing the area's picture on its disc.</summary>
+		public static GameObject[] CreateCircleSprites(GameObject[] areas, GameObject prefab, Texture2D[] textures)
+		{
+			var objs = new GameObject[areas.Length];
+			Vector2 prefSize = GetObjSize(prefab);
+			for (int i = 0; i < areas.Length; i++)
+			{
+				var go = CopyItem(prefab, areas[i].transform, "Circle_" + i, new Vector3(0f, 0f, -1f));
+				Vector2 area = GetObjSize(areas[i]);
+				if (prefSize.x > 0 && prefSize.y > 0) go.transform.localScale = Vector3.one * Mathf.Min(area.x / prefSize.x, area.y / prefSize.y);
+				AddCirclePicture(go, textures != null && i < textures.Length ? textures[i] : null, Vector3.zero);
+				objs[i] = go;
+			}
+			return objs;
+		}
+
+		/// <summary>The picture on the disc of a circle item (the radius of its "circlebg"), facing the given way.</summary>
+		static void AddCirclePicture(GameObject item, Texture2D tex, Vector3 rotation)
+		{
+			var cs = item.GetComponent<CircleSprite>();
+			if (cs == null || tex == null) return;
+			if (cs.conturSel == null) cs.conturSel = item;
+			var bg = item.transform.Find("circlebg");
+			var bgSpr = bg != null ? bg.GetComponent<SunSprite>() : null;
+			float radius = (bgSpr != null ? bgSpr.Size.x : GetObjSize(item).x * 0.9f) / 2f;
+			cs.CreateTexture(radius, tex, Vector2.zero, rotation);
+		}
+
+		/// <summary>
+		/// Copies of the two-sided circle prefab in a cols x rows grid of the area with the padding between, each with
+		/// its picture on the front and the opposite picture on the back, at depth z.
+		/// </summary>
+		public static GameObject[] CreateCircleSpriteInArea(GameObject prefab, Vector2 prefSize, Texture2D[] textures, Texture2D[] texturesOpp,
+			GameObject area, int cols, int rows, Vector2 paddW, float z)
+		{
+			int count = textures.Length;
+			Vector2 areaSize = GetObjSize(area), itemSize = GetObjSize(prefab);
+			if (cols <= 0 || rows <= 0) { var cr = GetOptimalColRowCount(areaSize, itemSize, count); cols = (int)cr.x; rows = (int)cr.y; }
+			var cell = new Vector2((areaSize.x - paddW.x * (cols + 1)) / cols, (areaSize.y - paddW.y * (rows + 1)) / rows);
+			float scale = itemSize.x > 0 && itemSize.y > 0 ? Mathf.Min(cell.x / itemSize.x, cell.y / itemSize.y) : 1f;
+			var objs = new GameObject[count];
+			for (int i = 0; i < count; i++)
+			{
+				int c = i % cols, r = i / cols;
+				var pos = new Vector3((c - (cols - 1) / 2f) * (cell.x + paddW.x), ((rows - 1) / 2f - r) * (cell.y + paddW.y), z);
+				var go = CopyItem(prefab, area.transform, "Circle_" + i, pos);
+				go.transform.localScale = Vector3.one * scale;
+				AddCirclePicture(go, textures[i], Vector3.zero);
+				if (texturesOpp != null && i < texturesOpp.Length) AddCirclePicture(go, texturesOpp[i], new Vector3(0f, 180f, 0f));
+				objs[i] = go;
+			}
+			return objs;
+		}
+
+		/// <summary>
+		/// The answer clouds of a carousel: one item per answer under the parent at depth z, each a cloud sprite of the
+		/// alpha with the picture (or the highlight picture in front, hidden) and the short name, as SunItemBase items.
+		/// </summary>
+		public static SunItemBase[] CreateCloudsObjs(Transform parent, string[] shortNames, string[] texts, Texture2D[] textures, float alpha, float z,
+			bool is3d, float itemHeight, Texture2D[] hlTextures)
+		{
+			var items = new SunItemBase[textures.Length];
+			for (int i = 0; i < textures.Length; i++)
+			{
+				var tex = textures[i];
+				float w = tex != null && tex.height > 0 ? itemHeight * tex.width / tex.height : itemHeight;
+				var go = new GameObject("Cloud_" + i, typeof(ItemAnim));
+				go.transform.SetParent(parent, false);
+				go.transform.localPosition = new Vector3(0f, 0f, z);
+				var item = go.AddComponent<SunItemBase>();
+				item.Size = new Vector2(w, itemHeight);
+				item.ItemId = i;
+				item.Text = texts != null && i < texts.Length ? texts[i] : "";
+				go.AddComponent<BoxCollider>().size = new Vector3(w, itemHeight, is3d ? w : 0.2f);
+				var cloud = SunSprite.CreateSpriteFromCollection("cloud", go.transform, new Vector2(w, itemHeight) * 1.15f, "TaskCollection", "cloud", false, false, 0f);
+				cloud.Alpha = alpha;
+				cloud.transform.localPosition = new Vector3(0f, 0f, 1f);
+				SunSprite.CreateSpriteFromTexture("Image", go.transform, new Vector2(w, itemHeight), tex, false, false, 0f, 0f, Anchor.MiddleCenter, true);
+				if (hlTextures != null && i < hlTextures.Length && hlTextures[i] != null)
+				{
+					var hl = SunSprite.CreateSpriteFromTexture("Highlight", go.transform, new Vector2(w, itemHeight), hlTextures[i], false, false, 0f, 0f, Anchor.MiddleCenter, true);
+					hl.transform.localPosition = new Vector3(0f, 0f, -0.5f);
+					hl.gameObject.SetActive(false);
+				}
+				string shortName = shortNames != null && i < shortNames.Length ? shortNames[i] : null;
+				if (!string.IsNullOrEmpty(shortName))
+				{
+					var t = UTextCreate.CreateUiTextGO(go, "ShortName", true);
+					t.Init(new Vector2(w, CyvibexController.padding * 2f), CyvibexController.padding * 0.5f, CyvibexController.padding, CyvibexController.defaultBlackColor, shortName);
+					t.transf.localPosition = new Vector3(0f, -itemHeight / 2f - CyvibexController.padding, -1f);
+				}
+				items[i] = item;
+			}
+			return items;
+		}
+
+		/// <summary>
+		/// The strip the slides are dragged by: a coloured quad of the slides' height spanning all of them (offsetX apart),
+		/// on the slides' parent, the slides moved under it; rect gets its left, top, width and height.
+		/// </summary>
+		public static GameObject CreateDragArea(GameObject prefArea, string name, float offsetX, out Rect rect, Color color, GameObject[] slides)
+		{
+			Vector2 slide = GetObjSize(slides[0]);
+			float w = slides.Length * slide.x + (slides.Length - 1) * offsetX;
+			var go = CreateSpriteQuad(CreateTexture2x2(color), new Vector2(w, slide.y));
+			go.name = name;
+			go.AddComponent<ItemAnim>();
+			go.AddComponent<BoxCollider>().size = new Vector3(w, slide.y, 0f);
+			Transform first = slides[0].transform;
+			go.transform.SetParent(first.parent, false);
+			// The first slide keeps its place: the strip's left part is under it.
+			go.transform.localPosition = first.localPosition + new Vector3((w - slide.x) / 2f, 0f, 0f);
+			foreach (var s in slides) s.transform.SetParent(go.transform, true);
+			rect = new Rect(go.transform.localPosition.x - w / 2f, go.transform.localPosition.y + slide.y / 2f, w, slide.y);
+			if (prefArea != null && prefArea.GetComponent<tk2dSlicedSprite>() != null)
+				go.AddComponent<tk2dSlicedSprite>().Collection = prefArea.GetComponent<tk2dSlicedSprite>().Collection;
+			return go;
+		}
+
+		/// <summary>A UI text label of the size at the position, in the colour and alignment; autoSize fits the font to the box.</summary>
+		public static Text CreateLabel(string name, Transform parent, string text, Vector2 size, Color color, TextAlignmentOptions alignment, bool autoSize, Vector3 pos)
+		{
+			var go = new GameObject(name, typeof(RectTransform));
+			go.transform.SetParent(parent, false);
+			go.transform.localPosition = pos;
+			((RectTransform)go.transform).sizeDelta = size;
+			var label = go.AddComponent<Text>();
+			label.text = text;
+			label.color = color;
+			label.resizeTextForBestFit = autoSize;
+			// Midline: centred across, on the middle line down.
+			label.alignment = alignment == TextAlignmentOptions.Midline ? TextAnchor.MiddleCenter : TextAnchor.UpperLeft;
+			return label;
+		}
+
+		/// <summary>A sliced area sprite of the collection (the prefab's name) of the size and colour, its center at posY.</summary>
+		public static GameObject CreateArea(GameObject collectionPrefab, string name, GameObject parent, float posY, Vector2 size, Color color)
+		{
+			var spr = SunSprite.CreateSpriteFromCollection(name, parent.transform, size, collectionPrefab != null ? collectionPrefab.name : "FrameCollection", "primitiv_9s");
+			spr.Color = color;
+			spr.transform.localPosition = new Vector3(0f, posY, 0f);
+			return spr.gameObject;
+		}
+
+		/// <summary>A copy of the prefab in the area, scaled to sizePercent (width %, height %) of the area, at the depth.</summary>
+		public static GameObject CreatePrefabInArea(GameObject prefab, GameObject area, Vector2 sizePercent, float depth = 0f)
+		{
+			Vector2 areaSize = GetObjSize(area), prefSize = GetObjSize(prefab);
+			var go = CopyItem(prefab, area.transform, prefab.name, new Vector3(0f, 0f, depth));
+			if (prefSize.x > 0 && prefSize.y > 0)
+				go.transform.localScale = Vector3.one * Mathf.Min(areaSize.x * sizePercent.x / 100f / prefSize.x, areaSize.y * sizePercent.y / 100f / prefSize.y);
+			return go;
+		}
+
+		/// <summary>
+		/// Lays count items of the sizes out as a grid centred on the origin: rectType columns (0: the column count that
+		/// fits the area best, lineCount rows when given), the spacing between and the padding round. Returns the scale
+		/// that makes the grid fit the area (1 when it fits or scrolls), positions get the items' centres.
+		/// </summary>
+		public static float SetGridFitInArea(Vector2[] sizes, Vector2 areaSize, int count, int rectType, int lineCount, out Vector3[] positions,
+			Vector2 spacing, Vector2 paddingIn)
+		{
+			positions = new Vector3[count];
+			if (count <= 0) return 1f;
+			Vector2 cellSize = sizes[0];
+			int cols = rectType > 0 ? rectType : lineCount > 0 ? Mathf.CeilToInt(count / (float)lineCount)
+				: (int)GetOptimalColRowCount(areaSize - 2f * paddingIn, cellSize + spacing, count).x;
+			cols = Mathf.Clamp(cols, 1, count);
+			int rows = (count + cols - 1) / cols;
+			var grid = new Vector2(cols * cellSize.x + (cols - 1) * spacing.x + 2f * paddingIn.x, rows * cellSize.y + (rows - 1) * spacing.y + 2f * paddingIn.y);
+			float scale = Mathf.Min(Mathf.Min(1f, areaSize.x / grid.x), rectType > 0 ? 1f : areaSize.y / grid.y);
+			for (int i = 0; i < count; i++)
+			{
+				int r = i / cols, c = i % cols, inRow = Mathf.Min(cols, count - r * cols);
+				positions[i] = new Vector3((c - (inRow - 1) / 2f) * (cellSize.x + spacing.x), ((rows - 1) / 2f - r) * (cellSize.y + spacing.y), 0f) * scale;
+			}
+			return scale;
+		}
+
+		/// <summary>
+		/// The tasks of a lesson's JSON in order: (task id, done by the user in the locale per the activity log); the
+		/// chat tasks by their number in the lesson (1-based) go to taskIdsByNumChatRooms.
+		/// </summary>
+		public static List<Tuple<int, bool>> GetTaskIdsAndStatesFromLessonJson(string json, int lessonNum, string locale, out Dictionary<int, int[]> taskIdsByNumChatRooms)
+		{
+			var res = new List<Tuple<int, bool>>();
+			taskIdsByNumChatRooms = new Dictionary<int, int[]>();
+			var tasks = string.IsNullOrEmpty(json) ? null : SimpleJSON.JSON.Parse(json)?["tasks"];
+			if (tasks == null || !tasks.IsArray) return res;
+			int logIdx = User.ActivityLog.FindIndex(n => n.lessonNum == lessonNum);
+			List<Tuple<int, bool>> statuses = null;
+			if (logIdx >= 0 && User.ActivityLog[logIdx].taskStatuses != null) User.ActivityLog[logIdx].taskStatuses.TryGetValue(locale, out statuses);
+			for (int i = 0; i < tasks.AsArray.Count; i++)
+			{
+				var task = tasks.AsArray[i];
+				int id = task["id"].AsInt;
+				var st = statuses?.Find(n => n.Item1 == id);
+				res.Add(new Tuple<int, bool>(id, st != null && st.Item2));
+				if (task["data"]["chat"].AsBool || task["additional_data"]["chat"].AsBool) taskIdsByNumChatRooms[i + 1] = new[] { id };
+			}
+			return res;
+		}
+
+		/// <summary>A crystal (CrystalScrt) on a new object under the parent, shown or hidden.</summary>
+		public static CrystalScrt CreateCrystalObj(Transform parent, bool visibility)
+		{
+			var go = new GameObject("Crystal");
+			go.transform.SetParent(parent, false);
+			var crystal = go.AddComponent<CrystalScrt>();
+			crystal.isVisible = visibility;
+			return crystal;
+		}
+
+		/// <summary>
+		/// The template of a letter tile: a 128 x 128 sprite of the frame collection with a box collider, an ItemAnim and
+		/// its letter text "letterMesh" padding inside the edges; faceIndex is the slice border of the face picture (0
+		/// stretches the whole picture). An unset colour keeps the picture white and the letter brown. Parked off screen.
+		/// </summary>
+		public static SunSprite CreateCustomLetterPrefab(string spriteName, int padding = 45, float faceIndex = 0f, Color bgColor = default(Color),
+			Color textColor = default(Color))
+		{
+			var spr = SunSprite.CreateSpriteFromCollection("prefLetter", null, Vector2.one * 128f, "FrameCollection", spriteName, true, false, faceIndex);
+			if (bgColor != default(Color)) spr.Color = bgColor;
+			spr.gameObject.AddComponent<ItemAnim>();
+			spr.transform.localPosition = new Vector3(-ScreenHeight, 0f, ScreenHeight * 2f);
+			var letter = UTextCreate.CreateUiTextGO(spr.gameObject, "letterMesh", true);
+			letter.Init(Vector2.one * (128f - padding), 30f, 70f, textColor != default(Color) ? textColor : ColorUtils.HexToColor("#853900FF"), "");
+			letter.transf.localPosition = new Vector3(0f, 0f, -padding * 0.5f);
+			return spr;
+		}
+
+		/// <summary>
+		/// The template of a crossword letter block that turns over: the LetterScript root (with the block's collider)
+		/// holds the front "faceSpr" with its "letterMesh", the block's top "topSpr" (turned up 90 degrees) with
+		/// "letterMeshC", and a hidden "check" mark. Parked off screen.
+		/// </summary>
+		public static GameObject CreateRotatingLetterPrefab()
+		{
+			var root = new GameObject("prefRotLetter", typeof(LetterScript));
+			root.transform.localPosition = new Vector3(-ScreenHeight, 0f, ScreenHeight * 2f);
+			root.AddComponent<BoxCollider>().size = new Vector3(63f, 65f, 0.2f);
+			var face = SunSprite.CreateSpriteFromCollection("faceSpr", root.transform, new Vector2(63f, 65f), "FrameCollection", "block-1", true, false, 0f);
+			face.transform.localPosition = new Vector3(-0.52f, -0.31f, -33f);
+			var faceText = UTextCreate.CreateUiTextGO(face.gameObject, "letterMesh", true);
+			faceText.Init(new Vector2(50f, 50f), 20f, 48f, Color.black, " ");
+			faceText.transf.localPosition = new Vector3(0f, 0f, -1f);
+			var top = SunSprite.CreateSpriteFromCollection("topSpr", face.transform, new Vector2(62f, 66f), "FrameCollection", "block-2", false, false, 0f);
+			top.transform.eulerAngles = new Vector3(90f, 0f, 0f);
+			top.transform.localPosition = new Vector3(-0.22f, 33.8f, 36.3f);
+			var topText = UTextCreate.CreateUiTextGO(top.gameObject, "letterMeshC", true);
+			topText.Init(new Vector2(50f, 50f), 20f, 48f, Color.black, " ");
+			topText.transf.localPosition = new Vector3(0f, 0f, -1f);
+			var check = SunSprite.CreateSpriteFromCollection("check", root.transform, Vector2.one * 24f, "OptionCollection", "checkbox-on", false, false, 0f);
+			check.transform.localPosition = new Vector3(24f, 24f, -40f);
+			check.gameObject.SetActive(false);
+			return root;
+		}
+
+		/// <summary>
+		/// Keys for the letters: copies of the prefab named colliderName in rows of cols with the paddings between, scaled
+		/// to fit the area (unless keepPrefabSize), centred across and from the top (topAlignment) or centred down, at
+		/// depth z. withText writes each letter on its key (a space is an inactive gap); isColorIndexing colours the keys
+		/// of the type: all in colorIdx when given, else each its own colour colorStep further on (randomly for random
+		/// letters). addCollider2d gives the keys 2D colliders as well.
+		/// </summary>
+		public static GameObject[] CreateLettersToArea(GameObject prefab, string colliderName, GameObject parent, Rect area, char[] letters, bool isRandom,
+			int cols, Vector2 paddings, float z, bool isColorIndexing, bool addCollider2d, int colorStep, bool keepPrefabSize, int colorIdx,
+			ItemAnim.ScoreObjType type, bool withText, bool topAlignment)
+		{
+			int count = letters.Length;
+			cols = Mathf.Clamp(cols, 1, Mathf.Max(count, 1));
+			int rows = (count + cols - 1) / cols;
+			Vector2 key = GetObjSize(prefab);
+			var pitch = key + paddings;
+			float scale = keepPrefabSize ? 1f : Mathf.Min(area.width / (cols * pitch.x), area.height / (rows * pitch.y));
+			float top = topAlignment ? area.height / 2f - paddings.y * scale : rows * pitch.y * scale / 2f;
+			var objs = new GameObject[count];
+			for (int i = 0; i < count; i++)
+			{
+				int r = i / cols, c = i % cols;
+				var go = CopyItem(prefab, parent.transform, colliderName,
+					new Vector3((c - (cols - 1) / 2f) * pitch.x * scale, top - (r + 0.5f) * pitch.y * scale, z));
+				go.transform.localScale = Vector3.one * scale;
+				var anim = go.GetComponent<ItemAnim>() ?? go.AddComponent<ItemAnim>();
+				anim.text = letters[i].ToString();
+				anim.itemId = i;
+				if (withText)
+				{
+					var txt = go.GetComponentInChildren<ISunText>() ?? UTextCreate.CreateUiTextGO(go, "letterMesh", true);
+					txt.text = letters[i].ToString();
+				}
+				if (letters[i] == ' ')
+				{
+					var box = go.GetComponent<BoxCollider>();
+					if (box != null) box.enabled = false;
+				}
+				if (addCollider2d) go.AddComponent<BoxCollider2D>().size = key;
+				if (isColorIndexing) anim.SetColorScore_8(colorIdx >= 0 ? colorIdx : isRandom ? rnd.Next(8) : i * colorStep, type);
+				objs[i] = go;
+			}
+			return objs;
+		}
+
+		/// <summary>
+		/// Lays the objects (renamed colliderName) of the sizes out in rows in the area: a row breaks where the next one
+		/// would pass the width or after an object marked in rowEnds. The spacing is between, the padding round; the
+		/// rows are aligned across and the block down by the anchor, all scaled alike to fit. A colour index gives
+		/// every object that colour of the 8-colour bubble set.
+		/// </summary>
+		public static void SetObjsInArea(GameObject[] objs, string colliderName, Vector2[] sizes, GameObject area, Vector2 spacing, Vector2 padding,
+			Anchor anchor, bool[] rowEnds = null, int colorIdx = -1)
+		{
+			Vector2 areaSize = GetObjSize(area), inner = areaSize - 2f * padding;
+			var rows = new List<List<int>> { new List<int>() };
+			var rowW = new List<float> { 0f };
+			for (int i = 0; i < objs.Length; i++)
+			{
+				int last = rows.Count - 1;
+				float add = sizes[i].x + (rows[last].Count > 0 ? spacing.x : 0f);
+				if (rows[last].Count > 0 && rowW[last] + add > inner.x) { rows.Add(new List<int>()); rowW.Add(0f); last++; add = sizes[i].x; }
+				rows[last].Add(i);
+				rowW[last] += add;
+				if (rowEnds != null && i < rowEnds.Length && rowEnds[i] && i < objs.Length - 1) { rows.Add(new List<int>()); rowW.Add(0f); }
+			}
+			var rowH = new float[rows.Count];
+			float totalH = spacing.y * (rows.Count - 1), maxW = 0f;
+			for (int r = 0; r < rows.Count; r++)
+			{
+				foreach (int i in rows[r]) rowH[r] = Mathf.Max(rowH[r], sizes[i].y);
+				totalH += rowH[r];
+				maxW = Mathf.Max(maxW, rowW[r]);
+			}
+			float scale = Mathf.Min(Mathf.Min(1f, inner.x / Mathf.Max(maxW, 1e-3f)), inner.y / Mathf.Max(totalH, 1e-3f));
+			int col = (int)anchor % 3, row = (int)anchor / 3;
+			float y = (row == 0 ? inner.y / 2f : row == 1 ? totalH * scale / 2f : -inner.y / 2f + totalH * scale);
+			for (int r = 0; r < rows.Count; r++)
+			{
+				float w = rowW[r] * scale;
+				float x = col == 0 ? -inner.x / 2f : col == 1 ? -w / 2f : inner.x / 2f - w;
+				foreach (int i in rows[r])
+				{
+					var go = objs[i];
+					go.name = colliderName;
+					go.transform.SetParent(area.transform, false);
+					go.transform.localScale = Vector3.one * scale;
+					go.transform.localPosition = new Vector3(x + sizes[i].x * scale / 2f, y - rowH[r] * scale / 2f, go.transform.localPosition.z);
+					x += (sizes[i].x + spacing.x) * scale;
+					if (colorIdx >= 0 && go.GetComponent<ItemAnim>() != null) go.GetComponent<ItemAnim>().SetColorScore_8(colorIdx, ItemAnim.ScoreObjType.Bubble);
+				}
+				y -= (rowH[r] + spacing.y) * scale;
+			}
+		}
+
+		/// <summary>
+		/// A "GridArea" of rows x cols square cells (empty objects with colliders fill times the cell) in the part
+		/// areaPart of the area, its anchor point at the area's same point.
+		/// </summary>
+		public static GameObject[] CreateObjsGrid(int rows, int cols, GameObject parentArea, Vector2 areaPart, Anchor anchor, float fill)
+		{
+			Vector2 area = GetObjSize(parentArea), fit = new Vector2(area.x * areaPart.x, area.y * areaPart.y);
+			float side = Mathf.Min(fit.x / cols, fit.y / rows);
+			var grid = new Vector2(cols * side, rows * side);
+			var gridGo = new GameObject("GridArea");
+			gridGo.transform.SetParent(parentArea.transform, false);
+			gridGo.AddComponent<BoxCollider>().size = new Vector3(grid.x, grid.y, 0f);
+			Vector2 pos = AnchorCenter(anchor, grid) - AnchorCenter(anchor, area);
+			gridGo.transform.localPosition = new Vector3(pos.x, pos.y, -1f);
+			var cells = new GameObject[rows * cols];
+			for (int i = 0; i < cells.Length; i++)
+			{
+				cells[i] = new GameObject("Cell_" + i);
+				cells[i].transform.SetParent(gridGo.transform, false);
+				cells[i].AddComponent<BoxCollider>().size = new Vector3(side * fill, side * fill, 0.2f);
+			}
+			ArrangeObjsGridInRect(cells, cols);
+			return cells;
+		}
+
+		/// <summary>Places the cells row by row, cols to a row, evenly over their parent's collider rectangle.</summary>
+		public static void ArrangeObjsGridInRect(GameObject[] cells, int cols)
+		{
+			if (cells.Length == 0 || cols <= 0) return;
+			int rows = (cells.Length + cols - 1) / cols;
+			var box = cells[0].transform.parent != null ? cells[0].transform.parent.GetComponent<BoxCollider>() : null;
+			Vector2 rect = box != null ? (Vector2)box.size : GetObjSize(cells[0]) * new Vector2(cols, rows);
+			var pitch = new Vector2(rect.x / cols, rect.y / rows);
+			for (int i = 0; i < cells.Length; i++)
+				cells[i].transform.localPosition = new Vector3((i % cols - (cols - 1) / 2f) * pitch.x, ((rows - 1) / 2f - i / cols) * pitch.y, 0f);
 		}
 
 		/// <summary>A small drag handle (a bar) at the position: where the panel is swiped from.</summary>
