@@ -41,6 +41,8 @@ public static class AppConfig
 	public static bool EnableAmplitude = true;
 
 	public static bool forceShowOnlyTextHints;
+	// Adds the Bible hint button to tasks that have no Bible hint of their own, whenever the lesson has Bible texts.
+	public static bool forceOnNothingBiblePanel = true;
 	public static bool collapseLessIconsByTag;
 	public static bool simpleTagTitle;
 	public static bool addLineForIconsTag;

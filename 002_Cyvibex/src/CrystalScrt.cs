@@ -46,7 +46,7 @@ public class CrystalScrt : CyvibexController
 		set
 		{
 			visible = value;
-			foreach (var r in GetComponentsInChildren<Renderer>(true)) r.enabled = value;
+			foreach (var r in GetComponentsInChildren<Renderer>()) r.enabled = value;
 			foreach (var c in GetComponents<Collider>()) c.enabled = value;
 			foreach (var c in GetComponents<Collider2D>()) c.enabled = value;
 			if (blinkCo != null) StopCoroutine(blinkCo);

@@ -141,7 +141,7 @@ public class CyvibexController : MonoBehaviourS
     {
         get
         {
-            float inches = Mathf.Sqrt(Screen.width * Screen.width + Screen.height * Screen.height) / Screen.dpi;
+            float inches = (float)Math.Sqrt(Screen.width * Screen.width + Screen.height * Screen.height) / Screen.dpi;
             return inches < 7f ? Device.Phone : inches < 10.5f ? Device.iPad9 : Device.iPadPro;
         }
     }

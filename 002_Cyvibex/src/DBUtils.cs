@@ -343,7 +343,7 @@ public class DBUtils {
             callback?.Invoke(null);
             return;
         }
-        LoginDialog.Mode mode = currentUser.type == DBUser.UserType.Anonymous ? LoginDialog.Mode.AnonymName : LoginDialog.Mode.EditProfile;
+        LoginDialog.Mode mode = currentUser.type == DBUser.UserType.Anonymous ? LoginDialog.Mode.AnonymName : LoginDialog.Mode.Name;
         if (LoginDialog.IsInstance) {
             LoginDialog.Instance.SetDialogMode(mode);
         } else {
@@ -806,7 +806,7 @@ public class DBUtils {
             postValue["res"] = json;
             postValue["updated_at"] = FirebaseAuthUtils.ServerTime;
             if (ts == 0)
-                ts = LessonResult.GetTsFromJson(json);
+                ts = (long)LessonResult.GetTsFromJson(json);
             postValue["ts"] = ts > 0 ? ts : TimeUtils.EpochSeconds;
             BaseRoot.Child(path).SetValueAsync(postValue).ContinueWithOnMainThread(task => {
                 callback?.Invoke();
@@ -834,6 +834,16 @@ public class DBUtils {
             });
         }
         else callback?.Invoke((string.Empty, 0, 0));
+    }
+
+    // The JSON text of a lesson in a locale, read from the files on disk: the locale's lesson list
+    // gives the lesson's own file. Null when either file is missing or the list lacks the lesson.
+    public static string GetLesson(int lessonNum, string locale) {
+        string listPath = Storage.GetLessonsJsonPath(locale, Settings.Level);
+        if (!Storage.FileExists(listPath) || !Lesson.ParseJsonString(Storage.ReadString(listPath), out JSONNode obj))
+            return null;
+        Lesson l = Lesson.ParseSpecificLessonFromJson(locale, obj, lessonNum);
+        return l != null && !string.IsNullOrEmpty(l.jsonPath) && Storage.FileExists(l.jsonPath) ? Storage.ReadString(l.jsonPath) : null;
     }
 
     public static void UploadUserLessonResultImage(DBUser user, int lessonNum, string filePath, Action<(int errCode, int httpResult, bool isRecover)> callback) {
@@ -970,7 +980,7 @@ public class DBUtils {
             postValue["scores"] = scoresJson;
             postValue["updated_at"] = FirebaseAuthUtils.ServerTime;
             if (scoresTs <= 0)
-                scoresTs = LessonResult.GetTsFromJson(scoresJson);
+                scoresTs = (long)LessonResult.GetTsFromJson(scoresJson);
             postValue["ts"] = scoresTs > 0 ? scoresTs : TimeUtils.EpochSeconds;
             BaseRoot.Child(path).SetValueAsync(postValue).ContinueWithOnMainThread(
                 task => {

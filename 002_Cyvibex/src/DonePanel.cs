@@ -122,7 +122,7 @@ public class DonePanel : Cyvibex.Handlers.DraggablePanel
       if (!AppConfig.naviBarTransparent)
       {
         sunSpr = this.CreateBaseObj(size, Color.white, parentTrf, this.nameForDrag, "ButtonIconsAtlas", "64naviPanel", true, false,
-                                   Cyvibex.TaskScripts.Common.TaskUtils.Anchor.UpperCenter, zPixelPos: size.y * 0.7f);
+                                   Cyvibex.TaskScripts.Common.TaskUtils.Anchor.UpperCenter, extendedSizeY: size.y * 0.7f);
         
         Vector3 PanelGradientStartPos = new Vector3(0f, -0.54f * size.y, -0.1f);
         Vector3 PanelGradientEndPos = new Vector3(0f, -1.33f * size.y, -0.1f);
@@ -137,7 +137,7 @@ public class DonePanel : Cyvibex.Handlers.DraggablePanel
       else
       {
         sunSpr = this.CreateBaseObj(size, Color.white, parentTrf, this.nameForDrag, "FrameCollection", "circleR40", true, false,
-                                   Cyvibex.TaskScripts.Common.TaskUtils.Anchor.UpperCenter, zPixelPos: size.y * 0.7f);
+                                   Cyvibex.TaskScripts.Common.TaskUtils.Anchor.UpperCenter, extendedSizeY: size.y * 0.7f);
       }
       // Lifts the background by half its height so, with the upper-center anchor, it lines up with
       // the panel strip.

@@ -67,4 +67,34 @@ public static class ExtensionMethods
 	{
 		return Localization.Translate(key);
 	}
+
+	/// <summary>A new array with the elements of a followed by those of b.</summary>
+	public static T[] Concat<T>(this T[] a, T[] b)
+	{
+		T[] res = new T[a.Length + b.Length];
+		a.CopyTo(res, 0);
+		b.CopyTo(res, a.Length);
+		return res;
+	}
+
+	/// <summary>The centre (mean) of the polygon's points.</summary>
+	public static Vector2 GetCenterOfPolygon(this Vector2[] points)
+	{
+		Vector2 sum = Vector2.zero;
+		foreach (Vector2 p in points) sum += p;
+		return points.Length > 0 ? sum / points.Length : sum;
+	}
+
+	/// <summary>The size of the bounding box of the points.</summary>
+	public static Vector2 GetMaxSizeFromVertices(this Vector2[] points)
+	{
+		if (points.Length == 0) return Vector2.zero;
+		Vector2 min = points[0], max = points[0];
+		foreach (Vector2 p in points)
+		{
+			min = new Vector2(Mathf.Min(min.x, p.x), Mathf.Min(min.y, p.y));
+			max = new Vector2(Mathf.Max(max.x, p.x), Mathf.Max(max.y, p.y));
+		}
+		return max - min;
+	}
 }

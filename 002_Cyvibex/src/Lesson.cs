@@ -2401,7 +2401,7 @@ public class Lesson
          if (t != null && t.HasResult)
          {
             Models.Results.TaskResult r = Models.Results.LessonResult.GetTaskResult(t);
-            if(r!=null && r.status >= Task.Status.viewed)
+            if(r!=null && r.status >= Models.Results.TaskResult.Status.FullyViewed)
             {
                return true;
             }

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
-using tk2dRuntime.TileMap;
 using UnityEngine;
 using Cyvibex;
 using Cyvibex.TaskScripts.Common;
@@ -222,7 +221,7 @@ public class NaviPanel : DraggablePanel
         int thumbIdx = CyvibexController._LessonScene.thumbnailsWidget.CurrentSelectedIdx;
         var thumbSelected = CyvibexController._LessonScene.thumbnailsWidget.thumbControllers[thumbIdx];
 
-        bool isThumbDone = (int)thumbSelected.currentStatus != (int)TaskThumbnailControllerBase.DoneStatus.NotDone;
+        bool isThumbDone = (int)thumbSelected.currentStatus == (int)TaskThumbnailControllerBase.DoneStatus.Done;
         bool closePanelOnly = true;
         int taskSessionIndex = lesson.GetCurrentTaskIndex();
         if (isThumbDone || taskIdx > -1 || Cyvibex.Common.Settings.DeveloperMode || CyvibexController.IsTeacherMode) {

@@ -5,7 +5,7 @@ using UnityEngine;
 public static class UnityExtension
 {
 	/// <summary>The first object named name under go (any depth, depth-first), or null.</summary>
-	public static GameObject GetChildByName(GameObject go, string name)
+	public static GameObject GetChildByName(this GameObject go, string name)
 	{
 		if (go == null) return null;
 		foreach (Transform child in go.transform)

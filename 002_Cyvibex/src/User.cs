@@ -1860,7 +1860,7 @@ public class User
                     Dbg.Log("RemoteTS=" + obj.ts.ToString() + ", localTS=" + localLessonStatesTs.ToString() + " Process lesson states...", Color.green);
                     Storage.WriteString(Storage.LessonStatesTsPath, obj.ts.ToString());
                     Dictionary<int, LessonState> prevUserLessonStates = userLessonStates;
-                    userLessonStates = obj.lessonStates;
+                    userLessonStates = obj.states;
                     foreach (KeyValuePair<int, LessonState> fbKvp in userLessonStates)
                     {
                         LessonState prevLessonStateData = prevUserLessonStates.ContainsKey(fbKvp.Key) ? prevUserLessonStates[fbKvp.Key] : default(LessonState);

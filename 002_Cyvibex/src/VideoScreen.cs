@@ -723,9 +723,9 @@ public class VideoScreen : CyvibexController
                              Color.magenta);
 
         Vector2 videoViewSize = new Vector2();
-        if (fitVideo == Fit.Default)
+        if (fitVideo == Fit.Best)
         {
-            // Default fits width in portrait and height in landscape, so the whole frame stays
+            // Best fits width in portrait and height in landscape, so the whole frame stays
             // visible.
             videoViewSize = camAspectUnSafe < 1f ? new Vector2(scrW, scrW / aspectRatio) : new Vector2(scrH * aspectRatio, scrH);
         }

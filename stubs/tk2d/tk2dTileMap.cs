@@ -6,7 +6,3 @@ public class tk2dTileMap : MonoBehaviour
 	public int width, height;
 	public int partitionSizeX, partitionSizeY;
 }
-
-// The app's files name these namespaces in using directives but use nothing from them.
-namespace tk2dRuntime.TileMap { }
-namespace tk2dUI { }

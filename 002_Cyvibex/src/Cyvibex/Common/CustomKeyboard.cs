@@ -218,7 +218,7 @@ namespace Cyvibex.Common
                 bEnbl[i] = endColumIdx.Contains(i);
                 if (listLetters[i].GetComponentInChildren<ISunText>() == null)
                 {
-                    var letterMesh = listLetters[i].CreateUiTextGO("letterMesh");
+                    var letterMesh = UTextCreate.CreateUiTextGO(listLetters[i], "letterMesh");
                     letterMesh.color = ColorUtils.HexToColor("#853900FF", "");
                     letterMesh.SetShadow(new Color(0, 0, 0, 0.5f), new Vector2());
                     bool bKeys = keysString.Contains(letter);

@@ -33,6 +33,7 @@ namespace Cyvibex.Controllers
         {
             GoldStar,
             GrayStar,
+            BlueStarScook,
             Lock,
             LockDownload,
             Soon,

@@ -96,9 +96,9 @@ namespace Cyvibex.Handlers
         public void IncreaseCounter(int from, int to, float duration, Action callback)
         {
             if (countTw != null) countTw.Kill();
-            int value = from;
+            float value = from;
             CounterText = from.ToString();
-            countTw = DOTween.To(() => value, v => { value = v; CounterText = v.ToString(); }, to, duration).SetTarget(this)
+            countTw = DOTween.To(() => value, v => { value = v; CounterText = Mathf.RoundToInt(v).ToString(); }, (float)to, duration).SetTarget(this)
                 .OnComplete(() =>
                 {
                     countTw = null;

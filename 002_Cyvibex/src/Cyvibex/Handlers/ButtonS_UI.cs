@@ -204,7 +204,7 @@ namespace Cyvibex.Handlers
             return btn;
         }
 
-        public static ButtonS_UI CreateButtonS(Transform pTrfm, Vector3 lPos, CyvibexController.ButtonTypes type, CyvibexController.ButtonColors btnColor = CyvibexController.ButtonColors.Blue, string btnCaption = "", int borderWidth = 0)
+        public static ButtonS_UI CreateButtonS(Transform pTrfm, Vector3 lPos, CyvibexController.ButtonTypes type, CyvibexController.ButtonColors btnColor, string btnCaption = "", int borderWidth = 0)
         {
             return CreateButtonS(pTrfm, lPos, type, Vector2.zero, btnColor, btnCaption, borderWidth);
         }

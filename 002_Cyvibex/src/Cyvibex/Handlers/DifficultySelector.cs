@@ -95,7 +95,7 @@ namespace Cyvibex.Handlers
         {
             // The transform is also checked so a destroyed Unity object is not treated as live.
             if (instance != null && instance.transform != null)
-                instance.transform.DestroyTrf();
+                DestroyTrf(instance.transform);
             instance = null;
         }
         public static bool IsInstance

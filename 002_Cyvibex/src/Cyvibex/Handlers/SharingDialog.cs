@@ -585,7 +585,7 @@ namespace Cyvibex.Handlers
 				Debug.Log("Permission result: " + permission);
 				// The success message is shown right after the call is made, whatever the
 				// permission result.
-				MessageBox.Show(Localization.Translate("FileSavedToGallery"), string.Empty, MessageBox.Type.OK, permission.ToString());
+				MessageBox.Show(Localization.Translate("FileSavedToGallery"), string.Empty, 0, permission.ToString());
 			}
 			else {
 				string saveFileMsg = string.Empty;

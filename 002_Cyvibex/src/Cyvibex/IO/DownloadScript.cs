@@ -238,7 +238,7 @@ namespace Cyvibex.IO
                 MessageBox.Show(
                         Localization.Translate(IsInternetReachable ? "CheckNetworkHint" : "NoInternet"),
                         Localization.Translate(title),
-                        0, subhint, tagCheck: tagCheck
+                        0, subhint, tag: tagCheck
                     ).SubscribeOnCloseEvent(delegate (string s)
                         {
                             callback?.Invoke();

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-using tk2dRuntime.TileMap;
 using Cyvibex.Handlers;
 using Cyvibex.TaskScripts;
 using Cyvibex.TaskScripts.Common;

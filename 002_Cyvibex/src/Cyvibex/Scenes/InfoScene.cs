@@ -290,8 +290,8 @@ public class InfoScene : ScrollArea {
 
 		var cpt = Captcha.CreateCaptcha("Captcha", CyvibexController.oObjects.transform,
 		new Vector3(0, 0, CyvibexController.naviBarPosZ - CyvibexController.padding),
-		desiredLocPos: new Vector3(0, -1.1f * CyvibexController.ScreenHeight, CyvibexController.naviBarPosZ - CyvibexController.padding), title: ttl, message: msg,
-		birthOrPromo: "123456789.0<");
+		startPos: new Vector3(0, -1.1f * CyvibexController.ScreenHeight, CyvibexController.naviBarPosZ - CyvibexController.padding), header: ttl, note: msg,
+		btnLabels: "123456789.0<");
 
 		cpt.SubscribeToOkButtonClick((bool passed) => {
 			if (passed) {

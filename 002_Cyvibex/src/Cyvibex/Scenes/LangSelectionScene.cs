@@ -6,7 +6,6 @@ using Cyvibex.L10n;
 
 using System.Collections;
 using UnityEngine;
-using tk2dUI;
 
 using Cyvibex.Common;
 using Cyvibex.Models;
@@ -38,7 +37,7 @@ public class LangSelectionScene:CyvibexController
 		if(instance != null) {
 			DialogM.DestroyObj();
 			instance.enabled = false;
-			instance.transform.DestroyTrf();
+			TaskUtils.DestroyTrf(instance.transform);
 			instance = null;
 		}
 	}
@@ -67,7 +66,7 @@ public class LangSelectionScene:CyvibexController
 	{
 		if (instance != null && instance.gameObject != null && instance.langSceneInst.ScrollAreaTrf != null)
 		{
-			instance.langSceneInst.ScrollAreaTrf.DestroyTrf();
+			TaskUtils.DestroyTrf(instance.langSceneInst.ScrollAreaTrf);
 			instance.InitLangCodes();
 			instance.langSceneInst.Init(true);
 		}
@@ -176,7 +175,7 @@ public class LangSelectionScene:CyvibexController
 
 
 				DialogM.Show(MessType.info, Localization.Translate("LanguageUnderDev")
-					,  Localization.Translate("YouCanNotifiAboutLangRelease"),  new string[] { Localization.Translate("NO"), Localization.Translate("YES") }, forceShow : true);
+					,  Localization.Translate("YouCanNotifiAboutLangRelease"),  new string[] { Localization.Translate("NO"), Localization.Translate("YES") });
 
 				DialogM.SubscribeToButtonClick((int idx) =>
 				{
@@ -196,7 +195,7 @@ public class LangSelectionScene:CyvibexController
 								}
 
 								DialogM.Show(MessType.info, Localization.Translate("Notifications"),
-									  Localization.Translate("DontDeleteApp"), new string[] { Localization.Translate("OK") }, forceShow: true);
+									  Localization.Translate("DontDeleteApp"), new string[] { Localization.Translate("OK") });
 
 							}
 							else

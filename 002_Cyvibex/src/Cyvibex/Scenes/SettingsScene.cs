@@ -328,7 +328,7 @@ namespace Cyvibex.Scenes
             {
                 var toggleSize = new Vector2(80, 45);
                 teacherModeToggle = ToggleS.Create(transform, new Vector3(buttonXpos, buttLocPos.y - btnWithLabelSize.y / 2 - toggleSize.y / 2 - 3 * CyvibexController.padding, -1),
-                                    toggleSize, isTeacher ? ToggleS.States.On : ToggleS.States.None);
+                                    toggleSize, isTeacher ? ToggleS.States.On : ToggleS.States.Off);
                 ISunText tgLabel = UTextCreate.CreateUiTextGO(gameObject, "TeacherModeLabel");
                 // The label is fully opaque when the toggle is on and at 55% alpha when it is off.
                 // The toggling handler below repeats the same rule.

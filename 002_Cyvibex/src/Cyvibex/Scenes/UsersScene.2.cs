@@ -327,7 +327,7 @@ namespace Cyvibex.Scenes {
           var lesson  = Lesson.GetLessonByNumber(act.lessonNum);
           if (lesson != null) {
             var path = LessonIconController.GetIconPathForLesson(lesson);
-            if (!string.IsNullOrEmpty(path)) Storage.GetTexture(Storage.FileExists(path)? path : LessonIconController.GetIconPathForLesson(lesson, 64), (e, r, data, url) => icon.LoadSprite(r));
+            if (!string.IsNullOrEmpty(path)) Storage.GetTexture(Storage.FileExists(path)? path : LessonIconController.GetIconPathForLesson(lesson, 64), texture => icon.Texture = texture);
             lastLessonNameText.text = lesson.title;
             TextUtils.TruncateText(lastLessonNameText, lastLessonNameText.TextContainerSize.x);
             lastLessonNameText.text = TextUtils.quatationDefaultForLocaleLeft + lastLessonNameText.text + TextUtils.quatationDefaultForLocaleRight;

@@ -144,6 +144,16 @@ namespace Cyvibex.Scenes
                 }
             }
 
+            // hasTab: some task of the lesson in that language was changed by the student after the
+            // teacher last viewed it. A lesson or language with no state gives all three false.
+            (bool, bool, bool) GetLessonStateWithLocale(Lesson l, string lc)
+            {
+                if(!lessonStates.ContainsKey(l.number) || !lessonStates[l.number].ContainsKey(lc)) return (false, false, false);
+                User.LessonState st = lessonStates[l.number][lc];
+                bool hasTab = st.taskStates != null && st.taskStates.Values.Any(t => t.studentUpdated > t.teacherViewed);
+                return (hasTab, st.isSubmitted, st.isVerified);
+            }
+
             // Toggle clicks can arrive after the panel is gone, so the panel is checked here.
             if(activityListPanel != null && statsList.Length > 0)
             {
@@ -169,6 +179,21 @@ namespace Cyvibex.Scenes
                 // id counts lesson changes in list mode to alternate row colours; lnumPrev holds
                 // the last lesson number seen.
                 int id = 0, lnumPrev = 0;
+
+                // A full-width course header button at the running height, with the language's flag
+                // at its right end when it is not the current one; height moves below it.
+                ButtonS_UI AddCourseBc(string courseInfo, string lc)
+                {
+                    Vector2 bcSize = new Vector2(activityListPanel.Size.x - 2.0f * CyvibexController.padding, 45.0f);
+                    ButtonS_UI bc = ButtonS_UI.CreateButtonS(activityList, new Vector3(0.0f, -height - CyvibexController.padding - bcSize.y / 2.0f, -0.2f), CyvibexController.ButtonTypes.NoIcon, bcSize, CyvibexController.ButtonColors.Blue, courseInfo);
+                    if(lc != DBUtils.CurrentLocale)
+                    {
+                        SunSprite flag = CreateFlag(bc.transform, lc, 18.0f);
+                        flag.transform.localPosition = new Vector3(bcSize.x / 2.0f - CyvibexController.padding - flag.Size.x / 2.0f, 0.0f, -0.5f);
+                    }
+                    height += bcSize.y + 1.5f * CyvibexController.padding;
+                    return bc;
+                }
                 if(groupMode)
                 {
                     string prevLocale = String.Empty;
@@ -779,6 +804,24 @@ namespace Cyvibex.Scenes
                     activityListScroller.Position = new Vector2(0.0f, activityListScrollPos);
                 }
             }
+        }
+
+        /// <summary>
+        /// A click on a lesson row or tile opens the selected student's short map of that lesson in
+        /// that language; its buttons are answered by OnShortLessonMapResult.
+        /// </summary>
+        private void SetLessonBtnCallback(int lessonNum, string locale, GameObject btnObj)
+        {
+            ButtonS btn = btnObj.AddComponent<ButtonS>();
+            btn.SetNotScaleOnClick = true;
+            btn.SubscribeOnButtonClick((int n) => ShowShortLessonMap(selectedStudentId, lessonNum, locale,
+                (int res, int taskId, bool submitted, bool verified) => OnShortLessonMapResult(lessonNum, locale, res, taskId)));
+        }
+
+        /// <summary>A sprite of the given size showing the picture of spr.</summary>
+        private static SunSprite CreateSprite(string name, Transform parentTrf, Vector2 size, Sprite spr)
+        {
+            return SunSprite.CreateSpriteFromTexture(name, parentTrf, size, spr.texture);
         }
 
 		/// <summary>

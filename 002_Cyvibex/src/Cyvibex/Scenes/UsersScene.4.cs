@@ -404,6 +404,18 @@ namespace Cyvibex.Scenes
             }
         }
 
+        // Scrollers handed back to the scene after a chat room over them closed.
+        private int scrollersCounter;
+
+        // After a chat room closes, scrolling goes back to the given scroller while its panel is
+        // still there (the scene's Update drives it); a null one means the panel is gone and the
+        // scene's own list scroller is shown again.
+        private void SetScroller(ScrollingHelper helper)
+        {
+            if (helper == null)
+                HideScroller(false);
+        }
+
         private void OnShortLessonMapResult(int lessonNum, string locale, int res, int taskId)
         {
             string studentRoomId = DBUtils.ChatRoomId(lessonNum, selectedStudentId);
@@ -426,7 +438,7 @@ namespace Cyvibex.Scenes
                     chatRoom.OnChatMessagesLoaded(delegate()
                     {
                         string resultText = User.PredefinedAnswers[0] + "\n" + User.PredefinedAnswers[1] + "!";
-                        chatRoom.paHandler.EditPredefinedAnswer(resultText, true);
+                        chatRoom.InputCaption = resultText;
                     });
                 }
                 return;

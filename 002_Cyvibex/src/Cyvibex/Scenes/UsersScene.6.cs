@@ -105,7 +105,7 @@ namespace Cyvibex.Scenes {
           // Each slot holds its own level index when checked and -1 when unchecked, so the array
           // always has one entry per level, e.g. with 3 levels and only 1 checked it is {-1, 1,
           // -1}; callers must filter out the -1 entries.
-          selection[i] = (bool)chkBox.Checked ? i : -1;
+          selection[i] = chkBox.IsChecked ? i : -1;
         }
         callback(editNameInput.Text, selection);
 

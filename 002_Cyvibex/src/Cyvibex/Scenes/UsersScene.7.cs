@@ -69,7 +69,7 @@ namespace Cyvibex.Scenes
         private string activityListUserId = "";
 
         private int selectedStudentId = -1;
-        private static (int, User.LogItem[], Dictionary<int, Dictionary<string, User.LessonState>>)[] classStats = null;
+        private static (int id, User.LogItem[] items, Dictionary<int, Dictionary<string, User.LessonState>> lessonStates)[] classStats = null;
         private Dictionary<int, Dictionary<string, User.LessonState>> selectedStudentLessonStates = new Dictionary<int, Dictionary<string, User.LessonState>>();
         private static float statsUpdateTimeout = 30;
         private string selStudentName = string.Empty;
@@ -130,7 +130,7 @@ namespace Cyvibex.Scenes
         private void ShowShortLessonMap(int selStudentId, int lessonNum, string locale,
             Action<int, int, bool, bool> callback = null)
         {
-            Lesson l = DBUtils.GetLesson(selStudentId, lessonNum);
+            Lesson l = Lesson.CreateStubLesson(lessonNum, locale);
             StoriesViewer.appendPBtInfo = false;
 
             string lessonJson = DBUtils.GetLesson(lessonNum, locale);

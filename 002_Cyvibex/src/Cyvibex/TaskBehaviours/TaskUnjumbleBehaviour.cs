@@ -36,7 +36,7 @@ namespace Cyvibex.TaskBehaviours
 			{
 				taskObj = new GameObject ("TaskUnjumbleWords");
 				taskObj.AddComponent<TaskUnjumbleWordsScript> ();
-			} else if (task.view == TaskUnjumble.View.Default)
+			} else if (task.view == TaskUnjumble.View.Letters)
 			{
 				taskObj = new GameObject ("TaskUnjumbleLetters");
 				taskObj.AddComponent<TaskUnjumbleLettersScript> ();

@@ -129,7 +129,7 @@ namespace Cyvibex.TaskScripts {
 				FindAnswerPlaying(gotoTaskId, answ, bgAudioPath, answTrf);
 			}
 			
-			if(CurrentTask.isCustomized && Features.HasFlag("enableBgMusicCheckBox")) {
+			if(task.isCustomized && Features.HasFlag("enableBgMusicCheckBox")) {
 				CreateBgMusicCheckBox();
 			}
 		}

@@ -508,7 +508,7 @@ namespace Cyvibex.TaskScripts
                 if (spineLoader == null)
                     spineLoader = gameObject.AddComponent<SpineLoader>();
                 spineLoader.taskStoryImages = task.storyImages;
-                SpineLoader.LoadSpineSkeletons(gameObject, lstSpines: lstSpines.ToArray(), callBack: SetSpineGO);
+                SpineLoader.LoadSpineSkeletons(gameObject, spineObjects: lstSpines.ToArray(), callback: SetSpineGO);
             }
             else
                 PreSetTask();
@@ -765,7 +765,7 @@ namespace Cyvibex.TaskScripts
                     if (task.isAnimatedStory)
                     {
                         isShowDonePanelOnDone = false;
-                        NotifyOnNewAnswerGiven(readOnly: true, autoForward: true);
+                        NotifyOnNewAnswerGiven(isAllAnswerFinish: true, isResultLoading: true);
                     }
                     if (isShowDonePanelOnDone && !CyvibexController.IsMovieMode)
                         ShowDonePanel(false, false, false);
@@ -1351,7 +1351,7 @@ namespace Cyvibex.TaskScripts
 
             if (isTimelineNotAudio)
             {
-                voiceOverDummy.RunTimeLine(durationFrom: durationFromFrame);
+                voiceOverDummy.RunTimeLine(isTimelineMode: true, duration: durationFromFrame);
 
                 if (stTime <= 0f)
                     stTime = taskFrames_start_timestamp[0];
@@ -1623,7 +1623,7 @@ namespace Cyvibex.TaskScripts
             if (task.isAnimatedStory)
             {
                 forceHideDonePanelForOldNav = true;
-                NotifyOnNewAnswerGiven(readOnly: true, autoForward: !isShowDonePanelOnDone);
+                NotifyOnNewAnswerGiven(isAllAnswerFinish: true, isResultLoading: !isShowDonePanelOnDone);
             }
             if (lastFrameClickable && CurrentTask != null)
             {

@@ -140,7 +140,7 @@ namespace Cyvibex.TaskScripts
                     if (DBUtils.currentUser == null) {
                         u = new DBUser(FirebaseAuthUtils.user != null ? FirebaseAuthUtils.user.UserId : User.UserID <= 0 ? "localuser" : User.UserID.ToString()); 
                         u.name = User.UserID > 0 ? User.UserName : FirebaseAuthUtils.user != null ? FirebaseAuthUtils.user.DisplayName : "Local User";
-                        u.type = User.UserID > 0 ? User.IsTeacher ? DBUser.UserType.Trainer : DBUser.UserType.Manager : DBUser.UserType.Default;
+                        u.type = User.UserID > 0 ? User.IsTeacher ? DBUser.UserType.Teacher : DBUser.UserType.Student : DBUser.UserType.Default;
                     }
 
                     CreateChatView(u);

@@ -328,7 +328,7 @@ namespace Cyvibex.TaskScripts
 			{
 				if ((m_hWordsData[i].word.Length + m_hWordsData[i].iCol - 1) > endColIdx)
 				{
-					endColIdx = m_hWordsData[i].word.Length + m_hWordsData[i].iCol - 1;
+					endColIdx = m_hWordsData[i].word.Length + (int)m_hWordsData[i].iCol - 1;
 				}
 			}
             // if no horizontal words - use vertical
@@ -343,7 +343,7 @@ namespace Cyvibex.TaskScripts
             {
                 if ((m_vWordsData[i].word.Length + m_vWordsData[i].iRow - 1) > endRowIdx)
                 {
-                    endRowIdx = m_vWordsData[i].word.Length + m_vWordsData[i].iRow - 1;
+                    endRowIdx = m_vWordsData[i].word.Length + (int)m_vWordsData[i].iRow - 1;
                 }
             }
             // if no vertical words - use horizontal
@@ -372,14 +372,14 @@ namespace Cyvibex.TaskScripts
             //////////// Create horizontal words //////////////
             for (int wordIdx = 0; wordIdx < m_hWordsData.Length; wordIdx++)
             {
-                int rowIdx = m_hWordsData[wordIdx].iRow - 1;
+                int rowIdx = (int)m_hWordsData[wordIdx].iRow - 1;
                 
                 for (int idxLetter = 0; idxLetter < m_hWordsData[wordIdx].word.Length; idxLetter++)
                 {
                     // Grid cells are stored row-major with colCount columns; iRow and iCol are
                     // 1-based. Example: colCount 8, iRow 2, iCol 3, letter 0 gives 8*1 - 1 + 3 + 0
                     // = 10, which is row 1, column 2 zero-based.
-                    int cellIdx = colCount * rowIdx - 1 + m_hWordsData[wordIdx].iCol + idxLetter;
+                    int cellIdx = colCount * rowIdx - 1 + (int)m_hWordsData[wordIdx].iCol + idxLetter;
                     cellIdxs.Add(cellIdx);
                     cellIdxs_wordsCrossed.Add(cellIdx);
 
@@ -399,7 +399,7 @@ namespace Cyvibex.TaskScripts
             //////////// Create vertical words //////////////
             for (int wordIdx = 0; wordIdx < m_vWordsData.Length; wordIdx++)
             {
-                int rowIdx = m_vWordsData[wordIdx].iRow - 1;
+                int rowIdx = (int)m_vWordsData[wordIdx].iRow - 1;
 
                 // Vertical words are numbered after all horizontal ones. Every word-index lookup
                 // splits on m_hWordsData.Length to find its CwData.
@@ -410,7 +410,7 @@ namespace Cyvibex.TaskScripts
                     // Vertical words step down one row per letter, so the cell index grows by
                     // colCount. Example: colCount 8, iRow 1, iCol 4, letter 2 gives (0 + 2) * 8 +
                     // 4 - 1 = 19.
-                    int cellIdx = (rowIdx + idxLetter) * colCount + m_vWordsData[wordIdx].iCol - 1;
+                    int cellIdx = (rowIdx + idxLetter) * colCount + (int)m_vWordsData[wordIdx].iCol - 1;
                     cellIdxs.Add(cellIdx);
 
                     // A cell already taken by a horizontal word is shared, not duplicated. The

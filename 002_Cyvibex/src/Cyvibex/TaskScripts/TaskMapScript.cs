@@ -354,7 +354,7 @@ namespace Cyvibex.TaskScripts {
         }
 
         float CreateButtonsByLettersObj( GameObject parentObj, string verseStrFormated, string textColorHex, bool isCircleBtn) {
-            CustomKeyboard.KeybType type = isCircleBtn ? CustomKeyboard.KeybType.Circle : CustomKeyboard.KeybType.Rect;
+            CustomKeyboard.KeybType type = isCircleBtn ? CustomKeyboard.KeybType.ColoredCircle : CustomKeyboard.KeybType.WoodenSquare;
             customKeyboard = CustomKeyboard.CreateInstance(parentObj.transform, type, verseStrFormated, true, new Vector2(), CustomKeyboard.BackSpcPos.Default, true, Vector2.one*CyvibexController.padding * 0.9f);
             keybLettersObjs = customKeyboard.GetButtonsObjs();
             customKeyboard.SupscribeOnInputEvents(null, OnMouseUpBackSpBtn, OnMouseUpButton);

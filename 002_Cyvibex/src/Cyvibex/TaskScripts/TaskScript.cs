@@ -11,12 +11,10 @@ using Cyvibex.Models.Results;
 using Cyvibex.Models.Tasks;
 using Cyvibex.TaskScripts.Common;
 using Cyvibex.Utils;
-using tk2dUI;
 using UnityEngine;
 using DG.Tweening;
 using Cyvibex.TaskBehaviours;
 using Cyvibex.Models;
-using tk2dRuntime.TileMap;
 
 namespace Cyvibex.TaskScripts {
 	public class TaskScript : CyvibexController {

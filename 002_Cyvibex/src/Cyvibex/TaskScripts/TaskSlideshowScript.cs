@@ -542,7 +542,7 @@ namespace Cyvibex.TaskScripts
 
         void Update()
         {
-            if (!InitBaseTaskUpdate(updateEnabled: true, init: true))
+            if (!InitBaseTaskUpdate(isUpdateHelper: true, isInitOnDone: true))
             {
                 return;
             }
@@ -1340,8 +1340,8 @@ namespace Cyvibex.TaskScripts
             if (!CyvibexController.IsMovieMode && isForwardbytimer)
             {
                 CyvibexController._LessonNavigation.AnimHelperToFwd(
-                    animDelaySec: delay,
-                    isBlockNextMovie: false
+                    delay: delay,
+                    isGoHome: false
                 );
             }
             else

@@ -103,7 +103,7 @@ namespace Cyvibex.TaskScripts
 
             if (!string.IsNullOrEmpty(task.text)) sText = task.text;
             else Debug.LogWarning("No text!");
-            string numberVerse = task.view;
+            string numberVerse = task.viewStr;
 
             unjumObj = CreateRotWordPrefab();
 
@@ -333,12 +333,12 @@ namespace Cyvibex.TaskScripts
             // The fitted scale is capped at scaleMax (1.6). wordsPosition returns the layout
             // position for each tile index, in the shuffled or loaded order.
             currentDefScale = CalcScaleIcon.GetObjsScaleToFitArea(
-                _objsSize: collWorkspase,
-                _objsSpacing: wordsPaddingDef,
-                _parentArea: new Rect(0, 0, parentAreaRect.width, parentAreaRect.height),
-                _objsPositions: ref wordsPosition,
-                _areaPadding: areaPadding,
-                tScratch: scaleMax,
+                objsSizes: collWorkspase,
+                objSpacing: wordsPaddingDef,
+                rectParentArea: new Rect(0, 0, parentAreaRect.width, parentAreaRect.height),
+                objPosition: ref wordsPosition,
+                objsPadding: areaPadding,
+                startScale: scaleMax,
                 anchor: itemsAlignment
             );
 
@@ -781,12 +781,12 @@ namespace Cyvibex.TaskScripts
             }
             Vector2[] wordsPosition = new Vector2[countWords];
             currentDefScale = CalcScaleIcon.GetObjsScaleToFitArea(
-                _objsSize: collWorkspase,
-                _objsSpacing: iconSpacing,
-                _parentArea: new Rect(-rectWorkArea.width / 2, 0, rectWorkArea.width, rectWorkArea.height),
-                _objsPositions: ref wordsPosition,
-                _areaPadding: areaPadding,
-                tScratch: scaleMax,
+                objsSizes: collWorkspase,
+                objSpacing: iconSpacing,
+                rectParentArea: new Rect(-rectWorkArea.width / 2, 0, rectWorkArea.width, rectWorkArea.height),
+                objPosition: ref wordsPosition,
+                objsPadding: areaPadding,
+                startScale: scaleMax,
                 anchor: itemsAlignment
             );
 

@@ -294,7 +294,7 @@ namespace Cyvibex.Utils
 
             if (error)
             {
-                string lastId = Main.lastActiveTask;
+                string lastId = Main.lastActiveTask.ToString();
                 Dbg.LogDevWarning("HexToColor32 : string is not html Color! = '" + hex + "' taskId = " + tag,"strNotHtmlColor",hex,true);
                 // On bad input the result is a fully transparent black (all four channels 0), not
                 // white, so a malformed value renders invisible rather than throwing.

@@ -1202,7 +1202,7 @@ namespace Cyvibex.Utils
                 //back
                 Cyvibex.Handlers.ButtonS_UI backBtn = Cyvibex.Handlers.ButtonS_UI.CreateButtonS(gameObject.transform,
                 new Vector3(dialogSize.x / 2f - 2f * padding - btnMargin, dialogSize.y / 2f - padding / 2f, -1f),
-                ButtonTypes.Close, btnSize, ButtonColors.Blue, "",fontSize:10);
+                ButtonTypes.Close, btnSize, ButtonColors.Blue, "",borderWidth:10);
                 backBtn.IconSprite.transform.localEulerAngles = new Vector3(0f, 0f, -90f);
                 backBtn.BorderColor = ColorUtils.cyvibexColors[CyvibexColors.ShadeWhite];
                 backBtn.SubscribeOnButtonClick((string s) => { onCloseBtn?.Invoke(s); });
@@ -1214,7 +1214,7 @@ namespace Cyvibex.Utils
                 //flag
                 Cyvibex.Handlers.ButtonS_UI flagBtn = Cyvibex.Handlers.ButtonS_UI.CreateButtonS(gameObject.transform,
                 new Vector3(dialogSize.x / 2f - 2f * padding - btnMargin, dialogSize.y / 2f - padding / 2f, -1f),
-                ButtonTypes.FlagSolid, btnSize, ButtonColors.Red, "",fontSize:10);
+                ButtonTypes.FlagSolid, btnSize, ButtonColors.Red, "",borderWidth:10);
                 flagBtn.BorderColor = ColorUtils.cyvibexColors[CyvibexColors.ShadeWhite];
                 flagBtn.SubscribeOnButtonClick((string s) => { onFlagBtn?.Invoke(s); });
                 btnMargin += btnSize.x + padding;

@@ -287,7 +287,7 @@ public class LoginDialog : CyvibexController
                                        new Vector3(0, buttonPosY, -1), 
                                        CyvibexController.ButtonTypes.NoIcon, btnSize, 
                                        CyvibexController.ButtonColors.Blue, 
-                                       txtOk, fontSize: 0, false);
+                                       txtOk, borderWidth: 0, false);
       btnOk.name = "ButtonOk";
       // The OK and second buttons start almost invisible and inactive. The slide-in completion
       // scales them up in sequence.
@@ -347,7 +347,7 @@ public class LoginDialog : CyvibexController
                                         CyvibexController.ButtonTypes.Close, 
                                         new Vector2(4*padding, 4*padding), 
                                         CyvibexController.ButtonColors.Red, 
-                                        string.Empty, fontSize:0, false);  
+                                        string.Empty, borderWidth:0, false);  
     btnClose.SubscribeOnButtonClick((int n) => {
       if (callbackCancel != null) 
         callbackCancel();
@@ -370,7 +370,7 @@ public class LoginDialog : CyvibexController
                                           CyvibexController.ButtonTypes.NoIcon, 
                                           btnSize, 
                                           CyvibexController.ButtonColors.Yellow, 
-                                          regTxt, fontSize: 0, false);
+                                          regTxt, borderWidth: 0, false);
             btnOk2.name = "RegisterButton";
             btnOk2.gameObject.transform.localScale = nearZeroVector;
             btnOk2.gameObject.SetActive(false);

@@ -356,7 +356,7 @@ namespace Cyvibex.Utils {
             // The scroller's collider is widened by sliderOffset and shifted by half of it, so it
             // also covers the slider.
             col1.size = new Vector3(col1.size.x + sliderOffset, col1.size.y);
-            col1.offset = new Vector3(sliderOffset / 2, col1.offset.y);
+            col1.center = new Vector3(sliderOffset / 2, col1.center.y);
             canvas.overrideSorting = true;
         }
         private void OnClickTextAsBtn(int btnId) {

@@ -74,7 +74,8 @@ namespace Cyvibex.Handlers.WheelG
 			Vector3 axis = go.transform.localRotation * Vector3.up;
 			Vector2 view = Mathf.Abs(axis.x) > Mathf.Abs(axis.y) ? new Vector2(size.y, size.x) : new Vector2(size.x, size.y);
 			var box = go.AddComponent<BoxCollider>();
-			box.size = go.transform.InverseTransformVector(new Vector3(view.x, view.y, 1f));
+			// The drum's own box: its diameters across, its width along the axis.
+			box.size = size;
 			if (isWheelMesh) wheel.CreateDrum(matMeter);
 			if (!string.IsNullOrEmpty(wheelFrame))
 			{
@@ -214,7 +215,7 @@ namespace Cyvibex.Handlers.WheelG
 		{
 			yield return new WaitForSeconds(1f);
 			Vector3 pos = transform.position;
-			Vector3 dir = transform.TransformDirection(Vector3.right).normalized * size.x * 0.25f;
+			Vector3 dir = (transform.rotation * Vector3.right).normalized * size.x * 0.25f;
 			HandHelper.Instance.Show(pos + dir);
 			HandHelper.Instance.AnimHelper(pos + dir, pos - dir, pos + dir, "move1(0.5);move2(1);pause(0.5);move3(0.5)", true);
 		}
@@ -252,9 +253,9 @@ namespace Cyvibex.Handlers.WheelG
 					// The drag along the ring's front tangent (local x, on screen) turns it by the arc dragged.
 					Vector3 delta = Input.mousePosition - lastMousePos;
 					lastMousePos = Input.mousePosition;
-					Vector3 t = transform.TransformDirection(Vector3.right);
-					var axis = new Vector2(t.x, t.y);
-					float units = Vector2.Dot(delta, axis.normalized) * (Screen.height > 0 ? ScreenHeight / Screen.height : 1f);
+					Vector3 t = (transform.rotation * Vector3.right);
+					var axis = new Vector2(t.x, t.y).normalized;
+					float units = (delta.x * axis.x + delta.y * axis.y) * (Screen.height > 0 ? ScreenHeight / Screen.height : 1f);
 					if (Mathf.Abs(units) > 0f) IsWheelDrag = true;
 					angle -= units / Mathf.Max(size.x / 2f, 1f) * Mathf.Rad2Deg;
 					Layout();

@@ -1833,7 +1833,7 @@ namespace Cyvibex.Models.Results {
 							// this one.
 							return;
 						}
-						if ((task.view == TaskChooseAnswers.View.Images || task.view == TaskChooseAnswers.View.Text) && task.choice == TaskChooseAnswers.Choice.Single
+						if ((task.view == TaskChooseAnswers.View.Images || task.view == TaskChooseAnswers.View.Default) && task.choice == TaskChooseAnswers.Choice.Single
 							|| task.answType == Task.AnswType.MultiAnyCorrect) {
 							TaskChooseAnswersResult chooseResult = (TaskChooseAnswersResult) taskResult;
 							string answer = "no answer";

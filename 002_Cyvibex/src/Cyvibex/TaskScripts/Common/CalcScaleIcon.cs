@@ -49,7 +49,7 @@ namespace Cyvibex.TaskScripts.Common
 		/// This overload passes objsCount 0, so no positions are written and only the scale is
 		/// returned.
 		/// </summary>
-		public static float GetObjsScaleToFitArea(Vector2 objSize, int countColumn, int rowCount, Vector2 objsPadding, Rect rectParentArea, float startScale, bool isParentAlignUP)
+		public static float GetObjsScaleToFitArea(Vector2 objSize, int countColumn, int rowCount, Vector2 objsPadding, Rect rectParentArea, float startScale = 1f, bool isParentAlignUP = false)
 		{
 			fSumScale = 1f;
 			maxHieghtIcon = 0f;

@@ -451,7 +451,7 @@ public class ScorePanel : CyvibexController
         {
             // The Spine object is made once; its "canvas" collider, if present, gives the real
             // icon width in place of the 3 * padding default.
-            SpineLoader.CreateSkeletonObjFromLocal("Prefabs/Spine/scores_newNavi/" + spineName, gameObject);
+            SpineLoader.CreateSkeletonObjFromLocal("Prefabs/Spine/scores_newNavi/" + spineName, gameObject, 1);
             scoreAnimation = gameObject.GetComponentInChildren<Spine.Unity.SkeletonAnimation>();
             scoreAnimation.gameObject.transform.localScale *= 0.45f;
             Transform lightCalc = scoreAnimation.transform.Find("canvas");
