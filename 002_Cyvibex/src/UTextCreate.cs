@@ -24,7 +24,7 @@ public static class UTextCreate
 		go.transform.localPosition = Vector3.zero;
 		go.transform.localScale = Vector3.one;
 		var sunText = go.AddComponent<SunTextUI>();
-		go.GetComponent<Text>().maskable = isScrollingText;
+		(go.GetComponent<Text>() ?? go.AddComponent<Text>()).maskable = isScrollingText;
 		return sunText;
 	}
 }
