@@ -2,9 +2,9 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// The app's input: UnityEngine.Input, or while an auto-test or a hint simulates the player, the
-/// simulated pointer and typed text. A real press or touch interrupts the simulation. Lives on the
-/// Main object so it can watch the real input every frame.
+/// The app's input: UnityEngine.Input, plus double clicks and the simulation flag the tasks ask
+/// about (nothing in this build starts a simulation). Lives on the Main object so it can watch the
+/// real input every frame.
 /// </summary>
 public class InputS : MonoBehaviour
 {
@@ -12,11 +12,6 @@ public class InputS : MonoBehaviour
 	const int Buttons = 3;
 
 	static bool simulation;
-	static Vector3 simPosition;
-	static bool simPressed;
-	static int simDownFrame = -1, simUpFrame = -1;
-	static string simTyped = string.Empty;
-	static int simTypedFrame = -1;
 
 	static readonly float[] lastDownTime = { -1f, -1f, -1f }, prevDownTime = { -1f, -1f, -1f };
 	static int clicksTrackedFrame = -1;
@@ -25,27 +20,25 @@ public class InputS : MonoBehaviour
 
 	public static bool IsSimulationMode { get { return simulation; } }
 
-	public static Vector3 mousePosition { get { return simulation ? simPosition : Input.mousePosition; } }
+	public static Vector3 mousePosition { get { return Input.mousePosition; } }
 
 	public static bool GetMouseButton(int button) {
-		return simulation ? button == 0 && simPressed : Input.GetMouseButton(button);
+		return Input.GetMouseButton(button);
 	}
 
 	public static bool GetMouseButtonDown(int button) {
-		return simulation ? button == 0 && simDownFrame == Time.frameCount : Input.GetMouseButtonDown(button);
+		return Input.GetMouseButtonDown(button);
 	}
 
 	public static bool GetMouseButtonUp(int button) {
-		return simulation ? button == 0 && simUpFrame == Time.frameCount : Input.GetMouseButtonUp(button);
+		return Input.GetMouseButtonUp(button);
 	}
 
-	public static int touchCount { get { return simulation ? 0 : Input.touchCount; } }
+	public static int touchCount { get { return Input.touchCount; } }
 
-	public static Touch[] touchs { get { return simulation ? new Touch[0] : Input.touches; } }
+	public static Touch[] touchs { get { return Input.touches; } }
 
-	public static string inputString {
-		get { return simulation ? (simTypedFrame == Time.frameCount ? simTyped : string.Empty) : Input.inputString; }
-	}
+	public static string inputString { get { return Input.inputString; } }
 
 	/// <summary>True on the press that follows the previous press of the button within 0.3 s.</summary>
 	public static bool DoubleClick(int button) {
@@ -53,28 +46,10 @@ public class InputS : MonoBehaviour
 		return GetMouseButtonDown(button) && prevDownTime[button] >= 0f && lastDownTime[button] - prevDownTime[button] <= DoubleClickTime;
 	}
 
-	/// <summary>Moves the simulated pointer and presses or releases it; starts the simulation.</summary>
-	public static void SimulatePointer(Vector3 position, bool pressed) {
-		simulation = true;
-		simPosition = position;
-		if (pressed && !simPressed) simDownFrame = Time.frameCount;
-		if (!pressed && simPressed) simUpFrame = Time.frameCount;
-		simPressed = pressed;
-	}
-
-	/// <summary>Types text as the simulated player, read through inputString this frame.</summary>
-	public static void SimulateTyping(string text) {
-		simulation = true;
-		simTyped = text ?? string.Empty;
-		simTypedFrame = Time.frameCount;
-	}
-
 	/// <summary>Ends the simulation (the player took over) and tells the subscriber.</summary>
 	public static void InterruptSim() {
 		if (!simulation) return;
 		simulation = false;
-		simPressed = false;
-		simTyped = string.Empty;
 		if (onInterrupt != null) onInterrupt();
 	}
 
@@ -87,8 +62,6 @@ public class InputS : MonoBehaviour
 	}
 
 	void Update() {
-		if (simulation && (Input.GetMouseButtonDown(0) || Input.touchCount > 0 || Input.inputString.Length > 0))
-			InterruptSim();
 		TrackClicks();
 	}
 

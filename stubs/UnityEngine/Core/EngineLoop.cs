@@ -1,5 +1,6 @@
 // The host's side of the engine (not a Unity API) and a stand-in for Unity's UnityEngine.Time: the frame loop
-// that runs Start/Update/coroutines/LateUpdate/destroys; game time advances 1/60 s per frame without sleeping.
+// that runs Start/the mouse messages/Update/coroutines/LateUpdate/destroys; game time advances 1/60 s per frame
+// without sleeping.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -15,6 +16,7 @@ namespace UnityEngine
 		static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
 		static readonly List<AsyncOperation> watched = new List<AsyncOperation>();
 		internal static bool InEndOfFrame;
+		static GameObject mouseTarget;
 
 		public static event Action OnFrame;
 		// Plug-in stand-ins (DOTween's tweens, Firebase's in-memory stores) drop their state here on Reset.
@@ -37,6 +39,7 @@ namespace UnityEngine
 			foreach (var mb in snapshot) if (!mb.started && mb.Runnable) mb.RunStart();
 			snapshot = behaviours.ToArray();
 			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("FixedUpdate");
+			MouseMessages();
 			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("Update");
 
 			int frame = Time.frameCount;
@@ -60,6 +63,32 @@ namespace UnityEngine
 			coroutines.RemoveAll(c => c.finished);
 			Input.EndFrame();
 			ProcessDestroys();
+		}
+
+		// Unity's OnMouseDown/OnMouseUp/OnMouseUpAsButton: the main camera's ray through the mouse picks the nearest
+		// collider; the press goes to its GameObject's scripts, the release to the same ones (as a button when
+		// the mouse is still over it).
+		static void MouseMessages()
+		{
+			bool down = Input.GetMouseButtonDown(0), up = Input.GetMouseButtonUp(0);
+			if (!down && !up) return;
+			var cam = Camera.main;
+			GameObject hit = null;
+			if (cam != null && Physics.Raycast(cam.ScreenPointToRay(Input.mousePosition), out var h)) hit = h.collider.gameObject;
+			if (down) { mouseTarget = hit; Send(hit, "OnMouseDown"); }
+			if (up && mouseTarget != null)
+			{
+				var target = mouseTarget;
+				mouseTarget = null;
+				Send(target, "OnMouseUp");
+				if (target == hit) Send(target, "OnMouseUpAsButton");
+			}
+		}
+
+		static void Send(GameObject go, string message)
+		{
+			if (go == null) return;
+			foreach (var mb in go.GetComponents<MonoBehaviour>()) if (mb.Runnable) mb.Call(message);
 		}
 
 		static void ProcessDestroys()
@@ -93,6 +122,7 @@ namespace UnityEngine
 			coroutines.Clear();
 			destroyQueue.Clear();
 			watched.Clear();
+			mouseTarget = null;
 			while (posted.TryDequeue(out _)) { }
 			Time.ResetClock();
 			Input.ResetState();

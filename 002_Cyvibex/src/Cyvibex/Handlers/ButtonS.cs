@@ -53,8 +53,6 @@ namespace Cyvibex.Handlers
             set { gameObject.SetActive(value); }
         }
 
-        public SunSprite btnSprite { get { return GetComponent<SunSprite>(); } }
-
         private float scaleDef = -1f;
         /// <summary>The rest scale (y); until set, the local scale at the first press.</summary>
         public float ScaleDef { get { return scaleDef; } set { scaleDef = value; } }

@@ -27,7 +27,6 @@ namespace Cyvibex.Handlers
 		Transform _content;
 		Rect _touchArea;
 		float _visibleLength, _min, _max;
-		bool _maxBoundary = true;
 		bool _dragging;
 		float _lastPointer, _velocity;
 		Action _onBottom;
@@ -52,15 +51,6 @@ namespace Cyvibex.Handlers
 			_touchArea = new Rect(visPos - touchArea / 2f, touchArea);
 			_visibleLength = _vertical ? visArea.y : visArea.x;
 			contentAreaY_top = visPos.y + visArea.y / 2f;
-			UpdateLimits();
-		}
-
-		/// <summary>The content's end positions; without the max boundary the content may scroll past its end.</summary>
-		public void SetContentLimits(float top, float bottom, bool scrollerMaxBoundary = true)
-		{
-			contentAreaY_top = top;
-			_visibleLength = Mathf.Abs(top - bottom);
-			_maxBoundary = scrollerMaxBoundary;
 			UpdateLimits();
 		}
 
@@ -159,14 +149,13 @@ namespace Cyvibex.Handlers
 		void Clamp()
 		{
 			float a = Along;
-			float max = _maxBoundary ? _max : Mathf.Max(_max, a);
-			if (a < _min || a > max)
+			if (a < _min || a > _max)
 			{
 				bool top = a < _min;
-				if (LimitDecel) Along = Mathf.Lerp(a, top ? _min : max, 0.3f); else Along = top ? _min : max;
-				if (Mathf.Abs(Along - (top ? _min : max)) < 0.5f)
+				if (LimitDecel) Along = Mathf.Lerp(a, top ? _min : _max, 0.3f); else Along = top ? _min : _max;
+				if (Mathf.Abs(Along - (top ? _min : _max)) < 0.5f)
 				{
-					Along = top ? _min : max;
+					Along = top ? _min : _max;
 					_velocity = 0f;
 					_onEdges?.Invoke(top);
 					if (!top) _onBottom?.Invoke();

@@ -12,7 +12,6 @@ using Cyvibex.Handlers;
 using Cyvibex.Models.Results;
 using DG.Tweening;
 using Cyvibex.Common;
-using Cyvibex.Panels;
 using TMPro;
 
 namespace Cyvibex.Scenes

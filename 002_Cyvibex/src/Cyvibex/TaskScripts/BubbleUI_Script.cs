@@ -50,6 +50,7 @@ namespace Cyvibex.TaskScripts
 			var go = new GameObject(name);
 			go.transform.SetParent(parent, false);
 			go.transform.localPosition = new Vector3(0f, 0f, z);
+			go.AddComponent<Canvas>(); // a UI bubble: the task screen sets its sorting
 			var b = go.AddComponent<BubbleUI_Script>();
 			b._padding = padding;
 			b._maxFontSize = (int)maxFontSize;

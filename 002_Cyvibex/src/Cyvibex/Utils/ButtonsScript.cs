@@ -7,11 +7,11 @@ namespace Cyvibex.Utils
     /// <summary>Rows of caption buttons placed on a plane.</summary>
     public static class ButtonsScript
     {
-        public enum ButtonsPlacementMode { OneRow2Columns, OneColumn2Rows }
+        public enum ButtonsPlacementMode { OneColumn2Rows }
 
         /// <summary>
         /// Two (or more) buttons on the plane: each gets its caption, type, colour and listener, a background
-        /// of bgSize, and sits in one row or one column centred at lPos, spacing apart, inside areaSize. The hand
+        /// of bgSize, and sits in one column centred at lPos, spacing apart, inside areaSize. The hand
         /// size is the hint hand's, which this layout does not need; an icon replaces a caption.
         /// </summary>
         public static ButtonS_UI[] CreateTwoButtonPlaneNoRTCamera(GameObject plane, string[] captions, int[] buttonTypes, Vector2 bgSize,
@@ -20,11 +20,9 @@ namespace Cyvibex.Utils
         {
             int count = captions.Length;
             var buttons = new ButtonS_UI[count];
-            bool column = mode == ButtonsPlacementMode.OneColumn2Rows;
-            // Each button fills its share of the area along the row (or its background height along the column).
-            Vector2 size = column ? new Vector2(Mathf.Min(bgSize.x, areaSize.x), bgSize.y)
-                                  : new Vector2((Mathf.Min(areaSize.x, bgSize.x) - spacing.x * (count - 1)) / count, bgSize.y);
-            Vector2 step = column ? new Vector2(0, -(size.y + spacing.y)) : new Vector2(size.x + spacing.x, 0);
+            // Each button has its background's height; the area caps its width.
+            Vector2 size = new Vector2(Mathf.Min(bgSize.x, areaSize.x), bgSize.y);
+            Vector2 step = new Vector2(0, -(size.y + spacing.y));
             Vector2 first = -step * (count - 1) / 2f;
             for (int i = 0; i < count; i++)
             {

@@ -18,7 +18,7 @@ namespace Cyvibex.Utils
 		public static Dictionary<string, SpriteAtlas> sprAtlases = new Dictionary<string, SpriteAtlas>();
 		static readonly Dictionary<string, tk2dSpriteCollectionData> collections = new Dictionary<string, tk2dSpriteCollectionData>();
 
-		protected Renderer sprRenderer;
+		[SerializeField] protected Renderer sprRenderer;
 		protected tk2dSlicedSprite tkSprite;
 		MeshFilter meshFilter;
 		BoxCollider collider3d;
@@ -58,16 +58,6 @@ namespace Cyvibex.Utils
 				if (texture == null || sprRenderer == null) return;
 				if (value == CyvibexController.UV_Mapping.Tile) SetTilingTexture(texture, new Vector2(0f, 1f));
 				else sprRenderer.material.SetTextureScale("_MainTex", Vector2.one);
-			}
-		}
-
-		/// <summary>The helper that sizes this sprite and its colliders by the width alone.</summary>
-		public ColliderHelper CollHelper
-		{
-			get
-			{
-				var h = GetComponent<ColliderHelper>();
-				return h != null ? h : gameObject.AddComponent<ColliderHelper>();
 			}
 		}
 
@@ -167,12 +157,6 @@ namespace Cyvibex.Utils
 			spr.atlasName = atlasName;
 			spr.Init(size, spriteName, isCollider3d, isCollider2d, colorBrightness, anchor, originalProportion);
 			return spr;
-		}
-
-		/// <summary>An atlas sprite; without a sprite name the object's name is the sprite's.</summary>
-		public static SunSprite CreateSprite(string name, Transform parentTrf, Vector2 size, string atlasName, string spriteName = null)
-		{
-			return CreateSpriteFromAtlas(name, parentTrf, size, atlasName, string.IsNullOrEmpty(spriteName) ? name : spriteName);
 		}
 
 		public static SunSprite CreateSpriteFromTexture(string name, Transform parentTrf, Vector2 size, Texture2D texture,
@@ -336,12 +320,6 @@ namespace Cyvibex.Utils
 			gameObject.SetActive(false);
 		}
 
-		/// <summary>Colours a label by its number: hues a golden angle apart, so neighbouring numbers differ.</summary>
-		public void SetLabelByColorNum(int num)
-		{
-			Color = Color.HSVToRGB(Mathf.Repeat(num * 0.618034f, 1f), 0.6f, 0.95f);
-		}
-
 		void ApplyTexture()
 		{
 			if (sprRenderer == null) return;
@@ -427,16 +405,6 @@ namespace Cyvibex.Utils
 				var cb = onComplete;
 				onComplete = null;
 				cb?.Invoke();
-			}
-		}
-
-		/// <summary>Sets the sprite's width, which also sizes its colliders.</summary>
-		public class ColliderHelper : MonoBehaviour
-		{
-			public float width
-			{
-				get { return GetComponent<SunSprite>().Size.x; }
-				set { var spr = GetComponent<SunSprite>(); spr.Size = new Vector2(value, spr.Size.y); }
 			}
 		}
 	}

@@ -24,9 +24,6 @@ namespace Cyvibex.TaskScripts.Common
 
 		public bool IsTimerRun => _running;
 
-		/// <summary>The filled part of the ring, 0..360 degrees.</summary>
-		public int Sector => _sector;
-
 		/// <summary>
 		/// How the ring is drawn: its text and time shown, scale to the parent, the outer and inner radius
 		/// shifts and the colour (clear keeps the current one).

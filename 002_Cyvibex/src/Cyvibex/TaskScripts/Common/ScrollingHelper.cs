@@ -16,20 +16,16 @@ namespace Cyvibex.TaskScripts.Common
 		ScrollingHandler _handler;
 		DirectionMode _mode = DirectionMode.Vertical;
 		Vector2 _viewSize, _contentSize;
-		SunSprite _slider, _topLine, _bottomLine, _back, _border, _content;
+		SunSprite _slider, _topLine, _bottomLine, _content;
 		bool _showSlider;
 		float _contentPadding;
 
 		public GameObject ContentObject { get; private set; }
-		public SunSprite ContentS => _content;
-		public SunSprite BorderS => _border;
-		public SunSprite backS => _back;
 		public Vector2 ContentSize => _contentSize;
 		public tk2dUIMask TopMask { get; private set; }
 		public tk2dUIMask BottomMask { get; private set; }
 		public BoxCollider ScrollerCollider { get; private set; }
 		public ScrollingHandler Handler => _handler;
-		public ScrollingHandler manager => _handler;
 		public float SliderBtnOffset;
 		public float SliderBtnZPos = -1f;
 		/// <summary>The slider's travel (from, to) along the axis; zero uses the whole view.</summary>
@@ -53,18 +49,6 @@ namespace Cyvibex.TaskScripts.Common
 		{
 			get { return _showSlider; }
 			set { _showSlider = value; UpdateSlider(); }
-		}
-
-		/// <summary>A scroll view under the parent, items of itemHeight in one column, above a bottom strip of bottomHeight.</summary>
-		public static ScrollingHelper CreateScroller(Transform parent, float itemHeight, bool vertical, int itemCount, float bottomHeight, bool showSlider)
-		{
-			var go = new GameObject("Scroller");
-			go.transform.SetParent(parent, false);
-			var helper = go.AddComponent<ScrollingHelper>();
-			var view = new Vector2(ScreenWidth, ScreenHeight - bottomHeight);
-			helper.SetScrollController(vertical ? DirectionMode.Vertical : DirectionMode.Horizontal, view, showSlider);
-			helper.UpdateContentSize(vertical ? new Vector2(view.x, itemHeight * itemCount) : new Vector2(itemHeight * itemCount, view.y));
-			return helper;
 		}
 
 		/// <summary>

@@ -3,9 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Cyvibex.Utils;
 using DG.Tweening;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using static CyvibexController;
 
 namespace Cyvibex.TaskScripts.Common
@@ -353,10 +351,11 @@ namespace Cyvibex.TaskScripts.Common
 		}
 
 		/// <summary>
-		/// Copies of the prefab in a rows x cols grid (worked out when zero) filling the area with the padding between;
-		/// each is scaled to its cell (unless keepSize) and placed at depth z.
+		/// Copies of the prefab in a grid of cols to a row and rows (worked out when zero) filling the area with the padding
+		/// between, at depth z; each is an item (a box collider and an ItemAnim) fitted to its cell unless keepSize: a sprite
+		/// resized, anything else scaled.
 		/// </summary>
-		public static GameObject[] CreatePrefabsInArea(GameObject prefab, string[] names, GameObject area, int count, int rows = 0, int cols = 0,
+		public static GameObject[] CreatePrefabsInArea(GameObject prefab, string[] names, GameObject area, int count, int cols = 0, int rows = 0,
 			Vector2 paddW = default(Vector2), float posFromBottom = 0f, bool keepSize = false, Vector3 offset = default(Vector3),
 			Anchor anchor = Anchor.MiddleCenter, bool fillRowsFirst = true, bool activate = true)
 		{
@@ -375,7 +374,14 @@ namespace Cyvibex.TaskScripts.Common
 				go.name = names != null && i < names.Length ? names[i] : prefab.name + i;
 				go.transform.SetParent(area.transform, false);
 				if (!keepSize && prefSize.x > 0 && prefSize.y > 0)
-					go.transform.localScale = Vector3.one * Mathf.Min(cell.x / prefSize.x, cell.y / prefSize.y);
+				{
+					float fit = Mathf.Min(cell.x / prefSize.x, cell.y / prefSize.y);
+					var spr = go.GetComponent<SunSprite>();
+					if (spr != null) spr.Size = prefSize * fit;
+					else go.transform.localScale = Vector3.one * fit;
+				}
+				if (go.GetComponent<BoxCollider>() == null) go.AddComponent<BoxCollider>().size = GetObjSize(go);
+				if (go.GetComponent<ItemAnim>() == null) go.AddComponent<ItemAnim>();
 				Vector2 p = new Vector2(-areaSize.x / 2 + paddW.x + cell.x / 2 + c * (cell.x + paddW.x),
 					areaSize.y / 2 - paddW.y - cell.y / 2 - r * (cell.y + paddW.y)) - AnchorCenter(anchor, areaSize);
 				go.transform.localPosition = new Vector3(p.x, p.y, posFromBottom) + offset;
@@ -473,13 +479,6 @@ namespace Cyvibex.TaskScripts.Common
 		{
 			if (show) DBUtils.ShowWaitingSprite();
 			else DBUtils.HideWaitingSprite();
-		}
-
-		/// <summary>Frees the assets no object uses any more, and collects the garbage.</summary>
-		public static void SpecUnloadUnusedAssets()
-		{
-			Resources.UnloadUnusedAssets();
-			GC.Collect();
 		}
 
 		static GameObject itemAreaPref;
@@ -785,22 +784,6 @@ namespace Cyvibex.TaskScripts.Common
 			return go;
 		}
 
-		/// <summary>A UI text label of the size at the position, in the colour and alignment; autoSize fits the font to the box.</summary>
-		public static Text CreateLabel(string name, Transform parent, string text, Vector2 size, Color color, TextAlignmentOptions alignment, bool autoSize, Vector3 pos)
-		{
-			var go = new GameObject(name, typeof(RectTransform));
-			go.transform.SetParent(parent, false);
-			go.transform.localPosition = pos;
-			((RectTransform)go.transform).sizeDelta = size;
-			var label = go.AddComponent<Text>();
-			label.text = text;
-			label.color = color;
-			label.resizeTextForBestFit = autoSize;
-			// Midline: centred across, on the middle line down.
-			label.alignment = alignment == TextAlignmentOptions.Midline ? TextAnchor.MiddleCenter : TextAnchor.UpperLeft;
-			return label;
-		}
-
 		/// <summary>A sliced area sprite of the collection (the prefab's name) of the size and colour, its center at posY.</summary>
 		public static GameObject CreateArea(GameObject collectionPrefab, string name, GameObject parent, float posY, Vector2 size, Color color)
 		{
@@ -843,30 +826,6 @@ namespace Cyvibex.TaskScripts.Common
 				positions[i] = new Vector3((c - (inRow - 1) / 2f) * (cellSize.x + spacing.x), ((rows - 1) / 2f - r) * (cellSize.y + spacing.y), 0f) * scale;
 			}
 			return scale;
-		}
-
-		/// <summary>
-		/// The tasks of a lesson's JSON in order: (task id, done by the user in the locale per the activity log); the
-		/// chat tasks by their number in the lesson (1-based) go to taskIdsByNumChatRooms.
-		/// </summary>
-		public static List<Tuple<int, bool>> GetTaskIdsAndStatesFromLessonJson(string json, int lessonNum, string locale, out Dictionary<int, int[]> taskIdsByNumChatRooms)
-		{
-			var res = new List<Tuple<int, bool>>();
-			taskIdsByNumChatRooms = new Dictionary<int, int[]>();
-			var tasks = string.IsNullOrEmpty(json) ? null : SimpleJSON.JSON.Parse(json)?["tasks"];
-			if (tasks == null || !tasks.IsArray) return res;
-			int logIdx = User.ActivityLog.FindIndex(n => n.lessonNum == lessonNum);
-			List<Tuple<int, bool>> statuses = null;
-			if (logIdx >= 0 && User.ActivityLog[logIdx].taskStatuses != null) User.ActivityLog[logIdx].taskStatuses.TryGetValue(locale, out statuses);
-			for (int i = 0; i < tasks.AsArray.Count; i++)
-			{
-				var task = tasks.AsArray[i];
-				int id = task["id"].AsInt;
-				var st = statuses?.Find(n => n.Item1 == id);
-				res.Add(new Tuple<int, bool>(id, st != null && st.Item2));
-				if (task["data"]["chat"].AsBool || task["additional_data"]["chat"].AsBool) taskIdsByNumChatRooms[i + 1] = new[] { id };
-			}
-			return res;
 		}
 
 		/// <summary>A crystal (CrystalScrt) on a new object under the parent, shown or hidden.</summary>
