@@ -58,6 +58,8 @@ namespace Cyvibex.Player
 			EngineLoop.RunUntil(() => (target = FindTappable(label)) != null, maxFrames);
 			if (target == null) return false;
 			Input.mousePosition = Camera.main.WorldToScreenPoint(target.bounds.center);
+			{ var r = Camera.main.ScreenPointToRay(Input.mousePosition); Console.WriteLine("DBG tap " + label + " target " + target.name + " at " + target.bounds.center + " mouse " + Input.mousePosition + " ray " + r.origin + r.direction);
+			  foreach (var hh in Physics.RaycastAll(r, 1e6f)) Console.WriteLine("DBG  hit " + hh.collider.name + "/" + hh.collider.transform.parent?.name + " en=" + hh.collider.enabled); }
 			Input.SetMouseButton(0, true);
 			EngineLoop.Frame();
 			Input.SetMouseButton(0, false);

@@ -74,13 +74,15 @@ namespace Cyvibex.Handlers.WheelG
 			Vector3 axis = go.transform.localRotation * Vector3.up;
 			Vector2 view = Mathf.Abs(axis.x) > Mathf.Abs(axis.y) ? new Vector2(size.y, size.x) : new Vector2(size.x, size.y);
 			var box = go.AddComponent<BoxCollider>();
-			// The drum's own box: its diameters across, its width along the axis.
-			box.size = size;
+			// The drum's section through its axis: a press between the points starts a drag; the points of
+			// the front half lie in front of it and take their own taps.
+			box.size = new Vector3(size.x, size.y, 0f);
 			if (isWheelMesh) wheel.CreateDrum(matMeter);
 			if (!string.IsNullOrEmpty(wheelFrame))
 			{
 				wheel.frame = TaskUtils.CreateCustomPanel(go.transform, new Vector3(0f, 0f, -size.z / 2f - 1f), view, wheelFrame);
 				wheel.frame.transform.rotation = parent != null ? parent.rotation : Quaternion.identity;
+				wheel.frame.Collider3d.enabled = false; // drawn over the points: taps go through it to them and the drum
 			}
 			if (clickProt) ClickProtection2d.Set2DProtection(go.transform, view);
 			return wheel;
@@ -235,17 +237,18 @@ namespace Cyvibex.Handlers.WheelG
 			isAnimating = false;
 		}
 
-		protected override void OnMouseDownS()
-		{
-			KillTurn();
-			mouseDown = true;
-			IsWheelDrag = false;
-			lastMousePos = Input.mousePosition;
-		}
-
 		void Update()
 		{
 			if (points == null) return;
+			// A press on the drum or on a point may start a drag.
+			if (!mouseDown && Input.GetMouseButtonDown(0) && Camera.main != null
+				&& Physics.Raycast(Camera.main.ScreenPointToRay(Input.mousePosition), out RaycastHit hit) && hit.transform.IsChildOf(transform))
+			{
+				KillTurn();
+				mouseDown = true;
+				IsWheelDrag = false;
+				lastMousePos = Input.mousePosition;
+			}
 			if (mouseDown)
 			{
 				if (Input.GetMouseButton(0))
@@ -256,7 +259,8 @@ namespace Cyvibex.Handlers.WheelG
 					Vector3 t = (transform.rotation * Vector3.right);
 					var axis = new Vector2(t.x, t.y).normalized;
 					float units = (delta.x * axis.x + delta.y * axis.y) * (Screen.height > 0 ? ScreenHeight / Screen.height : 1f);
-					if (Mathf.Abs(units) > 0f) IsWheelDrag = true;
+					// A drag is no tap: the pressed point forgets its press.
+					if (Mathf.Abs(units) > 0f && !IsWheelDrag) { IsWheelDrag = true; foreach (var pb in PointButtons) pb?.ResetDown(); }
 					angle -= units / Mathf.Max(size.x / 2f, 1f) * Mathf.Rad2Deg;
 					Layout();
 				}
