@@ -12,6 +12,8 @@ namespace Cyvibex.Player
 {
 	public static class Program
 	{
+		static bool serverStarted;
+
 		/// <summary>Arguments in order: a number runs that many frames, "tap:<name or text>" taps the
 		/// first thing on screen so named or showing that text, anything else is a deep link.</summary>
 		public static int Main(string[] args)
@@ -30,9 +32,12 @@ namespace Cyvibex.Player
 			return 0;
 		}
 
+		/// <summary>Starts the backend stand-in once; a server already listening on the port is used as it is.</summary>
 		public static void StartServer(int port)
 		{
-			var t = new Thread(() => Cyvibex.Server.Program.Main(new[] { port.ToString() })) { IsBackground = true };
+			if (serverStarted) return;
+			serverStarted = true;
+			var t = new Thread(() => { try { Cyvibex.Server.Program.Main(new[] { port.ToString() }); } catch (System.Net.HttpListenerException) { } }) { IsBackground = true };
 			t.Start();
 			Thread.Sleep(200);
 		}
@@ -58,8 +63,6 @@ namespace Cyvibex.Player
 			EngineLoop.RunUntil(() => (target = FindTappable(label)) != null, maxFrames);
 			if (target == null) return false;
 			Input.mousePosition = Camera.main.WorldToScreenPoint(target.bounds.center);
-			{ var r = Camera.main.ScreenPointToRay(Input.mousePosition); Console.WriteLine("DBG tap " + label + " target " + target.name + " at " + target.bounds.center + " mouse " + Input.mousePosition + " ray " + r.origin + r.direction);
-			  foreach (var hh in Physics.RaycastAll(r, 1e6f)) Console.WriteLine("DBG  hit " + hh.collider.name + "/" + hh.collider.transform.parent?.name + " en=" + hh.collider.enabled); }
 			Input.SetMouseButton(0, true);
 			EngineLoop.Frame();
 			Input.SetMouseButton(0, false);

@@ -2653,7 +2653,7 @@ public class Lesson
       ulong.TryParse(resolutionEmpty ? zipNode["created_ts" + localizedSuffix].Value : zipNode["created_ts" + localizedSuffix][resolution].Value, out assetsMeta[(int)type].remoteTs);
    }
    
-   public bool UpdateFromJson(string lessonJson, TaskParsing taskParsing = TaskParsing.NoTaskParsing)
+   public bool UpdateFromJson(string lessonJson, TaskParsing taskParsing = TaskParsing.FullTaskParsing)
    {
       // Identical JSON with no task parsing returns at once. Different JSON clears the cached
       // all-files-present result so the files on disk are checked again.

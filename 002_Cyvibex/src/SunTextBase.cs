@@ -8,9 +8,10 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The state and layout of an ISunText: what is set is kept here and handed to the renderer by
-/// Apply. The layout estimates glyph widths from the font size (a space 0.28 em, a capital 0.65
-/// em, other glyphs 0.52 em, bold 8% wider) and lines 1.15 em times lineSpacing, wraps at spaces
-/// when the text wraps, and places the lines in the container by alignment and pivot.
+/// Apply. The layout estimates glyph widths from the font size (a space 0.28 em, narrow glyphs
+/// such as i, l, t, r 0.3 em, a capital 0.65 em, other glyphs 0.52 em, bold 8% wider) and lines
+/// 1.15 em times lineSpacing, wraps at spaces when the text wraps, and places the lines in the
+/// container by alignment and pivot.
 /// </summary>
 public abstract class SunTextBase : MonoBehaviour, ISunText
 {
@@ -18,16 +19,17 @@ public abstract class SunTextBase : MonoBehaviour, ISunText
 
 	static readonly Regex tagRx = new Regex("<[^<>]+>");
 
-	string _text = "";
-	Color _color = Color.white;
-	int _fontSize = 30, _minSize = 30, _maxSize = 30;
-	bool _bestFit;
-	TextAnchor _alignment = TextAnchor.MiddleCenter;
-	FontStyle _fontStyle = FontStyle.Normal;
-	float _lineSpacing = 1f, _charSpacing;
-	bool _alignByGeometry, _visible = true;
-	HorizontalWrapMode _hOverflow = HorizontalWrapMode.Wrap;
-	VerticalWrapMode _vOverflow = VerticalWrapMode.Truncate;
+	// what is set is serialized, so a cloned text keeps it
+	[SerializeField] string _text = "";
+	[SerializeField] Color _color = Color.white;
+	[SerializeField] int _fontSize = 30, _minSize = 30, _maxSize = 30;
+	[SerializeField] bool _bestFit;
+	[SerializeField] TextAnchor _alignment = TextAnchor.MiddleCenter;
+	[SerializeField] FontStyle _fontStyle = FontStyle.Normal;
+	[SerializeField] float _lineSpacing = 1f, _charSpacing;
+	[SerializeField] bool _alignByGeometry, _visible = true;
+	[SerializeField] HorizontalWrapMode _hOverflow = HorizontalWrapMode.Wrap;
+	[SerializeField] VerticalWrapMode _vOverflow = VerticalWrapMode.Truncate;
 	Tweener _colorTw;
 
 	// layout of the shown characters: local centre and size of each, and the lines as index ranges
@@ -162,7 +164,7 @@ public abstract class SunTextBase : MonoBehaviour, ISunText
 
 	float CharWidth(char c, int size)
 	{
-		float em = c == ' ' || c == '\u00A0' ? 0.28f : char.IsUpper(c) ? 0.65f : 0.52f;
+		float em = c == ' ' || c == '\u00A0' ? 0.28f : "iljtfrI.,:;'!|()".IndexOf(c) >= 0 ? 0.3f : char.IsUpper(c) ? 0.65f : 0.52f;
 		if (_fontStyle == FontStyle.Bold || _fontStyle == FontStyle.BoldAndItalic) em *= 1.08f;
 		return size * em + _charSpacing * size / 100f;
 	}

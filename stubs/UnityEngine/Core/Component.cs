@@ -122,7 +122,7 @@ namespace UnityEngine
 			coroutines.Add(co);
 			EngineLoop.AddCoroutine(co);
 			co.Step();
-			return co;
+			return co.finished ? null : co; // as Unity: a coroutine that ends in its first step gives null
 		}
 		public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
 		public Coroutine StartCoroutine(string methodName, object value)

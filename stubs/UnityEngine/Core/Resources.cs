@@ -1,6 +1,6 @@
 // Stand-in for Unity's UnityEngine.Resources and TextAsset (no asset database here): text assets are read from
 // the folder in UNITY_RESOURCES_PATH (else <app folder>/Resources); art asked for by type is a blank placeholder,
-// a prefab is an empty GameObject kept out of the scene until instantiated.
+// a prefab is a GameObject with the components its file lists, kept out of the scene until instantiated.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -74,11 +74,13 @@ namespace UnityEngine
 				// Without a type, the file decides what the asset is.
 				if (file == null) return null;
 				type = textExtensions.Contains(ext) ? typeof(TextAsset) : imageExtensions.Contains(ext) ? typeof(Texture2D)
-					: audioExtensions.Contains(ext) ? typeof(AudioClip) : ext == ".prefab" ? typeof(GameObject) : null;
+					: audioExtensions.Contains(ext) ? typeof(AudioClip) : ext == ".prefab" ? typeof(GameObject) : ext == ".mixer" ? typeof(Audio.AudioMixer) : null;
 				if (type == null) return null;
 			}
 			if (type == typeof(TextAsset)) return file != null ? new TextAsset(File.ReadAllBytes(file)) : null;
-			if (type == typeof(GameObject)) return new GameObject(Path.GetFileName(path), true, typeof(Transform));
+			if (type == typeof(GameObject)) return Prefab(Path.GetFileName(path), file);
+			if (type == typeof(Audio.AudioMixer) && ext == ".mixer") // a mixer file lists its groups' paths, one a line
+				return new Audio.AudioMixer(Path.GetFileName(path), File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray());
 			if (type == typeof(Texture2D) && imageExtensions.Contains(ext))
 			{
 				var tex = new Texture2D(2, 2);
@@ -90,6 +92,27 @@ namespace UnityEngine
 				if (clip != null) return clip;
 			}
 			return Placeholder(type);
+		}
+
+		// A prefab: its file lists its components, one a line, as a type name and then the assets its fields
+		// refer to (Unity's serialized references) as field=Resources path.
+		static GameObject Prefab(string name, string file)
+		{
+			var go = new GameObject(name, true, typeof(Transform));
+			foreach (var line in file == null ? new string[0] : File.ReadAllLines(file))
+			{
+				var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+				if (parts.Length == 0) continue;
+				var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(parts[0])).FirstOrDefault(t => t != null);
+				if (type == null) { Debug.LogError("Prefab " + name + ": no component type " + parts[0]); continue; }
+				var c = go.AddComponent(type);
+				foreach (var pair in parts.Skip(1).Select(p => p.Split('=')))
+				{
+					var f = type.GetField(pair[0], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+					f.SetValue(c, Load(pair[1], f.FieldType));
+				}
+			}
+			return go;
 		}
 
 		// A blank object of a stand-in asset type (texture, sprite, clip, material...).

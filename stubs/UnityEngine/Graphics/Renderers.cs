@@ -30,10 +30,16 @@ namespace UnityEngine
             set { shared = new[] { value }; instanced = false; }
         }
 
-        // Like Unity: the first read gives this renderer its own copies of the shared materials.
+        // Like Unity: the first read gives this renderer its own copies of the shared materials; a renderer
+        // without one gets an instance of the default material.
         public Material material
         {
-            get { Instance(); return shared.Length > 0 ? shared[0] : null; }
+            get
+            {
+                Instance();
+                if (shared.Length == 0 || shared[0] == null) material = new Material(Shader.Find("Standard")) { name = "Default-Material (Instance)" };
+                return shared[0];
+            }
             set { shared = new[] { value }; instanced = true; }
         }
 

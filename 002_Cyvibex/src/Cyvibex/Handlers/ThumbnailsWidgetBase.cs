@@ -1,6 +1,7 @@
 using System;
 using Cyvibex.Controllers;
 using Cyvibex.TaskScripts.Common;
+using Cyvibex.Utils;
 using UnityEngine;
 
 namespace Cyvibex.Handlers
@@ -37,8 +38,8 @@ namespace Cyvibex.Handlers
             slotTaskIdxs = new int[count];
             for (int i = 0; i < count; i++)
             {
-                var go = new GameObject("thumb_" + i);
-                go.transform.SetParent(parent, false);
+                // The thumbnail is its frame: a bordered sprite hanging from its top centre, which the controller colours.
+                var go = SunSprite.CreateSpriteFromCollection("thumb_" + i, parent, thumbSize, "TaskCollection", "thumbBorder", false, false, 0.5f, 1f, TaskUtils.Anchor.UpperCenter).gameObject;
                 var ctrl = go.AddComponent<TaskThumbnailControllerNew>();
                 if (i == 0)
                 {

@@ -217,7 +217,7 @@ namespace Cyvibex.TaskScripts {
             int total = dots.Sum(d => d.Count);
             int percent;
             int joined = result.status == TaskResult.Status.Done ? total :
-                int.TryParse(result.paintedPercent, out percent) ? total * percent / 100 : 0;
+                int.TryParse(result.paintedPercent, out percent) ? (total * percent + 99) / 100 : 0;
             while (DotsJoined < joined && TapDot(dotIdx, true)) {}
             CheckAllCorrect(true);
         }

@@ -41,15 +41,15 @@ namespace Cyvibex.TaskScripts
                 return;
             }
             int right = Random.Range(0, 2);
-            string other = null;
-            for (int tries = 0; tries < words.Length * 2 && (other == null || other == words[next]); tries++)
-                other = words[Random.Range(0, words.Length)];
+            string[] others = System.Array.FindAll(words, w => w != words[next]);
             tileWords[right] = words[next];
-            tileWords[1 - right] = other != words[next] ? other : null;
+            tileWords[1 - right] = others.Length > 0 ? others[Random.Range(0, others.Length)] : null;
             for (int i = 0; i < 2; i++)
             {
-                tiles[i].gameObject.SetActive(tileWords[i] != null);
+                // The text is found only on an active tile, so the tile is shown before it is written.
+                tiles[i].gameObject.SetActive(true);
                 tiles[i].GetComponentInChildren<ISunText>().text = tileWords[i] ?? string.Empty;
+                tiles[i].gameObject.SetActive(tileWords[i] != null);
             }
         }
     }

@@ -111,7 +111,8 @@ namespace Cyvibex.Utils
 			spr.tkSprite.Collection = data;
 			spr.tkSprite.SetBorder(border.x, border.y, border.z, border.w);
 			spr.atlasName = collectionName;
-			spr.sprRenderer = spr.gameObject.AddComponent<SpriteRenderer>();
+			spr.sprRenderer = spr.gameObject.AddComponent<MeshRenderer>(); // 2D Toolkit draws its sprites as meshes
+			spr.meshFilter = spr.gameObject.AddComponent<MeshFilter>();
 			spr.Init(size, spriteName, isCollider3d, isCollider2d, colorBrightness, anchor, originalProportion);
 			return spr;
 		}

@@ -1,0 +1,60 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Cyvibex.Tests
+{
+	/// <summary>
+	/// The start as the README runs it: the player (Main through Awake and Start, the first-launch taps,
+	/// Home), each run in a process of its own with an empty data folder, as a first start is: the app
+	/// keeps its state in statics that no in-process reset brings back to a fresh start.
+	/// </summary>
+	public class StartTests
+	{
+		// A child's first start: confirm the language, tap age 12 on the wheel (it turns to the front), tap it again.
+		static readonly string[] FirstStart = { "300", "tap:ButtonOk", "120", "tap:12", "60", "tap:12", "300" };
+
+		/// <summary>The player's log and, after "--- screen ---", what the screen shows.</summary>
+		static string Run(params string[] args)
+		{
+			var dataDir = Directory.CreateTempSubdirectory("start");
+			try
+			{
+				var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+				psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+				foreach (var a in args) psi.ArgumentList.Add(a);
+				psi.Environment["UNITY_PERSISTENT_DATA_PATH"] = dataDir.FullName;
+				using var player = Process.Start(psi);
+				var err = player.StandardError.ReadToEndAsync();
+				string output = player.StandardOutput.ReadToEnd() + err.Result;
+				Assert.True(player.WaitForExit(120000), "the player did not finish");
+				Assert.Equal(0, player.ExitCode);
+				Assert.DoesNotContain("[Exception]", output);
+				return output;
+			}
+			finally { dataDir.Delete(true); }
+		}
+
+		static string Screen(string output) => output.Substring(output.IndexOf("--- screen ---", StringComparison.Ordinal));
+
+		[Fact]
+		public void FirstStartReachesHomeShowingTheServedLessons()
+		{
+			string screen = Screen(Run(FirstStart));
+			Assert.DoesNotContain("AgeSelectionScene", screen);
+			foreach (var title in new[] { "First words", "Animals", "Colours", "Find the words", "Crossword" })
+				Assert.Contains("\"" + title + "\"", screen);
+		}
+
+		[Fact]
+		public void DeepLinkOpensTheTaskScreen()
+		{
+			// The link names lesson 1's task 1 (a choose_answers task); the app asks before it follows it.
+			string screen = Screen(Run(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(FirstStart, new[] { "#/en/level1/1/1", "tap:Go to", "600" }))));
+			Assert.Contains("TaskChooseAnswers", screen);
+			foreach (var text in new[] { "Which one is an animal?", "Cat", "Chair", "Cup" })
+				Assert.Contains("\"" + text + "\"", screen);
+		}
+	}
+}
