@@ -1,10 +1,17 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Cyvibex.Common;
+using Cyvibex.Handlers;
 using Cyvibex.L10n;
 using Cyvibex.Models.Results;
+using Cyvibex.Models.Tasks;
+using Cyvibex.Scenes;
+using Cyvibex.TaskBehaviours;
+using Cyvibex.TaskScripts;
+using Cyvibex.Utils;
 using UnityEngine;
 
 namespace Cyvibex.Tests
@@ -77,6 +84,63 @@ namespace Cyvibex.Tests
 			if (!lesson.UpdateFromJson(lessonJson, Lesson.TaskParsing.FullTaskParsing))
 				throw new ArgumentException("lesson JSON does not parse");
 			return lesson;
+		}
+
+		/// <summary>
+		/// (4) A one-task lesson's task screen as LessonScene opens it: after (1), (2) and prepare, the
+		/// camera, Main.Awake (its start kept from running), CyvibexController.Init, the lesson with the
+		/// task's saved result if any; then InitSceneObjects and DoLoadingTask (the "Task" holder with CurrentTask, the behaviour named by the
+		/// task type, else TaskErrorBehaviour, and InitTb), the frames that run Start and SetTask, and
+		/// HideTransitionScreen's RunTaskSafe run until the screen is loaded.
+		/// </summary>
+		public static T PlayTask<T>(string taskJson, string lessonFields = "", TaskResult saved = null, Action prepare = null) where T : TaskScript
+		{
+			Reset();
+			InitApp();
+			prepare?.Invoke();
+			// An orthographic camera, one unit a pixel, in front of the screen (taps are rays of up to RayDistance).
+			// CameraS takes Camera.main once per process, so each test's camera is put in its place.
+			var cam = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+			cam.orthographic = true;
+			cam.orthographicSize = Screen.height / 2f;
+			cam.transform.position = new Vector3(0, 0, -1000);
+			typeof(CameraS).GetField("_camera", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, cam);
+			var main = new GameObject("Main").AddComponent<Main>(); // Main.Awake: the base objects and screen metrics
+			main.enabled = false; // Main's start would fetch the app's data from the server
+			CyvibexController.Init(main);
+
+			Lesson lesson = ParseLesson(5, "{" + lessonFields + "\"title\":\"T\",\"tasks\":[" + taskJson + "]}");
+			LessonResult.CreateNewLessonResult(lesson.number);
+			if (saved != null)
+				LessonResult.AddTaskResult(lesson.GetTaskByIndex(0), saved);
+			var scene = new GameObject("LessonScene").AddComponent<LessonScene>();
+			scene.lesson = lesson;
+			CyvibexController._LessonScene = scene;
+			CyvibexController._NavigationBar = NaviBar.Instance;
+			CyvibexController._NavigationBar.lesson = lesson;
+			CyvibexController._LessonNavigation = scene.gameObject.AddComponent<LessonNavigation>();
+			CyvibexController._LessonNavigation.Init(lesson, scene.transform);
+			var taskObj = new GameObject("Task");
+			taskObj.transform.SetParent(scene.transform);
+			lesson.SetTaskByInxAsCurrent(0);
+			Task.CurrentTask = lesson.GetTaskByIndex(0);
+			taskObj.AddComponent<CurrentTask>().task = Task.CurrentTask;
+			var tbType = typeof(TaskBehaviour).Assembly.GetType("Cyvibex.TaskBehaviours.Task" + Task.CurrentTask.type.ToCamelCase() + "Behaviour")
+				?? typeof(TaskErrorBehaviour);
+			((TaskBehaviour)taskObj.AddComponent(tbType)).InitTb();
+			EngineLoop.Run(3); // Start and SetTask
+			var ts = (T)scene.GetCurrentTaskScript();
+			ts.RunTaskSafe(true);
+			if (!EngineLoop.RunUntil(() => ts.IsLoaded, 600))
+				throw new TimeoutException("the task screen did not load");
+			return ts;
+		}
+
+		/// <summary>(5) The task's result as leaving the task saves it, read back from LessonResult.</summary>
+		public static TR SavedResult<TR>(TaskScript ts) where TR : TaskResult
+		{
+			ts.SaveResult();
+			return (TR)LessonResult.GetTaskResult(ts.CurrentTask);
 		}
 	}
 }

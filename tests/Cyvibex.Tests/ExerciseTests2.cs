@@ -1,12 +1,9 @@
-using System.Collections.Generic;
 using Cyvibex.Handlers;
 using Cyvibex.Models.Results;
-using Cyvibex.Scenes;
-using Cyvibex.TaskBehaviours;
 using Cyvibex.TaskScripts;
-using Cyvibex.Utils;
 using UnityEngine;
 using Xunit;
+using static Cyvibex.Tests.AppHarness;
 
 namespace Cyvibex.Tests
 {
@@ -15,52 +12,6 @@ namespace Cyvibex.Tests
     // saved as on leaving the task and read back from LessonResult.
     public class ExerciseTests2
     {
-        // What LessonScene.InitSceneObjects and DoLoadingTask do for task 0 of a one-task lesson (a
-        // "Task" holder with CurrentTask, the behaviour named after the task type, InitTb), then the
-        // frames that run Start and SetTask, and RunTask as HideTransitionScreen calls it.
-        static TaskScript Play(string taskJson, TaskResult saved = null)
-        {
-            AppHarness.Reset();
-            AppHarness.InitApp();
-            var cameraGo = new GameObject("Main Camera");
-            cameraGo.tag = "MainCamera";
-            cameraGo.AddComponent<Camera>().orthographic = true;
-            CyvibexController.InitBaseObjs();
-            ScenesCtrl.scenesStack = new Stack<ScenesCtrl.SceneEnum>();
-            ScenesCtrl.scenesStack.Push(ScenesCtrl.SceneEnum.None);
-            var mainGo = new GameObject("Main");
-            mainGo.SetActive(false); // Main's own start would fetch the app's data from the server
-            CyvibexController.mainScript = mainGo.AddComponent<Main>();
-            CyvibexController.Init(CyvibexController.mainScript);
-
-            Lesson lesson = AppHarness.ParseLesson(5, "{\"title\":\"T\",\"tasks\":[" + taskJson + "]}");
-            LessonResult.CreateNewLessonResult(lesson.number);
-            if (saved != null)
-                LessonResult.AddTaskResult(lesson.GetTaskByIndex(0), saved);
-            var scene = new GameObject("LessonScene").AddComponent<LessonScene>();
-            scene.lesson = lesson;
-            CyvibexController._LessonScene = scene;
-            CyvibexController._NavigationBar = NaviBar.Instance;
-            CyvibexController._NavigationBar.lesson = lesson;
-            CyvibexController._LessonNavigation = scene.gameObject.AddComponent<LessonNavigation>();
-            CyvibexController._LessonNavigation.Init(lesson, scene.transform);
-            var taskObj = new GameObject("Task");
-            taskObj.transform.SetParent(scene.transform);
-            taskObj.AddComponent<CurrentTask>();
-
-            lesson.SetTaskByInxAsCurrent(0);
-            var task = lesson.GetTaskByIndex(0);
-            Cyvibex.Models.Tasks.Task.CurrentTask = task;
-            taskObj.GetComponent<CurrentTask>().task = task;
-            var tbType = typeof(TaskBehaviour).Assembly.GetType("Cyvibex.TaskBehaviours.Task" + TextUtils.ToCamelCase(task.type) + "Behaviour");
-            (taskObj.AddComponent(tbType) as TaskBehaviour).InitTb();
-            EngineLoop.Run(3);
-            TaskScript ts = scene.GetCurrentTaskScript();
-            ts.RunTask();
-            Assert.True(ts.IsLoaded);
-            return ts;
-        }
-
         static void Tap(TaskScript ts, string tile)
         {
             ts.transform.Find(tile).GetComponent<ButtonS>().SetMouseUpAsButton();
@@ -87,12 +38,6 @@ namespace Cyvibex.Tests
             return null;
         }
 
-        static T Saved<T>(TaskScript ts) where T : TaskResult
-        {
-            ts.SaveResult();
-            return (T)LessonResult.GetTaskResult(ts.CurrentTask);
-        }
-
         static void AssertDone(TaskScript ts, TaskResult r, bool done)
         {
             Assert.Equal(done ? TaskResult.Status.Done : TaskResult.Status.FullyViewed, r.status);
@@ -107,18 +52,18 @@ namespace Cyvibex.Tests
         [Fact]
         public void MatchLettersKeepsOnlyRightPairs()
         {
-            var ts = Play("{\"id\":1,\"type\":\"match\",\"points\":2,\"data\":{\"view\":\"letters\"," + MatchItems + "}}");
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"match\",\"points\":2,\"data\":{\"view\":\"letters\"," + MatchItems + "}}");
             Assert.IsType<TaskMatchLettersScript>(ts);
             Assert.Equal("b", TextOf(ts, "Part2_0"));
 
             Tap(ts, "Part1_0"); Tap(ts, "Part2_0");   // A - b: wrong, dropped
-            var r = Saved<TaskMatchResult>(ts);
+            var r = SavedResult<TaskMatchResult>(ts);
             AssertDone(ts, r, false);
             Assert.Empty(r.matches);
 
             Tap(ts, "Part2_1"); Tap(ts, "Part1_0");   // either column first
             Tap(ts, "Part1_1"); Tap(ts, "Part2_0");
-            r = Saved<TaskMatchResult>(ts);
+            r = SavedResult<TaskMatchResult>(ts);
             AssertDone(ts, r, true);
             Assert.Equal(2, r.matches.Count);
             Assert.All(r.matches, m => Assert.Equal(m.part1Id, m.part2Id));
@@ -127,20 +72,20 @@ namespace Cyvibex.Tests
         [Fact]
         public void MatchStickersKeepsWrongPairsUntilRemade()
         {
-            var ts = Play("{\"id\":1,\"type\":\"match\",\"points\":2,\"data\":{\"view\":\"stickers\"," + MatchItems + "}}");
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"match\",\"points\":2,\"data\":{\"view\":\"stickers\"," + MatchItems + "}}");
             Assert.IsType<TaskMatchStickersScript>(ts);
 
             Tap(ts, "Part1_0"); Tap(ts, "Part2_0");   // b on A's slot
-            var r = Saved<TaskMatchResult>(ts);
+            var r = SavedResult<TaskMatchResult>(ts);
             AssertDone(ts, r, false);
             var m = Assert.Single(r.matches);
             Assert.Equal(1, m.part1Id);
             Assert.Equal(2, m.part2Id);
 
             Tap(ts, "Part1_0"); Tap(ts, "Part2_1");   // a on A's slot pushes b off
-            Assert.Single(Saved<TaskMatchResult>(ts).matches);
+            Assert.Single(SavedResult<TaskMatchResult>(ts).matches);
             Tap(ts, "Part1_1"); Tap(ts, "Part2_0");
-            r = Saved<TaskMatchResult>(ts);
+            r = SavedResult<TaskMatchResult>(ts);
             AssertDone(ts, r, true);
             Assert.Equal(2, r.matches.Count);
         }
@@ -149,18 +94,18 @@ namespace Cyvibex.Tests
         public void RevealTextDoneWhenWordsOpenAndNoEmptyBoxOn()
         {
             // 2 x 3 cells, "AB" in the top row from the left.
-            var ts = Play("{\"id\":1,\"type\":\"find_words\",\"points\":2,\"data\":{\"view\":\"reveal_text\"," +
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"find_words\",\"points\":2,\"data\":{\"view\":\"reveal_text\"," +
                 "\"geometry\":{\"width\":3,\"height\":2},\"letters\":\"AB____\"," +
                 "\"words\":[{\"id\":1,\"word\":\"AB\",\"position\":{\"row\":0,\"col\":0},\"direction\":\"e\"}]}}");
             Assert.IsType<Cyvibex.TaskScripts.RevealText.TaskRevealTextScript>(ts);
 
             Tap(ts, "Box_2"); Tap(ts, "Box_0"); Tap(ts, "Box_1");   // an empty box, then the word
-            var r = Saved<TaskFindWordsResult>(ts);
+            var r = SavedResult<TaskFindWordsResult>(ts);
             AssertDone(ts, r, false);
             Assert.Equal("0,1,2", r.selections);
 
             Tap(ts, "Box_2");                                       // the empty box back off
-            r = Saved<TaskFindWordsResult>(ts);
+            r = SavedResult<TaskFindWordsResult>(ts);
             AssertDone(ts, r, true);
             Assert.Equal("0,1", r.selections);
         }
@@ -171,19 +116,19 @@ namespace Cyvibex.Tests
         [Fact]
         public void MemorizeKeyVerseTypesHiddenLettersInOrder()
         {
-            var ts = Play("{\"id\":1,\"type\":\"memorize_key_verse\",\"points\":2,\"data\":{" + VerseData + "}}");
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"memorize_key_verse\",\"points\":2,\"data\":{" + VerseData + "}}");
             Assert.IsType<TaskMemorizeKeyVerseScript>(ts);
 
             Tap(ts, TileWithText(ts, "Key_", "O"));   // not the next letter
             Tap(ts, TileWithText(ts, "Key_", "X"));
-            var r = Saved<TaskMemorizeKeyVerseResult>(ts);
+            var r = SavedResult<TaskMemorizeKeyVerseResult>(ts);
             AssertDone(ts, r, false);
             Assert.True(string.IsNullOrEmpty(r.text));
 
             Tap(ts, TileWithText(ts, "Key_", "G"));
-            Assert.Equal("G", Saved<TaskMemorizeKeyVerseResult>(ts).text);
+            Assert.Equal("G", SavedResult<TaskMemorizeKeyVerseResult>(ts).text);
             Tap(ts, TileWithText(ts, "Key_", "O"));
-            r = Saved<TaskMemorizeKeyVerseResult>(ts);
+            r = SavedResult<TaskMemorizeKeyVerseResult>(ts);
             AssertDone(ts, r, true);
             Assert.Equal("Go", r.text);
             Assert.Equal("Gohome", TextOf(ts, "Verse").Replace(" ", ""));
@@ -192,20 +137,20 @@ namespace Cyvibex.Tests
         [Fact]
         public void SeaBattleHitsKeepTheirLetterAndMissesHideIt()
         {
-            var ts = Play("{\"id\":1,\"type\":\"memorize_key_verse\",\"points\":2,\"data\":{\"view\":\"sea_battle\"," + VerseData + "}}");
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"memorize_key_verse\",\"points\":2,\"data\":{\"view\":\"sea_battle\"," + VerseData + "}}");
             Assert.IsType<TaskSeaBattleScript>(ts);
             string g = TileWithText(ts, "Key_", "G"), o = TileWithText(ts, "Key_", "O"), x = TileWithText(ts, "Key_", "X");
             Assert.False(ts.transform.Find(g).GetComponentInChildren<ISunText>().Visible);
 
             Tap(ts, x);                                 // miss
-            var r = Saved<TaskMemorizeKeyVerseResult>(ts);
+            var r = SavedResult<TaskMemorizeKeyVerseResult>(ts);
             AssertDone(ts, r, false);
             Assert.True(string.IsNullOrEmpty(r.text));
             EngineLoop.RunUntil(() => !ts.transform.Find(x).GetComponentInChildren<ISunText>().Visible, 600);
             Assert.False(ts.transform.Find(x).GetComponentInChildren<ISunText>().Visible);
 
             Tap(ts, g); Tap(ts, o);                     // hits
-            r = Saved<TaskMemorizeKeyVerseResult>(ts);
+            r = SavedResult<TaskMemorizeKeyVerseResult>(ts);
             AssertDone(ts, r, true);
             Assert.Equal("Go", r.text);
             Assert.True(ts.transform.Find(g).GetComponentInChildren<ISunText>().Visible);
@@ -216,19 +161,19 @@ namespace Cyvibex.Tests
         [Fact]
         public void MemorizePhraseBuildsTheVerseWordByWord()
         {
-            var ts = Play("{\"id\":1,\"type\":\"memorize_key_verse\",\"points\":2,\"data\":{\"view\":\"gems\"," + Phrase + "}}");
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"memorize_key_verse\",\"points\":2,\"data\":{\"view\":\"gems\"," + Phrase + "}}");
             Assert.IsType<TaskMemorizeKeyVersePhraseScript>(ts);
 
             Tap(ts, TileWithText(ts, "Word_", "love"));   // not the next word
-            var r = Saved<TaskMemorizeKeyVerseResult>(ts);
+            var r = SavedResult<TaskMemorizeKeyVerseResult>(ts);
             AssertDone(ts, r, false);
             Assert.True(string.IsNullOrEmpty(r.text));
 
             Tap(ts, TileWithText(ts, "Word_", "God"));
             Tap(ts, TileWithText(ts, "Word_", "is"));
-            Assert.Equal("God is", Saved<TaskMemorizeKeyVerseResult>(ts).text);
+            Assert.Equal("God is", SavedResult<TaskMemorizeKeyVerseResult>(ts).text);
             Tap(ts, TileWithText(ts, "Word_", "love"));
-            r = Saved<TaskMemorizeKeyVerseResult>(ts);
+            r = SavedResult<TaskMemorizeKeyVerseResult>(ts);
             AssertDone(ts, r, true);
             Assert.Equal("God is love", r.text);
         }
@@ -236,7 +181,7 @@ namespace Cyvibex.Tests
         [Fact]
         public void MemorizeArrowsOffersTheNextWordAndAnother()
         {
-            var ts = Play("{\"id\":1,\"type\":\"memorize_key_verse\",\"points\":2,\"data\":{\"view\":\"arrows\"," + Phrase + "}}");
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"memorize_key_verse\",\"points\":2,\"data\":{\"view\":\"arrows\"," + Phrase + "}}");
             Assert.IsType<TaskMemorizeKeyVerseArrowScript>(ts);
             string right = TileWithText(ts, "Word_", "God");
             Assert.NotNull(right);
@@ -244,13 +189,13 @@ namespace Cyvibex.Tests
             Assert.Contains(TextOf(ts, wrong), new[] { "is", "love" });
 
             Tap(ts, wrong);
-            var r = Saved<TaskMemorizeKeyVerseResult>(ts);
+            var r = SavedResult<TaskMemorizeKeyVerseResult>(ts);
             AssertDone(ts, r, false);
             Assert.True(string.IsNullOrEmpty(r.text));
 
             foreach (string w in new[] { "God", "is", "love" })
                 Tap(ts, TileWithText(ts, "Word_", w));
-            r = Saved<TaskMemorizeKeyVerseResult>(ts);
+            r = SavedResult<TaskMemorizeKeyVerseResult>(ts);
             AssertDone(ts, r, true);
             Assert.Equal("God is love", r.text);
         }
@@ -276,14 +221,14 @@ namespace Cyvibex.Tests
             foreach (var c in cases)
             {
                 string json = "{\"id\":1,\"type\":\"" + c.type + "\",\"points\":2," + c.data + "}";
-                var ts = Play(json);
+                var ts = PlayTask<TaskScript>(json);
                 foreach (string t in c.first) TapTile(ts, t);
-                var saved = Saved<TaskResult>(ts);
+                var saved = SavedResult<TaskResult>(ts);
                 Assert.Equal(TaskResult.Status.FullyViewed, saved.status);
 
-                ts = Play(json, saved);
+                ts = PlayTask<TaskScript>(json, saved: saved);
                 foreach (string t in c.rest) TapTile(ts, t);
-                AssertDone(ts, Saved<TaskResult>(ts), true);
+                AssertDone(ts, SavedResult<TaskResult>(ts), true);
             }
         }
     }

@@ -3,14 +3,12 @@ using System.IO;
 using System.Linq;
 using Cyvibex.Handlers;
 using Cyvibex.Models.Results;
-using Cyvibex.Models.Tasks;
-using Cyvibex.Scenes;
-using Cyvibex.TaskBehaviours;
 using Cyvibex.TaskScripts;
 using Friends2d;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
+using static Cyvibex.Tests.AppHarness;
 
 namespace Cyvibex.Tests
 {
@@ -55,42 +53,6 @@ namespace Cyvibex.Tests
             Child(friends, "Animated_Angel0", typeof(CharacterSettings)).transform.localPosition = new Vector3(4, 0, 0);
         }
 
-        /// <summary>A lesson scene holding the one task, its behaviour's screen loaded and run, as in UnjumbleTests.</summary>
-        static TaskScript Play(string taskJson)
-        {
-            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>().orthographic = true;
-            ScenesCtrl.scenesStack = new System.Collections.Generic.Stack<ScenesCtrl.SceneEnum>();
-            ScenesCtrl.scenesStack.Push(ScenesCtrl.SceneEnum.None);
-            CyvibexController.tempObj = new GameObject("Temp");
-            CyvibexController.InitBaseObjs();
-            var mainGo = new GameObject("Main");
-            mainGo.SetActive(false);
-            CyvibexController.mainScript = mainGo.AddComponent<Main>();
-            ((GameObject)Resources.Load("Prefabs/NoTk2d/AudioControl")).AddComponent<AudioSoundControl>().masterMixer =
-                new UnityEngine.Audio.AudioMixer("Master", "Master/Music", "Master/Voiceover", "Master/Voiceover2");
-            Cyvibex.L10n.Localization.Init(Cyvibex.Common.Settings.Language); // the app's texts, from the ones that ship with it
-            CyvibexController.Init(CyvibexController.mainScript);
-            var lesson = AppHarness.ParseLesson(5, "{\"title\":\"T\",\"tasks\":[" + taskJson + "]}");
-            LessonResult.CreateNewLessonResult(lesson.number);
-            var scene = new GameObject("LessonScene").AddComponent<LessonScene>();
-            scene.lesson = lesson;
-            CyvibexController._LessonScene = scene;
-            CyvibexController._NavigationBar = NaviBar.Instance;
-            CyvibexController._NavigationBar.lesson = lesson;
-            CyvibexController._LessonNavigation = scene.gameObject.AddComponent<LessonNavigation>();
-            CyvibexController._LessonNavigation.Init(lesson, scene.transform);
-            var taskObj = new GameObject("Task");
-            taskObj.transform.SetParent(scene.transform);
-            lesson.SetTaskByInxAsCurrent(0);
-            Task.CurrentTask = lesson.GetTaskByIndex(0);
-            taskObj.AddComponent<CurrentTask>().task = Task.CurrentTask;
-            taskObj.AddComponent<TaskMiniGameBehaviour>().InitTb();
-            var ts = scene.GetCurrentTaskScript();
-            ts.RunTaskSafe(true);
-            Assert.True(EngineLoop.RunUntil(() => ts.IsLoaded, 600));
-            return ts;
-        }
-
         // The task's start button starts the game and subscribes to it; the game here is the level prefab (a
         // downloaded bundle can't be opened here, so the test puts the level in its place). Meeting the friend
         // and reaching the last angel is reported to the task: its result keeps the game's progress, and the
@@ -98,13 +60,12 @@ namespace Cyvibex.Tests
         [Fact]
         public void TheGamesReportReachesTheTaskResult()
         {
-            AppHarness.Reset();
-            AppHarness.InitApp();
-            BuildLevel("TestLevel");
-            var ts = Play("{\"id\":1,\"type\":\"mini_game\",\"points\":2,\"data\":{\"files\":[" +
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"mini_game\",\"points\":2,\"data\":{\"files\":[" +
                 "{\"type\":\"text\",\"key\":\"game_text\",\"text\":\"Bring the lamb to the angel, then come back to the lesson.\"}," +
                 "{\"type\":\"binary\",\"key\":\"" + LoadGameController.PlatformOSPrefix + "\",\"binary_file_url\":\"/media/testlevel.bundle\"}]}," +
-                "\"additional_data\":{\"game_name\":\"TestLevel\"}}");
+                "\"additional_data\":{\"game_name\":\"TestLevel\"}}",
+                // the level in the place of the downloaded game, and the app's texts from the ones that ship with it
+                prepare: () => { BuildLevel("TestLevel"); Cyvibex.L10n.Localization.Init(Cyvibex.Common.Settings.Language); });
             MCtrl.miniGameName = "TestLevel";
             Directory.CreateDirectory(Path.GetDirectoryName(LoadGameController.assetBundleLocalPath));
             File.WriteAllText(LoadGameController.assetBundleLocalPath, "not a bundle");

@@ -1,15 +1,11 @@
 using System;
 using System.Linq;
-using Cyvibex.Handlers;
 using Cyvibex.Models.Results;
-using Cyvibex.Models.Tasks;
-using Cyvibex.Scenes;
-using Cyvibex.TaskBehaviours;
 using Cyvibex.TaskScripts;
-using Cyvibex.Utils;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
+using static Cyvibex.Tests.AppHarness;
 
 namespace Cyvibex.Tests
 {
@@ -22,53 +18,9 @@ namespace Cyvibex.Tests
         public void Dispose() { Application.logMessageReceived -= Log; }
         void Log(string c, string s, LogType t) { o.WriteLine(t + ": " + c + (t == LogType.Exception ? s : "")); }
 
-        /// <summary>A lesson scene holding the one task, its behaviour's screen loaded and run.</summary>
-        T Play<T>(string data, string additional = "{}") where T : TaskScript
-        {
-            AppHarness.Reset();
-            AppHarness.InitApp();
-            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>().orthographic = true;
-            // What Main.Awake and the start set up before a lesson is opened.
-            ScenesCtrl.scenesStack = new System.Collections.Generic.Stack<ScenesCtrl.SceneEnum>();
-            ScenesCtrl.scenesStack.Push(ScenesCtrl.SceneEnum.None);
-            CyvibexController.tempObj = new GameObject("Temp");
-            CyvibexController.InitBaseObjs();
-            var mainGo = new GameObject("Main");
-            mainGo.SetActive(false);
-            CyvibexController.mainScript = mainGo.AddComponent<Main>();
-            // The app's sound prefab: its sound control with the mixer's groups.
-            ((GameObject)Resources.Load("Prefabs/NoTk2d/AudioControl")).AddComponent<AudioSoundControl>().masterMixer =
-                new UnityEngine.Audio.AudioMixer("Master", "Master/Music", "Master/Voiceover", "Master/Voiceover2");
-            CyvibexController.Init(CyvibexController.mainScript);
-            // LessonScene's InitSceneObjects and DoLoadingTask for the lesson's first task.
-            var lesson = AppHarness.ParseLesson(5, "{\"title\":\"T\",\"tasks\":[{\"id\":1,\"type\":\"unjumble\",\"points\":2,\"data\":" + data +
-                ",\"additional_data\":" + additional + "}]}");
-            LessonResult.CreateNewLessonResult(lesson.number);
-            var scene = new GameObject("LessonScene").AddComponent<LessonScene>();
-            scene.lesson = lesson;
-            CyvibexController._LessonScene = scene;
-            CyvibexController._NavigationBar = NaviBar.Instance;
-            CyvibexController._NavigationBar.lesson = lesson;
-            CyvibexController._LessonNavigation = scene.gameObject.AddComponent<LessonNavigation>();
-            CyvibexController._LessonNavigation.Init(lesson, scene.transform);
-            var taskObj = new GameObject("Task");
-            taskObj.transform.SetParent(scene.transform);
-            lesson.SetTaskByInxAsCurrent(0);
-            Task.CurrentTask = lesson.GetTaskByIndex(0);
-            taskObj.AddComponent<CurrentTask>().task = Task.CurrentTask;
-            var behaviourType = Type.GetType("Cyvibex.TaskBehaviours.Task" + Task.CurrentTask.type.ToCamelCase() + "Behaviour, Cyvibex");
-            ((TaskBehaviour)taskObj.AddComponent(behaviourType)).InitTb();
-            var ts = (T)scene.GetCurrentTaskScript();
-            ts.RunTaskSafe(true);
-            Assert.True(EngineLoop.RunUntil(() => ts.IsLoaded, 600));
-            return ts;
-        }
-
-        static TaskUnjumbleResult Saved(TaskScript ts)
-        {
-            ts.SaveResult();
-            return LessonResult.GetTaskResult(ts.CurrentTask) as TaskUnjumbleResult;
-        }
+        /// <summary>The unjumble task with this data, played through <see cref="PlayTask"/>.</summary>
+        static T Play<T>(string data, string additional = "{}") where T : TaskScript =>
+            PlayTask<T>("{\"id\":1,\"type\":\"unjumble\",\"points\":2,\"data\":" + data + ",\"additional_data\":" + additional + "}");
 
         /// <summary>Drops the row's blocks one by one into the slots of the word (letters distinct).</summary>
         static void Order(TaskUnjumbleLettersScript ts, int row, string shown, string word)
@@ -87,19 +39,20 @@ namespace Cyvibex.Tests
         public void LettersRowsAreSavedAsTheyStandUntilInOrder()
         {
             var ts = Play<TaskUnjumbleLettersScript>("{\"unjumble\":\"letters\",\"text\":\"CAT DOG\"}");
-            var shown = Saved(ts).words;
+            var shown = SavedResult<TaskUnjumbleResult>(ts).words;
             Assert.True(shown[0] != "CAT" && shown[0].OrderBy(c => c).SequenceEqual("ACT"));
             Assert.True(shown[1] != "DOG" && shown[1].OrderBy(c => c).SequenceEqual("DGO"));
 
             Order(ts, 0, shown[0], "CAT");
-            ts.MoveLetter(1, 0, 2);
+            int to = shown[1] == "GDO" ? 1 : 2; // a move that leaves the shuffled row out of order
+            ts.MoveLetter(1, 0, to);
             EngineLoop.Run(60 * 16); // the forward button's timer marks the task viewed
-            var result = Saved(ts);
-            Assert.Equal(new[] { "", shown[1].Substring(1) + shown[1][0] }, result.words);
+            var result = SavedResult<TaskUnjumbleResult>(ts);
+            Assert.Equal(new[] { "", shown[1].Remove(0, 1).Insert(to, shown[1][0].ToString()) }, result.words);
             Assert.Equal(TaskResult.Status.FullyViewed, result.status);
 
             Order(ts, 1, result.words[1], "DOG");
-            result = Saved(ts);
+            result = SavedResult<TaskUnjumbleResult>(ts);
             Assert.Equal(new[] { "", "" }, result.words);
             Assert.Equal(TaskResult.Status.Done, result.status);
         }
@@ -110,15 +63,15 @@ namespace Cyvibex.Tests
         {
             var ts = Play<TaskUnjumbleLettersScript>("{\"unjumble\":\"images\",\"images\":[{\"id\":1,\"word\":\"SUN\",\"image\":{\"raster\":\"sun.png\"}}," +
                 "{\"id\":2,\"word\":\"BOX\",\"image\":{\"raster\":\"box.png\"}}]}");
-            var shown = Saved(ts).words;
+            var shown = SavedResult<TaskUnjumbleResult>(ts).words;
             Assert.True(shown[1] != "BOX" && shown[1].OrderBy(c => c).SequenceEqual("BOX"));
             Order(ts, 1, shown[1], "BOX");
-            var result = Saved(ts);
+            var result = SavedResult<TaskUnjumbleResult>(ts);
             Assert.Equal(new[] { shown[0], "" }, result.words);
             Assert.NotEqual(TaskResult.Status.Done, result.status);
 
             Order(ts, 0, shown[0], "SUN");
-            Assert.Equal(TaskResult.Status.Done, Saved(ts).status);
+            Assert.Equal(TaskResult.Status.Done, SavedResult<TaskUnjumbleResult>(ts).status);
         }
 
         // Traffic: a line is a word group; the bracketed words are jumbled ([word|jumbled]), the others stand
@@ -129,13 +82,13 @@ namespace Cyvibex.Tests
             var ts = Play<TaskUnjumbleLettersTrafficScript>("{\"unjumble\":\"letters\",\"text\":\"[cat|tca] runs\\n[dog|ogd]\"}",
                 "{\"type\":\"traffic\",\"word_groups\":[{},{}]}");
             ts.MoveLetter(0, 0, 2);
-            var result = Saved(ts);
+            var result = SavedResult<TaskUnjumbleResult>(ts);
             Assert.Equal(new[] { "CAT", "runs" }, result.wordGroups[0].wordsResult);
             Assert.Equal(new[] { "OGD" }, result.wordGroups[1].wordsResult);
             Assert.NotEqual(TaskResult.Status.Done, result.status);
 
             ts.MoveLetter(2, 2, 0);
-            result = Saved(ts);
+            result = SavedResult<TaskUnjumbleResult>(ts);
             Assert.Equal(new[] { "DOG" }, result.wordGroups[1].wordsResult);
             Assert.Equal(TaskResult.Status.Done, result.status);
         }
@@ -148,15 +101,15 @@ namespace Cyvibex.Tests
             var ts = Play<TaskUnjumbleCodelockScript>("{\"unjumble\":\"codelock\",\"text\":\"AB C\",\"jumbled_text\":\"CBA\",\"keep_answers_order\":true}");
             ts.PressKey(1); ts.PressKey(2); ts.PressKey(0);
             EngineLoop.Run(60 * 16);
-            var result = Saved(ts);
+            var result = SavedResult<TaskUnjumbleResult>(ts);
             Assert.Equal(new[] { "B", "A", "", "C" }, result.words);
             Assert.Equal(0, result.selectedAnswCount);
             Assert.Equal(TaskResult.Status.FullyViewed, result.status);
 
             ts.ClearSlot(0); ts.ClearSlot(1);
-            Assert.Equal(new[] { "", "", "", "C" }, Saved(ts).words);
+            Assert.Equal(new[] { "", "", "", "C" }, SavedResult<TaskUnjumbleResult>(ts).words);
             ts.PressKey(2); ts.PressKey(1);
-            result = Saved(ts);
+            result = SavedResult<TaskUnjumbleResult>(ts);
             Assert.Equal(new[] { "A", "B", "", "C" }, result.words);
             Assert.Equal(1, result.selectedAnswCount);
             Assert.Equal(TaskResult.Status.Done, result.status);
@@ -168,7 +121,7 @@ namespace Cyvibex.Tests
         public void JigsawIsDoneWhenEveryPieceIsHome()
         {
             var ts = Play<TaskUnjumbleJigsawScript>("{\"unjumble\":\"jigsaw\",\"geometry_cols\":3,\"geometry_rows\":1,\"jigsaw_image\":\"pic.png\"}");
-            var cells = Saved(ts).words.Select(int.Parse).ToArray();
+            var cells = SavedResult<TaskUnjumbleResult>(ts).words.Select(int.Parse).ToArray();
             Assert.Equal(new[] { 0, 1, 2 }, cells.OrderBy(p => p));
             Assert.NotEqual(new[] { 0, 1, 2 }, cells);
 
@@ -176,14 +129,14 @@ namespace Cyvibex.Tests
             ts.SwapPieces(0, home);
             (cells[0], cells[home]) = (cells[home], cells[0]);
             EngineLoop.Run(60 * 16);
-            var result = Saved(ts);
+            var result = SavedResult<TaskUnjumbleResult>(ts);
             Assert.Equal(cells.Select(p => p.ToString()), result.words);
             if (cells[1] != 1)
             {
                 Assert.Equal(TaskResult.Status.FullyViewed, result.status);
                 ts.SwapPieces(1, 2);
             }
-            result = Saved(ts);
+            result = SavedResult<TaskUnjumbleResult>(ts);
             Assert.Equal(new[] { "0", "1", "2" }, result.words);
             Assert.Equal(TaskResult.Status.Done, result.status);
         }
