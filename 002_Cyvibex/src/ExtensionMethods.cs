@@ -97,4 +97,10 @@ public static class ExtensionMethods
 		}
 		return max - min;
 	}
+
+	/// <summary>A lesson asset type as the index of its entry in the lesson's asset list.</summary>
+	public static int AsInt(this Lesson.AssetType type)
+	{
+		return (int)type;
+	}
 }

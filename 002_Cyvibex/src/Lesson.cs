@@ -2694,8 +2694,8 @@ public class Lesson
                   // The lesson's "ts" becomes the cached timestamp of the JSON asset and is
                   // persisted to PlayerPrefs.
                   ulong.TryParse(lVer.Value, out lessonTs);
-                  this.assetsMeta[(int)AssetType.jsonFile].cachedTs = lessonTs;
-                  StoreCachedTimestamp(AssetType.jsonFile, this.assetsMeta[(int)AssetType.jsonFile].cachedTs);
+                  this.assetsMeta[AssetType.jsonFile.AsInt()].cachedTs = lessonTs;
+                  StoreCachedTimestamp(AssetType.jsonFile, this.assetsMeta[AssetType.jsonFile.AsInt()].cachedTs);
                }
                
                this.title = obj["title"].Value;
@@ -2796,10 +2796,10 @@ public class Lesson
                if (!string.IsNullOrEmpty(spineAudioZipStr))
                {
                   AssetType type = AssetType.spineAudiosZip;
-                  assetsMeta[(int)type].name = spineAudioZipStr;
-                  assetsMeta[(int)type].size = obj["spine_audio_zip_size"].AsInt;
-                  assetsMeta[(int)type].path = audiosPath;
-                  ulong.TryParse(obj["spine_audio_zip_ts"].Value, out assetsMeta[(int)type].remoteTs);
+                  assetsMeta[type.AsInt()].name = spineAudioZipStr;
+                  assetsMeta[type.AsInt()].size = obj["spine_audio_zip_size"].AsInt;
+                  assetsMeta[type.AsInt()].path = audiosPath;
+                  ulong.TryParse(obj["spine_audio_zip_ts"].Value, out assetsMeta[type.AsInt()].remoteTs);
                }
 
                JSONNode audioList = zipAudios["content"];
@@ -2912,7 +2912,7 @@ public class Lesson
       get
       {
          AssetType type = AssetType.spineAudiosZip;
-         var res = assetsMeta[(int)type].name;
+         var res = assetsMeta[type.AsInt()].name;
          return res ?? string.Empty;
       }
    }
@@ -3706,11 +3706,11 @@ public class Lesson
    {
       // The array is rebuilt only when it is missing or too short. Cached timestamps are read back
       // from PlayerPrefs, and an absent key gives 0.
-      if (assetsMeta == null || assetsMeta.Length < (int)AssetType.assetsAmount)
+      if (assetsMeta == null || assetsMeta.Length < AssetType.assetsAmount.AsInt())
       {
-         assetsMeta = new AssetsMeta[(int)AssetType.assetsAmount];
+         assetsMeta = new AssetsMeta[AssetType.assetsAmount.AsInt()];
 
-         for (int i = 0; i <  (int)AssetType.assetsAmount; i++)
+         for (int i = 0; i <  AssetType.assetsAmount.AsInt(); i++)
          {
             assetsMeta[i].cachedTs = ReadCachedTimestamp((AssetType)i);
             assetsMeta[i].lastModTs = 0;
@@ -3731,7 +3731,7 @@ public class Lesson
    {
       foreach (Lesson lesson in Lesson.lessons)
       {
-         for (int type = 0; type < (int)AssetType.assetsAmount; type++)
+         for (int type = 0; type < AssetType.assetsAmount.AsInt(); type++)
          {
             AssetType t = (AssetType)type;
             if (isAssetLocalized(t))
@@ -3781,12 +3781,12 @@ public class Lesson
 
    public void AssetTypeSetNeedsUpdate(AssetType type, bool value = true, bool shouldSetSibling = false)
    {
-      if (assetsMeta != null && assetsMeta.Length >= (int)AssetType.assetsAmount)
+      if (assetsMeta != null && assetsMeta.Length >= AssetType.assetsAmount.AsInt())
       {
          // assetsAmount, which is also allAssets, marks every asset type.
          if (type == AssetType.assetsAmount)
          {
-            for (int i = 0; i < (int)AssetType.assetsAmount; i++)
+            for (int i = 0; i < AssetType.assetsAmount.AsInt(); i++)
             {
                assetsMeta[i].needsUpdate = value;
             }
@@ -3797,11 +3797,11 @@ public class Lesson
             // audio zip marks all audio zips.
             if (type == AssetType.imagesZip || type == AssetType.imagesLocalizedZip)
             {
-               assetsMeta[(int)AssetType.imagesZip].needsUpdate = assetsMeta[(int)AssetType.imagesLocalizedZip].needsUpdate = value;
+               assetsMeta[AssetType.imagesZip.AsInt()].needsUpdate = assetsMeta[AssetType.imagesLocalizedZip.AsInt()].needsUpdate = value;
             }
             else if (type == AssetType.audiosZip || type == AssetType.audiosLocalizedZip || type == AssetType.spineAudiosZip || type == AssetType.spineAudiosZip)
             {
-               assetsMeta[(int)AssetType.audiosZip].needsUpdate = assetsMeta[(int)AssetType.audiosLocalizedZip].needsUpdate = assetsMeta[(int)AssetType.spineAudiosZip].needsUpdate = assetsMeta[(int)AssetType.spineAudiosZip].needsUpdate = value;
+               assetsMeta[AssetType.audiosZip.AsInt()].needsUpdate = assetsMeta[AssetType.audiosLocalizedZip.AsInt()].needsUpdate = assetsMeta[AssetType.spineAudiosZip.AsInt()].needsUpdate = assetsMeta[AssetType.spineAudiosZip.AsInt()].needsUpdate = value;
             }
          }
          else

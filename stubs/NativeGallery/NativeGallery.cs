@@ -5,12 +5,12 @@ using UnityEngine;
 
 public static class NativeGallery
 {
-	public enum PermissionType { Read = 0, Write = 1 }
+	public enum PermissionType { Write = 1 }
 
-	public enum Permission { Denied = 0, Granted = 1, ShouldAsk = 2 }
+	public enum Permission { Denied = 0 }
 
 	[System.Flags]
-	public enum MediaType { Image = 1, Video = 2, Audio = 4 }
+	public enum MediaType { Image = 1 }
 
 	public delegate void MediaSaveCallback(bool success, string path);
 

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace OneSignalSDK
 {
-	public enum NotificationPermission { NotDetermined = 0, Denied = 1, Authorized = 2 }
+	public enum NotificationPermission { Denied = 1, Authorized = 2 }
 
 	public class OneSignal
 	{

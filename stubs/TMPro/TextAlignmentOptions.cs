@@ -1,4 +1,4 @@
-// Stand-in for TextMesh Pro's TMPro.TextAlignmentOptions: the app only names Midline (passed on to its own label helper).
+// Stand-in for TextMesh Pro's TMPro.TextAlignmentOptions: the app imports the namespace, and only names Midline (in a block left out of the build).
 namespace TMPro
 {
 	public enum TextAlignmentOptions

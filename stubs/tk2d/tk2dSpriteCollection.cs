@@ -18,9 +18,6 @@ public class tk2dSpriteCollectionSize
 
 	/// <summary>One pixel per unit, as the 2D Toolkit camera draws.</summary>
 	public static tk2dSpriteCollectionSize ForTk2dCamera() { return new tk2dSpriteCollectionSize(); }
-	public static tk2dSpriteCollectionSize PixelsPerMeter(float pixelsPerMeter) { return new tk2dSpriteCollectionSize { pixelsPerMeter = pixelsPerMeter }; }
-	/// <summary>A camera of this orthographic size showing targetHeight pixels top to bottom.</summary>
-	public static tk2dSpriteCollectionSize Explicit(float orthoSize, float targetHeight) { return new tk2dSpriteCollectionSize { pixelsPerMeter = targetHeight / (2 * orthoSize) }; }
 }
 
 /// <summary>A list of sprite definitions looked up by name or index.</summary>
@@ -35,12 +32,6 @@ public class tk2dSpriteCollectionData
 		for (int i = 0; i < spriteDefinitions.Length; i++)
 			if (spriteDefinitions[i] != null && spriteDefinitions[i].name == name) return i;
 		return -1;
-	}
-
-	public tk2dSpriteDefinition GetSpriteDefinition(string name)
-	{
-		int id = GetSpriteIdByName(name);
-		return id < 0 ? null : spriteDefinitions[id];
 	}
 
 	/// <summary>Adds a definition (1x1 unit unless the caller sizes it) and returns its index.</summary>

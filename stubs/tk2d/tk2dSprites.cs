@@ -61,7 +61,6 @@ public abstract class tk2dBaseSprite : MonoBehaviour
 		Build();
 	}
 
-	public void SetSprite(tk2dSpriteCollectionData newCollection, string spriteName) { collection = newCollection; SetSprite(spriteName); }
 	public void SetSprite(tk2dSpriteCollectionData newCollection, int newSpriteId) { collection = newCollection; SetSprite(newSpriteId); }
 
 	/// <summary>Local bounds of what the sprite draws (scale applied).</summary>

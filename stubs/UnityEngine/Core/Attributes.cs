@@ -13,7 +13,6 @@ namespace UnityEngine
 	public class TextAreaAttribute : Attribute
 	{
 		public readonly int minLines, maxLines;
-		public TextAreaAttribute() : this(3, 3) { }
 		public TextAreaAttribute(int minLines, int maxLines) { this.minLines = minLines; this.maxLines = maxLines; }
 	}
 
@@ -21,7 +20,6 @@ namespace UnityEngine
 	public sealed class RequireComponent : Attribute
 	{
 		internal readonly Type[] types;
-		public RequireComponent(Type requiredComponent) { types = new[] { requiredComponent }; }
 		public RequireComponent(Type requiredComponent, Type requiredComponent2) { types = new[] { requiredComponent, requiredComponent2 }; }
 	}
 }

@@ -94,8 +94,6 @@ namespace UnityEngine
 			catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, this); }
 		}
 
-		internal bool Has(string method) => Find(GetType(), method) != null;
-
 		static readonly Dictionary<(Type, string), MethodInfo> methodCache = new Dictionary<(Type, string), MethodInfo>();
 		static MethodInfo Find(Type type, string name)
 		{
@@ -124,29 +122,7 @@ namespace UnityEngine
 			co.Step();
 			return co.finished ? null : co; // as Unity: a coroutine that ends in its first step gives null
 		}
-		public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-		public Coroutine StartCoroutine(string methodName, object value)
-		{
-			MethodInfo m = null;
-			for (var t = GetType(); m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-				foreach (var cand in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if (cand.Name == methodName && cand.GetParameters().Length == (value == null ? 0 : 1)) { m = cand; break; }
-			if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
-			var e = (IEnumerator)m.Invoke(this, value == null ? null : new[] { value });
-			var co = StartCoroutine(e);
-			if (co != null) co.methodName = methodName;
-			return co;
-		}
-
 		public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-		public void StopCoroutine(IEnumerator routine)
-		{
-			foreach (var co in coroutines.ToArray()) if (co.IsRoot(routine)) co.Stop();
-		}
-		public void StopCoroutine(string methodName)
-		{
-			foreach (var co in coroutines.ToArray()) if (co.methodName == methodName) co.Stop();
-		}
 		public void StopAllCoroutines()
 		{
 			foreach (var co in coroutines.ToArray()) co.Stop();

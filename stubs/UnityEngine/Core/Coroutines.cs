@@ -49,37 +49,20 @@ namespace UnityEngine
 	}
 
 	// A long-running operation; stand-ins for web requests and loads derive from it and override isDone.
-	// `completed` handlers run (on the frame loop) once isDone turns true.
 	public class AsyncOperation : YieldInstruction
 	{
 		readonly bool done;
-		Action<AsyncOperation> completedHandlers;
 		public AsyncOperation() { }
 		internal AsyncOperation(bool done) { this.done = done; }
 		public virtual bool isDone => done;
 		public virtual float progress => isDone ? 1f : 0f;
-		public event Action<AsyncOperation> completed
-		{
-			add { if (isDone) value?.Invoke(this); else { completedHandlers += value; EngineLoop.Watch(this); } }
-			remove { completedHandlers -= value; }
-		}
-		internal bool PollCompleted()
-		{
-			if (!isDone) return false;
-			var h = completedHandlers;
-			completedHandlers = null;
-			h?.Invoke(this);
-			return true;
-		}
 	}
 
 	// A running coroutine: a stack of nested enumerators and what the top one waits for.
 	public sealed class Coroutine : YieldInstruction
 	{
 		internal readonly MonoBehaviour owner;
-		internal string methodName;
 		readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-		readonly IEnumerator root;
 		internal bool finished;
 		internal int resumeFrame;          // earliest frame at which a plain wait may resume
 		internal Func<bool> ready;         // null: resume at resumeFrame
@@ -88,11 +71,9 @@ namespace UnityEngine
 		internal Coroutine(MonoBehaviour owner, IEnumerator routine)
 		{
 			this.owner = owner;
-			root = routine;
 			stack.Push(routine);
 		}
 
-		internal bool IsRoot(IEnumerator e) => ReferenceEquals(root, e);
 
 		internal void Stop()
 		{

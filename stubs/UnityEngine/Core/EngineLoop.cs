@@ -14,7 +14,6 @@ namespace UnityEngine
 		static readonly List<Coroutine> coroutines = new List<Coroutine>();
 		static readonly List<(Object obj, float due)> destroyQueue = new List<(Object, float)>();
 		static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
-		static readonly List<AsyncOperation> watched = new List<AsyncOperation>();
 		internal static bool InEndOfFrame;
 		static GameObject mouseTarget;
 
@@ -24,7 +23,6 @@ namespace UnityEngine
 
 		internal static void Register(MonoBehaviour mb) => behaviours.Add(mb);
 		internal static void Unregister(MonoBehaviour mb) => behaviours.Remove(mb);
-		internal static void Watch(AsyncOperation op) { if (!watched.Contains(op)) watched.Add(op); }
 		internal static void AddCoroutine(Coroutine co) => coroutines.Add(co);
 		internal static void ScheduleDestroy(Object obj, float delay) => destroyQueue.Add((obj, Time.time + Math.Max(0f, delay)));
 
@@ -49,8 +47,6 @@ namespace UnityEngine
 			foreach (var mb in behaviours.ToArray()) if (mb.started && mb.Runnable) mb.Call("LateUpdate");
 
 			Guard(() => OnFrame?.Invoke());
-			foreach (var op in watched.ToArray())
-				Guard(() => { if (op.PollCompleted()) watched.Remove(op); });
 
 			InEndOfFrame = true;
 			try
@@ -121,12 +117,10 @@ namespace UnityEngine
 			behaviours.Clear();
 			coroutines.Clear();
 			destroyQueue.Clear();
-			watched.Clear();
 			mouseTarget = null;
 			while (posted.TryDequeue(out _)) { }
 			Time.ResetClock();
 			Input.ResetState();
-			SceneManagement.SceneManager.ResetScenes();
 			OnReset?.Invoke();
 		}
 

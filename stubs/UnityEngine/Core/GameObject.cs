@@ -14,7 +14,6 @@ namespace UnityEngine
 		bool activeSelfField = true;
 		internal bool isAsset;      // a prefab loaded from Resources: not in the scene, no lifecycle
 		internal bool building;     // being cloned: no lifecycle until FinishBuild
-		internal bool dontDestroyOnLoad;
 		string tagField = "Untagged";
 
 		public GameObject() : this("New Game Object") { }

@@ -1,14 +1,13 @@
-// Stand-in for Unity's UnityEngine.Input, Touch, TouchPhase and KeyCode (no input device here): nothing is pressed
-// or touched unless the host sets it; "Down"/"Up" hold for the frame in which the host changed the state.
+// Stand-in for Unity's UnityEngine.Input, Touch, TouchPhase and KeyCode (no input device here): no key or mouse button is pressed
+// unless the host sets it, and there is no touch screen; "Down"/"Up" hold for the frame in which the host changed the state.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
+	public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3 }
 
 	public enum KeyCode
-	{
-		None = 0, Space = 32, Escape = 27,
+	{ Space = 32, Escape = 27,
 		B = 98, C = 99, E = 101, G = 103, J = 106, L = 108, N = 110, P = 112, T = 116, V = 118, W = 119,
 		RightArrow = 275, LeftArrow = 276, F5 = 286, RightShift = 303, LeftShift = 304,
 		Mouse0 = 323, Mouse1 = 324, Mouse2 = 325
@@ -16,11 +15,8 @@ namespace UnityEngine
 
 	public struct Touch
 	{
-		public int fingerId { get; set; }
 		public Vector2 position { get; set; }
 		public Vector2 deltaPosition { get; set; }
-		public float deltaTime { get; set; }
-		public int tapCount { get; set; }
 		public TouchPhase phase { get; set; }
 	}
 
@@ -31,7 +27,8 @@ namespace UnityEngine
 
 		public static Vector3 mousePosition { get; set; }
 		public static DeviceOrientation deviceOrientation { get; set; } = DeviceOrientation.Unknown;
-		public static string inputString { get; private set; } = "";
+		/// <summary>No keyboard text reaches the app here (the host feeds keys and the mouse only).</summary>
+		public static string inputString => "";
 
 		// ---- host side (not Unity API) ----
 		public static void SetKey(KeyCode key, bool pressed)
@@ -40,13 +37,11 @@ namespace UnityEngine
 			else if (!pressed && held.Remove(key)) up.Add(key);
 		}
 		public static void SetMouseButton(int button, bool pressed) => SetKey(KeyCode.Mouse0 + button, pressed);
-		public static void SetTouches(params Touch[] touches) => touchList = touches ?? new Touch[0];
-		public static void SetInputString(string s) => inputString = s ?? "";
 
-		internal static void EndFrame() { down.Clear(); up.Clear(); inputString = ""; }
+		internal static void EndFrame() { down.Clear(); up.Clear(); }
 		internal static void ResetState()
 		{
-			held.Clear(); down.Clear(); up.Clear(); touchList = new Touch[0]; inputString = "";
+			held.Clear(); down.Clear(); up.Clear(); touchList = new Touch[0];
 			mousePosition = default; deviceOrientation = DeviceOrientation.Unknown;
 		}
 

@@ -7,7 +7,7 @@ using System.Reflection;
 namespace UnityEngine
 {
 	[Flags]
-	public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+	public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2 }
 
 	public class Object
 	{
@@ -49,15 +49,6 @@ namespace UnityEngine
 			}
 		}
 		internal virtual void OnDestroyAsset() { }
-
-		public static void DontDestroyOnLoad(Object target)
-		{
-			var go = target as GameObject ?? (target as Component)?.gameObject;
-			if (IsNull(go)) return;
-			var t = go.transform;
-			while (t.parent != null) t = t.parent;
-			t.gameObject.dontDestroyOnLoad = true;
-		}
 
 		// ---- find ----
 		public static T FindObjectOfType<T>() where T : Object
@@ -170,14 +161,11 @@ namespace UnityEngine
 
 	public class UnityException : Exception
 	{
-		public UnityException() { }
 		public UnityException(string message) : base(message) { }
-		public UnityException(string message, Exception inner) : base(message, inner) { }
 	}
 
 	public class MissingReferenceException : Exception
 	{
-		public MissingReferenceException() { }
 		public MissingReferenceException(string message) : base(message) { }
 	}
 }

@@ -46,7 +46,6 @@ namespace UnityEngine
         internal Collider2D colliderField;
 
         public Collider2D collider => colliderField;
-        public Transform transform => colliderField != null ? colliderField.transform : null;
 
         public static implicit operator bool(RaycastHit2D hit) => hit.colliderField != null;
     }

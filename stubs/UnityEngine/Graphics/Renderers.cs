@@ -4,14 +4,14 @@ using System;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
+    public enum MotionVectorGenerationMode { ForceNoMotion = 2 }
+    public enum SpriteDrawMode { Simple = 0, Sliced = 1 }
+    public enum LineTextureMode { Tile = 1 }
 
     public class Renderer : Component
     {

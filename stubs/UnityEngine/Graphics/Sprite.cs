@@ -33,8 +33,6 @@ namespace UnityEngine
         }
 
         public Texture2D texture => textureField;
-        public Rect rect => rectField;
-        public Vector2 pivot => pivotPixels;                 // in pixels, from the rect's lower left corner
 
         // Local-space bounds: the rect in world units, shifted so the pivot is at the origin.
         public Bounds bounds

@@ -4,12 +4,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum TextureFormat
     {
-        RGB24 = 3, RGBA32 = 4, ARGB32 = 5,
-        PVRTC_RGB2 = 30, PVRTC_RGBA2 = 31, PVRTC_RGB4 = 32, PVRTC_RGBA4 = 33,
+        RGB24 = 3, RGBA32 = 4, ARGB32 = 5, PVRTC_RGBA2 = 31, PVRTC_RGBA4 = 33,
         ETC2_RGB = 45, ETC2_RGBA8 = 47,
     }
     public enum RenderTextureFormat { ARGB32 = 0 }

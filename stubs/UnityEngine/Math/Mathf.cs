@@ -32,14 +32,6 @@ namespace UnityEngine
             return a + delta * Clamp01(t);
         }
 
-        // Shortest signed difference from current to target, in (-180, 180].
-        public static float DeltaAngle(float current, float target)
-        {
-            float delta = Repeat(target - current, 360f);
-            if (delta > 180f) delta -= 360f;
-            return delta;
-        }
-
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
 
         public static float Sin(float f) => (float)Math.Sin(f);

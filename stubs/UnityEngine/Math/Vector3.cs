@@ -74,7 +74,6 @@ namespace UnityEngine
         public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
 
         public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator *(float d, Vector4 a) => a * d;
 
         public static bool operator ==(Vector4 a, Vector4 b) =>
             a.x == b.x && a.y == b.y && a.z == b.z && a.w == b.w;

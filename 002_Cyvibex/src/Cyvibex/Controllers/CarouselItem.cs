@@ -18,7 +18,7 @@ namespace Cyvibex.Controllers
         SunItemBase item;
         Vector2 center;
         float radiusX, radiusY, animSpeed, minScale, depthScale;
-        int anglePoints, angleShift;
+        int angleShift;
         bool choiceSingle, isColorEffect, isFadeEffect;
 
         public int Angle => angle;
@@ -60,7 +60,7 @@ namespace Cyvibex.Controllers
             bool isChoiceSingle, float scaleMin, bool colorEffect, bool fadeEffect, float depth)
         {
             center = centre; radiusX = radX; radiusY = radY; animSpeed = speed;
-            anglePoints = pointsAngle; angleShift = shiftAngle; choiceSingle = isChoiceSingle;
+            angleShift = shiftAngle; choiceSingle = isChoiceSingle;
             minScale = scaleMin; isColorEffect = colorEffect; isFadeEffect = fadeEffect; depthScale = depth;
             SetByAngle(startAngle);
         }

@@ -15,18 +15,21 @@ namespace Cyvibex.TaskScripts
 		public ISunText TitleTextMesh { get; private set; }
 		public ISunText scptTextUI => TitleTextMesh;
 		public SunTextBase.TextFitMode fitMode;
-		public string linkColorStr = string.Empty;
-		public bool NotBoxColliderForAllTextOnTextLink;
+		/// <summary>The colour of the title's links ("#rrggbbaa"; empty keeps the text's own).</summary>
+		public string linkColorStr { set { if (!string.IsNullOrEmpty(value)) TitleTextMesh.TextLinkColor = value; } }
+		public bool NotBoxColliderForAllTextOnTextLink { set { TitleTextMesh.NotBoxColliderForAllTextOnTextLink = value; } }
 		public bool IsCanvas;
 
 		SunSprite _bg, _tail;
 		ISunText _subTitle;
 		Vector2 _size;
 		Vector4 _padding;
-		string _subTitleColorHex = string.Empty;
 		int _maxFontSize;
+		bool _typeWriting;
+		Tweener _typeTween;
+		string _typedTitle;
 
-		public string GetTitleText => TitleTextMesh.text;
+		public string GetTitleText => _typeTween.IsActive() ? _typedTitle : TitleTextMesh.text;
 		public string SubTitleText => _subTitle != null ? _subTitle.text : string.Empty;
 		public Color TextColor { set { TitleTextMesh.color = value; } }
 
@@ -40,7 +43,8 @@ namespace Cyvibex.TaskScripts
 
 		/// <summary>
 		/// A bubble of the size at depth z under the parent: the background texture (a plain one when empty) in bgColor,
-		/// the text in textColor with the padding (left, top, right, bottom) and font sizes between min and max (0: any).
+		/// the text in textColor with the padding (left, top, right, bottom) and at most the max font size (0: any);
+		/// with useTypeWriting each new title is written out letter by letter.
 		/// </summary>
 		public static BubbleUI_Script Create(string text, Vector2 size, string name, Transform parent, float z, bool cacheAnimHelpers = false,
 			float minFontSize = 0f, float maxFontSize = 0f, Vector4 padding = default(Vector4), string bgTexturePath = "", Color bgColor = default(Color),
@@ -54,7 +58,7 @@ namespace Cyvibex.TaskScripts
 			var b = go.AddComponent<BubbleUI_Script>();
 			b._padding = padding;
 			b._maxFontSize = (int)maxFontSize;
-			b._subTitleColorHex = subtitleColorHex ?? string.Empty;
+			b._typeWriting = useTypeWriting;
 			if (bgColor.a > 0f)
 			{
 				var tex = string.IsNullOrEmpty(bgTexturePath) ? null : Resources.Load<Texture2D>(bgTexturePath);
@@ -98,12 +102,26 @@ namespace Cyvibex.TaskScripts
 			TitleTextMesh.text = text ?? string.Empty;
 			if (subTitle != null && _subTitle != null) _subTitle.text = subTitle;
 			if (fit) FitText();
+			if (_typeWriting) TypeTitle();
+		}
+
+		/// <summary>Shows the title growing by 30 letters a second, never cut inside a rich-text tag.</summary>
+		void TypeTitle()
+		{
+			string full = _typedTitle = TitleTextMesh.text;
+			_typeTween?.Kill();
+			_typeTween = DOTween.To(() => 0f, n =>
+			{
+				string part = full.Substring(0, (int)n);
+				int lt = part.LastIndexOf('<');
+				TitleTextMesh.text = lt > part.LastIndexOf('>') ? part.Substring(0, lt) : part;
+			}, full.Length, full.Length / 30f).SetEase(Ease.Linear);
 		}
 
 		/// <summary>The text (kept when null) fitted into the new size.</summary>
 		public void BubbleUpdateFitText(string text, Vector2 size)
 		{
-			BubbleAllUpdate(text ?? TitleTextMesh.text, null, size, true);
+			BubbleAllUpdate(text ?? GetTitleText, null, size, true);
 		}
 
 		void FitText()

@@ -173,7 +173,7 @@ namespace Cyvibex.Utils
         {
             pressed.Clear();
             RaycastHit hit;
-            if (Physics.Raycast(new Ray(transform.position, Vector3.forward), out hit, RayDistance) && hit.collider != null)
+            if (Physics.Raycast(new Ray(transform.position, Vector3.forward), out hit, RayDistance))
             {
                 pressed.AddRange(hit.collider.GetComponents<MonoBehaviourS>());
                 foreach (var mb in pressed) mb.SetMouseDown();

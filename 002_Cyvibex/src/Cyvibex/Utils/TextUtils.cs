@@ -105,14 +105,7 @@ namespace Cyvibex.Utils
 
         public static string Shuffle(string s)
         {
-            if (string.IsNullOrEmpty(s)) return s;
-            char[] chars = s.ToCharArray();
-            for (int i = chars.Length - 1; i > 0; i--)
-            {
-                int j = UnityEngine.Random.Range(0, i + 1);
-                char t = chars[i]; chars[i] = chars[j]; chars[j] = t;
-            }
-            return new string(chars);
+            return s == null ? null : TaskScripts.Common.TaskUtils.RandomString(s);
         }
 
         public static string Alphabetize(string s)

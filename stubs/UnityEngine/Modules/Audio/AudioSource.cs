@@ -11,28 +11,19 @@ namespace UnityEngine
         float startTime;      // game time at which position 0 was (or will be) reached
         float heldPosition;   // position while paused or stopped
         float oneShotEnd = -1f;
-        float pitchField = 1f;
 
         public AudioClip clip { get => clipField; set { clipField = value; } }
         public float volume { get; set; } = 1f;
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
         public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        public float pitch
-        {
-            get => pitchField;
-            set { float pos = time; pitchField = value; if (playing && !paused) Rebase(pos); }
-        }
-
         float Length => clipField == null ? 0f : clipField.length;
-        float Speed => Mathf.Abs(pitchField) < 1e-6f ? 0f : Mathf.Abs(pitchField);
 
-        void Rebase(float position) { startTime = Speed > 0 ? Time.time - position / Speed : Time.time; heldPosition = position; }
+        void Rebase(float position) { startTime = Time.time - position; heldPosition = position; }
 
-        float RawPosition => Mathf.Max(0f, (Time.time - startTime) * Speed);
+        float RawPosition => Mathf.Max(0f, Time.time - startTime);
 
         /// <summary>True from Play until the clip's length of game time has passed (forever when looping), or Stop/Pause.</summary>
         public bool isPlaying
@@ -43,7 +34,7 @@ namespace UnityEngine
                 if (!playing || paused) return false;
                 if (clipField == null) { playing = false; return false; }
                 if (loop && Length > 0f) return true;
-                if (RawPosition < Length && Speed > 0f) return true;
+                if (RawPosition < Length) return true;
                 playing = false;
                 heldPosition = 0f;
                 return false;
@@ -80,18 +71,12 @@ namespace UnityEngine
             Rebase(0f);
         }
 
-        public void PlayDelayed(float delay)
-        {
-            Play();
-            if (playing) startTime += Mathf.Max(0f, delay);
-        }
-
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null || !isActiveAndEnabled) return;
-            float end = Time.time + (Speed > 0 ? clip.length / Speed : 0f);
+            float end = Time.time + clip.length;
             oneShotEnd = Mathf.Max(oneShotEnd, end);
         }
 

@@ -55,8 +55,6 @@ namespace UnityEngine
 
         Hash128(ulong hi, ulong lo) { this.hi = hi; this.lo = lo; }
 
-        public bool isValid => hi != 0 || lo != 0;
-
         public static Hash128 Parse(string hashString)
         {
             string s = (hashString ?? "").Trim();

@@ -1,12 +1,9 @@
-// Stand-in for Unity's UnityEngine.Serialization (no serializer here): the rename marker attribute.
+// Stand-in for Unity's UnityEngine.Serialization (no serializer here): the app's UsersScene.7.cs imports
+// the namespace and uses none of it; the rename marker attribute is the one type it holds.
 using System;
 
 namespace UnityEngine.Serialization
 {
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class FormerlySerializedAsAttribute : Attribute
-    {
-        public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
-        public string oldName { get; }
-    }
+    public class FormerlySerializedAsAttribute : Attribute { }
 }

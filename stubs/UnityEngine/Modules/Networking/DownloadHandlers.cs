@@ -18,8 +18,6 @@ namespace UnityEngine.Networking
         protected void Fail(string message) { handlerError = message; }
 
         protected void WaitForOwner() { owner?.Complete(); }
-
-        public bool isDone { get { WaitForOwner(); return owner != null && owner.FinishedNoWait; } }
         public virtual byte[] data { get { WaitForOwner(); return body; } }
         public virtual string text
         {

@@ -16,7 +16,6 @@ namespace UnityEngine.Networking
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         WebExchange exchange;
         UnityWebRequestAsyncOperation operation;
-        bool aborted;
         bool handlerFed;
 
         public string url { get; set; }
@@ -125,7 +124,6 @@ namespace UnityEngine.Networking
         }
 
         public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
 
         public long responseCode { get { if (exchange == null) return 0; Complete(); return exchange.StatusCode; } }
 
@@ -144,16 +142,7 @@ namespace UnityEngine.Networking
             }
         }
 
-        internal bool Started => exchange != null;
         internal bool FinishedNoWait => exchange != null && exchange.Finished;
-
-        public void Abort()
-        {
-            if (exchange == null || exchange.Finished || aborted) return;
-            aborted = true;
-            exchange.Cancel("Request aborted");
-            exchange.Wait();
-        }
 
         public void Dispose()
         {

@@ -29,8 +29,6 @@ namespace UnityEngine.Networking
         // Live progress (written by the background task).
         long received;
         long expected = -1;
-        long sent;
-        long toSend;
 
         public bool Finished { get; private set; }
         public long StatusCode { get; private set; }
@@ -42,13 +40,11 @@ namespace UnityEngine.Networking
 
         public long Received => Interlocked.Read(ref received);
         public long Expected => Interlocked.Read(ref expected);
-        public float UploadProgress => Finished ? 1f : (toSend <= 0 ? 0f : (float)Interlocked.Read(ref sent) / toSend);
 
         public WebExchange(string method, string url, IDictionary<string, string> headers, byte[] body,
             string contentType, int timeoutSeconds)
         {
             this.timeoutSeconds = timeoutSeconds;
-            toSend = body?.Length ?? 0;
             var hdrs = headers == null ? new Dictionary<string, string>() : new Dictionary<string, string>(headers);
             task = Task.Run(() => RunAsync(method ?? "GET", url, hdrs, body, contentType));
         }
@@ -162,7 +158,6 @@ namespace UnityEngine.Networking
             }
 
             using var resp = await client.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
-            Interlocked.Exchange(ref sent, toSend);
             StatusCode = (long)resp.StatusCode;
             foreach (var h in resp.Headers) Headers[h.Key] = string.Join(", ", h.Value);
             foreach (var h in resp.Content.Headers) Headers[h.Key] = string.Join(", ", h.Value);

@@ -1,5 +1,5 @@
-// Stand-in for Unity's UnityEngine.UI graphics (no UI renderer here): Graphic, Image, RawImage,
-// Text, Mask and the effects are plain components that keep what is set.
+// Stand-in for Unity's UnityEngine.UI graphics (no UI renderer here): Graphic, Image, Text and the
+// Shadow/Outline effects are plain components that keep what is set.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.EventSystems
@@ -13,16 +13,7 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => GetComponent<RectTransform>();
-
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
-
-        /// <summary>No animation here: the CanvasRenderer's alpha takes the target value at once.</summary>
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { canvasRenderer.SetAlpha(alpha); }
-
-        public virtual void SetNativeSize() { }
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -32,30 +23,10 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-
         float fill = 1f;
 
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public int fillOrigin { get; set; }
         public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
-        public bool preserveAspect { get; set; }
-
-        public override void SetNativeSize()
-        {
-            var rt = rectTransform;
-            if (sprite == null || rt == null) return;
-            rt.sizeDelta = new Vector2(sprite.rect.width, sprite.rect.height);
-        }
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public class Text : MaskableGraphic
@@ -65,9 +36,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
         public float lineSpacing { get; set; } = 1f;
         public bool alignByGeometry { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
@@ -109,15 +77,6 @@ namespace UnityEngine.UI
             }
         }
     }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class RectMask2D : UIBehaviour { }
 
     public class Shadow : UIBehaviour
     {

@@ -4,9 +4,9 @@ using System;
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip = 0, Url = 1 }
-    public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
-    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
+    public enum VideoSource { Url = 1 }
+    public enum VideoRenderMode { RenderTexture = 2, MaterialOverride = 3 }
+    public enum VideoAudioOutputMode { AudioSource = 1, Direct = 2 }
 
     public class VideoPlayer : Behaviour
     {

@@ -44,8 +44,6 @@ namespace Cyvibex.Models.TaskParts
         public int bboxSpineId = -1;
         public string bboxName;
 
-        public storyImage() { }
-
         public storyImage(Task t, JSONNode obj)
         {
             task = t;

@@ -14,10 +14,11 @@ namespace Cyvibex.TaskScripts.Common
 		public bool timPaused;
 
 		float _duration, _elapsed;
-		bool _running, _showText, _showTime;
+		bool _running, _showTime;
 		float _parentScale = 1f, _radiusMaxShift = 16f, _radiusMinShift = 35f;
 		Color _color = Color.red;
 		int _sector;
+		MeshFilter _ring;
 		ISunText _timeText;
 		Action _onEnd;
 		CyvibexController.ButtonTypes _buttonType = CyvibexController.ButtonTypes.Forward;
@@ -25,17 +26,16 @@ namespace Cyvibex.TaskScripts.Common
 		public bool IsTimerRun => _running;
 
 		/// <summary>
-		/// How the ring is drawn: its text and time shown, scale to the parent, the outer and inner radius
+		/// How the ring is drawn: the time shown in the middle or not, scale to the parent, the outer and inner radius
 		/// shifts and the colour (clear keeps the current one).
 		/// </summary>
 		public void SetShowMode(bool showText, bool showTime, float parentScale, float radiusMaxShift, Color color, float radiusMinShift)
 		{
-			_showText = showText;
 			_showTime = showTime;
 			_parentScale = parentScale;
 			_radiusMaxShift = radiusMaxShift;
 			_radiusMinShift = radiusMinShift;
-			if (color != Color.clear && color != default(Color)) _color = color;
+			if (color != Color.clear) _color = color;
 		}
 
 		/// <summary>
@@ -116,6 +116,43 @@ namespace Cyvibex.TaskScripts.Common
 		public void UpdateSector(int degrees)
 		{
 			_sector = Mathf.Clamp(degrees, 0, 360);
+			DrawRing();
+		}
+
+		/// <summary>
+		/// The sector as a band from 12 o'clock clockwise, in front of the object: its outer and inner radius are the
+		/// object's radius (times the parent scale) less the max and the min shift.
+		/// </summary>
+		void DrawRing()
+		{
+			if (_ring == null)
+			{
+				var go = new GameObject("Ring");
+				go.transform.SetParent(transform, false);
+				go.transform.localPosition = new Vector3(0f, 0f, -0.1f);
+				_ring = go.AddComponent<MeshFilter>();
+				go.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Unlit/Color"));
+			}
+			_ring.GetComponent<MeshRenderer>().material.color = _color;
+			Vector2 size = TaskUtils.GetObjSize(gameObject);
+			var rt = GetComponent<RectTransform>();
+			if (size == Vector2.zero && rt != null) size = rt.sizeDelta;
+			float r = Mathf.Min(size.x, size.y) / 2f * _parentScale, outer = Mathf.Max(0f, r - _radiusMaxShift), inner = Mathf.Max(0f, r - _radiusMinShift);
+			int n = Mathf.Max(1, _sector / 6);
+			var verts = new Vector3[(n + 1) * 2];
+			var tris = new int[n * 6];
+			for (int i = 0; i <= n; i++)
+			{
+				float a = (90f - _sector * (float)i / n) * Mathf.Deg2Rad;
+				var d = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
+				verts[i * 2] = d * inner;
+				verts[i * 2 + 1] = d * outer;
+				if (i < n) System.Array.Copy(new[] { i * 2, i * 2 + 1, i * 2 + 3, i * 2, i * 2 + 3, i * 2 + 2 }, 0, tris, i * 6, 6);
+			}
+			var mesh = new Mesh { name = "Sector" };
+			mesh.vertices = verts;
+			mesh.triangles = tris;
+			_ring.mesh = mesh;
 		}
 
 		private void Update()

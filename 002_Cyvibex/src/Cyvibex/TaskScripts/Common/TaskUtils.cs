@@ -694,14 +694,14 @@ namespace Cyvibex.TaskScripts.Common
 		}
 
 		/// <summary>
-		/// Copies of the two-sided circle prefab in a cols x rows grid of the area with the padding between, each with
+		/// Copies of the two-sided circle prefab (prefSize large) in a cols x rows grid of the area with the padding between, each with
 		/// its picture on the front and the opposite picture on the back, at depth z.
 		/// </summary>
 		public static GameObject[] CreateCircleSpriteInArea(GameObject prefab, Vector2 prefSize, Texture2D[] textures, Texture2D[] texturesOpp,
 			GameObject area, int cols, int rows, Vector2 paddW, float z)
 		{
 			int count = textures.Length;
-			Vector2 areaSize = GetObjSize(area), itemSize = GetObjSize(prefab);
+			Vector2 areaSize = GetObjSize(area), itemSize = prefSize;
 			if (cols <= 0 || rows <= 0) { var cr = GetOptimalColRowCount(areaSize, itemSize, count); cols = (int)cr.x; rows = (int)cr.y; }
 			var cell = new Vector2((areaSize.x - paddW.x * (cols + 1)) / cols, (areaSize.y - paddW.y * (rows + 1)) / rows);
 			float scale = itemSize.x > 0 && itemSize.y > 0 ? Mathf.Min(cell.x / itemSize.x, cell.y / itemSize.y) : 1f;
