@@ -15,7 +15,8 @@ namespace Cyvibex.Player
 		static bool serverStarted;
 
 		/// <summary>Arguments in order: a number runs that many frames, "tap:<name or text>" taps the
-		/// first thing on screen so named or showing that text, anything else is a deep link.</summary>
+		/// first thing on screen so named or showing that text ("#<n>" after it: the n-th in screen order),
+		/// "drag:<from>:<to>" drags from one such thing to another, anything else is a deep link.</summary>
 		public static int Main(string[] args)
 		{
 			StartServer(3000);
@@ -25,6 +26,7 @@ namespace Cyvibex.Player
 				int n;
 				if (int.TryParse(a, out n)) EngineLoop.Run(n);
 				else if (a.StartsWith("tap:")) { if (!Tap(a.Substring(4), 600)) Console.WriteLine("tap: nothing on screen is " + a.Substring(4)); }
+				else if (a.StartsWith("drag:") && a.IndexOf(':', 5) > 0) { if (!Drag(a.Substring(5, a.IndexOf(':', 5) - 5), a.Substring(a.IndexOf(':', 5) + 1), 600)) Console.WriteLine("drag: nothing on screen is " + a.Substring(5)); }
 				else CyvibexController.deepLinkCtrl.CheckDeepLinkActivated(a);
 			}
 			if (args.Length == 0) EngineLoop.Run(1800);
@@ -59,10 +61,8 @@ namespace Cyvibex.Player
 		/// that text, then presses and releases the mouse over its collider (or its nearest parent's).</summary>
 		public static bool Tap(string label, int maxFrames)
 		{
-			Collider target = null;
-			EngineLoop.RunUntil(() => (target = FindTappable(label)) != null, maxFrames);
-			if (target == null) return false;
-			Input.mousePosition = Camera.main.WorldToScreenPoint(target.bounds.center);
+			if (!WaitForPoint(label, maxFrames, out var point)) return false;
+			Input.mousePosition = point;
 			Input.SetMouseButton(0, true);
 			EngineLoop.Frame();
 			Input.SetMouseButton(0, false);
@@ -70,18 +70,63 @@ namespace Cyvibex.Player
 			return true;
 		}
 
-		static Collider FindTappable(string label)
+		/// <summary>A user's drag: presses over the thing shown as from, moves the mouse over 20 frames
+		/// to over the thing shown as to (where it was at the press) and releases there.</summary>
+		public static bool Drag(string from, string to, int maxFrames)
 		{
+			if (!WaitForPoint(from, maxFrames, out var start) || !WaitForPoint(to, 1, out var end)) return false;
+			Input.mousePosition = start;
+			Input.SetMouseButton(0, true);
+			EngineLoop.Frame();
+			const int steps = 20;
+			for (int i = 1; i <= steps; i++)
+			{
+				Input.mousePosition = Vector3.Lerp(start, end, (float)i / steps);
+				EngineLoop.Frame();
+			}
+			Input.SetMouseButton(0, false);
+			EngineLoop.Frame();
+			return true;
+		}
+
+		/// <summary>The screen point of the thing a label names ("x#n": the n-th on screen, top to bottom and
+		/// left to right), waiting up to maxFrames for it.</summary>
+		static bool WaitForPoint(string label, int maxFrames, out Vector3 point)
+		{
+			int n = 0, hash = label.LastIndexOf('#');
+			if (hash > 0 && int.TryParse(label.Substring(hash + 1), out n) && n > 0) label = label.Substring(0, hash);
+			else n = 0;
+			Vector3? found = null;
+			EngineLoop.RunUntil(() => (found = FindOnScreen(label, n)) != null, maxFrames);
+			point = found ?? default;
+			return found != null;
+		}
+
+		/// <summary>The screen point of the collider (3D or 2D) of an active thing named or showing label, or of
+		/// its nearest parent with one, inside the main camera's view: the first in hierarchy order, or the n-th
+		/// in screen order.</summary>
+		static Vector3? FindOnScreen(string label, int n)
+		{
+			var cam = Camera.main;
+			if (cam == null) return null;
+			var points = new System.Collections.Generic.List<Vector3>();
 			foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
 			{
 				if (!t.gameObject.activeInHierarchy || (t.name != label && TextOf(t.gameObject) != label)) continue;
 				for (var p = t; p != null; p = p.parent)
 				{
 					var c = p.GetComponent<Collider>();
-					if (c != null && c.enabled) return c;
+					var c2 = p.GetComponent<Collider2D>();
+					if ((c == null || !c.enabled) && (c2 == null || !c2.enabled)) continue;
+					var s = cam.WorldToScreenPoint(c != null && c.enabled ? c.bounds.center : c2.bounds.center);
+					if (s.z > 0 && s.x >= 0 && s.x <= Screen.width && s.y >= 0 && s.y <= Screen.height && !points.Contains(s)) points.Add(s);
+					break;
 				}
 			}
-			return null;
+			if (n == 0) return points.Count > 0 ? points[0] : (Vector3?)null;
+			var ordered = new System.Collections.Generic.List<Vector3>(points);
+			ordered.Sort((a, b) => Math.Round(a.y) != Math.Round(b.y) ? b.y.CompareTo(a.y) : a.x.CompareTo(b.x));
+			return n <= ordered.Count ? ordered[n - 1] : (Vector3?)null;
 		}
 
 		/// <summary>The active GameObjects in hierarchy order, with the texts they show.</summary>

@@ -15,7 +15,7 @@ namespace UnityEngine
 		static readonly List<(Object obj, float due)> destroyQueue = new List<(Object, float)>();
 		static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
 		internal static bool InEndOfFrame;
-		static GameObject mouseTarget;
+		static readonly GameObject[] mouseTargets = new GameObject[2]; // 3D, 2D
 
 		public static event Action OnFrame;
 		// Plug-in stand-ins (DOTween's tweens, Firebase's in-memory stores) drop their state here on Reset.
@@ -61,21 +61,35 @@ namespace UnityEngine
 			ProcessDestroys();
 		}
 
-		// Unity's OnMouseDown/OnMouseUp/OnMouseUpAsButton: the main camera's ray through the mouse picks the nearest
-		// collider; the press goes to its GameObject's scripts, the release to the same ones (as a button when
-		// the mouse is still over it).
+		// Unity's OnMouseDown/OnMouseDrag/OnMouseUp/OnMouseUpAsButton, once for the 3D colliders and once for the 2D
+		// ones: the main camera's ray through the mouse picks the nearest collider; the press goes to its GameObject's
+		// scripts, the drag (each later frame while held) and the release to the same ones (the release as a button
+		// when the mouse is still over it).
 		static void MouseMessages()
 		{
 			bool down = Input.GetMouseButtonDown(0), up = Input.GetMouseButtonUp(0);
-			if (!down && !up) return;
+			if (!down && !up && !Input.GetMouseButton(0)) return;
 			var cam = Camera.main;
-			GameObject hit = null;
-			if (cam != null && Physics.Raycast(cam.ScreenPointToRay(Input.mousePosition), out var h)) hit = h.collider.gameObject;
-			if (down) { mouseTarget = hit; Send(hit, "OnMouseDown"); }
-			if (up && mouseTarget != null)
+			GameObject hit = null, hit2D = null;
+			if (cam != null)
 			{
-				var target = mouseTarget;
-				mouseTarget = null;
+				var ray = cam.ScreenPointToRay(Input.mousePosition);
+				if (Physics.Raycast(ray, out var h)) hit = h.collider.gameObject;
+				var h2 = Physics2D.Raycast(ray.origin, Vector2.zero);
+				if (h2) hit2D = h2.collider.gameObject;
+			}
+			MouseMessages(0, hit, down, up);
+			MouseMessages(1, hit2D, down, up);
+		}
+
+		static void MouseMessages(int i, GameObject hit, bool down, bool up)
+		{
+			if (down) { mouseTargets[i] = hit; Send(hit, "OnMouseDown"); }
+			else if (!up && mouseTargets[i] != null) Send(mouseTargets[i], "OnMouseDrag");
+			if (up && mouseTargets[i] != null)
+			{
+				var target = mouseTargets[i];
+				mouseTargets[i] = null;
 				Send(target, "OnMouseUp");
 				if (target == hit) Send(target, "OnMouseUpAsButton");
 			}
@@ -117,7 +131,7 @@ namespace UnityEngine
 			behaviours.Clear();
 			coroutines.Clear();
 			destroyQueue.Clear();
-			mouseTarget = null;
+			mouseTargets[0] = mouseTargets[1] = null;
 			while (posted.TryDequeue(out _)) { }
 			Time.ResetClock();
 			Input.ResetState();
