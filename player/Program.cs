@@ -16,7 +16,9 @@ namespace Cyvibex.Player
 
 		/// <summary>Arguments in order: a number runs that many frames, "tap:<name or text>" taps the
 		/// first thing on screen so named or showing that text ("#<n>" after it: the n-th in screen order),
-		/// "drag:<from>:<to>" drags from one such thing to another, anything else is a deep link.</summary>
+		/// "drag:<from>:<to>" drags from one such thing to another, "type:<text>" types ("\b" backspace,
+		/// "\n" enter), "key:<KeyCode>" presses a key, "hold:<x>:<frames>" holds the mouse over x, anything
+		/// else is a deep link.</summary>
 		public static int Main(string[] args)
 		{
 			StartServer(3000);
@@ -26,6 +28,9 @@ namespace Cyvibex.Player
 				int n;
 				if (int.TryParse(a, out n)) EngineLoop.Run(n);
 				else if (a.StartsWith("tap:")) { if (!Tap(a.Substring(4), 600)) Console.WriteLine("tap: nothing on screen is " + a.Substring(4)); }
+				else if (a.StartsWith("type:")) Type(a.Substring(5).Replace("\\b", "\b").Replace("\\n", "\n"));
+				else if (a.StartsWith("key:")) { if (Enum.TryParse<KeyCode>(a.Substring(4), out var key)) Key(key); else Console.WriteLine("key: no KeyCode " + a.Substring(4)); }
+				else if (a.StartsWith("hold:") && a.LastIndexOf(':') > 5 && int.TryParse(a.Substring(a.LastIndexOf(':') + 1), out n)) { if (!Hold(a.Substring(5, a.LastIndexOf(':') - 5), n, 600)) Console.WriteLine("hold: nothing on screen is " + a.Substring(5, a.LastIndexOf(':') - 5)); }
 				else if (a.StartsWith("drag:") && a.IndexOf(':', 5) > 0) { if (!Drag(a.Substring(5, a.IndexOf(':', 5) - 5), a.Substring(a.IndexOf(':', 5) + 1), 600)) Console.WriteLine("drag: nothing on screen is " + a.Substring(5)); }
 				else CyvibexController.deepLinkCtrl.CheckDeepLinkActivated(a);
 			}
@@ -65,6 +70,37 @@ namespace Cyvibex.Player
 			Input.mousePosition = point;
 			Input.SetMouseButton(0, true);
 			EngineLoop.Frame();
+			Input.SetMouseButton(0, false);
+			EngineLoop.Frame();
+			return true;
+		}
+
+		/// <summary>A user's typing: one character a frame, as Input.inputString.</summary>
+		public static void Type(string text)
+		{
+			foreach (char c in text)
+			{
+				Input.inputString = c.ToString();
+				EngineLoop.Frame();
+			}
+		}
+
+		/// <summary>A key pressed for one frame, then released.</summary>
+		public static void Key(KeyCode key)
+		{
+			Input.SetKey(key, true);
+			EngineLoop.Frame();
+			Input.SetKey(key, false);
+			EngineLoop.Frame();
+		}
+
+		/// <summary>A user's long press: the mouse pressed over the thing for that many frames, then released.</summary>
+		public static bool Hold(string label, int frames, int maxFrames)
+		{
+			if (!WaitForPoint(label, maxFrames, out var point)) return false;
+			Input.mousePosition = point;
+			Input.SetMouseButton(0, true);
+			EngineLoop.Run(Math.Max(1, frames));
 			Input.SetMouseButton(0, false);
 			EngineLoop.Frame();
 			return true;

@@ -1,5 +1,6 @@
 // Stand-in for Unity's UnityEngine.Input, Touch, TouchPhase and KeyCode (no input device here): no key or mouse button is pressed
-// unless the host sets it, and there is no touch screen; "Down"/"Up" hold for the frame in which the host changed the state.
+// and nothing is typed unless the host sets it, and there is no touch screen; "Down"/"Up" and the typed text hold for the frame
+// in which the host set them.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -27,8 +28,8 @@ namespace UnityEngine
 
 		public static Vector3 mousePosition { get; set; }
 		public static DeviceOrientation deviceOrientation { get; set; } = DeviceOrientation.Unknown;
-		/// <summary>No keyboard text reaches the app here (the host feeds keys and the mouse only).</summary>
-		public static string inputString => "";
+		/// <summary>The characters typed in the current frame ('\b' backspace, '\n' enter); set by the host.</summary>
+		public static string inputString { get; set; } = "";
 
 		// ---- host side (not Unity API) ----
 		public static void SetKey(KeyCode key, bool pressed)
@@ -38,11 +39,11 @@ namespace UnityEngine
 		}
 		public static void SetMouseButton(int button, bool pressed) => SetKey(KeyCode.Mouse0 + button, pressed);
 
-		internal static void EndFrame() { down.Clear(); up.Clear(); }
+		internal static void EndFrame() { down.Clear(); up.Clear(); inputString = ""; }
 		internal static void ResetState()
 		{
 			held.Clear(); down.Clear(); up.Clear(); touchList = new Touch[0];
-			mousePosition = default; deviceOrientation = DeviceOrientation.Unknown;
+			mousePosition = default; inputString = ""; deviceOrientation = DeviceOrientation.Unknown;
 		}
 
 		// ---- Unity API ----
