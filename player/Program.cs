@@ -49,7 +49,8 @@ namespace Cyvibex.Player
 			Thread.Sleep(200);
 		}
 
-		/// <summary>The first scene: its camera and the GameObject that carries Main.</summary>
+		/// <summary>The first scene: its camera (with the components the app looks up on it) and the GameObject
+		/// that carries Main; the app gets the focus in the first frame.</summary>
 		public static global::Main Boot()
 		{
 			PlayerPrefs.SetInt("api-server", 4); // Settings.ApiServer: the localhost:3000 server
@@ -59,7 +60,12 @@ namespace Cyvibex.Player
 			camera.orthographic = true;
 			camera.orthographicSize = Screen.height / 2f;
 			cameraGo.transform.position = new Vector3(0, 0, -1000); // behind the app's nearest layer (unSafePosZ -980)
-			return new GameObject("Main").AddComponent<global::Main>();
+			cameraGo.AddComponent<AudioListener>();
+			cameraGo.AddComponent<UnityStandardAssets.ImageEffects.Blur>().enabled = false;
+			cameraGo.AddComponent<Cyvibex.Utils.CameraEffects>();
+			var main = new GameObject("Main").AddComponent<global::Main>();
+			EngineLoop.Post(() => EngineLoop.ApplicationFocus(true)); // as Unity at the start, before the first Start
+			return main;
 		}
 
 		/// <summary>A user's tap: waits up to maxFrames for an active thing on screen named so or showing

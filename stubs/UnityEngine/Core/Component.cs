@@ -94,15 +94,24 @@ namespace UnityEngine
 			catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, this); }
 		}
 
-		static readonly Dictionary<(Type, string), MethodInfo> methodCache = new Dictionary<(Type, string), MethodInfo>();
-		static MethodInfo Find(Type type, string name)
+		// A message with one argument (OnApplicationFocus(bool), OnTriggerEnter2D(Collider2D)...).
+		internal void Call(string method, object arg)
+		{
+			var m = Find(GetType(), method, arg.GetType());
+			if (m == null) return;
+			try { m.Invoke(this, new[] { arg }); }
+			catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, this); }
+		}
+
+		static readonly Dictionary<(Type, string, Type), MethodInfo> methodCache = new Dictionary<(Type, string, Type), MethodInfo>();
+		static MethodInfo Find(Type type, string name, Type argType = null)
 		{
 			lock (methodCache)
 			{
-				if (methodCache.TryGetValue((type, name), out var m)) return m;
+				if (methodCache.TryGetValue((type, name, argType), out var m)) return m;
 				for (var t = type; m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-					m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-				methodCache[(type, name)] = m;
+					m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, argType == null ? Type.EmptyTypes : new[] { argType }, null);
+				methodCache[(type, name, argType)] = m;
 				return m;
 			}
 		}

@@ -1,5 +1,5 @@
 // The host's side of the engine (not a Unity API) and a stand-in for Unity's UnityEngine.Time: the frame loop
-// that runs Start/the mouse messages/Update/coroutines/LateUpdate/destroys; game time advances 1/60 s per frame
+// that runs Start/FixedUpdate/the 2D triggers/the mouse messages/Update/coroutines/LateUpdate/destroys; game time advances 1/60 s per frame
 // without sleeping.
 using System;
 using System.Collections.Concurrent;
@@ -37,6 +37,7 @@ namespace UnityEngine
 			foreach (var mb in snapshot) if (!mb.started && mb.Runnable) mb.RunStart();
 			snapshot = behaviours.ToArray();
 			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("FixedUpdate");
+			Physics2D.SendTriggers();
 			MouseMessages();
 			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("Update");
 
@@ -109,6 +110,12 @@ namespace UnityEngine
 			foreach (var d in due) Guard(() => Object.DestroyNow(d.obj));
 		}
 
+		/// <summary>Unity's OnApplicationFocus to every running script (the app gaining or losing the focus).</summary>
+		public static void ApplicationFocus(bool hasFocus)
+		{
+			foreach (var mb in behaviours.ToArray()) if (mb.Runnable) mb.Call("OnApplicationFocus", hasFocus);
+		}
+
 		public static void Run(int frames)
 		{
 			for (int i = 0; i < frames; i++) Frame();
@@ -135,6 +142,7 @@ namespace UnityEngine
 			while (posted.TryDequeue(out _)) { }
 			Time.ResetClock();
 			Input.ResetState();
+			Physics2D.ResetTriggers();
 			OnReset?.Invoke();
 		}
 

@@ -1,6 +1,7 @@
 // Stand-in for Unity's colliders, Rigidbody, Physics/Physics2D raycasts and LayerMask (no physics engine here):
 // colliders keep their shapes; a raycast tests the ray against the shapes of the active colliders in the scene
-// (box, sphere, mesh triangles; 2D box and polygon). Nothing moves, no contacts or triggers are reported.
+// (box, sphere, mesh triangles; 2D box and polygon). Nothing moves and no contacts are reported; 2D triggers are
+// (their bounds overlapping), through the frame loop.
 using System;
 using System.Collections.Generic;
 
@@ -348,6 +349,41 @@ namespace UnityEngine
                 }
             }
             return best;
+        }
+
+        static HashSet<(Collider2D, Collider2D)> touching = new HashSet<(Collider2D, Collider2D)>();
+
+        // Unity's OnTriggerEnter2D/OnTriggerStay2D/OnTriggerExit2D, each frame: a trigger and another 2D collider
+        // of another GameObject whose world bounds overlap (z aside); each of the two is told of the other.
+        internal static void SendTriggers()
+        {
+            var live = new List<Collider2D>();
+            foreach (var c in Object.FindObjectsOfType<Collider2D>())
+                if (c && c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy) live.Add(c);
+            var now = new HashSet<(Collider2D, Collider2D)>();
+            foreach (var t in live)
+            {
+                if (!t.isTrigger) continue;
+                Bounds a = t.bounds;
+                foreach (var c in live)
+                {
+                    Bounds b = c.bounds;
+                    if (c.gameObject == t.gameObject || a.min.x > b.max.x || b.min.x > a.max.x || a.min.y > b.max.y || b.min.y > a.max.y) continue;
+                    now.Add((t, c));
+                    now.Add((c, t));
+                }
+            }
+            var before = touching;
+            touching = now;
+            foreach (var p in now) Send(p.Item1, before.Contains(p) ? "OnTriggerStay2D" : "OnTriggerEnter2D", p.Item2);
+            foreach (var p in before) if (!now.Contains(p) && p.Item1 && p.Item2) Send(p.Item1, "OnTriggerExit2D", p.Item2);
+        }
+
+        internal static void ResetTriggers() => touching.Clear();
+
+        static void Send(Collider2D to, string message, Collider2D other)
+        {
+            foreach (var mb in to.gameObject.GetComponents<MonoBehaviour>()) if (mb.Runnable) mb.Call(message, other);
         }
     }
 }

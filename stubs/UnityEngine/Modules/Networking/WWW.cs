@@ -12,6 +12,7 @@ namespace UnityEngine
     public class WWW : CustomYieldInstruction, IDisposable
     {
         readonly WebExchange exchange;
+        readonly int frame = Time.frameCount;
         Texture2D decoded;
 
         public string url { get; }
@@ -36,7 +37,8 @@ namespace UnityEngine
 
         public override bool keepWaiting => !isDone;
 
-        public bool isDone { get { exchange.Wait(); return exchange.Finished; } }
+        /// <summary>Not in the frame that made the request (as in Unity, a yield on it goes on in a later frame); then it waits for the response.</summary>
+        public bool isDone { get { if (Time.frameCount == frame) return false; exchange.Wait(); return exchange.Finished; } }
 
         public string error { get { exchange.Wait(); return exchange.Error; } }
 
