@@ -1,6 +1,6 @@
 // Stand-in for Unity's colliders, Rigidbody, Physics/Physics2D raycasts and LayerMask (no physics engine here):
 // colliders keep their shapes; a raycast tests the ray against the shapes of the active colliders in the scene
-// (box, sphere, mesh triangles; 2D box and polygon). Nothing moves and no contacts are reported; 2D triggers are
+// (box, sphere, mesh triangles; 2D box and polygon; a 3D one the ray starts in is not hit). Nothing moves and no contacts are reported; 2D triggers are
 // (their bounds overlapping), through the frame loop.
 using System;
 using System.Collections.Generic;
@@ -100,7 +100,8 @@ namespace UnityEngine
         {
             uv = Vector2.zero; hasUV = false;
             var b = LocalBounds();
-            return BoxRaycast(o, d, b.min, b.max, out s);
+            // As in Unity, a ray that starts inside the box does not hit it.
+            return BoxRaycast(o, d, b.min, b.max, out s) && s > 0f;
         }
     }
 
@@ -120,8 +121,8 @@ namespace UnityEngine
             float disc = b * b - 4f * a * c;
             if (disc < 0f) return false;
             float sq = (float)Math.Sqrt(disc), s0 = (-b - sq) / (2f * a), s1 = (-b + sq) / (2f * a);
-            if (s1 < 0f) return false;
-            s = Math.Max(s0, 0f);
+            if (s0 < 0f) return false; // behind, or the ray starts inside (no hit, as in Unity)
+            s = s0;
             return true;
         }
     }
