@@ -1,6 +1,6 @@
 // The host's side of the engine (not a Unity API) and a stand-in for Unity's UnityEngine.Time: the frame loop
-// that runs Start/FixedUpdate/the 2D triggers/the mouse messages/Update/coroutines/LateUpdate/destroys; game time advances 1/60 s per frame
-// without sleeping.
+// that runs Start/FixedUpdate/the 2D triggers/the mouse messages/Update/coroutines/LateUpdate/destroys; game
+// time advances 1/60 s per frame without sleeping.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

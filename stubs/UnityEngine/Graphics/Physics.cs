@@ -1,7 +1,7 @@
 // Stand-in for Unity's colliders, Rigidbody, Physics/Physics2D raycasts and LayerMask (no physics engine here):
 // colliders keep their shapes; a raycast tests the ray against the shapes of the active colliders in the scene
-// (box, sphere, mesh triangles; 2D box and polygon; a 3D one the ray starts in is not hit). Nothing moves and no contacts are reported; 2D triggers are
-// (their bounds overlapping), through the frame loop.
+// (box, sphere, mesh triangles; 2D box and polygon; a 3D box or sphere the ray starts in is not hit). Nothing
+// moves and no contacts are reported; 2D triggers are (their bounds overlapping), through the frame loop.
 using System;
 using System.Collections.Generic;
 
