@@ -13,9 +13,6 @@ using AchievementsIds = CyvibexController.AchievementsIds;
 /// </summary>
 public class AchievementsHandler
 {
-	/// <summary>Per achievement: its key (the PlayerPrefs name), then the games-service id if it has one.</summary>
-	public static readonly Dictionary<AchievementsIds, string[]> AchievementsNames = BuildNames();
-
 	static readonly Dictionary<AchievementsIds, string> googleIds = new Dictionary<AchievementsIds, string> {
 		{ AchievementsIds.AnotherStory, GPGSIds.achievement_another_story },
 		{ AchievementsIds.AnotherSong, GPGSIds.achievement_another_music },
@@ -24,6 +21,9 @@ public class AchievementsHandler
 		{ AchievementsIds.StoryCollection, GPGSIds.achievement_story_collection },
 		{ AchievementsIds.MusicLover, GPGSIds.achievement_music_lover },
 	};
+
+	/// <summary>Per achievement: its key (the PlayerPrefs name), then the games-service id if it has one.</summary>
+	public static readonly Dictionary<AchievementsIds, string[]> AchievementsNames = BuildNames();
 
 	// Tasks done that unlock the task-count achievements.
 	static readonly KeyValuePair<int, AchievementsIds>[] taskSteps = {

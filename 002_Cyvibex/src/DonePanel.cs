@@ -326,7 +326,7 @@ public class DonePanel : Cyvibex.Handlers.DraggablePanel
       // create extra return button
       extraReturn = ButtonS_UI.CreateButtonS(this.transform, 
         new Vector3(_size.x / 2f - CyvibexController.padding * 2f, _size.y / 2f - CyvibexController.padding / 2f, -1f),
-                                                    CyvibexController.ButtonTypes.Close, extraBtnSize, CyvibexController.ButtonColors.Blue);
+                                                    CyvibexController.ButtonTypes.Close, extraBtnSize, CyvibexController.ButtonColors.Blue, "", ButtonS_UI.BorderWidth);
       // Turns the close icon a quarter turn.
       extraReturn.IconSprite.transform.localEulerAngles = new Vector3(0, 0, -90);
       extraReturn.BorderColor = ColorUtils.cyvibexColors[(AppConfig.flavor == AppConfig.Flavor.ElriRa) ?
@@ -339,7 +339,7 @@ public class DonePanel : Cyvibex.Handlers.DraggablePanel
 
       // create extra report button
       extraReport = ButtonS_UI.CreateButtonS(this.transform, new Vector3(_size.x / 2f - CyvibexController.padding * 2f - 2f * (extraBtnSize.x + CyvibexController.padding), _size.y / 2f - CyvibexController.padding / 2f, -1f),
-                                                      CyvibexController.ButtonTypes.FlagSolid, extraBtnSize, CyvibexController.ButtonColors.Red);
+                                                      CyvibexController.ButtonTypes.FlagSolid, extraBtnSize, CyvibexController.ButtonColors.Red, "", ButtonS_UI.BorderWidth);
       extraReport.BorderColor = ColorUtils.cyvibexColors[(AppConfig.flavor == AppConfig.Flavor.ElriRa) ? 
                                 CyvibexController.CyvibexColors.BtnShadow : CyvibexController.CyvibexColors.ButtonBlueFace];
       extraReport.SubscribeOnButtonClick((n) =>
@@ -349,7 +349,7 @@ public class DonePanel : Cyvibex.Handlers.DraggablePanel
 
       // create extra replay button
       extraReplay = ButtonS_UI.CreateButtonS(this.transform, new Vector3(_size.x / 2 - CyvibexController.padding * 2f - (extraBtnSize.x + CyvibexController.padding), _size.y / 2f - CyvibexController.padding / 2f, -1f),
-                                                      CyvibexController.ButtonTypes.Replay, extraBtnSize, CyvibexController.ButtonColors.Yellow);
+                                                      CyvibexController.ButtonTypes.Replay, extraBtnSize, CyvibexController.ButtonColors.Yellow, "", ButtonS_UI.BorderWidth);
       extraReplay.BorderColor = ColorUtils.cyvibexColors[(AppConfig.flavor == AppConfig.Flavor.ElriRa) ? 
                                 CyvibexController.CyvibexColors.BtnShadow : CyvibexController.CyvibexColors.ButtonBlueFace];
       extraReplay.SubscribeOnButtonClick((n) =>

@@ -19,6 +19,7 @@ public class PlayGamesScript : MonoBehaviour
 	public void Init()
 	{
 		achievementsList = new List<string>();
+		CyvibexController.achievementHandler = AchievementsHandler.InitAchievements();
 		if (!ServiceAvailable) {
 			Debug.Log("PlayGames: no games service on " + PlatformAPIs.PlatformName() + ", staying signed out");
 			signedIn = false;

@@ -921,7 +921,7 @@ namespace Cyvibex.TaskScripts {
 				}
 				isTaskVoiceoverPausing = false;
 
-				hintButtonTrf.transform.DOComplete ();
+				_NavigationBar.HintButtonScrt.transform.DOComplete ();
 				_NavigationBar.HintButtonScrt.StopPingPong (false);
 				NaviPanel.SubscribeOnChangeStateEvent (null);
 				DonePanel.SubscribeOnChangeStateEvent (null);
