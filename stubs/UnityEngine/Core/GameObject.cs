@@ -109,6 +109,7 @@ namespace UnityEngine
 		}
 		public T[] GetComponents<T>() => Collect<T>(false, true, false).ToArray();
 		public T GetComponentInChildren<T>() { var l = Collect<T>(true, false, true); return l.Count > 0 ? l[0] : default; }
+		public T GetComponentInChildren<T>(bool includeInactive) { var l = Collect<T>(true, includeInactive, true); return l.Count > 0 ? l[0] : default; }
 		public T[] GetComponentsInChildren<T>() => Collect<T>(true, false, false).ToArray();
 		public T GetComponentInParent<T>()
 		{

@@ -930,11 +930,8 @@ namespace Cyvibex.Scenes
 				TaskResult taskGrpResult = LessonResult.GetTaskResult(groupTask);
 				if (taskGrpResult != null)
 				{
-					// A child still at Opened is stored on the group as FullyViewed, as the group has been
-					// seen. Only Done adds the group's points.
-					taskGrpResult.status = taskScript.CurrStatus == TaskResult.Status.Opened
-						? TaskResult.Status.FullyViewed
-						: taskScript.CurrStatus;
+					// The group takes the child's status. Only Done adds the group's points.
+					taskGrpResult.status = taskScript.CurrStatus;
 					if (taskGrpResult.status == TaskResult.Status.Done)
 					{
 						SaveTaskScoreToTotal(groupTask);

@@ -386,7 +386,7 @@ namespace Cyvibex.Scenes
 
         protected override void InitScene()
         {
-            titleBubbleObj.GetComponentInChildren<TaskScripts.BubbleUI_Script>().BubbleAllUpdate(titleTxt + "[" + subtitleTxt + "]", "", default(Vector2), false);
+            titleBubbleObj.GetComponentInChildren<TaskScripts.BubbleUI_Script>(true).BubbleAllUpdate(titleTxt + "[" + subtitleTxt + "]", "", default(Vector2), false);
 
             GameObject obj = new GameObject("Phone");
             phoneTrf = obj.transform;

@@ -74,7 +74,7 @@ namespace Cyvibex.Scenes
             // naviBtnPosY is set here, before CreateBaseObj and InitScene run. The bug-report
             // check box and the developer button later read it for their vertical placement.
             script.naviBtnPosY = -size.y / 2 + CyvibexController.padding * 2 + script.buttonSize.y / 2 - script.allObjShiftPosY;
-            script.CreateBaseObj("SettingsScene", parent, pos, size, sTitle);
+            script.CreateBaseObj("SettingsScene", parent, pos, size, sTitle, "", false, true);
             script.InitScene();
 
             return script.gameObject;

@@ -338,7 +338,7 @@ public class ShareScreen : SystemScene
 			}
 		}
 
-		titleBubbleObj.GetComponentInChildren<BubbleUI_Script>().BubbleAllUpdate(titleTxt + "[" + subtitleTxt + "]", "");
+		titleBubbleObj.GetComponentInChildren<BubbleUI_Script>(true).BubbleAllUpdate(titleTxt + "[" + subtitleTxt + "]", "");
 
 
 		PhoneTrf = new GameObject("Phone").transform;

@@ -32,6 +32,7 @@ namespace Cyvibex.TaskScripts
             {
                 Storage.GetTexture(task.imagePath, TaskFonImageLoaded);
             }
+            SetTask();
         }
 
         /// <summary>

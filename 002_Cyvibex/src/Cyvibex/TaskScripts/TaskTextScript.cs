@@ -67,6 +67,7 @@ namespace Cyvibex.TaskScripts
                 StopLoadingProcess(false);
             }
             _loaded = true;
+            SetTask();
         }
 
         /// <summary>
