@@ -6,12 +6,13 @@ using UnityEngine;
 using Cyvibex.L10n;
 using Cyvibex.Utils;
 using Cyvibex.Handlers;
+using Notifications;
 
 /// <summary>
 /// The app's bridge to the device (locale, local notifications, sharing, store pages, exit, audio
 /// session, volume, version code). This player is a desktop one, so each call answers as a desktop
-/// does through UnityEngine's Application: no notification centre, no share sheet, no native
-/// background player.
+/// does through UnityEngine's Application: no share sheet, no native background player; local
+/// notifications go to the device's notification centre.
 /// </summary>
 public class PlatformAPIs
 {
@@ -121,28 +122,37 @@ public class PlatformAPIs
 		return outputVolume() < 0.1f;
 	}
 
-	// ---- local notifications: a desktop player has no notification centre ----
+	// ---- local notifications: handed to the device's notification centre ----
 
 	public void InitNotificationCenter() {
-		Debug.Log("PlatformAPIs: no notification centre on " + PlatformName());
+		Debug.Log("PlatformAPIs: notification centre on " + PlatformName() + ", permission " +
+			(NotificationCentre.WasAsked ? (isNotificationsPermissionGiven() ? "given" : "denied") : "not asked yet"));
 	}
 
+	/// <summary>
+	/// Asks the device for the permission (its prompt shows only the first time) and calls back with
+	/// the user's answer.
+	/// </summary>
 	public IEnumerator RequestNotificationInitAndPermissionIe(Action<bool> callback) {
-		yield return null;
-		if (callback != null) callback(isNotificationsPermissionGiven());
+		bool answered = false, granted = false;
+		NotificationCentre.RequestPermission((bool g) => { granted = g; answered = true; });
+		yield return new WaitUntil(() => answered);
+		if (callback != null) callback(granted);
 	}
 
 	public static bool isNotificationsPermissionGiven() {
-		return false;
+		return NotificationCentre.PermissionGiven;
 	}
 
 	public static void ScheduleNotification(string text, DateTime time, long badge = 0, string imageUrl = null) {
-		Debug.Log("PlatformAPIs: notification \"" + text + "\" for " + time + " not scheduled: no notification centre on " + PlatformName());
+		NotificationCentre.Schedule(text, time, badge, imageUrl);
 	}
 
 	public static void ClearAllNotifications() {
+		NotificationCentre.CancelAll();
 	}
 
+	// Reminders are not delivered while the app runs, so none is left in the tray to clear.
 	public static void ClearAllDeliveredNotifications() {
 	}
 

@@ -1,6 +1,7 @@
-// Stand-in for the OneSignal push-notification SDK: no push service here. The permission prompt
-// answers Denied (nobody can accept it), and settings only keep what is set.
+// Stand-in for the OneSignal push-notification SDK: no push service here. The permission prompt is the
+// device's (stubs/Notifications): it answers as the user answers it, and settings only keep what is set.
 using System.Threading.Tasks;
+using Notifications;
 
 namespace OneSignalSDK
 {
@@ -14,7 +15,9 @@ namespace OneSignalSDK
 
 		public Task<NotificationPermission> PromptForPushNotificationsWithUserResponse()
 		{
-			return Task.FromResult(NotificationPermission.Denied);
+			var answer = new TaskCompletionSource<NotificationPermission>();
+			NotificationCentre.RequestPermission(granted => answer.SetResult(granted ? NotificationPermission.Authorized : NotificationPermission.Denied));
+			return answer.Task;
 		}
 	}
 }
