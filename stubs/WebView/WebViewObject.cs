@@ -1,8 +1,11 @@
 // Stand-in for the gree unity-webview plug-in's WebView.WebViewObject (a native browser view): no
-// browser here, so nothing loads and no callback fires; it keeps what is set (URL, margins,
-// visibility) so it reads back, and the app's own load timeout handles the page never arriving.
+// browser to show or run scripts here, but a page is fetched as the plug-in's view would fetch it
+// (file:// from disk, http(s) over the network) and, on a later frame, reported as the plug-in does:
+// started, then loaded with its URL, or an error (an HTTP error with its status code). A new URL
+// replaces the one still loading. It keeps what is set (margins, visibility) so it reads back.
 using System;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace WebView
 {
@@ -16,6 +19,8 @@ namespace WebView
 		bool interactionEnabled = true;
 		int marginLeft, marginTop, marginRight, marginBottom;
 		string url;
+		WebExchange loading;
+		int progress;
 
 		public void Init(Action<string> cb = null, Action<string> err = null, Action<string> httpErr = null,
 			Action<string> ld = null, Action<string> started = null, Action<string> hooked = null,
@@ -27,7 +32,27 @@ namespace WebView
 			onStarted = started; onHooked = hooked; onCookies = cookies;
 		}
 
-		public void LoadURL(string url) { this.url = url; }
+		public void LoadURL(string url)
+		{
+			this.url = url;
+			progress = 0;
+			onStarted?.Invoke(url);
+			loading = new WebExchange("GET", url, null, null, null, 30);
+		}
+
+		void Update()
+		{
+			if (loading == null || !loading.Finished) return;
+			var done = loading;
+			loading = null;
+			if (done.IsProtocolError) onHttpError?.Invoke(done.StatusCode.ToString());
+			else if (done.Error != null) onError?.Invoke(done.Error);
+			else
+			{
+				progress = 100;
+				onLoaded?.Invoke(url);
+			}
+		}
 
 		// No page is shown, so scripts have nothing to run in.
 		public void EvaluateJS(string js) { }
@@ -45,11 +70,15 @@ namespace WebView
 
 		public void GoForward() { }
 
-		public void Reload() { }
+		public void Reload() { if (url != null) LoadURL(url); }
 
 		public void ClearCookies() { }
 
-		// Load progress in percent: nothing ever loads here.
-		public int Progress() { return 0; }
+		// Load progress in percent of the page that loads now.
+		public int Progress()
+		{
+			if (loading == null) return progress;
+			return loading.Expected > 0 ? (int)(100 * loading.Received / loading.Expected) : 0;
+		}
 	}
 }
