@@ -13,11 +13,13 @@ namespace Cyvibex.Player
 	public static class Program
 	{
 		static bool serverStarted;
+		[System.Runtime.InteropServices.DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
 
 		/// <summary>Arguments in order: a number runs that many frames, "tap:<name or text>" taps the
 		/// first thing on screen so named or showing that text, anything else is a deep link.</summary>
 		public static int Main(string[] args)
 		{
+			setenv("SSL_CERT_FILE", Path.Combine(AppContext.BaseDirectory, "test-authority.crt"), 1); // .NET's TLS trusts the backend stand-in's test authority
 			StartServer(3000);
 			Boot();
 			foreach (var a in args)
