@@ -13,10 +13,10 @@ namespace Cyvibex.Tests
 	public class StartTests
 	{
 		// A child's first start: confirm the language, tap age 12 on the wheel (it turns to the front), tap it again.
-		static readonly string[] FirstStart = { "300", "tap:ButtonOk", "120", "tap:12", "60", "tap:12", "300" };
+		internal static readonly string[] FirstStart = { "300", "tap:ButtonOk", "120", "tap:12", "60", "tap:12", "300" };
 
 		/// <summary>The player's log and, after "--- screen ---", what the screen shows.</summary>
-		static string Run(params string[] args)
+		internal static string Run(params string[] args)
 		{
 			var dataDir = Directory.CreateTempSubdirectory("start");
 			try
@@ -36,7 +36,7 @@ namespace Cyvibex.Tests
 			finally { dataDir.Delete(true); }
 		}
 
-		static string Screen(string output) => output.Substring(output.IndexOf("--- screen ---", StringComparison.Ordinal));
+		internal static string Screen(string output) => output.Substring(output.IndexOf("--- screen ---", StringComparison.Ordinal));
 
 		[Fact]
 		public void FirstStartReachesHomeShowingTheServedLessons()
