@@ -232,8 +232,8 @@ public class DonePanel : Cyvibex.Handlers.DraggablePanel
     }
     else
     {
-      rewardSpr = SunSprite.CreateSpriteFromCollection(nameForDrag2, parentTrf: sunSpr.transform, size: Vector2.one * 250f,
-        collectionName: "TaskCollection", spriteName: gen + "_" + suf, anchor: Cyvibex.TaskScripts.Common.TaskUtils.Anchor.LowerCenter);
+      rewardSpr = SunSprite.CreateSpriteFromCollection(nameForDrag2, transform: sunSpr.transform, size: Vector2.one * 250f,
+        atlasName: "TaskCollection", spriteName: gen + "_" + suf, useSize: false, useParent: true, anchor: Cyvibex.TaskScripts.Common.TaskUtils.Anchor.LowerCenter);
       rewardObj = rewardSpr.gameObject;
 
       spriteSize = rewardSpr.Size;

@@ -65,7 +65,10 @@ public static class SpriteCollectionUtils
 
 		var go = new GameObject("SpriteCollectionPrefab");
 		var spr = go.AddComponent<tk2dSlicedSprite>();
+		go.AddComponent<MeshRenderer>(); // 2D Toolkit draws its sprites as meshes
+		go.AddComponent<MeshFilter>();
 		spr.SetSprite(data, 0);
+		go.AddComponent<BoxCollider>().size = spr.dimensions;
 		return go;
 	}
 

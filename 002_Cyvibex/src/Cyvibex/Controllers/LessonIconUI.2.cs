@@ -63,7 +63,7 @@ namespace Cyvibex.Controllers
                 sunSprFrame.transform.localPosition = new Vector3(0F, isIconTitle ? -18.2F : 0F, -1.5F);
 
                 Vector2 sizeBtn = new Vector2(40F, 38F);
-                SunSprite sunSprLabel = SunSprite.CreateSpriteFromCollection("Label", tr, sizeBtn, "LessonsIconsCollection", "frameIcon_label", anchor: TaskUtils.Anchor.MiddleLeft);
+                SunSprite sunSprLabel = SunSprite.CreateSpriteFromCollection("Label", tr, sizeBtn, "LessonsIconsCollection", "frameIcon_label", o: TaskUtils.Anchor.MiddleLeft);
                 // The label is anchored middle-left, so this puts its left edge one padding in
                 // from the icon's left edge.
                 sunSprLabel.transform.localPosition = new Vector3(-prefSize.x / 2F + CyvibexController.padding, -75F, -1.5F);
@@ -94,7 +94,7 @@ namespace Cyvibex.Controllers
             }
 
             Vector2 sizeBadge = new Vector2(85F, 85F);
-            GameObject goNewBadge = SunSprite.CreateSpriteFromCollection("NewBadge", tr, sizeBadge, "LessonsIconsCollection", "badge-new", anchor: TaskUtils.Anchor.UpperLeft).gameObject;
+            GameObject goNewBadge = SunSprite.CreateSpriteFromCollection("NewBadge", tr, sizeBadge, "LessonsIconsCollection", "badge-new", o: TaskUtils.Anchor.UpperLeft).gameObject;
             goNewBadge.transform.localPosition = new Vector3(-prefSize.x * 0.5F, prefSize.y * 0.5F + (isIconTitle ? -18.2F : 0F), -2F);
 
 

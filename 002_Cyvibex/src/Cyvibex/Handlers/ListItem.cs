@@ -32,6 +32,8 @@ namespace Cyvibex.Handlers
             TruncateText = 1 << 8,
             Separator = 1 << 12,
             Subtitle = 1 << 16,
+            // Row kinds by use: a multi-line or selectable row grows to its text; an editable one keeps one line.
+            MultiLine = None, Selectable = None, Editable = TruncateText,
         }
 
         [Flags]

@@ -640,10 +640,10 @@ public class AgeSelectionScene : CyvibexController
 			// The hand presses 80 units below the wheel centre to show a drag gesture.
 			bPos0.y -= 80;
 			HandHelper.Instance.AnimHelper(
-				point1: hPos0,
-				point2: bPos0,
-				point3: hPos0,
-				script: "move1(1);down(0.5);move2(0.5);move3(0.5);up(0.5)",
+				animPos: hPos0,
+				hotPos: bPos0,
+				langPos: hPos0,
+				animhlp: "move1(1);down(0.5);move2(0.5);move3(0.5);up(0.5)",
 				loop: false
 			);
 		} else {

@@ -117,7 +117,7 @@ namespace Cyvibex.Scenes
                     else
                     {
                         panelSprite = SunSprite.CreateSpriteFromCollection("LangPanel", transform, areaSize, "FrameCollection", "panelCircle",
-                            false, false, 0.5f, 1f, TaskUtils.Anchor.MiddleCenter);
+                            isUseFramePad: false, isFitToWdh: false, 0.5f, 1f, TaskUtils.Anchor.MiddleCenter);
                         panelSprite.transform.localPosition = Vector3.zero;
                         CyvibexController.LoadHomeBackground();
                     }

@@ -69,7 +69,7 @@ namespace Cyvibex.Scenes
             var size = new Vector2(CyvibexController.ScreenWidth - CyvibexController.padding * 2, CyvibexController.ScreenHeight - CyvibexController.padding * 2);
             var parent = CyvibexController.oObjects.transform;
             var pos = new Vector3(0f, 0f, CyvibexController.settingsScenePosZ);
-            var script = SunSprite.CreateSpriteFromAtlas("SettingsPanel", parent, size, "ButtonIconsAtlas", "panelBorder").gameObject.AddComponent<SettingsScene>();
+            var script = SunSprite.CreateSpriteFromAtlas("SettingsPanel", parent, size, "ButtonIconsAtlas", "panelBorder", isCentralSize: true).gameObject.AddComponent<SettingsScene>();
             if(!AppConfig.isSettingsSceneBackGrd) script.gameObject.GetComponent<Renderer>().enabled = false;
             // naviBtnPosY is set here, before CreateBaseObj and InitScene run. The bug-report
             // check box and the developer button later read it for their vertical placement.

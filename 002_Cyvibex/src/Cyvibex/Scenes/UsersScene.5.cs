@@ -587,7 +587,7 @@ namespace Cyvibex.Scenes
                     items.Sort((x, y) => string.Compare(x.name, y.name));
 
                 listItems = ListS_UI.CreateListS(viewSize,
-                    ListItem.Flag.None,
+                    _sceneMode == SceneMode.ClassSelect ? ListItem.Flag.MultiLine : ListItem.Flag.Selectable | ListItem.Flag.Editable,
                     OnClickListItem, OnDblClickListItem, OnLongClickListItem);
                 listItems.transform.SetParent(listParent);
                 listItems.transform.localPosition = new Vector3(0f, -0.5f * CyvibexController.padding, -1f);

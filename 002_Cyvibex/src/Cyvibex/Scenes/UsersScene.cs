@@ -489,7 +489,7 @@ namespace Cyvibex.Scenes
         private void TeacherSettings() {
             bool isToShowLanguage = Features.HasFlag("enableTeacherSettingsLngFlg");
             Vector2 size = new Vector2(viewSize.x, 400f);
-            teacherSettingsPanel = SunSprite.CreateSpriteFromAtlas("Settings", transform, size, "ButtonIconsAtlas", "panelCircle", border: 0.5f, anchor: Anchor.UpperCenter);
+            teacherSettingsPanel = SunSprite.CreateSpriteFromAtlas("Settings", transform, size, "ButtonIconsAtlas", "panelCircle", pivot: 0.5f, anchor: Anchor.UpperCenter);
             float pos = 0f;
 
             var txt = UTextCreate.CreateUiTextGO(teacherSettingsPanel.gameObject, "SettingsTitle");

@@ -18,9 +18,11 @@ namespace Cyvibex.TaskScripts
 		/// <summary>The colour of the title's links ("#rrggbbaa"; empty keeps the text's own).</summary>
 		public string linkColorStr { set { if (!string.IsNullOrEmpty(value)) TitleTextMesh.TextLinkColor = value; } }
 		public bool NotBoxColliderForAllTextOnTextLink { set { TitleTextMesh.NotBoxColliderForAllTextOnTextLink = value; } }
-		public bool IsCanvas;
+		/// <summary>The bubble draws as a canvas of its own, sorted over what lies under it (the slide's pictures).</summary>
+		public bool IsCanvas { get { return GetComponent<Canvas>().overrideSorting; } set { GetComponent<Canvas>().overrideSorting = value; } }
 
 		SunSprite _bg, _tail;
+		BoxCollider _collider;
 		ISunText _subTitle;
 		Vector2 _size;
 		Vector4 _padding;
@@ -56,6 +58,7 @@ namespace Cyvibex.TaskScripts
 			go.transform.localPosition = new Vector3(0f, 0f, z);
 			go.AddComponent<Canvas>(); // a UI bubble: the task screen sets its sorting
 			var b = go.AddComponent<BubbleUI_Script>();
+			b._collider = go.AddComponent<BoxCollider>(); // the bubble's rectangle, as callers read it
 			b._padding = padding;
 			b._maxFontSize = (int)maxFontSize;
 			b._typeWriting = useTypeWriting;
@@ -84,6 +87,8 @@ namespace Cyvibex.TaskScripts
 			_size = size;
 			if (_bg != null) _bg.Size = size;
 			Vector2 center = TaskUtils.AnchorCenter(anchor, size);
+			_collider.size = new Vector3(size.x, size.y, 0f);
+			_collider.center = center;
 			var inner = new Vector2(size.x - _padding.x - _padding.z, size.y - _padding.y - _padding.w);
 			float subH = _subTitle != null ? inner.y * 0.3f : 0f;
 			TitleTextMesh.TextContainerSize = new Vector2(inner.x, inner.y - subH);

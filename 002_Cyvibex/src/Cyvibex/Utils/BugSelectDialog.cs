@@ -51,7 +51,7 @@ namespace Cyvibex.Utils
             {
                 SunSprite spriteGUI = SunSprite.CreateSpriteFromAtlas("BugRepPanel", null, new Vector2(btnWidth, 
                     topPadding + titleHeight + btnSize.y * 0.5f + btnStep + cancelBtnStep + cancelBtnSize.y * 0.5f + bottomPadding), "ButtonIconsAtlas", "panelCircle", 
-                    false, false, anchor: TaskUtils.Anchor.MiddleCenter);
+                    false, false, imageWidthAdaptation: TaskUtils.Anchor.MiddleCenter);
 
                 instance = spriteGUI.gameObject.AddComponent<BugSelectDialog>();
                 instance._bugReportPanel = spriteGUI;

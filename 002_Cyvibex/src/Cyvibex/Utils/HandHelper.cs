@@ -83,9 +83,9 @@ namespace Cyvibex.Utils
             onceAutoTest = true;
         }
 
-        public void AnimHelper(Vector3 point1, Vector3 point2, Vector3 point3, string script, bool loop = false, StringCallback callback = null)
+        public void AnimHelper(Vector3 animPos, Vector3 hotPos, Vector3 langPos, string animhlp, bool loop = false, StringCallback callback = null)
         {
-            Run(new[] { point1, point2, point3 }, script, loop, callback);
+            Run(new[] { animPos, hotPos, langPos }, animhlp, loop, callback);
         }
 
         /// <summary>Moves through the points in turn, each step taking stepDuration.</summary>

@@ -23,6 +23,7 @@ namespace Cyvibex.Utils
 		MeshFilter meshFilter;
 		BoxCollider collider3d;
 		BoxCollider2D collider2d;
+		ClickProtection2d clickProtection;
 		Vector2 size;
 		Color color = Color.white;
 		TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter;
@@ -92,7 +93,7 @@ namespace Cyvibex.Utils
 		}
 
 		public static SunSprite CreateSpriteFromCollection(string name, Transform parentTrf, Vector2 size, string collectionName, string spriteName,
-			bool isCollider3d = false, bool isCollider2d = false, float border = 0f, float colorBrightness = 1f,
+			bool isCollider3d = true, bool isCollider2d = false, float border = 0f, float colorBrightness = 1f,
 			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
 		{
 			return CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName, isCollider3d, isCollider2d,
@@ -124,9 +125,44 @@ namespace Cyvibex.Utils
 		/// </summary>
 		public static SunSprite CreateSpriteFromCollection(string name, Transform parentTrf, Vector2 size, string collectionName, string spriteName,
 			bool markAsStatic, bool createCanvas, double sortingOrder, float colorBrightness = 1f,
-			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool useCollider = false)
+			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool useCollider = true)
 		{
 			return CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName, useCollider, false, 0f, colorBrightness, anchor);
+		}
+
+		/// <summary>A sprite whose anchor point o sits at its origin.</summary>
+		public static SunSprite CreateSpriteFromCollection(string name, Transform parentTrf, Vector2 size, string collectionName, string spriteName,
+			TaskUtils.Anchor o)
+		{
+			return CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName, anchor: o);
+		}
+
+		/// <summary>
+		/// A sprite without colliders: isUseFramePad adds the app's frame padding round the size, isFitToWdh makes the
+		/// height follow the width in the sprite's own proportion. The border is a double only to keep this overload
+		/// apart from the float-border one.
+		/// </summary>
+		public static SunSprite CreateSpriteFromCollection(string name, Transform parentTrf, Vector2 size, string collectionName, string spriteName,
+			bool isUseFramePad, bool isFitToWdh, double border, float colorBrightness, TaskUtils.Anchor anchor)
+		{
+			if (isUseFramePad) size += Vector2.one * 2f * CyvibexController.padding;
+			var spr = CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName, false, false, (float)border, colorBrightness, anchor);
+			Vector2 own = spr.PictureSize();
+			if (isFitToWdh && own.x > 0) spr.Size = new Vector2(size.x, size.x * own.y / own.x);
+			return spr;
+		}
+
+		/// <summary>
+		/// A sprite under transform (useParent) or beside it at its place; useSize false lets the sprite keep its own
+		/// proportion within the size.
+		/// </summary>
+		public static SunSprite CreateSpriteFromCollection(string name, Vector2 size, Transform transform, string atlasName, string spriteName,
+			bool useSize, bool useParent, TaskUtils.Anchor anchor)
+		{
+			var spr = CreateSpriteFromCollection(name, useParent ? transform : transform.parent, size, atlasName, spriteName,
+				anchor: anchor, originalProportion: !useSize);
+			if (!useParent) spr.transform.localPosition = transform.localPosition;
+			return spr;
 		}
 
 		/// <summary>A sprite whose point center (parts 0..1 of its size from the lower left corner) sits at its origin.</summary>
@@ -138,12 +174,26 @@ namespace Cyvibex.Utils
 			return spr;
 		}
 
+		/// <summary>
+		/// isCentralSize: the size is laid out round the sprite's centre, whatever the anchor.
+		/// tk and imageWidthAdaptation give the anchor (the point kept in place when the size changes); pivot, the part
+		/// (0..1) of the width at the origin, the anchor keeping the height's. orientationFixOff false keeps the sprite
+		/// upright on screen however its parent is turned.
+		/// </summary>
 		public static SunSprite CreateSpriteFromAtlas(string name, Transform parentTrf, Vector2 size, string atlasName, string spriteName,
-			bool isCollider3d = false, bool isCollider2d = false, float border = 0f, float colorBrightness = 1f,
-			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
+			bool isCollider3d = true, bool isCollider2d = false, float border = 0f, float colorBrightness = 1f,
+			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false, bool isCentralSize = false,
+			TaskUtils.Anchor? tk = null, TaskUtils.Anchor? imageWidthAdaptation = null, float? pivot = null, bool orientationFixOff = true)
 		{
-			return CreateSpriteFromAtlas(name, parentTrf, size, atlasName, spriteName, isCollider3d, isCollider2d,
-				Vector4.one * border, colorBrightness, anchor, originalProportion);
+			var spr = CreateSpriteFromAtlas(name, parentTrf, size, atlasName, spriteName, isCollider3d, isCollider2d,
+				Vector4.one * border, colorBrightness, isCentralSize ? TaskUtils.Anchor.MiddleCenter : tk ?? imageWidthAdaptation ?? anchor, originalProportion);
+			if (pivot.HasValue)
+			{
+				spr.pivot = new Vector2(pivot.Value, 0.5f - TaskUtils.AnchorCenter(spr.anchor, Vector2.one).y);
+				spr.Rebuild();
+			}
+			if (!orientationFixOff) spr.transform.rotation = Quaternion.identity;
+			return spr;
 		}
 
 		/// <summary>An atlas sprite drawn sliced to the size; the border is kept by the atlas' sprite itself.</summary>
@@ -161,7 +211,7 @@ namespace Cyvibex.Utils
 		}
 
 		public static SunSprite CreateSpriteFromTexture(string name, Transform parentTrf, Vector2 size, Texture2D texture,
-			bool isCollider3d = false, bool isCollider2d = false, float border = 0, float roundEdges = 0,
+			bool isCollider3d = true, bool isCollider2d = false, float border = 0, float roundEdges = 0,
 			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
 		{
 			var spr = NewSprite<SunSprite>(name, parentTrf);
@@ -181,7 +231,7 @@ namespace Cyvibex.Utils
 
 		/// <summary>A texture from Resources by its path.</summary>
 		public static SunSprite CreateSpriteFromTexture(string name, Transform parentTrf, Vector2 size, string textureResourcePath,
-			bool isCollider3d = false, bool isCollider2d = false, float border = 0, float roundEdges = 0,
+			bool isCollider3d = true, bool isCollider2d = false, float border = 0, float roundEdges = 0,
 			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
 		{
 			return CreateSpriteFromTexture(name, parentTrf, size, Resources.Load<Texture2D>(textureResourcePath), isCollider3d, isCollider2d,
@@ -231,8 +281,19 @@ namespace Cyvibex.Utils
 			this.originalProportion = originalProportion;
 			this.anchor = anchor;
 			color = new Color(colorBrightness, colorBrightness, colorBrightness, 1f);
-			if (isCollider3d) collider3d = gameObject.AddComponent<BoxCollider>();
-			if (isCollider2d) collider2d = gameObject.AddComponent<BoxCollider2D>();
+			if (isCollider3d)
+			{
+				// Flat, as a box collider fitted to the sprite's quad: what lies in front of the sprite is hit first.
+				collider3d = gameObject.AddComponent<BoxCollider>();
+				collider3d.size = Vector3.zero;
+			}
+			if (isCollider2d)
+			{
+				// The 2D collider, and a click guard of the same rectangle on a child that stops 2D raycasts.
+				collider2d = gameObject.AddComponent<BoxCollider2D>();
+				clickProtection = new GameObject("ClickProtection2d").AddComponent<ClickProtection2d>();
+				clickProtection.transform.SetParent(transform, false);
+			}
 			if (texture != null) ApplyTexture();
 			else SetSprite(spriteName);
 			this.size = size;
@@ -330,12 +391,21 @@ namespace Cyvibex.Utils
 				sr.sprite = texture == null ? null : Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.one * 0.5f, 1f);
 		}
 
+		/// <summary>The size of the picture itself: the texture's, or the collection sprite's; zero when unknown.</summary>
+		Vector2 PictureSize()
+		{
+			if (texture != null) return new Vector2(texture.width, texture.height);
+			if (tkSprite != null && tkSprite.CurrentSprite != null) return tkSprite.CurrentSprite.untrimmedBoundsData[1];
+			return Vector2.zero;
+		}
+
 		/// <summary>The drawn size: the given one, or the largest of the picture's proportion that fits it.</summary>
 		Vector2 DrawnSize()
 		{
-			if (!originalProportion || texture == null || texture.width == 0 || texture.height == 0) return size;
-			float scale = Mathf.Min(size.x / texture.width, size.y / texture.height);
-			return new Vector2(texture.width * scale, texture.height * scale);
+			Vector2 own = PictureSize();
+			if (!originalProportion || own.x == 0 || own.y == 0) return size;
+			float scale = Mathf.Min(size.x / own.x, size.y / own.y);
+			return new Vector2(own.x * scale, own.y * scale);
 		}
 
 		void Rebuild()
@@ -371,6 +441,11 @@ namespace Cyvibex.Utils
 			{
 				collider2d.offset = center;
 				collider2d.size = drawn;
+			}
+			if (clickProtection != null)
+			{
+				clickProtection.SetSize(drawn);
+				clickProtection.transform.localPosition = new Vector3(center.x, center.y, 0.2f);
 			}
 			ApplyFlip();
 		}

@@ -101,7 +101,7 @@ public class ScorePanel : CyvibexController
         Vector2 sizeBar = new Vector2(ScreenWidth + padding, GetNaviBarHeight());
         topbarObj = new GameObject("TopBar", new Type[1] { typeof(BoxCollider) });
         topbarObj.transform.SetParent(objectsTrf);
-        topbarBgObj = SunSprite.CreateSpriteFromAtlas("BgSprite", topbarObj.transform, sizeBar, "ButtonIconsAtlas", "64naviBar", anchor: TaskUtils.Anchor.UpperCenter);
+        topbarBgObj = SunSprite.CreateSpriteFromAtlas("BgSprite", topbarObj.transform, sizeBar, "ButtonIconsAtlas", "64naviBar", tk: TaskUtils.Anchor.UpperCenter,orientationFixOff:false);
         topbarBgObj.transform.localPosition = new Vector3(0, 0, -1);
         Color cl = AppConfig.naviBarTransparent ? Color.clear : Color.white;
         topbarBgObj.Color = cl;

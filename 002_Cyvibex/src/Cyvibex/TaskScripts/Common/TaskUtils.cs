@@ -866,7 +866,7 @@ namespace Cyvibex.TaskScripts.Common
 			var root = new GameObject("prefRotLetter", typeof(LetterScript));
 			root.transform.localPosition = new Vector3(-ScreenHeight, 0f, ScreenHeight * 2f);
 			root.AddComponent<BoxCollider>().size = new Vector3(63f, 65f, 0.2f);
-			var face = SunSprite.CreateSpriteFromCollection("faceSpr", root.transform, new Vector2(63f, 65f), "FrameCollection", "block-1", true, false, 0f);
+			var face = SunSprite.CreateSpriteFromCollection("faceSpr", root.transform, new Vector2(63f, 65f), "FrameCollection", "block-1", false, false, 0f);
 			face.transform.localPosition = new Vector3(-0.52f, -0.31f, -33f);
 			var faceText = UTextCreate.CreateUiTextGO(face.gameObject, "letterMesh", true);
 			faceText.Init(new Vector2(50f, 50f), 20f, 48f, Color.black, " ");
@@ -931,8 +931,8 @@ namespace Cyvibex.TaskScripts.Common
 		/// <summary>
 		/// Lays the objects (renamed colliderName) of the sizes out in rows in the area: a row breaks where the next one
 		/// would pass the width or after an object marked in rowEnds. The spacing is between, the padding round; the
-		/// rows are aligned across and the block down by the anchor, all scaled alike to fit. A colour index gives
-		/// every object that colour of the 8-colour bubble set.
+		/// rows are aligned across and the block down by the anchor, all scaled alike to fit, one unit in front of the area.
+		/// A colour index gives every object that colour of the 8-colour bubble set.
 		/// </summary>
 		public static void SetObjsInArea(GameObject[] objs, string colliderName, Vector2[] sizes, GameObject area, Vector2 spacing, Vector2 padding,
 			Anchor anchor, bool[] rowEnds = null, int colorIdx = -1)
@@ -970,7 +970,7 @@ namespace Cyvibex.TaskScripts.Common
 					go.name = colliderName;
 					go.transform.SetParent(area.transform, false);
 					go.transform.localScale = Vector3.one * scale;
-					go.transform.localPosition = new Vector3(x + sizes[i].x * scale / 2f, y - rowH[r] * scale / 2f, go.transform.localPosition.z);
+					go.transform.localPosition = new Vector3(x + sizes[i].x * scale / 2f, y - rowH[r] * scale / 2f, -1f);
 					x += (sizes[i].x + spacing.x) * scale;
 					if (colorIdx >= 0 && go.GetComponent<ItemAnim>() != null) go.GetComponent<ItemAnim>().SetColorScore_8(colorIdx, ItemAnim.ScoreObjType.Bubble);
 				}
