@@ -225,7 +225,7 @@ namespace Cyvibex.Handlers
             if (AppConfig.flavor == AppConfig.Flavor.BibleTime)
                 spriteName += $"_{Mathf.Clamp(Settings.LevelOfDifficulty, 0, 3)}";
             
-            SunSprite spriteCmpnt = SunSprite.CreateSpriteFromAtlas("btnPrefab", pTrfm, _btnTextureSize, "ButtonIconsAtlas", spriteName);
+            SunSprite spriteCmpnt = SunSprite.CreateSpriteFromAtlas("btnPrefab", pTrfm, _btnTextureSize, "ButtonIconsAtlas", spriteName, true);
             spriteCmpnt.name = "Button_" + buttonTypes[type].iconName + btnName;
             spriteCmpnt.transform.localPosition = lPos;
             GameObject btnGameObj = spriteCmpnt.gameObject;

@@ -181,7 +181,7 @@ namespace Cyvibex.Utils
 		/// upright on screen however its parent is turned.
 		/// </summary>
 		public static SunSprite CreateSpriteFromAtlas(string name, Transform parentTrf, Vector2 size, string atlasName, string spriteName,
-			bool isCollider3d = true, bool isCollider2d = false, float border = 0f, float colorBrightness = 1f,
+			bool isCollider3d = false, bool isCollider2d = false, float border = 0f, float colorBrightness = 1f,
 			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false, bool isCentralSize = false,
 			TaskUtils.Anchor? tk = null, TaskUtils.Anchor? imageWidthAdaptation = null, float? pivot = null, bool orientationFixOff = true)
 		{
@@ -211,7 +211,7 @@ namespace Cyvibex.Utils
 		}
 
 		public static SunSprite CreateSpriteFromTexture(string name, Transform parentTrf, Vector2 size, Texture2D texture,
-			bool isCollider3d = true, bool isCollider2d = false, float border = 0, float roundEdges = 0,
+			bool isCollider3d = false, bool isCollider2d = false, float border = 0, float roundEdges = 0,
 			TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter, bool originalProportion = false)
 		{
 			var spr = NewSprite<SunSprite>(name, parentTrf);
