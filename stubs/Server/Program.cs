@@ -91,14 +91,13 @@ namespace Cyvibex.Server
 				tls.AuthenticateAsServer(cert);
 				stream = tls;
 			}
-			string method, path;
 			var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			string line = ReadLine(stream);
 			if (string.IsNullOrEmpty(line)) return;
 			var parts = line.Split(' ');
-			method = parts[0];
+			string method = parts[0];
 			// The path only: the query string (?file_ts=...) is ignored.
-			path = Uri.UnescapeDataString(parts[1].Split('?')[0]);
+			string path = Uri.UnescapeDataString(parts[1].Split('?')[0]);
 			while (!string.IsNullOrEmpty(line = ReadLine(stream)))
 			{
 				int colon = line.IndexOf(':');
