@@ -42,7 +42,7 @@ public class TextPanel : MonoBehaviour {
         // panel height, with z -3 in front.
         Vector3 panelPos = new Vector3(0, plholderSize.y / 2 + size.y / 2, -3);
         BoxCollider c = TaskUtils.CreatePanel(parentTrf, panelPos, size, 0.3f, CyvibexController.CyvibexColors.ShadeWhite,
-            0, CyvibexController.CyvibexColors.Red, TaskUtils.Anchor.MiddleCenter).Collider3d;
+            0, CyvibexController.CyvibexColors.Red, TaskUtils.Anchor.MiddleCenter);
         GameObject panelGO = c.gameObject;
         panelGO.name = "TextPanel";
 

@@ -65,11 +65,11 @@ namespace Cyvibex.Controllers
             SetByAngle(startAngle);
         }
 
-        /// <summary>Turns to the angle over time, in the direction of angleSign.</summary>
+        /// <summary>Turns to the angle over time, in the direction of angleSign (the next frame when already there).</summary>
         public void RunAnimToAngle(int newAngle)
         {
             targetAngle = Clamp(newAngle);
-            animToCircle = targetAngle != angle;
+            animToCircle = true;
         }
 
         /// <summary>Follows a drag: jumps to the angle.</summary>
@@ -82,7 +82,7 @@ namespace Cyvibex.Controllers
 
         public void SetByAngle(int newAngle)
         {
-            angle = targetAngle = Clamp(newAngle);
+            angle = Clamp(newAngle);
             // Angle 0 is the front: the bottom of the ellipse, nearest and largest.
             float rad = (angle - angleShift) * Mathf.Deg2Rad;
             float back = (1f + Mathf.Sin(rad)) / 2f;

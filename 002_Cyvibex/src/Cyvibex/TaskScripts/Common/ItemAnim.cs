@@ -8,7 +8,7 @@ namespace Cyvibex.TaskScripts.Common
     /// State and motion of one exercise item. Unlike SunItemBase, whose fields are protected, the
     /// task scripts read and write this state directly. Setting a motion flag starts the motion in
     /// Update; the flag clears on arrival. animToStart and animToTarget ease the local position to
-    /// startPosition / targetPosition; the Line variants move the world position there at
+    /// startPosition / targetPosition; the Line variants move the local position there at
     /// anim_speedLine units a second; animToRotation turns the local rotation to targetRotation.
     /// </summary>
     public class ItemAnim : MonoBehaviour
@@ -78,11 +78,11 @@ namespace Cyvibex.TaskScripts.Common
             return false;
         }
 
-        /// <summary>One straight step of the world position; false once there.</summary>
+        /// <summary>One straight step of the local position; false once there.</summary>
         bool Line(Transform tr, Vector3 to)
         {
-            tr.position = Vector3.MoveTowards(tr.position, to, anim_speedLine * Time.deltaTime);
-            return tr.position != to;
+            tr.localPosition = Vector3.MoveTowards(tr.localPosition, to, anim_speedLine * Time.deltaTime);
+            return tr.localPosition != to;
         }
 
         /// <summary>Jumps back to startPosition (local), ending any motion to it.</summary>

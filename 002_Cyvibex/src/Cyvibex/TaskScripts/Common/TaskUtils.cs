@@ -161,6 +161,13 @@ namespace Cyvibex.TaskScripts.Common
 			});
 		}
 
+		/// <summary>The same panel, given with its anchor and no more, as its 3D collider (a text panel sizes and hides it).</summary>
+		public static BoxCollider CreatePanel(Transform parent, Vector3 pos, Vector2 size, float radiusScale, CyvibexColors color,
+			int borderWidth, CyvibexColors borderColor, Anchor anchor)
+		{
+			return CreatePanel(parent, pos, size, radiusScale, color, borderWidth, borderColor, anchor, 0.5f).Collider3d;
+		}
+
 		/// <summary>
 		/// A rounded panel in one of the app's colours at the position; a border width draws a second panel of
 		/// the border colour that much larger behind it.
@@ -607,7 +614,7 @@ namespace Cyvibex.TaskScripts.Common
 		}
 
 		/// <summary>
-		/// Fills the item objects (in the order of idxs when given) with their picture and text: a background picture
+		/// Fills the item objects (in the order of idxs when given, each item then taking its answer's index as its id) with their picture and text: a background picture
 		/// fills the item, another picture keeps its proportion (or fills the shape) above a text strip. Text anchors
 		/// (parts 0..1 of the item) put the text over the picture there; square items show their text on a panel above
 		/// them when selected; isTextBubble writes it in a bubble under the picture. isCheckMark adds the "Checkbox":
@@ -622,6 +629,7 @@ namespace Cyvibex.TaskScripts.Common
 			{
 				int k = idxs != null && i < idxs.Length ? idxs[i] : i;
 				var obj = objs[i];
+				if (idxs != null) obj.GetComponent<ItemAnim>().itemId = k;
 				Vector2 size = GetObjSize(obj);
 				var ss = obj.GetComponent<tk2dSlicedSprite>();
 				if (ss != null && colors != null && colors.Length > 0) ss.color = colors[sharedBackground ? 0 : Mathf.Min(k, colors.Length - 1)];
@@ -720,33 +728,37 @@ namespace Cyvibex.TaskScripts.Common
 		}
 
 		/// <summary>
-		/// The answer clouds of a carousel: one item per answer under the parent at depth z, each a cloud sprite of the
-		/// alpha with the picture (or the highlight picture in front, hidden) and the short name, as SunItemBase items.
+		/// The answer clouds of a carousel: one item per answer under the parent at depth z, each a cloud sprite (a sliced
+		/// sprite) of the alpha with the picture in front (or the highlight picture in front of that, hidden), the short
+		/// name and a circle sprite's select effect, as SunItemBase items. A flat carousel gives no itemHeight (-1): its
+		/// items are then a seventh of the screen's width high.
 		/// </summary>
 		public static SunItemBase[] CreateCloudsObjs(Transform parent, string[] shortNames, string[] texts, Texture2D[] textures, float alpha, float z,
 			bool is3d, float itemHeight, Texture2D[] hlTextures)
 		{
+			if (itemHeight <= 0f) itemHeight = ScreenWidth / 7f;
 			var items = new SunItemBase[textures.Length];
 			for (int i = 0; i < textures.Length; i++)
 			{
 				var tex = textures[i];
 				float w = tex != null && tex.height > 0 ? itemHeight * tex.width / tex.height : itemHeight;
-				var go = new GameObject("Cloud_" + i, typeof(ItemAnim));
-				go.transform.SetParent(parent, false);
+				var cloud = SunSprite.CreateSpriteFromCollection("Cloud_" + i, parent, new Vector2(w, itemHeight) * 1.15f, "TaskCollection", "cloud", false, false, 0f);
+				cloud.Alpha = alpha;
+				var go = cloud.gameObject;
+				go.AddComponent<ItemAnim>();
+				go.AddComponent<CircleSprite>();
 				go.transform.localPosition = new Vector3(0f, 0f, z);
-				var item = go.AddComponent<SunItemBase>();
+				var item = go.AddComponent<CloudItem>();
 				item.Size = new Vector2(w, itemHeight);
 				item.ItemId = i;
-				item.Text = texts != null && i < texts.Length ? texts[i] : "";
+				item.Text = go.GetComponent<ItemAnim>().text = texts != null && i < texts.Length ? texts[i] : "";
 				go.AddComponent<BoxCollider>().size = new Vector3(w, itemHeight, is3d ? w : 0.2f);
-				var cloud = SunSprite.CreateSpriteFromCollection("cloud", go.transform, new Vector2(w, itemHeight) * 1.15f, "TaskCollection", "cloud", false, false, 0f);
-				cloud.Alpha = alpha;
-				cloud.transform.localPosition = new Vector3(0f, 0f, 1f);
-				SunSprite.CreateSpriteFromTexture("Image", go.transform, new Vector2(w, itemHeight), tex, false, false, 0f, 0f, Anchor.MiddleCenter, true);
+				SunSprite.CreateSpriteFromTexture("Image", go.transform, new Vector2(w, itemHeight), tex, false, false, 0f, 0f, Anchor.MiddleCenter, true)
+					.transform.localPosition = new Vector3(0f, 0f, -0.5f);
 				if (hlTextures != null && i < hlTextures.Length && hlTextures[i] != null)
 				{
 					var hl = SunSprite.CreateSpriteFromTexture("Highlight", go.transform, new Vector2(w, itemHeight), hlTextures[i], false, false, 0f, 0f, Anchor.MiddleCenter, true);
-					hl.transform.localPosition = new Vector3(0f, 0f, -0.5f);
+					hl.transform.localPosition = new Vector3(0f, 0f, -1f);
 					hl.gameObject.SetActive(false);
 				}
 				string shortName = shortNames != null && i < shortNames.Length ? shortNames[i] : null;
@@ -759,6 +771,16 @@ namespace Cyvibex.TaskScripts.Common
 				items[i] = item;
 			}
 			return items;
+		}
+
+		/// <summary>A cloud of a carousel: its selection (set through its carousel point) is its ItemAnim's, which the carousel reads.</summary>
+		class CloudItem : SunItemBase
+		{
+			public override bool IsSelected
+			{
+				get { return base.IsSelected; }
+				set { base.IsSelected = GetComponent<ItemAnim>().isSelected = value; }
+			}
 		}
 
 		/// <summary>
