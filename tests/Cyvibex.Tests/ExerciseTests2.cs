@@ -1,3 +1,4 @@
+using System.Linq;
 using Cyvibex.Handlers;
 using Cyvibex.Models.Results;
 using Cyvibex.TaskScripts;
@@ -198,6 +199,27 @@ namespace Cyvibex.Tests
             r = SavedResult<TaskMemorizeKeyVerseResult>(ts);
             AssertDone(ts, r, true);
             Assert.Equal("God is love", r.text);
+        }
+
+        // The sort view (choose answers): items shown Three, One, Two from the top (a saved order) don't count as
+        // sorted; moved to One, Two, Three they do, and that order is saved.
+        [Fact]
+        public void SortCountsTheShownOrder()
+        {
+            var saved = new TaskChooseAnswersResult(1) { answerIds = new[] { 2, 0, 1 } };
+            var ts = PlayTask<TaskSortScript>("{\"id\":1,\"type\":\"choose_answers\",\"points\":2,\"data\":{\"view\":\"sort\",\"choice\":\"single\"," +
+                "\"answers\":[{\"id\":11,\"text\":\"One\"},{\"id\":12,\"text\":\"Two\"},{\"id\":13,\"text\":\"Three\"}]}}", saved: saved);
+            var slots = new[] { 0, 1, 2 }.Select(i => ts.transform.Find("workArea/Area_" + i)).ToArray();   // from the top
+            Assert.Equal(new[] { "Three", "One", "Two" }, slots.Select(t => t.GetComponentInChildren<ISunText>().text));
+            Assert.False(ts.CheckAllCorrect());
+
+            var tops = slots.Select(t => t.localPosition).ToArray();
+            string[] order = { "One", "Two", "Three" };
+            for (int i = 0; i < 3; i++) slots.First(t => t.GetComponentInChildren<ISunText>().text == order[i]).localPosition = tops[i];
+            Assert.True(ts.CheckAllCorrect());
+            var r = SavedResult<TaskChooseAnswersResult>(ts);
+            Assert.Equal(TaskResult.Status.Done, r.status);
+            Assert.Equal(new[] { 0, 1, 2 }, r.answerIds);
         }
     
         // Leaving a task half done and opening it again (its result read back from LessonResult) goes

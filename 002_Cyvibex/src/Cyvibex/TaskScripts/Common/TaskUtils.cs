@@ -328,17 +328,24 @@ namespace Cyvibex.TaskScripts.Common
 
 		/// <summary>
 		/// Columns (x) and rows (y) for count items of itemSize's proportion in the area that give the items
-		/// the largest size; preferRows takes more rows on a tie, squareGrid keeps rows and columns within one.
+		/// the largest size; preferRows takes more rows on a tie, squareGrid keeps rows and columns within one where
+		/// such a grid holds the items at their size (a column of wide items stays a column).
 		/// </summary>
 		public static Vector2 GetOptimalColRowCount(Vector2 areaSize, Vector2 itemSize, int count, bool preferRows = false, bool squareGrid = false)
 		{
 			if (count <= 0) return Vector2.zero;
 			if (itemSize.x <= 0 || itemSize.y <= 0) itemSize = Vector2.one;
+			bool keepSquare = false;
+			for (int cols = 1; squareGrid && count > 2 && cols <= count; cols++)
+			{
+				int rows = (count + cols - 1) / cols;
+				if (Mathf.Abs(rows - cols) <= 1 && cols * itemSize.x <= areaSize.x && rows * itemSize.y <= areaSize.y) keepSquare = true;
+			}
 			int bestCols = 1; float bestScale = -1f;
 			for (int cols = 1; cols <= count; cols++)
 			{
 				int rows = (count + cols - 1) / cols;
-				if (squareGrid && Mathf.Abs(rows - cols) > 1 && count > 2) continue;
+				if (keepSquare && Mathf.Abs(rows - cols) > 1) continue;
 				float scale = Mathf.Min(areaSize.x / (cols * itemSize.x), areaSize.y / (rows * itemSize.y));
 				if (scale > bestScale + 1e-5f || (preferRows && Mathf.Abs(scale - bestScale) <= 1e-5f && cols < bestCols))
 				{
