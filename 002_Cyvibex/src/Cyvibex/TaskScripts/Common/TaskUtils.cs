@@ -621,11 +621,11 @@ namespace Cyvibex.TaskScripts.Common
 		}
 
 		/// <summary>
-		/// Fills the item objects (in the order of idxs when given, each item then taking its answer's index as its id) with their picture and text: a background picture
+		/// Fills the item objects (in the order of idxs when given) with their picture and text: a background picture
 		/// fills the item, another picture keeps its proportion (or fills the shape) above a text strip. Text anchors
 		/// (parts 0..1 of the item) put the text over the picture there; square items show their text on a panel above
 		/// them when selected; isTextBubble writes it in a bubble under the picture. isCheckMark adds the "Checkbox":
-		/// a tint over filled squares, else a check box at the upper right corner.
+		/// a tint over filled squares, else a check box at the upper right corner. With idxs, an item's id is its answer's index.
 		/// </summary>
 		public static void CreateImageTextPlholder(GameObject[] objs, Texture2D[] textures, string[] texts, Color[] colors, Color textColor, float padding,
 			int[] idxs, bool isBgTextures, bool isCheckMark = false, Vector2[] textAnchors = null, bool isTextBubble = false,
