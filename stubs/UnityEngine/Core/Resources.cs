@@ -93,7 +93,8 @@ namespace UnityEngine
 		}
 
 		// A prefab: its file lists its components, one a line, as a type name and then the assets its fields
-		// refer to (Unity's serialized references) as field=Resources path.
+		// refer to (Unity's serialized references) as field=Resources path; a line may start with a child's
+		// path ("Child/Path:") to put its component on that child.
 		static GameObject Prefab(string name, string file)
 		{
 			var go = new GameObject(name, true, typeof(Transform));
@@ -101,9 +102,21 @@ namespace UnityEngine
 			{
 				var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 				if (parts.Length == 0) continue;
+				var target = go; // "Child/Path: Type ..." puts the component on that child (made when missing)
+				if (parts[0].EndsWith(":"))
+				{
+					foreach (var n in parts[0].TrimEnd(':').Split('/'))
+					{
+						var t = target.transform.Find(n);
+						if (t == null) { t = new GameObject(n, true, typeof(Transform)).transform; t.SetParent(target.transform, false); }
+						target = t.gameObject;
+					}
+					parts = parts.Skip(1).ToArray();
+					if (parts.Length == 0) continue;
+				}
 				var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(parts[0])).FirstOrDefault(t => t != null);
 				if (type == null) { Debug.LogError("Prefab " + name + ": no component type " + parts[0]); continue; }
-				var c = go.AddComponent(type);
+				var c = target.AddComponent(type);
 				foreach (var pair in parts.Skip(1).Select(p => p.Split('=')))
 				{
 					var f = type.GetField(pair[0], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
