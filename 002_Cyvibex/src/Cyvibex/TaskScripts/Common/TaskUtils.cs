@@ -866,7 +866,8 @@ namespace Cyvibex.TaskScripts.Common
 			var root = new GameObject("prefRotLetter", typeof(LetterScript));
 			root.transform.localPosition = new Vector3(-ScreenHeight, 0f, ScreenHeight * 2f);
 			root.AddComponent<BoxCollider>().size = new Vector3(63f, 65f, 0.2f);
-			var face = SunSprite.CreateSpriteFromCollection("faceSpr", root.transform, new Vector2(63f, 65f), "FrameCollection", "block-1", false, false, 0f);
+			var face = SunSprite.CreateSpriteFromCollection("faceSpr", root.transform, new Vector2(63f, 65f), "FrameCollection", "block-1", true, false, 0f);
+			face.Collider3d.enabled = false; // its size is read; taps go through it to the block
 			face.transform.localPosition = new Vector3(-0.52f, -0.31f, -33f);
 			var faceText = UTextCreate.CreateUiTextGO(face.gameObject, "letterMesh", true);
 			faceText.Init(new Vector2(50f, 50f), 20f, 48f, Color.black, " ");
