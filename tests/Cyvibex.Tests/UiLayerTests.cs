@@ -131,6 +131,16 @@ namespace Cyvibex.Tests
         }
 
         [Fact]
+        public void MessageBoxShowsWithItsClickGuardOverTheBox()
+        {
+            Screen();
+            CyvibexController.oObjects = CyvibexController.objectsTrf.gameObject;
+            var box = MessageBox.Show("Download failed", "info");
+            var guard = box.GetComponentInChildren<ClickProtection2d>();
+            Assert.Equal(box.GetComponent<SunSprite>().Size, guard.GetComponent<BoxCollider2D>().size);
+        }
+
+        [Fact]
         public void CrosswordWordsLoseStressMarksAndKeepTheirPresetLetters()
         {
             Screen();
