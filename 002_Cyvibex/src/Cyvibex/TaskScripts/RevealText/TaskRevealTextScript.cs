@@ -70,13 +70,18 @@ namespace Cyvibex.TaskScripts.RevealText
 
         /// <summary>
         /// Waits one frame so the boxes have started (their sprite and dot exist), then marks the
-        /// letter boxes and turns on the saved boxes, or the first box of each word when showFirstLetter is set.
+        /// letter boxes, leaves the dots clear of taps and turns on the saved boxes, or the first box of each word when showFirstLetter is set.
         /// </summary>
         private IEnumerator RestoreIe()
         {
             yield return null;
             for (int i = 0; i < boxes.Length; i++)
+            {
                 boxes[i].MustBeOn = task.matrix[i];
+                // The dot is a panel one unit in front of its box: shown only, as TextPanel keeps
+                // its panel's collider off, so a tap on the dot reaches the box.
+                boxes[i].transform.Find("mark").GetComponent<Collider>().enabled = false;
+            }
             TaskFindWordsResult saved = LessonResult.GetTaskResult(task) as TaskFindWordsResult;
             if (saved != null && !string.IsNullOrEmpty(saved.selections))
             {
