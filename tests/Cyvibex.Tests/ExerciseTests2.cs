@@ -111,6 +111,18 @@ namespace Cyvibex.Tests
             Assert.Equal("0,1", r.selections);
         }
 
+        [Fact]
+        public void RevealTextDotLeavesATapToItsBox()
+        {
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"find_words\",\"points\":2,\"data\":{\"view\":\"reveal_text\"," +
+                "\"geometry\":{\"width\":1,\"height\":1},\"letters\":\"A\",\"words\":[{\"id\":1,\"word\":\"A\",\"position\":{\"row\":0,\"col\":0},\"direction\":\"e\"}]}}");
+            Transform box = ts.transform.Find("Box_0");
+            Assert.True(box.Find("mark").gameObject.activeSelf);
+            // A tap on the box's centre, where its dot is shown.
+            Assert.True(Physics.Raycast(new Ray(box.position - Vector3.forward * 100f, Vector3.forward), out RaycastHit hit, 1000f));
+            Assert.Equal(box, hit.collider.transform);
+        }
+
         // "Go" is typed, "[home]" is shown; X is a remaining letter that never fits.
         const string VerseData = "\"verse\":\"Go [home]\",\"remaining_letters\":\"X\"";
 
