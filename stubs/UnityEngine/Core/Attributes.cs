@@ -20,6 +20,7 @@ namespace UnityEngine
 	public sealed class RequireComponent : Attribute
 	{
 		internal readonly Type[] types;
+		public RequireComponent(Type requiredComponent) { types = new[] { requiredComponent }; }
 		public RequireComponent(Type requiredComponent, Type requiredComponent2) { types = new[] { requiredComponent, requiredComponent2 }; }
 	}
 }

@@ -33,9 +33,8 @@ namespace UnityEngine
 			Time.Advance(FrameSeconds);
 			while (posted.TryDequeue(out var a)) Guard(a);
 
+			RunStarts();
 			var snapshot = behaviours.ToArray();
-			foreach (var mb in snapshot) if (!mb.started && mb.Runnable) mb.RunStart();
-			snapshot = behaviours.ToArray();
 			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("FixedUpdate");
 			Physics2D.SendTriggers();
 			MouseMessages();
@@ -45,6 +44,7 @@ namespace UnityEngine
 			foreach (var co in coroutines.ToArray())
 				if (co.CanResume(frame)) co.Step();
 
+			RunStarts();
 			foreach (var mb in behaviours.ToArray()) if (mb.started && mb.Runnable) mb.Call("LateUpdate");
 
 			Guard(() => OnFrame?.Invoke());
@@ -60,6 +60,17 @@ namespace UnityEngine
 			coroutines.RemoveAll(c => c.finished);
 			Input.EndFrame();
 			ProcessDestroys();
+		}
+
+		// As in Unity, a script added during a Start, an Update or a coroutine gets its Start in the same frame: before
+		// the Updates (also when added by another's Start) or before the LateUpdates, so before the frame's destroys.
+		static void RunStarts()
+		{
+			for (bool any = true; any; )
+			{
+				any = false;
+				foreach (var mb in behaviours.ToArray()) if (!mb.started && mb.Runnable) { mb.RunStart(); any = true; }
+			}
 		}
 
 		// Unity's OnMouseDown/OnMouseDrag/OnMouseUp/OnMouseUpAsButton, once for the 3D colliders and once for the 2D

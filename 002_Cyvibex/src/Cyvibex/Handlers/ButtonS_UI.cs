@@ -13,6 +13,7 @@ using Vector3 = UnityEngine.Vector3;
 
 namespace Cyvibex.Handlers
 {
+    [RequireComponent(typeof(BoxCollider))]
     public class ButtonS_UI : ButtonS 
     {
         #region Properties & Fields
@@ -225,7 +226,7 @@ namespace Cyvibex.Handlers
             if (AppConfig.flavor == AppConfig.Flavor.BibleTime)
                 spriteName += $"_{Mathf.Clamp(Settings.LevelOfDifficulty, 0, 3)}";
             
-            SunSprite spriteCmpnt = SunSprite.CreateSpriteFromAtlas("btnPrefab", pTrfm, _btnTextureSize, "ButtonIconsAtlas", spriteName, true);
+            SunSprite spriteCmpnt = SunSprite.CreateSpriteFromAtlas("btnPrefab", pTrfm, _btnTextureSize, "ButtonIconsAtlas", spriteName);
             spriteCmpnt.name = "Button_" + buttonTypes[type].iconName + btnName;
             spriteCmpnt.transform.localPosition = lPos;
             GameObject btnGameObj = spriteCmpnt.gameObject;

@@ -19,21 +19,22 @@ namespace Cyvibex.Utils
 		static readonly Dictionary<string, tk2dSpriteCollectionData> collections = new Dictionary<string, tk2dSpriteCollectionData>();
 
 		[SerializeField] protected Renderer sprRenderer;
-		protected tk2dSlicedSprite tkSprite;
-		MeshFilter meshFilter;
-		BoxCollider collider3d;
-		BoxCollider2D collider2d;
-		ClickProtection2d clickProtection;
-		Vector2 size;
-		Color color = Color.white;
-		TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter;
-		Texture2D texture;
-		string spriteName;
-		string atlasName;
-		bool flipX, flipY;
-		bool originalProportion;
+		// What a copy (Instantiate) keeps, as Unity serializes it; the pivot (a nullable) and the tween are not kept.
+		[SerializeField] protected tk2dSlicedSprite tkSprite;
+		[SerializeField] MeshFilter meshFilter;
+		[SerializeField] BoxCollider collider3d;
+		[SerializeField] BoxCollider2D collider2d;
+		[SerializeField] ClickProtection2d clickProtection;
+		[SerializeField] Vector2 size;
+		[SerializeField] Color color = Color.white;
+		[SerializeField] TaskUtils.Anchor anchor = TaskUtils.Anchor.MiddleCenter;
+		[SerializeField] Texture2D texture;
+		[SerializeField] string spriteName;
+		[SerializeField] string atlasName;
+		[SerializeField] bool flipX, flipY;
+		[SerializeField] bool originalProportion;
 		Vector2? pivot;
-		CyvibexController.UV_Mapping uvType;
+		[SerializeField] CyvibexController.UV_Mapping uvType;
 		Tweener fadeOutTween;
 
 		public SpriteRenderer SprRenderer => sprRenderer as SpriteRenderer;
@@ -65,7 +66,13 @@ namespace Cyvibex.Utils
 		public Vector2 Size
 		{
 			get { return size; }
-			set { size = value; Rebuild(); }
+			set
+			{
+				size = value;
+				// A box collider the object was given (a ButtonS_UI's required one) is fitted too, flat.
+				if (collider3d == null && (collider3d = GetComponent<BoxCollider>()) != null) collider3d.size = Vector3.zero;
+				Rebuild();
+			}
 		}
 
 		public Color Color
