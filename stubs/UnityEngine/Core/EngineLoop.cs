@@ -1,5 +1,5 @@
 // The host's side of the engine (not a Unity API) and a stand-in for Unity's UnityEngine.Time: the frame loop
-// that runs Start/FixedUpdate/the 2D triggers/the mouse messages/Update/coroutines/LateUpdate/destroys; game
+// that runs Start/FixedUpdate/the 3D and 2D triggers/the mouse messages/Update/coroutines/LateUpdate/destroys; game
 // time advances 1/60 s per frame without sleeping.
 using System;
 using System.Collections.Concurrent;
@@ -36,6 +36,7 @@ namespace UnityEngine
 			RunStarts();
 			var snapshot = behaviours.ToArray();
 			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("FixedUpdate");
+			Physics.SendTriggers();
 			Physics2D.SendTriggers();
 			MouseMessages();
 			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("Update");
@@ -153,6 +154,7 @@ namespace UnityEngine
 			while (posted.TryDequeue(out _)) { }
 			Time.ResetClock();
 			Input.ResetState();
+			Physics.ResetTriggers();
 			Physics2D.ResetTriggers();
 			OnReset?.Invoke();
 		}

@@ -1,7 +1,7 @@
 // Stand-in for Unity's colliders, Rigidbody, Physics/Physics2D raycasts and LayerMask (no physics engine here):
 // colliders keep their shapes; a raycast tests the ray against the shapes of the active colliders in the scene
 // (box, sphere, mesh triangles; 2D box and polygon; a 3D box or sphere the ray starts in is not hit). Nothing
-// moves and no contacts are reported; 2D triggers are (their bounds overlapping), through the frame loop.
+// moves and no contacts are reported; 3D and 2D triggers are (their bounds overlapping), through the frame loop.
 using System;
 using System.Collections.Generic;
 
@@ -312,6 +312,48 @@ namespace UnityEngine
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
+        }
+
+        static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        // Unity's OnTriggerEnter/OnTriggerStay/OnTriggerExit, each frame: a trigger and another collider whose world
+        // bounds overlap, under different Rigidbodies or one under none; each collider's GameObject, and its
+        // Rigidbody's, is told of the other.
+        internal static void SendTriggers()
+        {
+            var live = new List<Collider>();
+            foreach (var c in Object.FindObjectsOfType<Collider>())
+                if (c.Live) live.Add(c);
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var t in live)
+            {
+                if (!t.isTrigger) continue;
+                Bounds a = t.bounds;
+                var ra = t.GetComponentInParent<Rigidbody>();
+                foreach (var c in live)
+                {
+                    Bounds b = c.bounds;
+                    var rb = c.GetComponentInParent<Rigidbody>();
+                    if (c.gameObject == t.gameObject || ra == rb) continue;
+                    if (a.min.x > b.max.x || b.min.x > a.max.x || a.min.y > b.max.y || b.min.y > a.max.y || a.min.z > b.max.z || b.min.z > a.max.z) continue;
+                    now.Add((t, c));
+                    now.Add((c, t));
+                }
+            }
+            var before = touching;
+            touching = now;
+            foreach (var p in now) Send(p.Item1, before.Contains(p) ? "OnTriggerStay" : "OnTriggerEnter", p.Item2);
+            foreach (var p in before) if (!now.Contains(p) && p.Item1 && p.Item2) Send(p.Item1, "OnTriggerExit", p.Item2);
+        }
+
+        internal static void ResetTriggers() => touching.Clear();
+
+        static void Send(Collider to, string message, Collider other)
+        {
+            var rbGo = to.GetComponentInParent<Rigidbody>()?.gameObject;
+            foreach (var mb in to.gameObject.GetComponents<MonoBehaviour>()) if (mb.Runnable) mb.Call(message, other);
+            if (rbGo != null && rbGo != to.gameObject)
+                foreach (var mb in rbGo.GetComponents<MonoBehaviour>()) if (mb.Runnable) mb.Call(message, other);
         }
     }
 
