@@ -7,8 +7,9 @@ using UnityEngine;
 namespace Cyvibex.TaskScripts
 {
 	/// <summary>
-	/// A speech or title bubble: an optional background of a texture (or plain colour) of the bubble's size
-	/// and a title text inside it within the padding, with an optional subtitle and tail.
+	/// A speech or title bubble: an optional background of a texture (or plain colour) of the bubble's size,
+	/// centred on its origin, and a title text inside it within the padding, with an optional subtitle and tail.
+	/// The anchor the callers give aligns the title in the bubble.
 	/// </summary>
 	public class BubbleUI_Script : MonoBehaviour
 	{
@@ -65,19 +66,19 @@ namespace Cyvibex.TaskScripts
 			if (bgColor.a > 0f)
 			{
 				var tex = string.IsNullOrEmpty(bgTexturePath) ? null : Resources.Load<Texture2D>(bgTexturePath);
-				b._bg = SunSprite.CreateSpriteFromTexture("Bg", go.transform, size, tex != null ? tex : TaskUtils.CreateTexture2x2(Color.white), false, false, 0f, 0f, anchor);
+				b._bg = SunSprite.CreateSpriteFromTexture("Bg", go.transform, size, tex != null ? tex : TaskUtils.CreateTexture2x2(Color.white), false, false, 0f, 0f);
 				b._bg.Color = bgColor;
 				b._bg.transform.localPosition = new Vector3(0f, 0f, 0.5f);
 			}
 			b.TitleTextMesh = UTextCreate.CreateUiTextGO(go, "Title", true);
 			b.TitleTextMesh.color = textColor == default(Color) ? CyvibexController.defaultBlackColor : textColor;
-			b.TitleTextMesh.alignment = TextAnchor.MiddleCenter;
+			b.TitleTextMesh.alignment = TaskUtils.AnchorToTextAlignment(anchor);
 			if (subTitleColor.a > 0f || !string.IsNullOrEmpty(subtitleColorHex))
 			{
 				b._subTitle = UTextCreate.CreateUiTextGO(go, "SubTitle", true);
 				b._subTitle.color = !string.IsNullOrEmpty(subtitleColorHex) ? ColorUtils.HexToColor(subtitleColorHex) : subTitleColor;
 			}
-			b.Layout(size, anchor);
+			b.Layout(size, TaskUtils.Anchor.MiddleCenter);
 			b.BubbleAllUpdate(text);
 			return b;
 		}
