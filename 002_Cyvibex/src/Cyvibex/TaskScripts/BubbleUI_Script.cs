@@ -59,7 +59,9 @@ namespace Cyvibex.TaskScripts
 			go.transform.localPosition = new Vector3(0f, 0f, z);
 			go.AddComponent<Canvas>(); // a UI bubble: the task screen sets its sorting
 			var b = go.AddComponent<BubbleUI_Script>();
-			b._collider = go.AddComponent<BoxCollider>(); // the bubble's rectangle, as callers read it
+			// The bubble's rectangle, as callers read it; off, as the task areas' are, so taps reach what lies behind.
+			b._collider = go.AddComponent<BoxCollider>();
+			b._collider.enabled = false;
 			b._padding = padding;
 			b._maxFontSize = (int)maxFontSize;
 			b._typeWriting = useTypeWriting;
