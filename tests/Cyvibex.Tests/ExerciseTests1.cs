@@ -126,6 +126,30 @@ namespace Cyvibex.Tests
         }
 
         [Fact]
+        public void FillBlanksTakesAWrongTileAndTheRightOnesDraggedOntoTheBlanks()
+        {
+            var ts = PlayTask<TaskFillBlanksScript>("{\"id\":1,\"type\":\"fill_blanks\",\"points\":2,\"data\":{\"text\":\"The sky is [blue]. Snow is [white].\"," +
+                "\"images\":[{\"id\":1,\"word\":\"blue\"},{\"id\":2,\"word\":\"white\"}]}}");
+            var boxes = ts.GetComponentsInChildren<Cyvibex.TaskScripts.FillBlanksWithImages.HideTextScript>();
+            Func<string, Transform> tile = word => Array.Find(ts.GetComponentsInChildren<ItemAnim>(), a => a.text == word).transform;
+            Action<Transform, Transform> drag = (from, to) => {
+                Vector3 a = CyvibexController.mainCamera.WorldToScreenPoint(from.position), b = CyvibexController.mainCamera.WorldToScreenPoint(to.position);
+                Input.mousePosition = a;
+                Input.SetMouseButton(0, true);
+                for (int i = 0; i <= 20; i++) { EngineLoop.Frame(); Input.mousePosition = Vector3.Lerp(a, b, i / 20f); }
+                Input.SetMouseButton(0, false);
+                EngineLoop.Run(60);
+            };
+            drag(tile("white"), boxes[0].transform); // into the blue blank: wrong
+            Assert.Equal(new[] { "white", null }, SavedResult<TaskFillBlanksResult>(ts).fills);
+            drag(boxes[0].transform, boxes[1].transform); // taken out into its own blank
+            drag(tile("blue"), boxes[0].transform);
+            var r = SavedResult<TaskFillBlanksResult>(ts);
+            Assert.Equal(new[] { "blue", "white" }, r.fills);
+            Assert.Equal(TaskResult.Status.Done, r.status);
+        }
+
+        [Fact]
         public void AnUnknownTaskTypeShowsTheErrorScreenAndSavesNothing()
         {
             var ts = PlayTask<TaskErrorScript>("{\"id\":1,\"type\":\"no_such_type\",\"points\":2,\"data\":{}}");
