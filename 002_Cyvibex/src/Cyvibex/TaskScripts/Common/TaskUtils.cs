@@ -1001,7 +1001,8 @@ namespace Cyvibex.TaskScripts.Common
 					go.transform.SetParent(area.transform, false);
 					go.transform.localScale = Vector3.one * scale;
 					go.transform.localPosition = new Vector3(x + sizes[i].x * scale / 2f, y - rowH[r] * scale / 2f, -1f);
-					if (go.GetComponent<ItemAnim>() != null) go.GetComponent<ItemAnim>().startPosition = go.transform.localPosition;
+					var anim = go.GetComponent<ItemAnim>();
+					if (anim != null) { anim.itemId = i; anim.startPosition = go.transform.localPosition; }
 					x += (sizes[i].x + spacing.x) * scale;
 					if (colorIdx >= 0 && go.GetComponent<ItemAnim>() != null) go.GetComponent<ItemAnim>().SetColorScore_8(colorIdx, ItemAnim.ScoreObjType.Bubble);
 				}
