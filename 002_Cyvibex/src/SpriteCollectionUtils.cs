@@ -3,7 +3,7 @@ using UnityEngine;
 /// <summary>
 /// Builds a 2D Toolkit sprite collection at run time from loaded textures: the textures are packed
 /// side by side into one atlas, each becomes a sprite named by its name, and a sliced sprite of the
-/// collection is returned as the template object that callers copy and resize.
+/// collection is returned as the template object that callers copy, resize and drag.
 /// </summary>
 public static class SpriteCollectionUtils
 {
@@ -69,6 +69,10 @@ public static class SpriteCollectionUtils
 		go.AddComponent<MeshFilter>();
 		spr.SetSprite(data, 0);
 		go.AddComponent<BoxCollider>().size = spr.dimensions;
+		// Kinematic, as the text tiles' template gets it: copies dragged over a trigger are reported to it.
+		var rb = go.AddComponent<Rigidbody>();
+		rb.useGravity = false;
+		rb.isKinematic = true;
 		return go;
 	}
 
