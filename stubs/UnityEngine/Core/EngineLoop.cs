@@ -1,5 +1,5 @@
 // The host's side of the engine (not a Unity API) and a stand-in for Unity's UnityEngine.Time: the frame loop
-// that runs Start/FixedUpdate/the 2D triggers/the mouse messages/Update/coroutines/LateUpdate/destroys; game
+// that runs Start/FixedUpdate/the 3D and 2D triggers/the mouse messages/Update/coroutines/LateUpdate/destroys; game
 // time advances 1/60 s per frame without sleeping.
 using System;
 using System.Collections.Concurrent;
@@ -33,10 +33,10 @@ namespace UnityEngine
 			Time.Advance(FrameSeconds);
 			while (posted.TryDequeue(out var a)) Guard(a);
 
+			RunStarts();
 			var snapshot = behaviours.ToArray();
-			foreach (var mb in snapshot) if (!mb.started && mb.Runnable) mb.RunStart();
-			snapshot = behaviours.ToArray();
 			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("FixedUpdate");
+			Physics.SendTriggers();
 			Physics2D.SendTriggers();
 			MouseMessages();
 			foreach (var mb in snapshot) if (mb.started && mb.Runnable) mb.Call("Update");
@@ -45,6 +45,7 @@ namespace UnityEngine
 			foreach (var co in coroutines.ToArray())
 				if (co.CanResume(frame)) co.Step();
 
+			RunStarts();
 			foreach (var mb in behaviours.ToArray()) if (mb.started && mb.Runnable) mb.Call("LateUpdate");
 
 			Guard(() => OnFrame?.Invoke());
@@ -60,6 +61,17 @@ namespace UnityEngine
 			coroutines.RemoveAll(c => c.finished);
 			Input.EndFrame();
 			ProcessDestroys();
+		}
+
+		// As in Unity, a script added during a Start, an Update or a coroutine gets its Start in the same frame: before
+		// the Updates (also when added by another's Start) or before the LateUpdates, so before the frame's destroys.
+		static void RunStarts()
+		{
+			for (bool any = true; any; )
+			{
+				any = false;
+				foreach (var mb in behaviours.ToArray()) if (!mb.started && mb.Runnable) { mb.RunStart(); any = true; }
+			}
 		}
 
 		// Unity's OnMouseDown/OnMouseDrag/OnMouseUp/OnMouseUpAsButton, once for the 3D colliders and once for the 2D
@@ -142,6 +154,7 @@ namespace UnityEngine
 			while (posted.TryDequeue(out _)) { }
 			Time.ResetClock();
 			Input.ResetState();
+			Physics.ResetTriggers();
 			Physics2D.ResetTriggers();
 			OnReset?.Invoke();
 		}
