@@ -169,10 +169,13 @@ namespace Cyvibex.TaskScripts.Common
 			if (_timeText != null) _timeText.text = Mathf.CeilToInt(GetCurrentTime()).ToString();
 		}
 
+		/// <summary>The end of the countdown: the button it runs on, kept disabled while it ran, takes presses again.</summary>
 		void Finish()
 		{
 			_running = false;
 			UpdateSector(360);
+			var button = GetComponent<Cyvibex.Handlers.ButtonS>();
+			if (button != null) button.EnableButtonUI();
 			var cb = _onEnd;
 			_onEnd = null;
 			cb?.Invoke();
