@@ -1,5 +1,10 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Cyvibex.Handlers;
+using Cyvibex.TaskScripts;
+using UnityEngine;
 using Xunit;
 
 namespace Cyvibex.Tests
@@ -16,6 +21,19 @@ namespace Cyvibex.Tests
 				"tap:Cat", "900", "tap:Button_arrowIcon1", "300" }).ToArray()));
 			Assert.Contains("\"Which animals can fly?\"", screen);
 			Assert.Matches(new Regex("star_score\\s+Text: \"10\""), screen);
+		}
+
+		[Fact]
+		public void AnImageTaskCanBeLeftOnceItsViewTimerEnds()
+		{
+			// The picture is on disk in the lesson's raster folder; the forward button waits 15 s on it.
+			AppHarness.PlayTask<TaskImageScript>("{\"id\":1,\"type\":\"image\",\"points\":0,\"data\":{\"image\":{\"raster\":\"a.png\"}}}", prepare: () => {
+				Directory.CreateDirectory(Path.Combine(AppHarness.DataDir, "lessons/images/raster/5/320"));
+				File.WriteAllBytes(Path.Combine(AppHarness.DataDir, "lessons/images/raster/5/320/a.png"), Convert.FromBase64String(
+					"iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAEElEQVR4nGN41qMBRAwQCgAv3gZpwiXDgAAAAABJRU5ErkJggg=="));
+			});
+			EngineLoop.Run(60 * 16);
+			Assert.True(NaviBar.Instance.IsFwdButtonEnabled());
 		}
 	}
 }
