@@ -168,10 +168,10 @@ namespace UnityEngine
 
 	public static class Time
 	{
-		static float unscaled;
-		public static float time { get; private set; }
+		static double unscaled, scaled; // summed in double, as Unity keeps its clocks
+		public static float time => (float)scaled;
 		public static float deltaTime { get; private set; }
-		public static float realtimeSinceStartup => unscaled;
+		public static float realtimeSinceStartup => (float)unscaled;
 		public static float timeScale { get; set; } = 1f;
 		public static int frameCount { get; private set; }
 
@@ -180,12 +180,12 @@ namespace UnityEngine
 			frameCount++;
 			unscaled += dt;
 			deltaTime = dt * timeScale;
-			time += deltaTime;
+			scaled += deltaTime;
 		}
 
 		internal static void ResetClock()
 		{
-			unscaled = 0; time = 0; deltaTime = 0; frameCount = 0; timeScale = 1f;
+			unscaled = 0; scaled = 0; deltaTime = 0; frameCount = 0; timeScale = 1f;
 		}
 	}
 }
