@@ -1,6 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using Xunit;
 
 namespace Cyvibex.Tests
@@ -24,27 +21,9 @@ namespace Cyvibex.Tests
 				Assert.Contains("\"" + name + "\"", screen);
 		}
 
-		/// <summary>StartTests.Run with a data folder whose PlayerPrefs hold the code of the stand-in's class
+		/// <summary>StartTests.Run with PlayerPrefs holding the code of the stand-in's class
 		/// (stubs/Server/data/api/codes/CLASS) and the language confirmed, as a device that has started before.</summary>
-		static string RunWithClassCode(params string[] args)
-		{
-			var dataDir = Directory.CreateTempSubdirectory("class");
-			try
-			{
-				File.WriteAllText(Path.Combine(dataDir.FullName, "playerprefs.json"),
-					"{\"user_code\":{\"t\":\"s\",\"v\":\"CLASS\"},\"gift_codes\":{\"t\":\"s\",\"v\":\"CLASS\"},\"IsLanguageConfirmed\":{\"t\":\"i\",\"v\":1}}");
-				var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-				psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-				foreach (var a in args) psi.ArgumentList.Add(a);
-				psi.Environment["UNITY_PERSISTENT_DATA_PATH"] = dataDir.FullName;
-				using var player = Process.Start(psi);
-				var err = player.StandardError.ReadToEndAsync();
-				string output = player.StandardOutput.ReadToEnd() + err.Result;
-				Assert.True(player.WaitForExit(120000), "the player did not finish");
-				Assert.DoesNotContain("[Exception]", output);
-				return output;
-			}
-			finally { dataDir.Delete(true); }
-		}
+		static string RunWithClassCode(params string[] args) => StartTests.RunWithPrefs(
+			"{\"user_code\":{\"t\":\"s\",\"v\":\"CLASS\"},\"gift_codes\":{\"t\":\"s\",\"v\":\"CLASS\"},\"IsLanguageConfirmed\":{\"t\":\"i\",\"v\":1}}", args);
 	}
 }

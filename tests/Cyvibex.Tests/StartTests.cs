@@ -16,11 +16,15 @@ namespace Cyvibex.Tests
 		internal static readonly string[] FirstStart = { "300", "tap:ButtonOk", "120", "tap:12", "60", "tap:12", "300" };
 
 		/// <summary>The player's log and, after "--- screen ---", what the screen shows.</summary>
-		internal static string Run(params string[] args)
+		internal static string Run(params string[] args) => RunWithPrefs(null, args);
+
+		/// <summary>Run, with the data folder's PlayerPrefs file (playerprefs.json) holding prefsJson when given.</summary>
+		internal static string RunWithPrefs(string prefsJson, params string[] args)
 		{
 			var dataDir = Directory.CreateTempSubdirectory("start");
 			try
 			{
+				if (prefsJson != null) File.WriteAllText(Path.Combine(dataDir.FullName, "playerprefs.json"), prefsJson);
 				var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
 				psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
 				foreach (var a in args) psi.ArgumentList.Add(a);
