@@ -930,8 +930,11 @@ namespace Cyvibex.Scenes
 				TaskResult taskGrpResult = LessonResult.GetTaskResult(groupTask);
 				if (taskGrpResult != null)
 				{
-					// The group takes the child's status. Only Done adds the group's points.
-					taskGrpResult.status = taskScript.CurrStatus;
+					// An Error status in the child is stored on the group as FullyViewed, so an
+					// error never counts as the group's result. Only Done adds the group's points.
+					taskGrpResult.status = taskScript.CurrStatus == TaskResult.Status.Error
+						? TaskResult.Status.FullyViewed
+						: taskScript.CurrStatus;
 					if (taskGrpResult.status == TaskResult.Status.Done)
 					{
 						SaveTaskScoreToTotal(groupTask);

@@ -19,7 +19,8 @@ namespace Cyvibex.Models.Results
         /// </summary>
         public enum Status
         {
-            Opened, FullyViewed, Done
+            Opened, FullyViewed, Done,
+            Error // a group stores it as FullyViewed (LessonScene)
         }
 
         public int taskId;
