@@ -688,6 +688,7 @@ namespace Cyvibex.TaskScripts.Common
 			for (int i = 0; i < areas.Length; i++)
 			{
 				var go = CopyItem(prefab, areas[i].transform, "Circle_" + i, new Vector3(0f, 0f, -1f));
+				foreach (var col in go.GetComponentsInChildren<Collider>()) col.enabled = false;
 				Vector2 area = GetObjSize(areas[i]);
 				if (prefSize.x > 0 && prefSize.y > 0) go.transform.localScale = Vector3.one * Mathf.Min(area.x / prefSize.x, area.y / prefSize.y);
 				AddCirclePicture(go, textures != null && i < textures.Length ? textures[i] : null, Vector3.zero);
