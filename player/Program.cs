@@ -46,7 +46,7 @@ namespace Cyvibex.Player
 		{
 			if (serverStarted) return;
 			serverStarted = true;
-			var t = new Thread(() => { try { Cyvibex.Server.Program.Main(new[] { port.ToString() }); } catch (System.Net.HttpListenerException) { } }) { IsBackground = true };
+			var t = new Thread(() => Cyvibex.Server.Program.Main(new[] { port.ToString() })) { IsBackground = true }; // returns at once when the port is taken
 			t.Start();
 			Thread.Sleep(200);
 		}
