@@ -24,6 +24,15 @@ namespace Cyvibex.Tests
 		}
 
 		[Fact]
+		public void DragsPutTheUnjumbledWordsInOrder()
+		{
+			// Lesson 1's task 3 by its link: each word dropped before the one it goes before, whatever the shuffle.
+			string screen = StartTests.Screen(StartTests.Run(StartTests.FirstStart.Concat(new[] { "#/en/level1/1/3", "tap:Go to", "600",
+				"drag:The:cat", "60", "drag:jump:faceSpr#4", "60", "drag:cat:jump", "60", "drag:can:jump", "300" }).ToArray()));
+			Assert.Contains("phrTextObj: \"Done\"", screen);
+		}
+
+		[Fact]
 		public void AnImageTaskCanBeLeftOnceItsViewTimerEnds()
 		{
 			// The picture is on disk in the lesson's raster folder; the forward button waits 15 s on it.
