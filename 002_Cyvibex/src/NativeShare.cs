@@ -16,9 +16,9 @@ public class NativeShare : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Shares the file at path (an image) or, without one, the text, through the platform's sharing.
+	/// All arguments are ignored; only a log message is written.
 	/// </summary>
 	public static void Share(MonoBehaviour anyObj, string path = "", string text = "", string address = "", string subject = "") {
-		PlatformAPIs.ShareFile(text, subject, path, address, string.IsNullOrEmpty(path) ? PlatformAPIs.ShareFileType.Text : PlatformAPIs.ShareFileType.Image);
+		Debug.Log("No sharing set up for this platform.");
 	}
 }

@@ -8,8 +8,8 @@ using static Cyvibex.Tests.AppHarness;
 
 namespace Cyvibex.Tests
 {
-    // Each exercise written this session, played on a small task through its TaskBehaviour, with the
-    // saved result checked for a wrong and a right answer.
+    // The exercise task scripts (mark words, drop, fill blanks, the error screen...), each played on a small task
+    // through its TaskBehaviour, with the saved result checked for a wrong and a right answer.
     public class ExerciseTests1
     {
         [Fact]
