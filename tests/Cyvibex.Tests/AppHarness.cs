@@ -37,8 +37,9 @@ namespace Cyvibex.Tests
 		}
 
 		/// <summary>
-		/// (1) A reset engine, an empty data folder and PlayerPrefs, and none of the app's lessons or
-		/// lesson result left from an earlier test (InitApp reloads the scores).
+		/// (1) A reset engine, an empty data folder and PlayerPrefs, none of the app's lessons or
+		/// lesson result left from an earlier test (InitApp reloads the scores), and the screen metrics
+		/// of a fresh start (a test that sets its own would otherwise lay out the next test's top bar).
 		/// </summary>
 		public static void Reset()
 		{
@@ -51,6 +52,7 @@ namespace Cyvibex.Tests
 			Lesson.Clear();
 			LessonResult.currentLessonResult = null;
 			LessonResult.currUserScoresJsonStr = null;
+			CyvibexController.ScreenHeight = CyvibexController.ScreenWidth = CyvibexController.safeAspect = CyvibexController.padding = 0;
 		}
 
 		/// <summary>
