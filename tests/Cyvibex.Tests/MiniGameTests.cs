@@ -20,59 +20,26 @@ namespace Cyvibex.Tests
         public void Dispose() { Application.logMessageReceived -= Log; }
         void Log(string c, string s, LogType t) { o.WriteLine(t + ": " + c + (t == LogType.Exception ? s : "")); }
 
-        static GameObject Child(GameObject parent, string name, params Type[] components)
-        {
-            var go = new GameObject(name, components);
-            go.transform.SetParent(parent.transform, false);
-            return go;
-        }
-
-        /// <summary>
-        /// The level prefab, as small as the game needs: its camera with the game menu, a ground, the player at
-        /// x 0, a friend at x 2 and the one angel (the finish) at x 4.
-        /// </summary>
-        static void BuildLevel(string name)
-        {
-            var level = Resources.Load<GameObject>(name);
-            level.AddComponent<GameAudio>();
-            var cam = Child(level, "Camera", typeof(Camera), typeof(FollowCamera));
-            cam.GetComponent<Camera>().orthographic = true;
-            var menu = Child(cam, "GameMenu");
-            Child(menu, "BackGrd", typeof(BoxCollider));
-            Child(menu, "SkyStar", typeof(SpriteRenderer));
-            Child(menu, "Inventory", typeof(tk2dSlicedSprite), typeof(BoxCollider), typeof(MeshRenderer));
-            Child(Child(menu, "ScorePanel"), "Score", typeof(ScoreHandler), typeof(TextMesh));
-            Child(Child(menu, "HeartPanel"), "Hearts", typeof(HealthHandler), typeof(TextMesh));
-            Child(cam, "MobileJoystick", typeof(MobileJoystick));
-            var ground = Child(level, "Ground", typeof(BoxCollider2D));
-            ground.GetComponent<BoxCollider2D>().size = new Vector2(40, 1);
-            ground.transform.localPosition = new Vector3(0, -0.5f, 0);
-            Child(level, "AnimatedPlayer", typeof(CharacterSettings), typeof(tk2dSprite));
-            var friends = Child(level, "Friends");
-            Child(friends, "lamb", typeof(CharacterSettings), typeof(FriendsCharacterController)).transform.localPosition = new Vector3(2, 0, 0);
-            Child(friends, "Animated_Angel0", typeof(CharacterSettings)).transform.localPosition = new Vector3(4, 0, 0);
-        }
-
-        // The task's start button starts the game and subscribes to it; the game here is the level prefab (a
-        // downloaded bundle can't be opened here, so the test puts the level in its place). Meeting the friend
-        // and reaching the last angel is reported to the task: its result keeps the game's progress, and the
-        // win makes the task done with the game's score as its best.
+        // The task's start button loads the game from the served bundle (stubs/Server/data/media/games/win, here
+        // where the download puts it): the level (a camera with the game menu, a ground, the player at x 0, a
+        // friend at x 2 and the one angel, the finish, at x 4) and its texts. Meeting the friend and reaching the
+        // last angel is reported to the task: its result keeps the game's progress, and the win makes the task
+        // done with the game's score as its best.
         [Fact]
         public void TheGamesReportReachesTheTaskResult()
         {
             var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"mini_game\",\"points\":2,\"data\":{\"files\":[" +
                 "{\"type\":\"text\",\"key\":\"game_text\",\"text\":\"Bring the lamb to the angel, then come back to the lesson.\"}," +
-                "{\"type\":\"binary\",\"key\":\"" + LoadGameController.PlatformOSPrefix + "\",\"binary_file_url\":\"/media/testlevel.bundle\"}]}," +
+                "{\"type\":\"binary\",\"key\":\"" + LoadGameController.PlatformOSPrefix + "\",\"binary_file_url\":\"/media/games/win/testlevel.bundle\"}]}," +
                 "\"additional_data\":{\"game_name\":\"TestLevel\"}}",
-                // the level in the place of the downloaded game, and the app's texts from the ones that ship with it
-                prepare: () => { BuildLevel("TestLevel"); Cyvibex.L10n.Localization.Init(Cyvibex.Common.Settings.Language); });
+                // the app's texts from the ones that ship with it
+                prepare: () => Cyvibex.L10n.Localization.Init(Cyvibex.Common.Settings.Language));
             MCtrl.miniGameName = "TestLevel";
             Directory.CreateDirectory(Path.GetDirectoryName(LoadGameController.assetBundleLocalPath));
-            File.WriteAllText(LoadGameController.assetBundleLocalPath, "not a bundle");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data/media/games/win/testlevel.bundle"), LoadGameController.assetBundleLocalPath);
 
             ts.GetComponentsInChildren<ButtonS_UI>().Single().SetMouseUpAsButton();
-            EngineLoop.Run(5);
-            MainController.LoadMiniGame(false, false, "TestLevel", "", false, 0, null);
+            Assert.True(EngineLoop.RunUntil(() => GameObject.Find("AnimatedPlayer") != null, 60));
             Input.SetKey(KeyCode.RightArrow, true);
             Assert.True(EngineLoop.RunUntil(() => MCtrl.miniGameObj == null, 60 * 10)); // the win closes the game
             Input.SetKey(KeyCode.RightArrow, false);

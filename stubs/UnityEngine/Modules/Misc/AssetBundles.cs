@@ -1,27 +1,64 @@
-// Stand-in for Unity's AssetBundle, AssetBundleManifest, Caching and Hash128 (no engine here): no
-// bundle format can be read, so loads give no bundle and the bundle cache is always empty.
+// Stand-in for Unity's AssetBundle, AssetBundleManifest, Caching and Hash128 (no engine here): a bundle file is a
+// zip archive of assets in the Resources placeholder format (a .prefab lists its GameObject's components, a text
+// file is a TextAsset; see Resources), named in the archive's order; a file that is no such archive gives no
+// bundle. The bundle cache is always empty.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
 
 namespace UnityEngine
 {
     public class AssetBundle : Object
     {
+        readonly List<(string name, byte[] data)> assets = new List<(string, byte[])>();
+
         AssetBundle() { }
 
-        /// <summary>Bundles can't be read here: always null, as Unity gives for a file it can't load.</summary>
+        /// <summary>The bundle in the file, or null (as Unity gives) for a file that is no bundle.</summary>
         public static AssetBundle LoadFromFile(string path)
         {
-            Debug.LogWarning("Unable to open archive file: " + path + " (asset bundles are not supported here)");
-            return null;
+            try
+            {
+                using var zip = ZipFile.OpenRead(path);
+                var bundle = new AssetBundle { name = Path.GetFileName(path) };
+                foreach (var e in zip.Entries.Where(e => e.Name.Length > 0))
+                {
+                    using var s = e.Open();
+                    var data = new MemoryStream();
+                    s.CopyTo(data);
+                    bundle.assets.Add((e.FullName, data.ToArray()));
+                }
+                return bundle;
+            }
+            catch (Exception e) when (e is IOException || e is InvalidDataException || e is UnauthorizedAccessException)
+            {
+                Debug.LogWarning("Unable to open archive file: " + path);
+                return null;
+            }
         }
 
         public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest(LoadFromFile(path));
 
-        public bool Contains(string name) => false;
-        public T LoadAsset<T>(string name) where T : Object => null;
-        public string[] GetAllAssetNames() => new string[0];
+        public bool Contains(string name) => Find(name).data != null;
+
+        /// <summary>The asset by its path or name: a prefab as a GameObject, a text file as a TextAsset; else null.</summary>
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            var (path, data) = Find(name);
+            if (data == null) return null;
+            if (typeof(T) == typeof(GameObject) && path.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase))
+                return Resources.Prefab(Path.GetFileNameWithoutExtension(path), Encoding.UTF8.GetString(data).Split(new[] { "\r\n", "\n" }, StringSplitOptions.None)) as T;
+            return typeof(T) == typeof(TextAsset) && !path.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase) ? new TextAsset(data) { name = Path.GetFileNameWithoutExtension(path) } as T : null;
+        }
+
+        (string path, byte[] data) Find(string name) => assets.FirstOrDefault(a =>
+            string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileNameWithoutExtension(a.name), name, StringComparison.OrdinalIgnoreCase));
+
+        public string[] GetAllAssetNames() => assets.Select(a => a.name.ToLowerInvariant()).ToArray();
         public void Unload(bool unloadAllLoadedObjects) { DestroyImmediate(this); }
     }
 
