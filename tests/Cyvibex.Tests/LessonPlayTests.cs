@@ -44,5 +44,26 @@ namespace Cyvibex.Tests
 			EngineLoop.Run(60 * 16);
 			Assert.True(NaviBar.Instance.IsFwdButtonEnabled());
 		}
+
+		[Fact]
+		public void LessonSixsVideoPlaysToItsEndAndLeavesTheTask()
+		{
+			// Lesson 6's task 5 by its link (sent twice: the first fetches the lesson): the served 2 s clip plays to
+			// its end, which makes the task done and goes on to task 6, the map.
+			string output = StartTests.Run(StartTests.FirstStart.Concat(new[] { "tap:Button_closeIcon", "60",
+				"#/en/level1/6/5", "300", "#/en/level1/6/5", "300", "tap:Go to", "600" }).ToArray());
+			Assert.Matches(new Regex("taskEnd \\{\"taskID\":\"5\",\"taskType\":\"video\".*\"taskStatus\":\"Done\""), output);
+			Assert.Contains("TaskMap", StartTests.Screen(output));
+		}
+
+		[Fact]
+		public void TheSmileysTaskTakesTheAnswerBoxNotTheQuestionBox()
+		{
+			// Lesson 6's task 15: the skeleton's question box only switches its animation; its "easy" box answers.
+			string screen = StartTests.Screen(StartTests.Run(StartTests.FirstStart.Concat(new[] { "tap:Button_closeIcon", "60",
+				"#/en/level1/6/15", "300", "#/en/level1/6/15", "300", "tap:Go to", "600",
+				"tap:question1_box", "120", "tap:easy1_box", "600" }).ToArray()));
+			Assert.Matches(new Regex("star_score\\s+Text: \"10\""), screen);
+		}
 	}
 }
