@@ -136,6 +136,7 @@ public class ShareScreen : SystemScene
 		}
 		else
 		{
+			skelAnimCtrl = skeletonAnimCtrls[0];
 			skeletonAnimCtrls[0].name = "SpineGO";
 			skeletonAnimCtrls[0].transform.SetParent(this.transform);
 			skeletonAnimCtrls[0].transform.localScale *= specSkeleScale;
