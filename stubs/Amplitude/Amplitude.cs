@@ -1,6 +1,7 @@
 // Stand-in for the Amplitude analytics SDK's Amplitude class: no analytics service here, so it
-// sends nothing anywhere; it only keeps the user properties last set.
+// sends nothing anywhere; it keeps the user properties last set and logs each set, as the app's events are logged.
 using System.Collections.Generic;
+using UnityEngine;
 
 public class Amplitude
 {
@@ -17,5 +18,6 @@ public class Amplitude
 	{
 		if (properties == null) return;
 		foreach (var kv in properties) userProperties[kv.Key] = kv.Value;
+		Debug.Log("Amplitude: user properties " + AmplitudeNS.MiniJSON.Json.Serialize(properties));
 	}
 }
