@@ -1,8 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.IO.Compression;
 using System.Threading;
+using Cyvibex.Common;
 using Cyvibex.Scenes;
+using Cyvibex.Utils;
 using UnityEngine;
 using Xunit;
 using static Cyvibex.Player.Program;
@@ -60,6 +65,74 @@ namespace Cyvibex.Tests
 			WebHelpScreen.CreateInstance("http://localhost:3001/help.zip");
 			// taps OK until the panel closes, well before the app's 17 s load timeout (which enables OK as well)
 			Assert.True(EngineLoop.RunUntil(() => { Thread.Sleep(5); Tap("OK", 1); return !WebHelpScreen.IsInstance; }, 120));
+		}
+
+		// The player in a data folder kept from run to run, as the app starts again on the same device.
+		static string RunIn(string dataDir, params string[] args)
+		{
+			var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+			psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+			foreach (var a in args) psi.ArgumentList.Add(a);
+			psi.Environment["UNITY_PERSISTENT_DATA_PATH"] = dataDir;
+			using var player = Process.Start(psi);
+			string output = player.StandardOutput.ReadToEnd();
+			player.WaitForExit();
+			Assert.DoesNotContain("[Exception]", output);
+			return output;
+		}
+
+		// The first start keeps the system lesson (its zips) and its music: the next start counts it downloaded and plays the music.
+		[Fact]
+		public void SystemLessonAndItsMusicAreKeptForTheNextStart()
+		{
+			var dir = Directory.CreateTempSubdirectory("restart").FullName;
+			try
+			{
+				RunIn(dir, StartTests.FirstStart);
+				string log = RunIn(dir, "300");
+				Assert.DoesNotContain("Will dnld sys less 5: wasDnld=False", log);
+				Assert.DoesNotContain("isImportantJsonDownloaded = false", log);
+				Assert.Contains("\"isMusicPlaying\":true", log);
+			}
+			finally { Directory.Delete(dir, true); }
+		}
+
+		// The share scene from the info screen: the icon dragged up and the grown-ups' question (17+92) answered, it adds 20 diamonds and says thanks.
+		[Fact]
+		public void ShareSceneAnsweredAddsItsPointsAndSaysThanks()
+		{
+			string screen = StartTests.Screen(StartTests.Run(StartTests.FirstStart.Concat(new[] { "tap:Button_closeIcon", "60", "tap:Button_groupIcon", "60",
+				"tap:Button_infoIcon", "120", "tap:ShareAndroid", "300", "drag:Phone_App_Icon:text_field", "400",
+				"tap:KeyBtn#1", "10", "tap:KeyBtn#11", "10", "tap:KeyBtn#9", "10", "tap:OK", "200" }).ToArray()));
+			Assert.Contains("Title: \"Thank you!\"", screen);
+			Assert.Contains("diamond_score\n      Text: \"20\"", screen);
+		}
+
+		// The achievements table shows the achievements' names from the served texts.
+		[Fact]
+		public void AchievementsTableShowsTheNames()
+		{
+			string screen = StartTests.Screen(StartTests.Run(StartTests.FirstStart.Concat(new[] { "tap:Button_closeIcon", "60", "tap:Button_groupIcon", "60",
+				"tap:Button_achievementIcon", "120" }).ToArray()));
+			Assert.Contains("MusicLover: \"\u2713 Music lover 100%\"", screen);
+			Assert.Contains("WeekInRow: \"  A week in a row 0%\"", screen);
+		}
+
+		// A session key and served A/B experiments: the assigned group goes to the user properties (logged by the analytics stand-in).
+		[Fact]
+		public void ABGroupOfTheSessionKeyIsInTheUserProperties()
+		{
+			PlayLab();
+			Features.Init("{\"data\":{\"ab_experiments\":{\"newNav\":\"control.8,test.8\"}}}");
+			Settings.SessionKey = "0123456789abcdef0123456789abcdef"; // its hex digits sum to 240: bucket 0 of 16
+			ABTesting.SetABtestingExperiments();
+			EngineLoop.Run(2);
+			var log = new List<string>();
+			Application.LogCallback keep = (c, s, t) => log.Add(c);
+			Application.logMessageReceived += keep;
+			Main.UpdateUserProps();
+			Application.logMessageReceived -= keep;
+			Assert.Contains(log, l => l.StartsWith("Amplitude: user properties") && l.Contains("\"abExp_exposure\":\"newNav_control\""));
 		}
 	}
 }
