@@ -18,7 +18,7 @@ namespace Cyvibex.Player
 		/// <summary>Arguments in order: a number runs that many frames, "tap:<name or text>" taps the
 		/// first thing on screen so named or showing that text ("#<n>" after it: the n-th in screen order),
 		/// "drag:<from>:<to>" drags from one such thing to another, "type:<text>" types ("\b" backspace,
-		/// "\n" enter), "key:<KeyCode>" presses a key ("key:LeftShift+C": with a modifier held), "hold:<x>:<frames>" holds the mouse over x, anything
+		/// "\n" enter), "key:<KeyCode>" presses a key ("key:LeftShift+C": with a modifier held; "key:RightArrow:300": held 300 frames), "hold:<x>:<frames>" holds the mouse over x, anything
 		/// else is a deep link.</summary>
 		public static int Main(string[] args)
 		{
@@ -31,7 +31,8 @@ namespace Cyvibex.Player
 				if (int.TryParse(a, out n)) EngineLoop.Run(n);
 				else if (a.StartsWith("tap:")) { if (!Tap(a.Substring(4), 600)) Console.WriteLine("tap: nothing on screen is " + a.Substring(4)); }
 				else if (a.StartsWith("type:")) Type(a.Substring(5).Replace("\\b", "\b").Replace("\\n", "\n"));
-				else if (a.StartsWith("key:")) { var keys = Array.ConvertAll(a.Substring(4).Split('+'), k => Enum.TryParse<KeyCode>(k, out var key) ? key : (KeyCode?)null); if (Array.IndexOf(keys, null) < 0) Key(Array.ConvertAll(keys, k => k.Value)); else Console.WriteLine("key: no KeyCode " + a.Substring(4)); }
+				else if (a.StartsWith("key:")) { string spec = a.Substring(4); if (!(spec.LastIndexOf(':') > 0 && int.TryParse(spec.Substring(spec.LastIndexOf(':') + 1), out n))) n = 1; else spec = spec.Remove(spec.LastIndexOf(':'));
+					var keys = Array.ConvertAll(spec.Split('+'), k => Enum.TryParse<KeyCode>(k, out var key) ? key : (KeyCode?)null); if (Array.IndexOf(keys, null) < 0) Key(n, Array.ConvertAll(keys, k => k.Value)); else Console.WriteLine("key: no KeyCode " + spec); }
 				else if (a.StartsWith("hold:") && a.LastIndexOf(':') > 5 && int.TryParse(a.Substring(a.LastIndexOf(':') + 1), out n)) { if (!Hold(a.Substring(5, a.LastIndexOf(':') - 5), n, 600)) Console.WriteLine("hold: nothing on screen is " + a.Substring(5, a.LastIndexOf(':') - 5)); }
 				else if (a.StartsWith("drag:") && a.IndexOf(':', 5) > 0) { if (!Drag(a.Substring(5, a.IndexOf(':', 5) - 5), a.Substring(a.IndexOf(':', 5) + 1), 600)) Console.WriteLine("drag: nothing on screen is " + a.Substring(5)); }
 				else CyvibexController.deepLinkCtrl.CheckDeepLinkActivated(a);
@@ -93,11 +94,11 @@ namespace Cyvibex.Player
 			}
 		}
 
-		/// <summary>A key pressed for one frame, then released; keys before it (modifiers, "LeftShift+C") are held with it.</summary>
-		public static void Key(params KeyCode[] keys)
+		/// <summary>A key held for that many frames, then released; keys before it (modifiers, "LeftShift+C") are held with it.</summary>
+		public static void Key(int frames, params KeyCode[] keys)
 		{
 			foreach (var key in keys) Input.SetKey(key, true);
-			EngineLoop.Frame();
+			EngineLoop.Run(frames);
 			foreach (var key in keys) Input.SetKey(key, false);
 			EngineLoop.Frame();
 		}
