@@ -1216,7 +1216,7 @@ namespace Cyvibex.Handlers
             {
                 if (mode == ChatRoom.ConfirmMode.Send)
                 {
-                    int reserved = 0;
+                    int reserved = chat.TaskId > 0 ? chat.TaskId : 0;
                     DBMessage.MessageFlag f = DBMessage.MessageFlag.None;
                     DBUtils.InsertMessage(DBUtils.currentRoom, msg, reserved, "",
                         DBMessage.MessageType.Text, f, "", replyMsg != null ? replyMsg.dbm : null);

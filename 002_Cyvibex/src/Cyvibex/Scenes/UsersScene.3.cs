@@ -97,7 +97,7 @@ namespace Cyvibex.Scenes
             activityListPanel.transform.localPosition = new Vector3(0.0f, activityListPanel.Size.y / 2.0f, -60.0f);
 
             SunSprite overlay = TaskUtils.OverlayFadeIn(activityListPanel.transform.parent, activityListPanel.transform.localPosition.z + 1.0f, 0.4f, 0.5f);
-            ButtonS_UI btnClose = ButtonS_UI.CreateButtonS(activityListPanel.transform, new Vector3(activityListPanel.Size.x / 2.0f - CyvibexController.padding, -CyvibexController.padding, -7.0f), CyvibexController.ButtonTypes.Close, CyvibexController.ButtonColors.Blue, "");
+            ButtonS_UI btnClose = ButtonS_UI.CreateButtonS(activityListPanel.transform, new Vector3(activityListPanel.Size.x / 2.0f - CyvibexController.padding, -CyvibexController.padding, -7.0f), CyvibexController.ButtonTypes.Close, CyvibexController.ButtonColors.Blue, "", ButtonS_UI.BorderWidth);
             btnClose.BorderColor = ColorUtils.cyvibexColors[CyvibexController.CyvibexColors.ShadeWhite];
             btnClose.SetNotScaleOnClick = true;
             btnClose.SubscribeOnButtonClick((int n) =>

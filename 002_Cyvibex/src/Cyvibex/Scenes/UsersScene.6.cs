@@ -47,7 +47,7 @@ namespace Cyvibex.Scenes {
       var width = checkBtnSize.x * diffiltyLevels + gap.x * (diffiltyLevels - 1);
       var delta = width / diffiltyLevels;
       for (var i = 0; i < diffiltyLevels; i++) {
-        var obj = CheckBoxWithLabel.CreateObj("check", dlg.transform, checkBtnSize, (i + 1).ToString(), default);
+        var obj = CheckBoxWithLabel.CreateObj("check" + i, dlg.transform, checkBtnSize, (i + 1).ToString(), default);
         obj.PanelColor = default;
         obj.transform.localPosition = new Vector3(-width / 2 + obj.Size.x / 2 + delta * i,
             editNameInput.transform.localPosition.y - editNameInput.Size.y - 4 * CyvibexController.padding, -1);
@@ -99,8 +99,8 @@ namespace Cyvibex.Scenes {
 
         var selection = new int[diffiltyLevels];
         for (var i = 0; i < diffiltyLevels; i++) {
-          // The lookup relies on CreateObj naming each box "check" plus its index, so "check" + i
-          // finds the box made in the loop above.
+          // Each box is named "check" plus its index where the loop above makes it, so "check" + i
+          // finds it.
           var chkBox = dlg.transform.Find("check" + i).GetComponent<CheckBoxWithLabel>();
           // Each slot holds its own level index when checked and -1 when unchecked, so the array
           // always has one entry per level, e.g. with 3 levels and only 1 checked it is {-1, 1,

@@ -29,21 +29,21 @@ namespace Cyvibex.TaskScripts.Common
 		}
 
 		/// <summary>
-		/// Destroys the object; with a duration its sprites fade out first. Immediate destroys at once, else at
-		/// the end of the frame. The callback gets the transform before it goes.
+		/// Destroys the object at once, or with childrenOnly only its children (the object stays); with a duration
+		/// its sprites fade out first. The callback gets the transform before it goes.
 		/// </summary>
-		public static void DestroyTrf(Transform trf, bool immediate = true, float duration = 0f, Action<Transform> callback = null)
+		public static void DestroyTrf(Transform trf, bool childrenOnly = false, float duration = 0f, Action<Transform> callback = null)
 		{
 			if (trf == null) { callback?.Invoke(null); return; }
 			if (duration > 0f)
 			{
 				foreach (var spr in trf.GetComponentsInChildren<SunSprite>()) spr.DoFade(0f, duration);
-				DOTween.To(() => 0f, v => { }, 1f, duration).OnComplete(() => DestroyTrf(trf, immediate, 0f, callback));
+				DOTween.To(() => 0f, v => { }, 1f, duration).OnComplete(() => DestroyTrf(trf, childrenOnly, 0f, callback));
 				return;
 			}
 			callback?.Invoke(trf);
-			if (immediate) UnityEngine.Object.DestroyImmediate(trf.gameObject);
-			else UnityEngine.Object.Destroy(trf.gameObject);
+			if (!childrenOnly) { UnityEngine.Object.DestroyImmediate(trf.gameObject); return; }
+			for (int i = trf.childCount - 1; i >= 0; i--) UnityEngine.Object.DestroyImmediate(trf.GetChild(i).gameObject);
 		}
 
 		public static Texture2D CreateTexture2x2(Color color)
