@@ -18,7 +18,7 @@ public class StreamingAudioSourceInterop
 
 	readonly AudioSource source;
 	UnityWebRequest request;
-	bool paused;
+	bool paused, played; // played: Play called and no Stop since, so a source no longer playing has played to the end
 	Tweener fadeTween, segmentTween;
 
 	public string Url { get; private set; }
@@ -73,7 +73,7 @@ public class StreamingAudioSourceInterop
 	}
 
 	public float duration { get { var c = clip; return c != null ? c.length : 0f; } }
-	public float time { get { return source != null ? source.time : 0f; } set { if (source != null) source.time = value; } }
+	public float time { get { return source == null ? 0f : played && !paused && !source.isPlaying ? duration : source.time; } set { if (source != null) source.time = value; } }
 	public bool isPlaying { get { return source != null && source.isPlaying; } }
 	public bool isPausing { get { return paused; } }
 	public bool loop { get { return source != null && source.loop; } set { if (source != null) source.loop = value; } }
@@ -87,6 +87,7 @@ public class StreamingAudioSourceInterop
 		segmentTween?.Kill();
 		paused = false;
 		source.Play();
+		played = true;
 	}
 
 	/// <summary>Plays the part from start to end (seconds).</summary>
@@ -116,7 +117,7 @@ public class StreamingAudioSourceInterop
 	public void Stop()
 	{
 		segmentTween?.Kill();
-		paused = false;
+		paused = played = false;
 		if (source != null) source.Stop();
 	}
 

@@ -137,11 +137,11 @@ namespace Cyvibex.Utils
 			return CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName, useCollider, false, 0f, colorBrightness, anchor);
 		}
 
-		/// <summary>A sprite whose anchor point o sits at its origin.</summary>
+		/// <summary>A sprite without colliders whose anchor point o sits at its origin.</summary>
 		public static SunSprite CreateSpriteFromCollection(string name, Transform parentTrf, Vector2 size, string collectionName, string spriteName,
 			TaskUtils.Anchor o)
 		{
-			return CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName, anchor: o);
+			return CreateSpriteFromCollection(name, parentTrf, size, collectionName, spriteName, false, anchor: o);
 		}
 
 		/// <summary>

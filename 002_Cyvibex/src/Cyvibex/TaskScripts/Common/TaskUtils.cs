@@ -680,12 +680,12 @@ namespace Cyvibex.TaskScripts.Common
 			}
 		}
 
-		/// <summary>Into each area a copy of the circle prefab scaled to the area, showing the area's picture on its disc.</summary>
+		/// <summary>Into each area that has a picture (all when there are none) a copy of the circle prefab scaled to the area, showing the picture on its disc.</summary>
 		public static GameObject[] CreateCircleSprites(GameObject[] areas, GameObject prefab, Texture2D[] textures)
 		{
-			var objs = new GameObject[areas.Length];
+			var objs = new GameObject[textures != null ? Mathf.Min(areas.Length, textures.Length) : areas.Length];
 			Vector2 prefSize = GetObjSize(prefab);
-			for (int i = 0; i < areas.Length; i++)
+			for (int i = 0; i < objs.Length; i++)
 			{
 				var go = CopyItem(prefab, areas[i].transform, "Circle_" + i, new Vector3(0f, 0f, -1f));
 				foreach (var col in go.GetComponentsInChildren<Collider>()) col.enabled = false;
