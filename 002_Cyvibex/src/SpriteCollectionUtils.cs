@@ -68,7 +68,10 @@ public static class SpriteCollectionUtils
 		go.AddComponent<MeshRenderer>(); // 2D Toolkit draws its sprites as meshes
 		go.AddComponent<MeshFilter>();
 		spr.SetSprite(data, 0);
-		go.AddComponent<BoxCollider>().size = spr.dimensions;
+		// A box of the sprite's size for callers that read it; it takes no tap: callers whose copies are tapped add their own.
+		var box = go.AddComponent<BoxCollider>();
+		box.size = spr.dimensions;
+		box.enabled = false;
 		// Kinematic, as the text tiles' template gets it: copies dragged over a trigger are reported to it.
 		var rb = go.AddComponent<Rigidbody>();
 		rb.useGravity = false;

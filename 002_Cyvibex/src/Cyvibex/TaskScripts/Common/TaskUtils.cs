@@ -398,7 +398,7 @@ namespace Cyvibex.TaskScripts.Common
 				if (go.GetComponent<ItemAnim>() == null) go.AddComponent<ItemAnim>();
 				Vector2 p = new Vector2(-areaSize.x / 2 + paddW.x + cell.x / 2 + c * (cell.x + paddW.x),
 					areaSize.y / 2 - paddW.y - cell.y / 2 - r * (cell.y + paddW.y)) - AnchorCenter(anchor, areaSize);
-				go.transform.localPosition = new Vector3(p.x, p.y, posFromBottom) + offset;
+				go.transform.localPosition = go.GetComponent<ItemAnim>().startPosition = new Vector3(p.x, p.y, posFromBottom) + offset; // an item sent back returns here
 				go.SetActive(activate);
 				objs[i] = go;
 			}
