@@ -3,6 +3,7 @@
 // a prefab is a GameObject with the components its file lists, kept out of the scene until instantiated.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -76,7 +77,7 @@ namespace UnityEngine
 				if (type == null) return null;
 			}
 			if (type == typeof(TextAsset)) return file != null ? new TextAsset(File.ReadAllBytes(file)) : null;
-			if (type == typeof(GameObject)) return Prefab(Path.GetFileName(path), file);
+			if (type == typeof(GameObject)) return Prefab(Path.GetFileName(path), file == null ? new string[0] : File.ReadAllLines(file));
 			if (type == typeof(Audio.AudioMixer) && ext == ".mixer") // a mixer file lists its groups' paths, one a line
 				return new Audio.AudioMixer(Path.GetFileName(path), File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray());
 			if (type == typeof(Texture2D) && imageExtensions.Contains(ext))
@@ -93,12 +94,13 @@ namespace UnityEngine
 		}
 
 		// A prefab: its file lists its components, one a line, as a type name and then the assets its fields
-		// refer to (Unity's serialized references) as field=Resources path; a line may start with a child's
-		// path ("Child/Path:") to put its component on that child.
-		static GameObject Prefab(string name, string file)
+		// refer to (Unity's serialized references) as field=Resources path, or the plain values set on its fields
+		// or properties as name=value (a vector's numbers joined by commas); a line may start with a child's
+		// path ("Child/Path:") to put its component on that child (UnityEngine.Transform there is its transform).
+		internal static GameObject Prefab(string name, IEnumerable<string> lines)
 		{
 			var go = new GameObject(name, true, typeof(Transform));
-			foreach (var line in file == null ? new string[0] : File.ReadAllLines(file))
+			foreach (var line in lines)
 			{
 				var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 				if (parts.Length == 0) continue;
@@ -120,10 +122,20 @@ namespace UnityEngine
 				foreach (var pair in parts.Skip(1).Select(p => p.Split('=')))
 				{
 					var f = type.GetField(pair[0], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-					f.SetValue(c, Load(pair[1], f.FieldType));
+					var prop = f == null ? type.GetProperty(pair[0]) : null;
+					var t = f?.FieldType ?? prop.PropertyType;
+					var v = typeof(Object).IsAssignableFrom(t) ? Load(pair[1], t) : Value(pair[1], t);
+					if (f != null) f.SetValue(c, v); else prop.SetValue(c, v);
 				}
 			}
 			return go;
+		}
+
+		static object Value(string s, Type t)
+		{
+			if (t != typeof(Vector2) && t != typeof(Vector3)) return Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
+			var n = s.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			return t == typeof(Vector2) ? (object)new Vector2(n[0], n[1]) : new Vector3(n[0], n[1], n[2]);
 		}
 
 		// A blank object of a stand-in asset type (texture, sprite, clip, material...).

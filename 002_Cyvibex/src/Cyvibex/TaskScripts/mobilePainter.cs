@@ -30,7 +30,7 @@ namespace Cyvibex.TaskScripts
         int width, height, strokeRegion = -1;
         float hue;
         Renderer picRenderer;
-        bool painting;
+        bool painting, painted;
         Vector2Int lastPos;
         readonly Stack<byte[]> undo = new Stack<byte[]>();
 
@@ -50,6 +50,7 @@ namespace Cyvibex.TaskScripts
             // A picture painted before gets its colours back.
             if (alfa.isWasPaint && alfa.colors != null && pixels != null && alfa.colors.Length * 4 == pixels.Length)
                 for (int i = 0; i < alfa.colors.Length; i++) SetPixel(i, alfa.colors[i]);
+            painted = false;
             Apply();
         }
 
@@ -78,7 +79,7 @@ namespace Cyvibex.TaskScripts
                 if (drawMode == ColorUtils.DrawMode.Fill || drawMode == ColorUtils.DrawMode.FloodFill) { Fill(p); painting = false; }
                 else Dab(p);
                 lastPos = p;
-                Apply();
+                ApplyPainted();
             }
             else if (painting && Input.GetMouseButton(0) && ToPixel(Input.mousePosition, out p) && p != lastPos)
             {
@@ -88,7 +89,7 @@ namespace Cyvibex.TaskScripts
                 for (int s = 1; s <= steps; s++)
                     Dab(new Vector2Int(lastPos.x + Mathf.RoundToInt(dx * (float)s / steps), lastPos.y + Mathf.RoundToInt(dy * (float)s / steps)));
                 lastPos = p;
-                Apply();
+                ApplyPainted();
             }
             else if (!Input.GetMouseButton(0)) painting = false;
         }
@@ -179,6 +180,17 @@ namespace Cyvibex.TaskScripts
             pixels[i * 4 + 1] = c.r;
             pixels[i * 4 + 2] = c.g;
             pixels[i * 4 + 3] = c.b;
+            painted = true;
+        }
+
+        /// <summary>Shows a stroke's pixels and, when it painted any, tells the task its picture is painted.</summary>
+        void ApplyPainted()
+        {
+            Apply();
+            if (!painted) return;
+            painted = false;
+            var task = GetComponent<TaskColorizeImageScript>();
+            if (task != null) task.MarkImageAsPainted(true);
         }
 
         /// <summary>Shows the pixels on the texture.</summary>
