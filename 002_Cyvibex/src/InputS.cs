@@ -2,8 +2,9 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// The app's input: UnityEngine.Input, plus double clicks and the simulation flag the tasks ask
-/// about (nothing in this build starts a simulation). Lives on the Main object so it can watch the
+/// The app's input: UnityEngine.Input, plus double clicks and the simulation the tasks ask about: a
+/// press the app makes itself (the auto-test hand's), read as the left button's press at its point,
+/// where the pointer stays until the player presses. Lives on the Main object so it can watch the
 /// real input every frame.
 /// </summary>
 public class InputS : MonoBehaviour
@@ -11,7 +12,9 @@ public class InputS : MonoBehaviour
 	const float DoubleClickTime = 0.3f;
 	const int Buttons = 3;
 
-	static bool simulation;
+	static bool simulation, simHeld;
+	static Vector3 simPosition;
+	static int simDownFrame = -1, simUpFrame = -1;
 
 	static readonly float[] lastDownTime = { -1f, -1f, -1f }, prevDownTime = { -1f, -1f, -1f };
 	static int clicksTrackedFrame = -1;
@@ -20,18 +23,37 @@ public class InputS : MonoBehaviour
 
 	public static bool IsSimulationMode { get { return simulation; } }
 
-	public static Vector3 mousePosition { get { return Input.mousePosition; } }
+	public static Vector3 mousePosition { get { if (Input.GetMouseButtonDown(0)) InterruptSim(); return simulation ? simPosition : Input.mousePosition; } }
 
 	public static bool GetMouseButton(int button) {
-		return Input.GetMouseButton(button);
+		return Input.GetMouseButton(button) || (simulation && button == 0 && simHeld && Time.frameCount >= simDownFrame);
 	}
 
 	public static bool GetMouseButtonDown(int button) {
-		return Input.GetMouseButtonDown(button);
+		return Input.GetMouseButtonDown(button) || (simulation && button == 0 && Time.frameCount == simDownFrame);
+	}
+
+	/// <summary>A press at the screen point, read from the next frame's Updates on; the button stays held until SimulateRelease.</summary>
+	public static void SimulatePress(Vector3 screenPosition) {
+		simulation = simHeld = true;
+		simPosition = screenPosition;
+		simDownFrame = Time.frameCount + 1;
+	}
+
+	/// <summary>Moves the simulated pointer (a drag while it is held).</summary>
+	public static void SimulateMove(Vector3 screenPosition) {
+		if (simulation) simPosition = screenPosition;
+	}
+
+	/// <summary>Releases the simulated press where the pointer is, read in the next frame's Updates.</summary>
+	public static void SimulateRelease() {
+		if (!simulation || !simHeld) return;
+		simHeld = false;
+		simUpFrame = Time.frameCount + 1;
 	}
 
 	public static bool GetMouseButtonUp(int button) {
-		return Input.GetMouseButtonUp(button);
+		return Input.GetMouseButtonUp(button) || (simulation && button == 0 && Time.frameCount == simUpFrame);
 	}
 
 	public static int touchCount { get { return Input.touchCount; } }
@@ -62,6 +84,7 @@ public class InputS : MonoBehaviour
 	}
 
 	void Update() {
+		if (Input.GetMouseButtonDown(0)) InterruptSim();
 		TrackClicks();
 	}
 

@@ -12,9 +12,9 @@ namespace Cyvibex.Utils
     /// fingertip (the sprite's top-left corner) sits at the object's position. AnimHelper plays a
     /// script of steps separated by ';', each name(seconds):
     /// move1/move2/move3 go to the first/second/third point, pause waits, down presses, click
-    /// presses and releases, upfake releases; upreal, clreal and clr are their "real" forms, which
-    /// in auto tests (or once after OnceSetAutoTest) also press the object under the fingertip and
-    /// raise isClickUp; call(name) passes name to the callback. The hand keeps its own z.
+    /// presses and releases, upfake releases; doreal is down; upreal, clreal and clr are their "real" forms, which
+    /// in auto tests (or once after OnceSetAutoTest) also press the object under the fingertip (and the
+    /// app's input there, held and dragged with the hand until released) and raise isClickUp; call(name) passes name to the callback. The hand keeps its own z.
     /// </summary>
     public class HandHelper : CyvibexController
     {
@@ -32,7 +32,7 @@ namespace Cyvibex.Utils
         private static Action onAnimFinish;
 
         public bool isHintHelper = false;
-        private bool onceAutoTest;
+        private bool onceAutoTest, inputHeld;
         private Coroutine animCo;
         private SunSprite handSprite;
         private List<MonoBehaviourS> pressed = new List<MonoBehaviourS>();
@@ -117,6 +117,7 @@ namespace Cyvibex.Utils
                     if (cmd.Length == 0) continue;
                     int open = cmd.IndexOf('(');
                     string name = open < 0 ? cmd : cmd.Substring(0, open);
+                    if (name == "doreal") name = "down"; // a press that is real in auto tests, as down is
                     string arg = open < 0 ? "" : cmd.Substring(open + 1).TrimEnd(')').Trim();
                     float t = 0f;
                     float.TryParse(arg.TrimEnd('f', 'F'), NumberStyles.Float, CultureInfo.InvariantCulture, out t);
@@ -168,9 +169,16 @@ namespace Cyvibex.Utils
             isAnimation = false;
         }
 
-        /// <summary>Sends a press to the scripts of the first collider under the fingertip.</summary>
+        void Update()
+        {
+            if (inputHeld) InputS.SimulateMove(mainCamera.WorldToScreenPoint(transform.position));
+        }
+
+        /// <summary>Sends a press to the scripts of the first collider under the fingertip, and presses the app's input there.</summary>
         void PressUnderTip()
         {
+            InputS.SimulatePress(mainCamera.WorldToScreenPoint(transform.position));
+            inputHeld = true;
             pressed.Clear();
             RaycastHit hit;
             if (Physics.Raycast(new Ray(transform.position, Vector3.forward), out hit, RayDistance))
@@ -182,6 +190,8 @@ namespace Cyvibex.Utils
 
         void ReleasePressed()
         {
+            if (inputHeld) InputS.SimulateRelease();
+            inputHeld = false;
             foreach (var mb in pressed)
                 if (mb != null) mb.SetMouseUp();
             pressed.Clear();
@@ -193,6 +203,8 @@ namespace Cyvibex.Utils
             animCo = null;
             transform.DOKill();
             transform.localScale = Vector3.one;
+            if (inputHeld) InputS.SimulateRelease();
+            inputHeld = false;
             pressed.Clear();
             isAnimation = false;
         }
