@@ -4,7 +4,7 @@ using UnityEngine;
 /// <summary>
 /// The app's input: UnityEngine.Input, plus double clicks and the simulation the tasks ask about: a
 /// press the app makes itself (the auto-test hand's), read as the left button's press at its point,
-/// where the pointer stays until the player presses. Lives on the Main object so it can watch the
+/// held there until it is released or the player presses. Lives on the Main object so it can watch the
 /// real input every frame.
 /// </summary>
 public class InputS : MonoBehaviour
@@ -21,16 +21,24 @@ public class InputS : MonoBehaviour
 
 	static Action onInterrupt;
 
-	public static bool IsSimulationMode { get { return simulation; } }
+	public static bool IsSimulationMode { get { return Simulating; } }
 
-	public static Vector3 mousePosition { get { if (Input.GetMouseButtonDown(0)) InterruptSim(); return simulation ? simPosition : Input.mousePosition; } }
+	/// <summary>A simulation ends once its release has been read (or the clock went back before its press).</summary>
+	static bool Simulating {
+		get {
+			if (simulation && (Time.frameCount < simDownFrame - 1 || (!simHeld && Time.frameCount > simUpFrame))) simulation = simHeld = false;
+			return simulation;
+		}
+	}
+
+	public static Vector3 mousePosition { get { if (Input.GetMouseButtonDown(0)) InterruptSim(); return Simulating ? simPosition : Input.mousePosition; } }
 
 	public static bool GetMouseButton(int button) {
-		return Input.GetMouseButton(button) || (simulation && button == 0 && simHeld && Time.frameCount >= simDownFrame);
+		return Input.GetMouseButton(button) || (Simulating && button == 0 && simHeld && Time.frameCount >= simDownFrame);
 	}
 
 	public static bool GetMouseButtonDown(int button) {
-		return Input.GetMouseButtonDown(button) || (simulation && button == 0 && Time.frameCount == simDownFrame);
+		return Input.GetMouseButtonDown(button) || (Simulating && button == 0 && Time.frameCount == simDownFrame);
 	}
 
 	/// <summary>A press at the screen point, read from the next frame's Updates on; the button stays held until SimulateRelease.</summary>
@@ -53,7 +61,7 @@ public class InputS : MonoBehaviour
 	}
 
 	public static bool GetMouseButtonUp(int button) {
-		return Input.GetMouseButtonUp(button) || (simulation && button == 0 && Time.frameCount == simUpFrame);
+		return Input.GetMouseButtonUp(button) || (Simulating && button == 0 && Time.frameCount == simUpFrame);
 	}
 
 	public static int touchCount { get { return Input.touchCount; } }

@@ -265,5 +265,70 @@ namespace Cyvibex.Tests
                 AssertDone(ts, SavedResult<TaskResult>(ts), true);
             }
         }
+
+        // The served lessons 6 and 7 (on no Home group) played with the player: after the first start, a deep link
+        // opens the task (the first link only fetches the lesson's JSON, the app's dialog comes with the second).
+        static string PlayServed(int lesson, int task, params string[] then)
+        {
+            string link = "#/en/level1/" + lesson + "/" + task;
+            return StartTests.Run(StartTests.FirstStart.Concat(new[] { "tap:Button_closeIcon", "60", link, "300", link, "300", "tap:Go to", "600" })
+                .Concat(then).ToArray());
+        }
+
+        // The task's result as leaving it reports it (the taskEnd event in the log).
+        static string TaskEnd(string output, int lesson, int task)
+        {
+            string start = "taskEnd {\"taskID\":\"" + task + "\"";
+            var line = output.Split('\n').FirstOrDefault(l => l.Contains(start) && l.Contains("\"lessonID\":\"" + lesson + "\""));
+            Assert.NotNull(line);
+            return line;
+        }
+
+        [Fact]
+        public void ImagesViewWithThreeAnswersTakesAWrongThenTheRightAnswer()
+        {
+            // Lesson 7 task 1: Dog (right), Cup and Chair in a 2 x 2 grid, in that order.
+            string end = TaskEnd(PlayServed(7, 1, "tap:Area_1", "120", "tap:Button_arrowIcon1", "300", "tap:Button_closeIcon", "120",
+                "tap:Area_0", "300", "tap:Button_arrowIcon1", "600", "tap:Button_arrowIcon1", "600"), 7, 1);
+            Assert.Contains("\"taskStatus\":\"Done\"", end);
+            Assert.Contains("answer_ids\\\":[1]", end);
+        }
+
+        [Fact]
+        public void FirstLetterPlacesEachLetterAndRefusesAWrongOne()
+        {
+            // Lesson 6 task 8: CAT DOG. A letter tile is the second thing showing its letter (its square's is first).
+            var drags = new[] { "drag:T#2:A" }.Concat("CATDOG".Select(c => "drag:" + c + "#2:" + c)).SelectMany(d => new[] { d, "120" });
+            string end = TaskEnd(PlayServed(6, 8, drags.Concat(new[] { "tap:Button_arrowIcon1", "600" }).ToArray()), 6, 8);
+            Assert.Contains("\"taskStatus\":\"Done\"", end);
+            Assert.Contains("CATDOG", end);
+        }
+
+        [Fact]
+        public void ColorizeIsDoneWhenPaintedWithColoursFromThePalette()
+        {
+            string screen = StartTests.Screen(PlayServed(6, 3, "tap:paint_3", "60", "tap:goPic_0", "60", "tap:paint_5", "60", "tap:goPic_0", "60",
+                "tap:Button_arrowIcon1", "300"));
+            Assert.Contains("phrTextObj: \"Done\"", screen);
+        }
+
+        [Fact]
+        public void TextReaderIsSavedOnceItsVoiceoverHasPlayed()
+        {
+            // Lesson 7 task 2 reads its text with a 2 s voiceover.
+            string end = TaskEnd(PlayServed(7, 2, "600", "tap:Button_arrowIcon1", "600"), 7, 2);
+            Assert.Contains("\"taskStatus\":\"Done\"", end);
+        }
+
+        [Fact]
+        public void AutoTestAnswersATaskByItself()
+        {
+            // A start after the first one, with auto-test (and its accelerate option) switched on in the developer panel's flags.
+            const string prefs = "{\"app_version\":{\"t\":\"s\",\"v\":\"1.0\"},\"wizard_shown\":{\"t\":\"i\",\"v\":1},\"IsLanguageConfirmed\":{\"t\":\"i\",\"v\":1}," +
+                "\"age\":{\"t\":\"s\",\"v\":\"12\"},\"developer-mode\":{\"t\":\"i\",\"v\":1},\"Enable AutoTest(AT)\":{\"t\":\"i\",\"v\":1},\"AT_Accelerate option\":{\"t\":\"i\",\"v\":1}}";
+            string screen = StartTests.Screen(StartTests.RunWithPrefs(prefs, "300", "tap:Animals", "300", "tap:Button_arrowIcon1", "600"));
+            Assert.Contains("\"Which one is an animal?\"", screen);
+            Assert.Contains("phrTextObj: \"Done\"", screen);
+        }
     }
 }

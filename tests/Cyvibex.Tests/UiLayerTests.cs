@@ -131,6 +131,23 @@ namespace Cyvibex.Tests
         }
 
         [Fact]
+        public void LessonTileWithTheNewBadgeTakesATapOnItsCentre()
+        {
+            Screen();
+            AppHarness.InitApp();
+            Assert.True(Lesson.InitializeLessonsFromJson("{\"lessons\":[{\"number\":1,\"url\":\"/l/1.json\",\"published\":true,\"title\":\"One\",\"new_badge\":true}]}"));
+            var tile = Cyvibex.Controllers.LessonIconController.CreateInstance(CyvibexController.objectsTrf, Lesson.GetLessonByNumber(1), 0, Vector3.zero, lazyLoad: true);
+            tile.SetPrefab(); // the tile without its icon picture, which would be downloaded
+            var button = tile.GetComponentInChildren<ButtonS>().GetComponent<BoxCollider>();
+            Assert.True(tile.transform.Find("prefIns/NewBadge").gameObject.activeInHierarchy);
+
+            // A tap is a ray from the camera (in front of everything) to the centre of the tile's collider.
+            Vector3 centre = button.transform.TransformPoint(button.center);
+            Assert.True(Physics.Raycast(new Ray(new Vector3(centre.x, centre.y, -1000f), Vector3.forward), out RaycastHit hit, 2000f));
+            Assert.Same(button, hit.collider);
+        }
+
+        [Fact]
         public void MessageBoxShowsWithItsClickGuardOverTheBox()
         {
             Screen();
