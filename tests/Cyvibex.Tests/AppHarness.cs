@@ -89,6 +89,21 @@ namespace Cyvibex.Tests
 		}
 
 		/// <summary>
+		/// An orthographic camera, one unit a pixel, in front of the screen (taps are rays of up to RayDistance).
+		/// CameraS takes Camera.main once per process, so each test's camera is put in its place; the app's
+		/// CameraS is made as Main's start makes it.
+		/// </summary>
+		public static void MainCamera()
+		{
+			var cam = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+			cam.orthographic = true;
+			cam.orthographicSize = Screen.height / 2f;
+			cam.transform.position = new Vector3(0, 0, -1000);
+			typeof(CameraS).GetField("_camera", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, cam);
+			CyvibexController.mainCamera = new CameraS();
+		}
+
+		/// <summary>
 		/// (4) A one-task lesson's task screen as LessonScene opens it: after (1), (2) and prepare, the
 		/// camera, Main.Awake (its start kept from running), CyvibexController.Init, the lesson with the
 		/// task's saved result if any; then InitSceneObjects and DoLoadingTask (the "Task" holder with CurrentTask, the behaviour named by the
@@ -100,13 +115,7 @@ namespace Cyvibex.Tests
 			Reset();
 			InitApp();
 			prepare?.Invoke();
-			// An orthographic camera, one unit a pixel, in front of the screen (taps are rays of up to RayDistance).
-			// CameraS takes Camera.main once per process, so each test's camera is put in its place.
-			var cam = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-			cam.orthographic = true;
-			cam.orthographicSize = Screen.height / 2f;
-			cam.transform.position = new Vector3(0, 0, -1000);
-			typeof(CameraS).GetField("_camera", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, cam);
+			MainCamera();
 			var main = new GameObject("Main").AddComponent<Main>(); // Main.Awake: the base objects and screen metrics
 			main.enabled = false; // Main's start would fetch the app's data from the server
 			CyvibexController.Init(main);

@@ -13,10 +13,11 @@ namespace Cyvibex.Tests
     // The UI layer (sprites, texts, layout helpers, buttons) through the widgets and models that use it.
     public class UiLayerTests
     {
-        // A 9:16 portrait screen, as CyvibexController.InitSafeArea leaves the metrics.
+        // A 9:16 portrait screen, as CyvibexController.InitSafeArea leaves the metrics, and the main camera.
         static void Screen()
         {
             AppHarness.Reset();
+            AppHarness.MainCamera();
             CyvibexController.ScreenHeight = 1000f;
             CyvibexController.ScreenWidth = 562.5f;
             CyvibexController.safeAspect = 0.5625f;
