@@ -1,6 +1,7 @@
 // The host's side of the engine (not a Unity API) and a stand-in for Unity's UnityEngine.Time: the frame loop
 // that runs Start/FixedUpdate/the 3D and 2D triggers/the mouse messages/Update/coroutines/LateUpdate/destroys; game
-// time advances 1/60 s per frame without sleeping.
+// time advances 1/60 s per frame without sleeping. As in Unity, the thread that runs the frames has a synchronization
+// context that runs the continuations of the scripts' awaits in the next frame, on that thread.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -28,8 +29,14 @@ namespace UnityEngine
 
 		public static void Post(Action a) { if (a != null) posted.Enqueue(a); }
 
+		sealed class FrameContext : System.Threading.SynchronizationContext
+		{
+			public override void Post(System.Threading.SendOrPostCallback d, object state) => EngineLoop.Post(() => d(state));
+		}
+
 		public static void Frame()
 		{
+			if (System.Threading.SynchronizationContext.Current == null) System.Threading.SynchronizationContext.SetSynchronizationContext(new FrameContext());
 			Time.Advance(FrameSeconds);
 			while (posted.TryDequeue(out var a)) Guard(a);
 
