@@ -43,7 +43,7 @@ namespace Friends2d
         {
             gameObject.SetActive(true);
             var pos = target != null ? transform.parent.InverseTransformPoint(target.position) + new Vector3(0, ScreenHeight * 0.15f, 0) : Vector3.zero;
-            transform.localPosition = new Vector3(pos.x, pos.y, -5);
+            transform.localPosition = new Vector3(pos.x, pos.y, 5); // in front of the camera and its game menu
             bubbleText.text = LocalizationM.Translate(text);
             onButton = callback;
             var btnSize = new Vector3(ScreenWidth * 0.15f, ScreenHeight * 0.08f, 1);
