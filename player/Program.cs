@@ -148,12 +148,13 @@ namespace Cyvibex.Player
 		}
 
 		/// <summary>The screen point of the collider (3D or 2D) of an active thing named or showing label, or of
-		/// its nearest parent with one, inside the main camera's view: the first in hierarchy order, or the n-th
-		/// in screen order.</summary>
+		/// its nearest parent with one, inside the view of the camera that shows what is on screen (the one drawn
+		/// last, see Camera): the first in hierarchy order, or the n-th in screen order.</summary>
 		static Vector3? FindOnScreen(string label, int n)
 		{
-			var cam = Camera.main;
-			if (cam == null) return null;
+			var cams = Camera.allCameras;
+			if (cams.Length == 0) return null;
+			var cam = cams[cams.Length - 1];
 			var points = new System.Collections.Generic.List<Vector3>();
 			foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
 			{

@@ -8,6 +8,7 @@ using Friends2d;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
+using static Cyvibex.Player.Program;
 using static Cyvibex.Tests.AppHarness;
 
 namespace Cyvibex.Tests
@@ -28,18 +29,7 @@ namespace Cyvibex.Tests
         [Fact]
         public void TheGamesReportReachesTheTaskResult()
         {
-            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"mini_game\",\"points\":2,\"data\":{\"files\":[" +
-                "{\"type\":\"text\",\"key\":\"game_text\",\"text\":\"Bring the lamb to the angel, then come back to the lesson.\"}," +
-                "{\"type\":\"binary\",\"key\":\"" + LoadGameController.PlatformOSPrefix + "\",\"binary_file_url\":\"/media/games/win/testlevel.bundle\"}]}," +
-                "\"additional_data\":{\"game_name\":\"TestLevel\"}}",
-                // the app's texts from the ones that ship with it
-                prepare: () => Cyvibex.L10n.Localization.Init(Cyvibex.Common.Settings.Language));
-            MCtrl.miniGameName = "TestLevel";
-            Directory.CreateDirectory(Path.GetDirectoryName(LoadGameController.assetBundleLocalPath));
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "data/media/games/win/testlevel.bundle"), LoadGameController.assetBundleLocalPath);
-
-            ts.GetComponentsInChildren<ButtonS_UI>().Single().SetMouseUpAsButton();
-            Assert.True(EngineLoop.RunUntil(() => GameObject.Find("AnimatedPlayer") != null, 60));
+            var ts = StartGame();
             Input.SetKey(KeyCode.RightArrow, true);
             Assert.True(EngineLoop.RunUntil(() => MCtrl.miniGameObj == null, 60 * 10)); // the win closes the game
             Input.SetKey(KeyCode.RightArrow, false);
@@ -56,6 +46,35 @@ namespace Cyvibex.Tests
             result = LessonResult.GetTaskResult(ts.CurrentTask) as TaskMiniGameResult;
             Assert.Equal(TaskResult.Status.Done, result.status);
             Assert.Equal(1, result.currentBestResult);
+        }
+
+        // The score and heart panels ask whether to leave the game (tapped as the player taps, through the game's
+        // camera): "No" hides the question and the game goes on, "Yes" leaves it for the task's screen.
+        [Fact]
+        public void ThePanelsExitQuestionLeavesOrResumesTheGame()
+        {
+            StartGame();
+            Assert.True(Tap("ScorePanel", 10) && Tap("No", 10));
+            Assert.True(MCtrl.miniGameObj != null && !MCtrl.bubbleText.gameObject.activeSelf);
+            Assert.True(Tap("HeartPanel", 10) && Tap("Yes", 10));
+            Assert.True(EngineLoop.RunUntil(() => MCtrl.miniGameObj == null, 60));
+        }
+
+        static TaskScript StartGame()
+        {
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"mini_game\",\"points\":2,\"data\":{\"files\":[" +
+                "{\"type\":\"text\",\"key\":\"game_text\",\"text\":\"Bring the lamb to the angel, then come back to the lesson.\"}," +
+                "{\"type\":\"binary\",\"key\":\"" + LoadGameController.PlatformOSPrefix + "\",\"binary_file_url\":\"/media/games/win/testlevel.bundle\"}]}," +
+                "\"additional_data\":{\"game_name\":\"TestLevel\"}}",
+                // the app's texts from the ones that ship with it
+                prepare: () => Cyvibex.L10n.Localization.Init(Cyvibex.Common.Settings.Language));
+            MCtrl.miniGameName = "TestLevel";
+            Directory.CreateDirectory(Path.GetDirectoryName(LoadGameController.assetBundleLocalPath));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data/media/games/win/testlevel.bundle"), LoadGameController.assetBundleLocalPath);
+
+            ts.GetComponentsInChildren<ButtonS_UI>().Single().SetMouseUpAsButton();
+            Assert.True(EngineLoop.RunUntil(() => GameObject.Find("AnimatedPlayer") != null, 60));
+            return ts;
         }
     }
 }

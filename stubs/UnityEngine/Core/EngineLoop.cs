@@ -82,14 +82,15 @@ namespace UnityEngine
 		}
 
 		// Unity's OnMouseDown/OnMouseDrag/OnMouseUp/OnMouseUpAsButton, once for the 3D colliders and once for the 2D
-		// ones: the main camera's ray through the mouse picks the nearest collider; the press goes to its GameObject's
-		// scripts, the drag (each later frame while held) and the release to the same ones (the release as a button
-		// when the mouse is still over it).
+		// ones: the ray through the mouse of the camera drawn last (what is on screen; each camera clears it, see Camera)
+		// picks the nearest collider; the press goes to its GameObject's scripts, the drag (each later frame while held)
+		// and the release to the same ones (the release as a button when the mouse is still over it).
 		static void MouseMessages()
 		{
 			bool down = Input.GetMouseButtonDown(0), up = Input.GetMouseButtonUp(0);
 			if (!down && !up && !Input.GetMouseButton(0)) return;
-			var cam = Camera.main;
+			var cams = Camera.allCameras;
+			var cam = cams.Length > 0 ? cams[cams.Length - 1] : null;
 			GameObject hit = null, hit2D = null;
 			if (cam != null)
 			{

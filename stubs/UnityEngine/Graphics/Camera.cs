@@ -28,6 +28,14 @@ namespace UnityEngine
             }
         }
 
+        // Unity's cameras draw in the order of their depth (a new camera's is 0); each clears the screen first
+        // (Skybox, a new camera's clear flags), so the one drawn last shows what is on screen.
+        public float depth { get; set; }
+
+        /// <summary>The active cameras in their drawing order (by depth, then as made).</summary>
+        public static Camera[] allCameras =>
+            System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(Array.FindAll(FindObjectsOfType<Camera>(), c => c.isActiveAndEnabled), c => c.depth));
+
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         // Unity's defaults for a new camera (not settable here: the app never changes them).
