@@ -57,6 +57,17 @@ namespace Cyvibex.Tests
 		}
 
 		[Fact]
+		public void LessonSixsStoryPlaysToItsEndAndIsLeftDone()
+		{
+			// Task 7 by its link: its one frame plays to the end (over silence, as it has no voiceover) and the Done panel
+			// shows; its close and the forward button leave the task done for task 8.
+			string output = StartTests.Run(StartTests.FirstStart.Concat(new[] { "tap:Button_closeIcon", "60", "#/en/level1/6/7", "300",
+				"#/en/level1/6/7", "300", "tap:Go to", "600", "tap:Button_closeIcon", "120", "tap:Button_arrowIcon1", "300" }).ToArray());
+			Assert.Matches(new Regex("taskEnd \\{\"taskID\":\"7\",\"taskType\":\"animated_story\".*\"taskStatus\":\"Done\""), output);
+			Assert.Contains("TaskFirstLetter", StartTests.Screen(output));
+		}
+
+		[Fact]
 		public void TheSmileysTaskTakesTheAnswerBoxNotTheQuestionBox()
 		{
 			// Lesson 6's task 15: the skeleton's question box only switches its animation; its "easy" box answers.
