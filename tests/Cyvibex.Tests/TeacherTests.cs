@@ -4,8 +4,9 @@ namespace Cyvibex.Tests
 {
 	/// <summary>
 	/// The teacher's side of the stand-in's class (stubs/Server/data/api/codes/CLASS), in one player run, as the
-	/// Firebase stand-in lives in the player's process: Anna answers lesson 2's chat task, the teacher opens her
-	/// results, the lesson map and the chat room, replies, closes the panel, adds Clara, and Anna sees the reply.
+	/// Firebase stand-in lives in the player's process: Anna answers lesson 2's chat task (its two questions), the
+	/// teacher opens her results, the lesson map and the chat room, replies, closes the panel, adds Clara, and Anna
+	/// sees the reply, with no question asked again below it.
 	/// </summary>
 	public class TeacherTests
 	{
@@ -16,7 +17,8 @@ namespace Cyvibex.Tests
 			var args = new System.Collections.Generic.List<string> { "300", "tap:InputField", "type:owl-1234", "tap:OK", "300", "tap:Class 1A", "tap:OK", "120",
 				"tap:Anna", "tap:OK", "600", "tap:Colours", "600", "tap:Colours", "600" };
 			args.AddRange(toChat);
-			args.AddRange(new[] { "tap:SunInputText", "type:red", "tap:Button_upArrowIcon", "300", "tap:Button_arrowIcon1", "600", "tap:Button_homeIcon", "600",
+			args.AddRange(new[] { "tap:SunInputText", "type:red", "tap:Button_upArrowIcon", "300",
+				"tap:SunInputText", "type:I like it", "tap:Button_upArrowIcon", "300", "tap:Button_arrowIcon1", "600", "tap:Button_homeIcon", "600",
 				"tap:Button_teacherIcon", "300", "tap:Teacher name", "tap:OK", "300", "tap:InputField", "type:owl-1234", "tap:OK", "600",
 				"tap:Anna", "600", "tap:Btn", "600", "tap:MapItem_3", "600", "tap:SunInputText", "type:Well done", "tap:Button_upArrowIcon", "300",
 				"tap:BackButton", "300", "tap:Button_closeIcon", "300", "tap:Edit", "300", "tap:AddNewUser", "300", "tap:Input", "type:Clara", "tap:Add", "300",
@@ -29,6 +31,7 @@ namespace Cyvibex.Tests
 			string screen = StartTests.Screen(output);
 			Assert.Contains("TaskChat", screen);
 			Assert.Contains("\"Well done\"", screen);
+			Assert.Single(System.Text.RegularExpressions.Regex.Matches(screen, "\"Why do you like it\\?\""));
 		}
 	}
 }

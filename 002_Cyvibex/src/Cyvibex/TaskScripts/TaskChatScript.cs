@@ -780,7 +780,7 @@ namespace Cyvibex.TaskScripts
                 if (chatType == ChatType.InputText || chatType == ChatType.InputTextSimulation) {
                     if (questions.Count > 0 && questionIdx < questions.Count) {
                         delayCo = StartCoroutine(DelayIE(.5f, questionIdx, (idx) => {
-                            AddMessageToChat(questions[idx].question, ChatMessage.Direction.In);
+                            AddMessageToChat(questions[idx].question, ChatMessage.Direction.In, DBMessage.MessageFlag.Question);
                         }));
                     }
                 }
