@@ -49,11 +49,12 @@ namespace Cyvibex.Tests
 		public void LessonSixsVideoPlaysToItsEndAndLeavesTheTask()
 		{
 			// Lesson 6's task 5 by its link (sent twice: the first fetches the lesson): the served 2 s clip plays to
-			// its end, which makes the task done and goes on to task 6, the map.
+			// its end, which makes the task done and goes on to task 6, the map story (played through its frame, no error dialog).
 			string output = StartTests.Run(StartTests.FirstStart.Concat(new[] { "tap:Button_closeIcon", "60",
 				"#/en/level1/6/5", "300", "#/en/level1/6/5", "300", "tap:Go to", "600" }).ToArray());
 			Assert.Matches(new Regex("taskEnd \\{\"taskID\":\"5\",\"taskType\":\"video\".*\"taskStatus\":\"Done\""), output);
 			Assert.Contains("TaskMap", StartTests.Screen(output));
+			Assert.DoesNotContain("\"Oops!\"", StartTests.Screen(output));
 		}
 
 		[Fact]
