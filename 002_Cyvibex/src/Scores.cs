@@ -55,10 +55,13 @@ public class Scores
 	int totalScore;
 	int totalAdditionalScore;
 
+	/// <summary>
+	/// The current user's scores of the current language, loaded again once the user or the language
+	/// changed (a teacher's sign-in sets the teacher's diamonds after switching the user).
+	/// </summary>
 	public static Scores currLangScores {
 		get {
-			if (_currLangScores == null)
-				InitTotalScores();
+			InitTotalScores();
 			return _currLangScores;
 		}
 	}
