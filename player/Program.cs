@@ -57,6 +57,8 @@ namespace Cyvibex.Player
 		public static global::Main Boot()
 		{
 			PlayerPrefs.SetInt("api-server", 4); // Settings.ApiServer: the localhost:3000 server
+			foreach (var host in Cyvibex.IO.DownloadScript.allApiHosts) // the app's own API hosts, as its network probe asks them: this machine's backend
+				UnityEngine.Networking.WebHosts.OnThisMachine[host] = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 3000);
 			var cameraGo = new GameObject("Main Camera");
 			cameraGo.tag = "MainCamera";
 			var camera = cameraGo.AddComponent<Camera>();

@@ -1,8 +1,11 @@
 // Stand-in for Unity's native web-request transport (no engine here): one shared .NET HttpClient
-// does the real HTTP; file:// URLs (and plain local paths) are read from disk.
+// does the real HTTP; file:// URLs (and plain local paths) are read from disk. A host name that the player
+// lists in WebHosts connects to its endpoint on this machine, as a hosts file would point it there.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
@@ -10,13 +13,32 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
+    /// <summary>Not a Unity API: host names that resolve to an endpoint on this machine (the host sets them).</summary>
+    public static class WebHosts
+    {
+        public static readonly ConcurrentDictionary<string, IPEndPoint> OnThisMachine =
+            new ConcurrentDictionary<string, IPEndPoint>(StringComparer.OrdinalIgnoreCase);
+
+        internal static async ValueTask<Stream> ConnectAsync(SocketsHttpConnectionContext context, CancellationToken token)
+        {
+            var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+            try
+            {
+                await socket.ConnectAsync(OnThisMachine.TryGetValue(context.DnsEndPoint.Host, out var local)
+                    ? local : (EndPoint)context.DnsEndPoint, token).ConfigureAwait(false);
+                return new NetworkStream(socket, true);
+            }
+            catch { socket.Dispose(); throw; }
+        }
+    }
+
     /// <summary>One HTTP exchange running in the background. Not a Unity API.</summary>
     internal sealed class WebExchange
     {
         // Bound for a wait when the caller set no timeout (Unity's 0 means "none").
         internal const int DefaultWaitSeconds = 100;
 
-        static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true })
+        static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = true, ConnectCallback = WebHosts.ConnectAsync })
         {
             Timeout = Timeout.InfiniteTimeSpan
         };
