@@ -320,6 +320,7 @@ public class AnswerItems : CyvibexController
                             if (standardRewardDiamondAppearance)
                             {
                                 DiamondReward.AddScore(curTask.additionalPoints, true, drPos);
+                                wasRewarded = true;
                             }
                             else
                             {                                
