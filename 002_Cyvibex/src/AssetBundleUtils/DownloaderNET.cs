@@ -43,12 +43,14 @@ namespace AssetBundleUtils{
       }
 
       Uri uri = new Uri(url);
-      _client.DownloadFileAsync(uri, dstPath);
-      // res is never set to false, so the callback reports true even if the file download failed.
+      // res becomes false when the file download fails or is cancelled.
       bool res = true;
-      // WebClient works on its own thread; polling IsBusy each frame keeps the callback on Unity's
+      bool done = false;
+      _client.DownloadFileCompleted += (s, e) => { res = e.Error == null && !e.Cancelled; done = true; };
+      _client.DownloadFileAsync(uri, dstPath);
+      // WebClient works on its own thread; polling the completion flag each frame keeps the callback on Unity's
       // main thread.
-      while (_client.IsBusy)
+      while (!done)
       {
         yield return null;
       }
