@@ -257,7 +257,7 @@ public class AudioControlBase : MonoBehaviour {
 
     public AudioSource PlayNewAudioLoop(AudioClip audioClip)
     {
-        return PlayNewAudio(audioClip, soundVolume_, true);
+        return PlayNewAudio(audioClip, soundVolume_, false);
     }
 
     public void PlayNewAudioOnce(AudioClip audioClip, float newVolume = -1f)
