@@ -116,14 +116,13 @@ public class ColorizeMapHelper
                 {
                     for (int w = 0; w < texW; w++)
                     {
-                        // A pixel is tested once per non-colourable entry, so with several entries
-                        // its mask byte may be written more than once; with an empty list every
-                        // byte stays 0.
+                        // A pixel is checked against all non-colourable entries once, on the last
+                        // entry; with an empty list every byte stays 0.
                         for (int k = 0; k < nonColorableColors.Length; k++)
                         {
-                            // Only a pixel whose r, g and b all differ from the entry counts; a
-                            // match on any single channel leaves its mask byte at 0.
-                            if (f_Pixels[index].r != nonColorableColors[k].r && f_Pixels[index].g != nonColorableColors[k].g && f_Pixels[index].b != nonColorableColors[k].b)
+                            // Only a pixel that matches no entry in r, g and b together counts; a
+                            // non-colourable pixel leaves its mask byte at 0.
+                            if (k == nonColorableColors.Length - 1 && IsColorable(f_Pixels[index], nonColorableColors))
                             {
                                 // create differentColors
                                 int id = -1;
@@ -202,5 +201,15 @@ public class ColorizeMapHelper
             Debug.LogWarning("Some exception occurred while CreateColorMask: “" + ex.Message + "”.");
         }
         return false;
+    }
+
+    private static bool IsColorable(Color32 pixel, Color32[] nonColorableColors)
+    {
+        for (int k = 0; k < nonColorableColors.Length; k++)
+        {
+            if (pixel.r == nonColorableColors[k].r && pixel.g == nonColorableColors[k].g && pixel.b == nonColorableColors[k].b)
+                return false;
+        }
+        return true;
     }
 }
