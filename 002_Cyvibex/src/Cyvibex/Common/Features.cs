@@ -264,9 +264,9 @@ namespace Cyvibex.Common
 					
 					if (versionSplit > -1)
 					{
-						// A non-numeric suffix makes TryParse set version to 0, so such keys match
-						// every patch of 0 or more.
-						int.TryParse(k.Substring(versionSplit + 1), out version);
+						// Keys whose trailing suffix is not a number are skipped.
+						if (!int.TryParse(k.Substring(versionSplit + 1), out version))
+							continue;
 					}
 
 					if (Settings.AppVersion.patch >= version)
