@@ -1038,7 +1038,7 @@ namespace Cyvibex.Common
 			string fl = UserPrefs.GetString(superKey, "");
 			int i = -1;
 			if (!string.IsNullOrEmpty(fl))
-				i = fl.LastIndexOf(key + "==");
+				i = (";;" + fl).LastIndexOf(";;" + key + "==");
 
 			int st = -1, en = -1, len = -1;
 			if (i >= 0) {
@@ -1062,7 +1062,7 @@ namespace Cyvibex.Common
 					if (en >= 0 && en + 2 < fl.Length) e = fl.Substring(en + 2);
 				} catch (Exception) { }
 				fl = s + e + key + "==" + value + ";;";
-				PlayerPrefs.SetString(superKey, fl);
+				UserPrefs.SetString(superKey, fl);
 			}
 
 			return v;
@@ -1125,7 +1125,7 @@ namespace Cyvibex.Common
 
 			int i = -1;
 			if (!string.IsNullOrEmpty(fl))
-				i = fl.LastIndexOf(key + sep2);
+				i = (sep1 + fl).LastIndexOf(sep1 + key + sep2);
 
 			int st = -1, en = -1, len = -1;
 			if (i >= 0) {
@@ -1222,8 +1222,9 @@ namespace Cyvibex.Common
 				string lang = kvp.Key;
 				Storage.SerealizeListInResult<int>(listName, lang, kvp.Value); // create list files from player prefs
 
-				if (lang == language_) {
-					list = kvp.Value;
+				if (lang == language_ && list != null) {
+					list.Clear();
+					list.AddRange(kvp.Value);
 				}
 			}
 
