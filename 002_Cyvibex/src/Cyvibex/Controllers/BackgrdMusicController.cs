@@ -166,8 +166,8 @@ namespace Cyvibex.Controllers
                     foreach (var albumEntry in audioAlbums) {
                         foreach (var item in albumEntry.Value) {
                             // The title is shown only for a track that is already playing.
-                            // playList must hold playlistIdx here, or indexing throws.
-                            if (item.audioSourcePath == playList[playlistIdx]) {
+                            // playlistIdx indexes the current album, as in GetPlaylistCurAudioPath.
+                            if (item.audioSourcePath == GetPlaylistCurAudioPath()) {
                                 mediaPlayer.Title = item.title;
                             }
                         }
@@ -187,7 +187,7 @@ namespace Cyvibex.Controllers
                         else {
                             // Restart the current playlist entry looping, with a fade-in, without
                             // making it the background track.
-                            PlayStreamAudio(playList[playlistIdx], false, true, false, true, true, false, false);
+                            PlayStreamAudio(GetPlaylistCurAudioPath(), false, true, false, true, true, false, false);
                         }
 
                         break;
