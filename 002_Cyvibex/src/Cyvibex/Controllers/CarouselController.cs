@@ -115,7 +115,7 @@ namespace Cyvibex.Controllers
                 }
 
                 if (_carouselPoints[i].IsMarked) {
-                    break;
+                    continue;
                 }
             }
 
@@ -207,8 +207,8 @@ namespace Cyvibex.Controllers
                 if (touch0.phase == TouchPhase.Began) {
 
                     Vector3 _tmpPos = new Vector3() {
-                        x = posDrag.x,
-                        y = posDrag.y,
+                        x = posMouse.x,
+                        y = posMouse.y,
                         z = 0
                     };
 
