@@ -307,6 +307,7 @@ namespace Cyvibex.Controllers
                                 // multiple choice and " " for single choice, e.g. "\n- Cat\n-
                                 // Dog".
                                 selAnswersStr = selAnswersStr + "\n" + (isChoiceSingle ? " " : "- ") + textL;
+                                if (isChoiceSingle || i == selIdx) itemAnimR = itemAnim;
                             }
                             else
                             {
