@@ -242,6 +242,7 @@ namespace Cyvibex.Controllers
                 {
                     hitPosX = screenPos.x;
                     hitToCarousel = true;
+                    if (_tweenRot != null && _tweenRot.IsPlaying()) _tweenRot.Kill();
                     if (_coRotate != null)
                     {
                         StopCoroutine(_coRotate);
@@ -330,6 +331,7 @@ namespace Cyvibex.Controllers
             Debug.Log($"SelectItemByIdx: idx={idx}");
             if (idx > -1 && idx < _carouselItems.Count)
             {
+                selectedIdx = idx;
                 _coRotate = StartCoroutine(AnimRotateByAngle(_carouselItems[idx]));
             }
             else 
