@@ -106,7 +106,8 @@ namespace Cyvibex.Controllers
             } else if (isCode) {
                 var idSign = deepLinkStr.IndexOf("/#");
                 if (idSign > 0) {
-                    var beachId = deepLinkStr.Substring(idSign + 1).Split('/')[1];
+                    var beachIdParts = deepLinkStr.Substring(idSign + 1).Split('/');
+                    var beachId = beachIdParts.Length > 1 ? beachIdParts[1] : string.Empty;
                     if (!string.IsNullOrEmpty(beachId)) {
                         beachId = beachId.IndexOf('-') < 0 ? beachId : Localization.ToShortCode(beachId);
                         if (!string.IsNullOrEmpty(beachId) && Localization.IsLanguageAcceptable(beachId)) {
@@ -181,6 +182,9 @@ namespace Cyvibex.Controllers
             Debug.Log(LOGTAG + "GotoIe() called with hash `" + hash + "` passed. Trying to parse the hash.");
             if (string.IsNullOrEmpty(hash)) {
                 Dbg.Log(LOGTAG + "Hash is empty, nowhere to go, quitting.", Color.red);
+                CyvibexController.HideLoadingIndicatorSimple();
+                yield return null;
+                GotoCo = null;
                 yield break;
             }
             hashLast = hash;
@@ -452,8 +456,10 @@ namespace Cyvibex.Controllers
                     var theme = string.Empty;
                     DialogM.acceleratedAnim = true;
                     if (isSucsess) {
-                        iconController = iconsCtrls[0];
+                        iconController = Array.Find(iconsCtrls, c => c != null && c.Lesson != null);
                         if (iconController == null || iconController.Lesson == null) {
+                            GotoCo = null;
+                            CyvibexController.HideLoadingIndicatorSimple();
                             yield break;
                         }
                         isSystemScene = iconController.Lesson.isSystem;
@@ -489,7 +495,8 @@ namespace Cyvibex.Controllers
                                     } else {
                                         var gameObjs = new List<GameObject>();
                                         for (var i = 0; i < iconsCtrls.Length; i++) {
-                                            gameObjs.Add(iconsCtrls[i].gameObject);
+                                            if (iconsCtrls[i] != null)
+                                                gameObjs.Add(iconsCtrls[i].gameObject);
                                         }
                                         DialogM.Show(gameObjs, dialogTitle, dialogDescription, btnNames);
                                     }
@@ -688,6 +695,9 @@ namespace Cyvibex.Controllers
                         }
                     } else if (withoutDialogs) {
                         CyvibexController.LoadLesson(lessonNumber);
+                        Goto2Co = null;
+                    } else {
+                        yield return null;
                         Goto2Co = null;
                     }
                 }
