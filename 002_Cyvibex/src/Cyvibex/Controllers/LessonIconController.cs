@@ -62,6 +62,8 @@ namespace Cyvibex.Controllers
 
         bool unlockByTeacherClick;
 
+        bool isGroupedPanel;
+
         public bool isStatusSetted;
 
         public bool submitted;
@@ -224,6 +226,7 @@ namespace Cyvibex.Controllers
             script.transform.SetParent(parentTrf);
 
             script.Lesson = lesson;
+            script.isGroupedPanel = isGroupedPanel;
             script.showTitle = showTitle;
             script.showLabel = showLabel;
             script.longLabel = longLabel;
@@ -242,7 +245,7 @@ namespace Cyvibex.Controllers
         public void SetPrefab()
         {
             InitObjs();
-            SetStatusForThisLesson(false, showLabel, longLabel);
+            SetStatusForThisLesson(isGroupedPanel, showLabel, longLabel);
         }
 
 		public void DisableFrameSpr()
@@ -642,6 +645,12 @@ namespace Cyvibex.Controllers
                     {
                         // Negative scores are shown as 0. Done lessons take a different star than
                         // playable ones in the Available case.
+                        if (Scores.currLangScores == null)
+                        {
+                            selectedIconType = LessonIconBase.IconType.GoldStar;
+                            lesIconUI.SetStatusText("0");
+                            break;
+                        }
                         Scores.ScoreAndIsDone scoreAndIsDone = Scores.currLangScores.GetLessonScoresAndIsDoneForCurrLevel(lesson.number);
                         selectedIconType = scoreAndIsDone.isDone ? LessonIconBase.IconType.BlueStarScook : LessonIconBase.IconType.GoldStar;
                         if (scoreAndIsDone.score < 0)
