@@ -135,9 +135,9 @@ namespace Cyvibex.Controllers
             // 0.75 for x and y, while z is kept at 1.
             float scaleMofifier = LessonIconUI.LessonIconWidth / LessonIconUI.IconPrefSize.x;
 
-            // These lookups and the scaling run only while _frameSpr is unset. Once the frame is
-            // found, later calls skip them, so the scale is not multiplied again.
-            if (_frameSpr == null)
+            // These lookups and the scaling run only while _iconRenderer is unset. Once the picture
+            // renderer is found, later calls skip them, so the scale is not multiplied again.
+            if (_iconRenderer == null)
             {
                 Transform tr = this.transform;
 
@@ -395,7 +395,7 @@ namespace Cyvibex.Controllers
             // 40-unit box, it is cut to its first 15 characters plus an ellipsis.
             if (sizeTitleText.y > 1F && _titleSText.preferredHeight > sizeTitleText.y)
             {
-                _titleSText.text = _titleSText.text.Substring(0, 15) + TextUtils.ellipsisHorizontal;
+                _titleSText.text = _titleSText.text.Substring(0, Math.Min(15, _titleSText.text.Length)) + TextUtils.ellipsisHorizontal;
             }
         }
 
@@ -510,7 +510,7 @@ namespace Cyvibex.Controllers
         {
             float scaleMofifier = LessonIconUI.LessonIconWidth / prefSize.x;
 
-            if (_frameSpr == null)
+            if (_iconRenderer == null)
             {
                 Transform tr = this.transform;
 
@@ -565,7 +565,7 @@ namespace Cyvibex.Controllers
             // This branch is outside the one-time setup block. The frame is hidden and the picture
             // grows 2.4 times. With a 100-wide prefab the picture goes from 87.6 to 210.24 and the
             // ring to 115.6. The picture size must be changed before the ring size is set.
-            if (isLastIconInTag && _frameSpr != null)
+            if (isLastIconInTag && _frameSpr != null && _frameSpr.gameObject.activeSelf)
             {
                 _frameSpr.gameObject.SetActive(false);
                 _iconSprSize *= 2.4F;
