@@ -361,7 +361,8 @@ namespace Cyvibex.Controllers {
         /// </summary>
         public static void RefreshAllThumbnailsStatus(TaskThumbnailControllerBase[] thumbnailsControllers) {
             // doneStatus is not reset per task. If a branch assigns nothing (a started task
-            // without a result at lesson index 0), the previous task's status carries over.
+            // without a result, first in the list or at lesson index 0), the previous task's
+            // status (Viewed for the first) carries over.
             DoneStatus doneStatus = DoneStatus.Viewed;
             Models.Results.LessonResult lessonResult = Models.Results.LessonResult.currentLessonResult;
             int[] tasksIndices = _LessonNavigation.GetTasksListForThumnails(); // Optimization: instead of thumbnailsControllers.Length
@@ -382,7 +383,7 @@ namespace Cyvibex.Controllers {
                                doneStatus = DoneStatus.Viewed;
                             }
                         } else {
-                            if (tasksIndices[i] > 0) { // If not first
+                            if (i > 0 && tasksIndices[i] > 0) { // If not first
                                 Models.Results.TaskResult prevTR = Models.Results.LessonResult.GetTaskResult(_lesson.GetTaskByIndex(tasksIndices[i - 1]));
                                 // A predecessor counts as finished when its status is above Opened.
                                 if (prevTR != null && prevTR.status > TaskResult.Status.Opened) // Prev one is done
