@@ -347,11 +347,11 @@ namespace Cyvibex.Handlers
 			{
 				diamondScrts = new CrystalScrt[_diamondCount];
 
-				if (diamondCustomTextures == null)
+				if (!isTimeStampPointerIcon || diamondCustomTextures == null)
 				{
-					// Pause-point strips exist only when there are no custom textures. The
-					// position loop below relies on this array matching diamondPositionsPc in
-					// length.
+					// Pause-point strips exist unless custom textures are used in pointer-icon
+					// mode. The position loop below relies on this array matching
+					// diamondPositionsPc in length.
 					pausePointsSprs = new SunSprite[_diamondCount];
 				}
 				for (int crystall = 0; crystall < _diamondCount; crystall++)
