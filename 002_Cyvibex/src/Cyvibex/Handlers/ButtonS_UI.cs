@@ -178,6 +178,8 @@ namespace Cyvibex.Handlers
             // When a background colour is given, the picture is shrunk to 72% and moved up by a
             // quarter of the padding so it sits inside the body rather than filling it.
             float spriteScale = customBtnColor == default(Color) ? 1f : 0.72f;
+            if (btnSize == default(Vector2))
+                btnSize = btn.Size;
             Vector2 quadSize = new Vector2(btnSize.x, btnSize.y);
             // Only a wide button, with width greater than height, is refitted. Its picture height
             // is the button height times the scale, and its width follows the texture aspect
@@ -863,6 +865,8 @@ namespace Cyvibex.Handlers
             {
                 if (DOTween.IsTweening(_buttonSprite.Color))
                     DOTween.Kill(_buttonSprite.Color);
+                if (fadeColorTw != null)
+                    fadeColorTw.Kill();
                 if (fadeIconColorTw != null)
                     fadeIconColorTw.Kill();
                 if (fadeCaptionColorTw != null)
