@@ -194,8 +194,11 @@ namespace Cyvibex.Handlers
 										DBUtils.UpdateChatRoom(DBUtils.currentRoom);
 									}
 									isMember = !isMember;
-									btn.ButtonCaptionText = isMember ? locLeave : locJoin;
-									btn.FadeButtonColor(isMember ? CyvibexController.ButtonColors.Gray : CyvibexController.ButtonColors.Blue, 0.0f);
+									if (btn != null)
+									{
+										btn.ButtonCaptionText = isMember ? locLeave : locJoin;
+										btn.FadeButtonColor(isMember ? CyvibexController.ButtonColors.Gray : CyvibexController.ButtonColors.Blue, 0.0f);
+									}
 									HideInputPanel(!isMember);
 								});
                         });
@@ -287,13 +290,13 @@ namespace Cyvibex.Handlers
                     messagesList.Add(cut);
                 }
 
-                if (needCaption)
+                if (needCaption && dbm != null)
                 {
                     TimeSpan delta = new TimeSpan(cm.CreatedAt.Ticks - lastMessageDate.Ticks);
                     cm.EnableIcon = (dbm.from != lastFrom) || (delta.TotalSeconds > deltaMinutesToShowIcon * 60);
                     cm.FromTextColor = GetMemberColor(dbm.from);
                 }
-                lastFrom = dbm.from;
+                if (dbm != null) lastFrom = dbm.from;
 
                 cm.transform.SetParent(chatScroller.ContentObject.transform);
                 if (messagesList.Count == 1 && messagesList[0].MessageType == ChatMessage.Type.Utility)
