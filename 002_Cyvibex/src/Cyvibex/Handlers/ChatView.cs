@@ -249,6 +249,7 @@ namespace Cyvibex.Handlers
                 {
                     Destroy(bottomPanel.gameObject);
                     bottomPanel = null;
+                    bottomPanelShown = false;
                 }
                     
                 if (value)
