@@ -650,11 +650,13 @@ namespace Cyvibex.Handlers
             {
                 // _isShowBubble stays true until the overlay fade finishes, so IsShowBubble
                 // reports the bubble as open for the 0.3 s fade after its contents are gone.
+                var fadingOverlay = overlaySprite;
                 overlaySprite.DoFade(0, 0.3f, () =>
                 {
-                    if (overlaySprite != null)
-                        Destroy(overlaySprite.gameObject);
-                    _isShowBubble = false;
+                    if (ReferenceEquals(overlaySprite, fadingOverlay))
+                        _isShowBubble = false;
+                    if (fadingOverlay != null)
+                        Destroy(fadingOverlay.gameObject);
                 });
             }
         }
