@@ -162,7 +162,7 @@ namespace Cyvibex.Handlers
 			_isResultScreen = this.isResultScreen = isResultScreen;
 			screenType = isResultScreen?ScreenType.ResultInfo : ScreenType.LessonInfo;
 
-			CyvibexController._LessonScene.infoStr = " L:" + _lesson.number;
+			CyvibexController._LessonScene.infoStr = " L:" + _lesson?.number;
 
 			SaveLastTaskId();
 
