@@ -83,12 +83,13 @@ namespace Cyvibex.Handlers
             if (string.IsNullOrEmpty(name)) name = "DraggablePanel";
             panelSprite.Color = color;
             panelSprite.SetAnchor(anchor);
+            collider3d = panelSprite.gameObject.GetComponent<BoxCollider>();
             if (!isCollider3d)
             {
                 // When no 3D collider is wanted, the one the sprite factory may have added is
                 // removed; Destroy only takes effect at the end of the frame.
-                collider3d = panelSprite.gameObject.GetComponent<BoxCollider>();
                 if (collider3d != null) Destroy(collider3d);
+                collider3d = null;
             }
 
             if (isCollider2D)
