@@ -225,6 +225,7 @@ namespace Cyvibex.Handlers
                     mouseDragShift = Vector2.zero;
                 }
 
+                isDragging = false;
                 _curDir = DirectionMode.None;
             }
 
@@ -268,7 +269,8 @@ namespace Cyvibex.Handlers
                         isConstr = true;
                         // The comparison is with the shift's sign, and the shift points opposite
                         // to the finger's motion.
-                        isUp = Mathf.Sign(mouseDragShift.x) == drSign.x || Mathf.Sign(mouseDragShift.y) == drSign.y;
+                        isUp = (hiddenPanelPos.x != shownPanelPos.x && Mathf.Sign(mouseDragShift.x) == drSign.x)
+                               || (hiddenPanelPos.y != shownPanelPos.y && Mathf.Sign(mouseDragShift.y) == drSign.y);
                     }
                     else
                     {
