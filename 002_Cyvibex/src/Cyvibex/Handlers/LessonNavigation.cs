@@ -1009,7 +1009,7 @@ namespace Cyvibex.Handlers
                 TaskResult tResult = LessonResult.GetTaskResult(_lesson.GetTaskByIndex(inxTask));
                 isViewed = tResult != null && tResult.status >= TaskResult.Status.FullyViewed;
             }
-            return !isViewed;
+            return isPostroll && !isViewed;
         }
 
         public bool isTaskRelevantLastByIdx(int idx)
@@ -1178,6 +1178,7 @@ namespace Cyvibex.Handlers
                         _lesson.isSubmitted = true;
                     }
                     isClickBtn = true;
+                    DialogM.UnSubscribeToButtonClick();
                 });
                 while (!isClickBtn)
                 {
