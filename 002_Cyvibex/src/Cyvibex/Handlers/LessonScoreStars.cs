@@ -544,12 +544,11 @@ namespace Cyvibex.Handlers {
                 } else if (tmpTask.isOptional == false || tmpTask.isVisible == false) {
                     continue;
                 }
-                // The bonus marker's index is its running position among bonus tasks, not the
-                // lesson task index.
-                var oStar = new TaskNaviStar(TaskNaviStar.Type.Default, 5f, new Vector2(50f, 50f), tmpTask.taskId, counter, tmpTask.points, OnOptionalScoreStarClick);
+                // The bonus marker's index is the lesson task index.
+                var oStar = new TaskNaviStar(TaskNaviStar.Type.Default, 5f, new Vector2(50f, 50f), tmpTask.taskId, i, tmpTask.points, OnOptionalScoreStarClick);
                 oStar.Obj.transform.SetParent(panel.transform);
 
-                var starBaseScale = taskNaviStars[k].Obj.GetComponent<tk2dBaseSprite>().scale.x;
+                var starBaseScale = taskNaviStars[Mathf.Max(k, 0)].Obj.GetComponent<tk2dBaseSprite>().scale.x;
                 oStar.SetScale(Vector3.one * starBaseScale * padding2);
                 var starNewPos = oStar.Obj.transform.position;
                 starNewPos.y += oStar.Obj.GetComponent<BoxCollider>().size.y/2 + padding;
