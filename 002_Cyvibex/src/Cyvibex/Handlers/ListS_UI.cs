@@ -27,8 +27,8 @@ namespace Cyvibex.Handlers
         }
 
         /// <summary>
-        /// Destroys every item's GameObject and empties the list, but contentHeight is not reset,
-        /// so items added afterwards start below the old content.
+        /// Destroys every item's GameObject, empties the list and resets contentHeight,
+        /// so items added afterwards start at the origin.
         /// </summary>
         public void Clear()
         {
@@ -38,6 +38,7 @@ namespace Cyvibex.Handlers
             }
 
             itemsList.Clear();
+            contentHeight = 0;
         }
 
         public int Count { get { return itemsList.Count; } }
