@@ -452,7 +452,7 @@ namespace Cyvibex.Handlers
                             // The callback can arrive after this component was destroyed or
                             // hidden, so the splash is only rebuilt while it is still visible, or
                             // while the main start has not reached home yet.
-                            if ((this != null && gameObject.activeSelf) || !CyvibexController.mainScript.didMainStartCompletedWithHome)
+                            if (this != null && (gameObject.activeSelf || !CyvibexController.mainScript.didMainStartCompletedWithHome))
                             {
                                 ShowUbmSplash(beachTex);
                             }
