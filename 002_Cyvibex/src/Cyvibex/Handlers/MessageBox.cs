@@ -219,9 +219,9 @@ namespace Cyvibex.Handlers
             {
                 // The count is read between the last newline and "#d#", so the marker is expected
                 // on the final line. Example: "Buy hint?\n12#d#" gives iDot=9, Substring(9, 5) is
-                // "\n12", and parsing yields 12. If there is no newline, iDot is -1 and Substring
-                // throws.
-                var iDot = hint.LastIndexOf('\n');
+                // "\n12", and parsing yields 12. If there is no newline, iDot is 0 and the count is
+                // read from the start of the hint.
+                var iDot = Math.Max(hint.LastIndexOf('\n'), 0);
                 int.TryParse(hint.Substring(iDot, iDiamonds - iDot), out iDiamondsCount);
                 // The count line is replaced by a lone "#", whose last character later anchors the
                 // diamond badge.
@@ -445,9 +445,10 @@ namespace Cyvibex.Handlers
             }
             if (!isShow)
             {
-                // HideInstance runs on every closing frame; OnClose fires when the slide-out ends,
-                // with the mode string.
-                HideInstance();
+                // HideInstance runs on a closing frame while the box is shown; OnClose fires when
+                // the slide-out ends, with the mode string.
+                if (isShown)
+                    HideInstance();
             }
         }
         public void SubscribeOnCloseEvent(System.Action<string> callback)
