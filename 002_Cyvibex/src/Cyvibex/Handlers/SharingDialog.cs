@@ -109,6 +109,7 @@ namespace Cyvibex.Handlers
 			if (instanceGO != null) {
 				instanceGO.transform.DOKill();
 				TaskUtils.DestroyTrf(instanceGO.transform);
+				SetPauseForTask(false);
 			}
 
 			// This bare object has no panel and is never shown. It only hosts the coroutine, and
