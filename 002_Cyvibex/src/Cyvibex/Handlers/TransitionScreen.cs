@@ -251,8 +251,8 @@ namespace Cyvibex.Handlers
 		        yield break;
         }
 
-        // With no lesson scene the index falls back to 0; the non-thumbnail branch below still
-        // reads _LessonScene.lesson.
+        // With no lesson scene the index falls back to 0; the non-thumbnail branch below treats
+        // that case as out of range.
         int curTaskIdx = _LessonScene != null ? _LessonScene.lesson.GetCurrentTaskIndex() : 0;
 	        float animShowOverlayDuration = 0.5f;
 	        bool isDonePanel = true;
@@ -278,7 +278,7 @@ namespace Cyvibex.Handlers
 	        }
 	        else if (taskScript != null)
 	        {
-		        if (curTaskIdx < 0 || curTaskIdx >= _LessonScene.lesson.TaskCount)
+		        if (_LessonScene == null || curTaskIdx < 0 || curTaskIdx >= _LessonScene.lesson.TaskCount)
 		        {
 			        isAnimDonePanel = true;
 			        isRewardPanel = false;
@@ -619,9 +619,9 @@ if (isDonePanel)
 		        if (thisTaskScript != null && 
 		            ((thisTaskScript.screenType == TaskScript.ScreenType.LessonInfo || thisTaskScript.screenType == TaskScript.ScreenType.ResultInfo)))
 		        {
-			        // The cast uses the taskScript field, not thisTaskScript, so it throws if the
-			        // field holds a different script type.
-			        DisplayLessonScreen lessonScrScript = (DisplayLessonScreen) taskScript;
+			        // The current script is cast with as, so a different script type gives null
+			        // and is skipped.
+			        DisplayLessonScreen lessonScrScript = thisTaskScript as DisplayLessonScreen;
 			        if (lessonScrScript != null)
 			        {
 				        lessonScrScript.ShowLessonScoreStars();
