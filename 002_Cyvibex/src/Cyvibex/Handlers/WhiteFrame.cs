@@ -17,13 +17,13 @@ namespace Cyvibex.Handlers
 
             outerSprite.dimensions = dimensions;
 
-            // The scale is the new size over the collider size, then applied to the already set
-            // dimensions, so the final size is dimensions squared over the collider size. A
-            // collider of 100 with 200 requested gives 400.
+            // The scale is the new size over the collider size, then applied to the collider
+            // size, so the final size is the requested dimensions. A
+            // collider of 100 with 200 requested gives 200.
             float imageScaleX = dimensions.x / outerCollider.size.x;
             float imageScaleY = dimensions.y / outerCollider.size.y;
 
-            Vector2 dims = outerSprite.dimensions;
+            Vector2 dims = outerCollider.size;
             dims.x *= imageScaleX;
             dims.y *= imageScaleY;
 
