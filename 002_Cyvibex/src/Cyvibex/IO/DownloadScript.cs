@@ -320,7 +320,7 @@ namespace Cyvibex.IO
         public void StartDownloadAudio(string url, Storage.AudioCallback callback)
         {
             urls = url;
-            StartCoroutine(DoDownloadAudio(url, callback));
+            DoDownloadAudioCo = StartCoroutine(DoDownloadAudio(url, callback));
         }
 
         public void StopDownloadingAudio()
@@ -329,6 +329,7 @@ namespace Cyvibex.IO
             {
                 StopCoroutine(DoDownloadAudioCo);
                 DoDownloadAudioCo = null;
+                FinalizeDownload();
             }
         }
 
@@ -681,11 +682,13 @@ namespace Cyvibex.IO
 
             List<Ping> pingInst = new List<Ping>();
             List<int> pingTime = new List<int>();
+            List<bool> pingHandled = new List<bool>();
             List<int> respTime = new List<int>();
             foreach (string h in pingHosts)
             {
                 pingInst.Add(new Ping(h));
                 pingTime.Add(-1);
+                pingHandled.Add(false);
             }
 
             // Every probe fetches the same zipped file with timestamp 0, so the response times can
@@ -703,6 +706,7 @@ namespace Cyvibex.IO
 
             WaitForSeconds waitTime = new WaitForSeconds(0.015f);
             int receivedPings = 0;
+            int finishedPings = 0;
             int receivedResp = 0;
             
             float startTime = Time.realtimeSinceStartup;
@@ -721,11 +725,15 @@ namespace Cyvibex.IO
                 for (int i = 0; i < pingInst.Count; i++)
                 {
                     Ping p = pingInst[i];
-                    if (p.isDone && pingTime[i] < 0)
+                    if (p.isDone && !pingHandled[i])
                     {
+                        pingHandled[i] = true;
+                        finishedPings++;
                         if (p.time >= 0)
+                        {
                             pingTime[i] = p.time;
-                        receivedPings++;
+                            receivedPings++;
+                        }
                     }
                 }
                 float curTime = Time.realtimeSinceStartup;
@@ -839,7 +847,7 @@ namespace Cyvibex.IO
                         }
                     }
                 }
-                if ((receivedPings >= pingInst.Count && receivedResp >= wwwInst.Count) || curTime - startTime > 7) break;
+                if ((finishedPings >= pingInst.Count && receivedResp >= wwwInst.Count) || curTime - startTime > 7) break;
             }
             if (isCFNotReachable)
             {
