@@ -227,7 +227,7 @@ namespace Cyvibex.IO {
 
         public static string DiskFilePrefix {
             get {
-                return Application.platform != RuntimePlatform.WindowsEditor || Application.platform == RuntimePlatform.WindowsPlayer 
+                return Application.platform != RuntimePlatform.WindowsEditor && Application.platform != RuntimePlatform.WindowsPlayer 
                     ? "file://"
                     : "file:///";
             }
