@@ -507,13 +507,12 @@ namespace Cyvibex.L10n {
 				return "tr";
 			case SystemLanguage.Italian:
 				return "it";
+			case SystemLanguage.Czech:
+				return "cs";
 			case SystemLanguage.Afrikaans:
 			case SystemLanguage.Arabic:
 			case SystemLanguage.Bulgarian:
 			case SystemLanguage.Catalan:
-			case SystemLanguage.Czech:
-				// All five languages above fall through to "cs" because they share this return.
-				return "cs";
 			default:
 				// Unlisted system languages use DefaultLanguage, which may still be null if no
 				// default has been set.
@@ -686,6 +685,8 @@ namespace Cyvibex.L10n {
 				bool isInitNeeded = false;
 				if (string.IsNullOrEmpty (tsvStr) || !VerifyTsvFile (tsvStr, !string.IsNullOrEmpty (lang))) {
 					Dbg.LogDevWarning ("Failed to update new app texts. Received <<" + TextUtils.Truncate4Log (tsvStr) + ">> from URL: " + url, "Failed to update new app texts", "FailedGetNewAppTexts");
+					// The remote timestamp is not recorded, so the next check downloads again.
+					remoteTs = 0L;
 				} else if (string.IsNullOrEmpty (lang) && !currentAppTextsAnyString.Equals (tsvStr) || (!string.IsNullOrEmpty (lang) && !currentAppTextsLangString.Equals (tsvStr))) {
 					isInitNeeded = true;
 					Dbg.Log ("Got new app texts for " + (string.IsNullOrEmpty (lang) ? "any lang" : lang));
