@@ -62,7 +62,7 @@ namespace Cyvibex.Models.Alphabets
             get
             {
                 Image img = null;
-                if (images.Length > 0)
+                if (images != null && images.Length > 0)
                 {
                     int scatter = UnityEngine.Random.Range(0, images.Length * 4);
                     img = images[Mathf.FloorToInt(scatter / (float)4)];
@@ -76,7 +76,7 @@ namespace Cyvibex.Models.Alphabets
             get
             {
                 Image img = null;
-                if (images.Length > 0)
+                if (images != null && images.Length > 0)
                 {
                     img = images[0];
                 }
