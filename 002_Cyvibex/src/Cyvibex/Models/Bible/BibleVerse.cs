@@ -30,7 +30,7 @@ namespace Cyvibex.Models.Bible
                 text = TextUtils.PreprocessText(text);
             }
             var audioExtension = CommonUtils.GetAudioFormatExtension();
-            audioPath = versionObj["audio"]["voiceover"][audioExtension].Value;
+            audioPath = versionObj.IsObject ? versionObj["audio"]["voiceover"][audioExtension].Value : "";
         }
 
         /// <summary>
