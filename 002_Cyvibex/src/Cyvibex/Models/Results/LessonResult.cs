@@ -280,6 +280,9 @@ namespace Cyvibex.Models.Results {
 			if(Storage.FileExists(path)) {
 				Storage.LoadList(path, out failedImgsList);
 			}
+			else {
+				failedImgsList = new List<int>();
+			}
 			bool isFailedImgs = failedImgsList.Count > 0;
 			if (isFailedImgs) {
 				Dbg.Log("=> Not downloaded RESULT Images for l#:" + lNum, Color.yellow);
@@ -841,7 +844,7 @@ namespace Cyvibex.Models.Results {
 			// Uploads only when the scores JSON is not empty and differs from
 			// currUserScoresJsonStrNew.
 			if (!string.IsNullOrEmpty(LessonResult.currUserScoresJsonStr) && currUserScoresJsonStrNew != LessonResult.currUserScoresJsonStr) {
-				long scoresTs = new System.DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
+				long scoresTs = new System.DateTimeOffset(DateTime.Now).ToUnixTimeSeconds();
 				Dbg.Log("#=> START UPLOAD scoresJson to DB:  scoresTs = " + scoresTs, Color.magenta);
 				// The local scores timestamp is written before the upload completes.
 				// TryDnldScoresResultAndUplIfNeed compares it with the remote timestamp.
