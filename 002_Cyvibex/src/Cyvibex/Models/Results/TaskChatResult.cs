@@ -54,7 +54,8 @@ namespace Cyvibex.Models.Results
                         newMsg.text = messagesArr.AsArray[i]["text"].Value;
                         // "date" is stored as hex text. For example "1A" reads back as 26.
                         // created_at and updated_at both take that value.
-                        newMsg.created_at = newMsg.updated_at = Convert.ToInt64(messagesArr.AsArray[i]["date"].Value, 16);
+                        if (!String.IsNullOrEmpty(messagesArr.AsArray[i]["date"].Value))
+                            newMsg.created_at = newMsg.updated_at = Convert.ToInt64(messagesArr.AsArray[i]["date"].Value, 16);
                         // Only the presence of "in" is checked, not its value. A present key marks
                         // the message as coming from the task wizard.
                         if (messagesArr.AsArray[i]["in"] != null)
@@ -101,8 +102,8 @@ namespace Cyvibex.Models.Results
                         messageObj["id"] = msgs[i].Id;
                         messageObj["text"] = msgs[i].text;
 
-                        // A zero timestamp writes no "date". Reading back then calls
-                        // Convert.ToInt64 on the missing value.
+                        // A zero timestamp writes no "date". Reading back then leaves
+                        // the timestamps unset.
                         if (msgs[i].updated_at != 0)
                             messageObj["date"] = String.Format("{0:X}", msgs[i].updated_at);
 
