@@ -252,8 +252,8 @@ namespace Cyvibex.Models.Results
 
                 resultHealthPoints = resultObj["res_health"].AsInt;
                 resultScores = resultObj["res_scores"].AsInt;
-                resultPlayerXpos = resultObj["res_player_xpos"].AsInt;
-                resultPlayerYpos = resultObj["res_player_ypos"].AsInt;
+                resultPlayerXpos = resultObj["res_player_xpos"].AsFloat;
+                resultPlayerYpos = resultObj["res_player_ypos"].AsFloat;
 
                 resultMusicStr = resultObj["res_music"].Value;
             }
