@@ -85,6 +85,7 @@ namespace Cyvibex.Models.Results
             {
                 if (words != null && words.Length > 0)
                 {
+                    resultObject["words"] = new JSONArray();
                     foreach (var item in words)
                     {
                         // Null or empty entries are written as "" so each word keeps its position
