@@ -29,9 +29,9 @@ namespace Cyvibex.Models.TaskParts
             JSONNode startActNode = visiObj["start"];
             if (!startActNode.IsNull)
             {
-                // Timestamps are read as float but truncated to whole units before being stored in
+                // Timestamps are read as float and stored in
                 // the float field.
-                sActionOnStart.ts = (int)startActNode["ts"].AsFloat;
+                sActionOnStart.ts = startActNode["ts"].AsFloat;
                 JSONNode startEffectsObjs = startActNode["effects"];
                 if (startEffectsObjs != null && startEffectsObjs.IsArray)
                 {
@@ -58,29 +58,29 @@ namespace Cyvibex.Models.TaskParts
                 }
             }
 
-            sActionOnEnd.ts = (int)visiObj["end"]["ts"].AsFloat;
+            sActionOnEnd.ts = visiObj["end"]["ts"].AsFloat;
             JSONNode endEffectsObjs = visiObj["end"]["effects"];
             if (endEffectsObjs != null && endEffectsObjs.IsArray)
             {
-                // The end-block effects are written into sActionOnStart, replacing any start
-                // effects; sActionOnEnd.effects stays null.
-                sActionOnStart.effects = new stEffect[endEffectsObjs.AsArray.Count];
-                for (int i = 0; i < sActionOnStart.effects.Length; i++)
+                // The end-block effects are written into sActionOnEnd, leaving any start
+                // effects in place.
+                sActionOnEnd.effects = new stEffect[endEffectsObjs.AsArray.Count];
+                for (int i = 0; i < sActionOnEnd.effects.Length; i++)
                 {
-                    sActionOnStart.effects[i].type = endEffectsObjs.AsArray[i]["type"].Value;
-                    sActionOnStart.effects[i].delay = endEffectsObjs.AsArray[i]["delay"].AsFloat;
-                    sActionOnStart.effects[i].speed = endEffectsObjs.AsArray[i]["speed"].AsFloat;
+                    sActionOnEnd.effects[i].type = endEffectsObjs.AsArray[i]["type"].Value;
+                    sActionOnEnd.effects[i].delay = endEffectsObjs.AsArray[i]["delay"].AsFloat;
+                    sActionOnEnd.effects[i].speed = endEffectsObjs.AsArray[i]["speed"].AsFloat;
 
                     var animNamesObj = endEffectsObjs.AsArray[i]["anim_names"];
                     if (animNamesObj != null && animNamesObj.IsArray && animNamesObj.AsArray.Count > 0)
                     {
-                        sActionOnStart.effects[i].animNames = new string[animNamesObj.AsArray.Count];
+                        sActionOnEnd.effects[i].animNames = new string[animNamesObj.AsArray.Count];
                         for (int j = 0; j < animNamesObj.AsArray.Count; j++)
                         {
-                            sActionOnStart.effects[i].animNames[j] = animNamesObj.AsArray[j].Value;
+                            sActionOnEnd.effects[i].animNames[j] = animNamesObj.AsArray[j].Value;
                         }
                     }
-                    sActionOnStart.effects[i].trackIdx = endEffectsObjs.AsArray[i]["track_idx"].AsInt;
+                    sActionOnEnd.effects[i].trackIdx = endEffectsObjs.AsArray[i]["track_idx"].AsInt;
                 }
             }
         }
