@@ -427,10 +427,10 @@ namespace Cyvibex.Models.Tasks{
 							string objectId = node["object_id"].Value;
 							TEventObject object_ = null;
 							// When an id occurs twice the last matching object wins. A null
-							// taskObjects slot from an unknown type would fail on its id here.
+							// taskObjects slot from an unknown type is skipped here.
 							if (taskObjects != null) // event handlers are independent objects
 							for (int j = 0; j < taskObjects.Length; j++){
-								if (objectId == taskObjects[j].id){
+								if (taskObjects[j] != null && objectId == taskObjects[j].id){
 									object_ = taskObjects[j];
 								}
 							}
@@ -589,11 +589,13 @@ namespace Cyvibex.Models.Tasks{
 
 				if (tmpHintsPropNode != null && !tmpHintsPropNode.IsNull) {
 					if(tmpHintsPropNode.IsArray) {
+						if (textHints == null || textHints.Length < tmpHintsPropNode.AsArray.Count)
+							Array.Resize(ref textHints, tmpHintsPropNode.AsArray.Count);
 						for (int i = 0; i < tmpHintsPropNode.AsArray.Count; i++){
 							JSONNode tmpNodeHintProp = tmpHintsPropNode.AsArray[i];
 							tmpHintProp = new HintsPanel.HintProp();
-							// hint_properties are matched to textHints by index, so they assume at
-							// least as many text hints as property entries.
+							// hint_properties are matched to textHints by index; missing text
+							// hints are padded as empty entries.
 							if (!string.IsNullOrEmpty(textHints[i]))
 								tmpHintProp.text = textHints[i];
 							
@@ -959,10 +961,10 @@ namespace Cyvibex.Models.Tasks{
 			if (tmpLesson != null){
 				for (int i = 0; i < tmpLesson.TaskCount; i++){
 					Task tTask = tmpLesson.GetTaskByIndex(i);
-					// The ternary reads tTask before the null check in its else branch; task id 0
-					// is always included in the non-cant-read branch.
-					if ((tTask != null && withCantReadHidden) ? tTask.HasStarWithCantReadInvisible : 
-						(tTask.HasStar) || tTask.taskId == 0) {
+					// Null tasks are skipped; task id 0 is always included in the non-cant-read
+					// branch.
+					if (tTask != null && (withCantReadHidden ? tTask.HasStarWithCantReadInvisible : 
+						(tTask.HasStar) || tTask.taskId == 0)) {
 						tmpLst.Add(i);
 					}
 				}
