@@ -435,7 +435,7 @@ namespace Cyvibex.Models.Tasks
             }
             if (dataNode["answers_have_check_mark"] != null)
             {
-                checkMarkDisable = dataNode["answers_have_check_mark"].AsBool;
+                checkMarkDisable = !dataNode["answers_have_check_mark"].AsBool;
             }
 
             if (dataNode["answers_in_title"] != null)
