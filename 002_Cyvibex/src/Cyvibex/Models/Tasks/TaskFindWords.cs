@@ -86,9 +86,8 @@ namespace Cyvibex.Models.Tasks
 					AnswerStarsCount = Math.Max(1, count / 10);
 				} else view = angled ? View.FindWordsAngled: View.FindWords;
 
-				// The mere presence of a boolean additional_data.chat enables chat, even when it
-				// is false; the controller must also allow chat.
-				if ((data["chat"] != null && data["chat"].AsBool) || obj["additional_data"]["chat"].IsBoolean)
+				// A true additional_data.chat enables chat; the controller must also allow chat.
+				if ((data["chat"] != null && data["chat"].AsBool) || (obj["additional_data"]["chat"].IsBoolean && obj["additional_data"]["chat"].AsBool))
 				{
 					if(CyvibexController.enableChat || CyvibexController.taskResultChatMode)
 					{
