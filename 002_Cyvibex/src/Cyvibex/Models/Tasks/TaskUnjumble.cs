@@ -263,7 +263,7 @@ namespace Cyvibex.Models.Tasks {
             // instead.
             if (this.view == View.Words || (this.view == View.Letters && this.lineView == LineView.Words))
             {
-                if (this.view == View.Letters && this.lineView == LineView.Words)
+                if (this.view == View.Letters && this.lineView == LineView.Words && !string.IsNullOrEmpty(this.text))
                 {
                     // NOTE: Автоматически расчитываем количество слов в предложении
                     var arrWords = this.text.Split(new char[] {' ', '\n'}, System.StringSplitOptions.RemoveEmptyEntries);
@@ -364,7 +364,7 @@ namespace Cyvibex.Models.Tasks {
                         {                                
                             // The token is already uppercased, so both the shown word and the
                             // answer are in capitals.
-                            this.wordGroups[i].words[j] = uppW.Substring(indexB + 1, indexD - 1); //word
+                            this.wordGroups[i].words[j] = uppW.Substring(indexB + 1, indexD - indexB - 1); //word
                             
                             // !!! using UPPERCASE answer word !!!
                             this.wordGroups[i].wordsUnjuble[j] = uppW.Substring(indexD + 1, uppW.IndexOf(']') - indexD - 1);
