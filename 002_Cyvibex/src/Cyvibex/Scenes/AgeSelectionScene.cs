@@ -335,6 +335,7 @@ public class AgeSelectionScene : CyvibexController
 			var noteColor = Utils.ColorUtils.cyvibexColors[CyvibexColors.TextDefault];
 			noteColor.a = 0.4f;
 			bool cantReadSelected = Settings.HasFlag("cant_read");
+			cantRead = cantReadSelected;
 			noteTxt.color = Utils.ColorUtils.cyvibexColors[CyvibexColors.TextDefault];
 			noteTxt.FontSize(22, 16);
 
