@@ -225,8 +225,11 @@ namespace Cyvibex.Scenes
 							bucketString += exp.bucketsCount + ",";
 						}
 						// Removes the trailing comma. An experiment with no groups leaves an empty
-						// string, and Remove(-1) then throws.
-						bucketString = bucketString.Remove(bucketString.Length-1);
+						// string, which is kept as it is.
+						if (bucketString.Length > 0)
+						{
+							bucketString = bucketString.Remove(bucketString.Length-1);
+						}
 						abString += "exp: " + ABTesting.expirements[i].name + " (" + bucketString + ")  bucket: " 
 					+ ABTesting.expirements[i].userBucketNum + " exposure:" + ABTesting.expirements[i].exposure + "\n";						
 					}
