@@ -104,6 +104,7 @@ namespace Cyvibex.Scenes
                 audioList.Add(task.lesson.audiosPath + item.Value);
             }
             bool audiosReady = audioKeys.Count == 0;
+            int audiosLoaded = 0;
 
             //spines            
             List<string> spineKeys = new List<string>();
@@ -134,10 +135,10 @@ namespace Cyvibex.Scenes
                     delegate (StreamingAudioSourceInterop audioSource)
                     {
                         audios.Add(key, audioSource);
-                        // Readiness follows the clip whose key comes last in the list, not a count
-                        // of clips. If that clip loads before the others, the scene can start with
-                        // some clips still missing. Duplicate keys make Add throw.
-                        if (key == audioKeys[audioKeys.Count - 1])
+                        audiosLoaded++;
+                        // Readiness follows a count of loaded clips, so the scene waits for all of
+                        // them. Duplicate keys make Add throw.
+                        if (audiosLoaded == audioKeys.Count)
                         {
                             audiosReady = true;
                         }
