@@ -31,8 +31,8 @@ namespace Cyvibex.Scenes
         {
             _sceneName = "welcome";
 
-            // Range 0 to 6: a 7-day streak wraps to 0, and 8 days shows as 1.
-            daysInRow = Main.DaysInARowAppLaunched() % 7;
+            // Range 1 to 7: a 7-day streak shows as 7, and 8 days shows as 1.
+            daysInRow = (Main.DaysInARowAppLaunched() - 1) % 7 + 1;
 
             var bgCol = SunSprite.CreateSpriteFromCollection("bgColor", transform, new Vector2(CyvibexController.ScreenWidth, CyvibexController.ScreenHeight),
     "FrameCollection", "primitiv_9s", false, false, 0f, 1f, TaskUtils.Anchor.MiddleCenter, false);
@@ -292,7 +292,7 @@ namespace Cyvibex.Scenes
             {
                 if (audios.TryGetValue("TXT_TAP", out StreamingAudioSourceInterop newAudSrc))
                 {
-                    if (spines.TryGetValue("SPN_KIDS", out SkeletAnimControl skAnim))
+                    if (spines.TryGetValue("SPN_KIDS", out SkeletAnimControl skAnim) && skAnim != null)
                     {
                         PlayKidsAnim(skAnim);
                     }
@@ -321,8 +321,8 @@ namespace Cyvibex.Scenes
                         result = new TaskDummyResult(task.taskId);
                     }
 
-                    // 100 gems plus 25 per streak day beyond the first: day 1 gives 100 and day 6
-                    // gives 225. A wrapped streak of 0 gives 75.
+                    // 100 gems plus 25 per streak day beyond the first: day 1 gives 100 and day 7
+                    // gives 250.
                     int rewardValue = 100 + 25 * (daysInRow - 1);
 
                     // Gems are given only when this reward differs from the last one saved, so
