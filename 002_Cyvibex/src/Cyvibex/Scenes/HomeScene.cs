@@ -2941,7 +2941,7 @@ namespace Cyvibex.Scenes
                         if (lsPos.Count > 0)
                         {
                             GameObject line = new GameObject("PathLine");
-                            Transform tagBodySprTrf = groupPropsEx[gri].tagBodySpr.transform;
+                            Transform tagBodySprTrf = groupPropsEx[tagIdx - 1].tagBodySpr.transform;
                             line.transform.SetParent(tagBodySprTrf);
                             line.transform.localPosition = new Vector3(0.0f, 0.0f, -CyvibexController.padding * 0.05f);
                             
@@ -3065,7 +3065,10 @@ namespace Cyvibex.Scenes
             string avatarPrefabPath = "Avatars/" + Settings.Avatar + "_spine/skeleton";
             avatarUCont = new GameObject("avatarObj");
             avatarTrf = avatarUCont.transform;
-            Transform tagBodySprTrf = groupPropsEx[ iconCtrls[iconIdx].tagIdx ].tagBodySpr.transform;
+            int avTagIdx = iconCtrls[iconIdx].tagIdx;
+            string avBtCourse = iconCtrls[iconIdx].btCourse;
+            Transform tagBodySprTrf = groupPropsEx.Values.Where(gp => gp.tagIdx == avTagIdx)
+                .OrderBy(gp => gp.btCourse == avBtCourse ? 0 : 1).First().tagBodySpr.transform;
             avatarTrf.SetParent(tagBodySprTrf);
             avatarTrf.localPosition = Vector3.zero;
             SpineLoader.CreateSkeletonObjFromLocal(avatarPrefabPath, avatarTrf.gameObject, 0.07f, 0f, "", (Bounds bound) =>
@@ -3790,7 +3793,7 @@ namespace Cyvibex.Scenes
 
         void UpdatePlayProgress()  // audio play indicator
         {
-            if (isShowMusicProgress && CyvibexController.backgroundAudio.audioSource != null && CyvibexController.backgroundAudio.IsPlaying())
+            if (isShowMusicProgress && musicCircleTimer != null && CyvibexController.backgroundAudio.audioSource != null && CyvibexController.backgroundAudio.IsPlaying())
             {
                 if (!isInitProgress)
                 {
