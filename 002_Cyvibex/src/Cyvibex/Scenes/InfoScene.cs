@@ -250,9 +250,9 @@ public class InfoScene : ScrollArea {
 						socImages[i].scale = Vector3.one * 0.8f;
 						
 						// Free width is shared between the gaps. Example: width 400, four icons of
-						// 50 give (400 - 200) / 3, about 66.7 per gap. With a single link this
-						// divides by zero.
-						float middleSpace = (sizeSoc.x - curNumLinks * curSize.x)/(curNumLinks - 1);
+						// 50 give (400 - 200) / 3, about 66.7 per gap. With a single link there is
+						// no gap.
+						float middleSpace = curNumLinks > 1 ? (sizeSoc.x - curNumLinks * curSize.x)/(curNumLinks - 1) : 0f;
 						socImages[i].transform.localPosition = new Vector3(-sizeSoc.x * 0.5f + curSize.x * 0.5f + (middleSpace + curSize.x) * i, -4f, -1);
 
 						var socBtn = socImages[i].gameObject.AddComponent<ButtonS>();
