@@ -231,6 +231,12 @@ namespace Cyvibex.Scenes
         {
             Material lineMat = Resources.Load("Materials/LineMeter3") as Material;
 
+            if (wheel3d != null)
+            {
+                Destroy(wheel3d.gameObject);
+                wheel3d = null;
+            }
+
             wheel3d = WheelAiming.CreateNewInstance("WheelMesh", transform, wheelSize,
                 new Vector3(0, 0, 90), true, true, lineMat, false, AppConfig.isLogoTopAndBottomOnBackGrd ? "wheel_frame_g" : "wheel_frame");
             wheel3d.transform.localPosition = new Vector3(0, -21f, -10);
