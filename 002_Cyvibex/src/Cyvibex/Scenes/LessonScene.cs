@@ -677,9 +677,14 @@ namespace Cyvibex.Scenes
 			{
 				Debug.LogWarning("!!! no current task  -> LoadHome");
 				isLoadingFail = true;
-
+				CyvibexController.LoadHome(false, true);
+				isLoadingTask = false;
+				CyvibexController.StopLoadingProcess();
+				CyvibexController.HideLoadingIndicatorSimple();
+				doLoadingTaskCo = null;
+				yield break;
 			}
-			// This runs even when task is null. The fail flag is acted on only after loading ends.
+			// This runs only when a task was found. Other failures are acted on after loading ends.
 			CurrentTask taskObjComp = taskObj.GetComponent<CurrentTask>();
 			taskObjComp.task = task;
 			TasksStackPush(taskObjComp.task.taskId);
@@ -1267,10 +1272,11 @@ namespace Cyvibex.Scenes
 
 			if (string.IsNullOrEmpty(json) || !lesson.UpdateFromJson(json))
 			{
-				// This message is shown, but the method carries on afterwards. The check below
-				// stops it only if the scene has already been destroyed.
+				// This message is shown and the method stops here. The check below stops it if
+				// the scene has already been destroyed.
 				MessageBox.Show("Lesson " + lesson.number + " JSON was not found on the server. Make sure it's published: " + lesson.jsonPath);
 				CyvibexController.LoadHome(false, true);
+				return;
 			}
 
 			if (this == null || transform == null)
@@ -1331,7 +1337,8 @@ namespace Cyvibex.Scenes
 			{
 				// A verified lesson marks all task results verified, closes the submit dialog and
 				// refreshes the star statuses on the screen.
-				LessonResult.currentLessonResult.SetTasksVerified();
+				if (LessonResult.currentLessonResult != null)
+					LessonResult.currentLessonResult.SetTasksVerified();
 				if (lessonScreen != null)
 				{
 					if (lessonScreen.submitDialogPanel != null)
