@@ -341,7 +341,8 @@ int SlideManage(int nextSlideNum) {
         backBtn.gameObject.transform.DOScale(Vector3.zero, 0.4f * slideChangeTime);
         // The background pans a quarter of (ScreenHeight - ScreenWidth) per slide, so across
         // slides 0..4 it travels the full extra width exactly once.
-        bg.transform.DOLocalMoveX(bgInitPos - bgMoveStep * (nextSlideNum), slideChangeTime);
+        if (bg != null)
+            bg.transform.DOLocalMoveX(bgInitPos - bgMoveStep * (nextSlideNum), slideChangeTime);
         switch (nextSlideNum) {
             case 0:
                 Slide0SetState(true);
@@ -980,9 +981,11 @@ protected override void InitScene() {
     // Positions the background so its left edge lines up for slide 0; with aspect 0 when no
     // background exists.
     bgInitPos = ScreenHeight * (1 - aspect) / 2;
-    var pos = bg.transform.localPosition;
-    pos.x = bgInitPos;
-    bg.transform.localPosition = pos;
+    if (bg != null) {
+        var pos = bg.transform.localPosition;
+        pos.x = bgInitPos;
+        bg.transform.localPosition = pos;
+    }
     bgMoveStep = (ScreenHeight - ScreenWidth) / 4;
     // Slides start one step off to the right; the starting slide is tweened to x = 0 below.
     slide = new GameObject[5];
@@ -1257,7 +1260,7 @@ void SendUsEmail(string postAddress) {
         emailBody += mailBodyTxt+" "+ postAddress;
     else {
         string key = Settings.UserAge < thresholdAge ? "IWantPaperLessonLess13" : "IWantPaperLessonMore13";
-        emailBody += Localization.Translate(key) + "\n\n";
+        emailBody += Localization.Translate(key) + " " + postAddress + "\n\n";
     }
     if(!string.IsNullOrEmpty(Settings.BackendEmailToken))
         emailBody += "\n\nCyviBex\n"+Settings.BackendEmailToken+"\n---------\n";
