@@ -43,6 +43,7 @@ namespace Cyvibex.Scenes
             skip_time; // таймер появления кнопки Пропустить после начала сбора звезд
         private int star_count; // счетчик упавших в телефон звезд
         private bool flying; // звезда летит по небу
+        private bool falling; // звезда падает в телефон
         private bool smiling; // Опа анимация idle на улыбку
         private bool needhelp; // таймер подсказки как зарабатывать
         private bool feedback_asked; // идёт опрос на оценку
@@ -173,7 +174,7 @@ namespace Cyvibex.Scenes
                 yield return new WaitForSeconds(.5f);
                 // show_skip set to false starts skip_time, and the Skip button appears 2.3 s later
                 // in Update.
-                flying = false;
+                if (StarFlyCo == null) flying = false;
                 show_skip = false;
             }
 
@@ -252,6 +253,7 @@ namespace Cyvibex.Scenes
             }
             
             flying = false;
+            falling = false;
             // star_count indexes the phone stars before the increment, so it must stay below
             // starObj.Length (max_star_count). StarFall runs only from a tap on a flying star, and
             // flights stop once star_count reaches starObj.Length.
@@ -665,10 +667,11 @@ namespace Cyvibex.Scenes
             {
                 RaycastHit hitInfo;
                 Physics.Raycast(CyvibexController.mainCamera.ScreenPointToRay(posMouse), out hitInfo, CyvibexController.RayDistance);
-                if (hitInfo.collider != null && hitInfo.collider.gameObject.name == "StarFly")
+                if (flying && !falling && hitInfo.collider != null && hitInfo.collider.gameObject.name == "StarFly")
                 {
                     // The flight is stopped before the fall starts so the two coroutines do not
                     // both move starflyObj in the same frame.
+                    falling = true;
                     StopCoroutine(StarFlyCo);
                     StartCoroutine(StarFall());
                 }
