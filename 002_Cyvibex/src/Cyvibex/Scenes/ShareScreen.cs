@@ -442,6 +442,7 @@ public class ShareScreen : SystemScene
 			// they are rescheduled on return.
 			if (SayThanksCoroutine != null)
 				StopCoroutine(SayThanksCoroutine);
+			SayThanksCoroutine = null;
 		}
 		else
 		{
@@ -454,7 +455,7 @@ public class ShareScreen : SystemScene
 				ti = skelAnimCtrl.SkeletonAnimation.state.GetCurrent(0);
 				ti.TrackTime = 1.9f;
 
-				StartCoroutine(SayThanksIe(1.3f));
+				SayThanksCoroutine = StartCoroutine(SayThanksIe(1.3f));
 			}
 		}
 	}
@@ -559,9 +560,9 @@ public class ShareScreen : SystemScene
 
 				ti = skelAnimCtrl.SkeletonAnimation.state.GetCurrent(0);
 
-				// This condition holds on every frame after 0.2 s of the jump, so a new thanks
-				// coroutine starts each frame and only the latest one is kept in the field.
-				if (ti.TrackTime > 0.2f)
+				// This condition holds on every frame after 0.2 s of the jump; the field check
+				// makes sure only one thanks coroutine is started and kept in the field.
+				if (ti.TrackTime > 0.2f && SayThanksCoroutine == null)
 				{
 					SayThanksCoroutine = StartCoroutine(SayThanksIe(4.5f));
 				}
