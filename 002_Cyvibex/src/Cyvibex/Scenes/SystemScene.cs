@@ -73,10 +73,12 @@ namespace Cyvibex.Scenes
                 return;
             }
 
-            // When task objects exist but none is "spine", SetSpineGO is never called and
-            // InitScene and SetTask never run.
+            // When task objects exist but none is "spine", the scene is set up at once.
             if (lstSpines != null && lstSpines.Count > 0) { 
                 SpineLoader.LoadSpineSkeletons(gameObject, lstSpines.ToArray(), SetSpineGO);
+            } else {
+                InitScene();
+                SetTask();
             }
         }
 
@@ -131,23 +133,24 @@ namespace Cyvibex.Scenes
 
         private void LoadTextures() {
             var storyImg = new List<storyImage>();
-            // Sized for all story images, but slots for images that use a Spine stay null.
-            string[] files = new string[task.storyImages.Length];
             for (int i = 0; i < task.storyImages.Length; i++) {
                 if (task.storyImages[i].storySpine == null) {
-                    files[i] = task.storyImages[i].imagePath;
                     storyImg.Add(task.storyImages[i]);
                 }
             }
-            taskAnswerImageObjs = new GameObject[files.Length];
+            // Sorted by x position before the request is built, so textures[i] matches storyImg[i].
+            storyImg.Sort(delegate (storyImage obj1, storyImage obj2) {
+                // Never returns 0, so two images at the same x keep no fixed order.
+                return obj1.position.x >= obj2.position.x ? 1 : -1;
+            });
+            // Holds only the images that do not use a Spine, in sorted order.
+            string[] files = new string[storyImg.Count];
+            for (int i = 0; i < storyImg.Count; i++) {
+                files[i] = storyImg[i].imagePath;
+            }
+            taskAnswerImageObjs = new GameObject[task.storyImages.Length];
 
             Storage.GetTextures(files, (textures) => {
-                // Sorted by x position after the request was built from the unsorted array, so
-                // textures[i] is matched by index against the sorted list.
-                storyImg.Sort(delegate (storyImage obj1, storyImage obj2) {
-                    // Never returns 0, so two images at the same x keep no fixed order.
-                    return obj1.position.x >= obj2.position.x ? 1 : -1;
-                });
 
                 for (int i = 0; i < storyImg.Count; i++) {
                     // A missing texture or one only 1 pixel wide is treated as absent, and the
