@@ -285,7 +285,7 @@ namespace Cyvibex.Scenes
                     {
                         foreach((string, List<int>) itemTuple in kvp.Value)
                         {
-                            int groupItemCounter = 0;
+                            int groupItemCounter = prevOffset;
                             // The outer locale variable is overwritten here, so progress, state
                             // and the course button below use this group's language.
                             locale = itemTuple.Item1;
@@ -359,9 +359,8 @@ namespace Cyvibex.Scenes
 
                                         // prevOffset counts tiles since the last header. An odd
                                         // count means the last row held only a left tile, so
-                                        // height has not yet been advanced past it. Only 1 and 3
-                                        // are checked, so 5, 7 and so on are not closed.
-                                        if(prevOffset == 1 || prevOffset == 3)
+                                        // height has not yet been advanced past it.
+                                        if(prevOffset % 2 == 1)
                                         {
                                             height += lessonPanel.Size.y + CyvibexController.padding;
                                         }
@@ -452,6 +451,7 @@ namespace Cyvibex.Scenes
                                         lastActivityCourseBtn = AddCourseBc(courseBtInfo, locale);
 
                                         prevOffset = 0;
+                                        groupItemCounter = 0;
                                     }
 
                                     // Only lessons with a log entry for this student can be opened
@@ -663,7 +663,7 @@ namespace Cyvibex.Scenes
                                     {
                                         if(texture != null) 
                                         {
-                                            Sprite spr = Sprite.Create(texture, new Rect(0, 0, (int) iconSize.x, (int) iconSize.y), 0.5f * Vector2.one, (int) iconSize.x);
+                                            Sprite spr = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), 0.5f * Vector2.one, texture.width);
                                             SunSprite lIcon = CreateSprite(lesson.number + "_icon",
                                                                             activityList,
                                                                             iconSize,
