@@ -422,7 +422,7 @@ namespace Cyvibex.Scenes
             // open response buttons dialog
             if (res == 2 || res == 3)
             {
-                bool showPredefAnswDlg = User.PredefinedAnswers.Length > 0;
+                bool showPredefAnswDlg = User.PredefinedAnswers.Length > 1;
                 int addFlags = showPredefAnswDlg ? 0 : (int)ChatView.Flag.EditSelf;
                 ChatView chatRoom = ChatView.ShowChatRoom(studentRoomId, locale, taskId, transform, new Vector2(CyvibexController.ScreenWidth,
                     CyvibexController.ScreenHeight), ChatView.Flag.BottomArea | ChatView.Flag.RemoveIncome | ChatView.Flag.RemoveSelf |
