@@ -499,8 +499,8 @@ namespace Cyvibex.Scenes {
           else {
             isUserLoggedIn = true;
             prevUserId = selectedItemId;
-            // The setup and exit steps run only when results come from the listener; otherwise the
-            // callback ends after the login.
+            // With results from the listener the activity log is loaded first; otherwise the user
+            // prefs are fetched directly before setup and exit.
             if (User.isResultsFromListener) {
               DBUtils.GetStudentActivity(logItems => {
                 User.ActivityLog.Clear();
@@ -513,6 +513,11 @@ namespace Cyvibex.Scenes {
                 User.GetUserPrefs(needUpdate => {
                   SetupUserAndExit(needUpdate, isNewUser);
                 });
+              });
+            }
+            else {
+              User.GetUserPrefs(needUpdate => {
+                SetupUserAndExit(needUpdate, isNewUser);
               });
             }
           }
