@@ -79,11 +79,13 @@ namespace Cyvibex.TaskScripts.Common
             taskObjPos.z = -0.4f;
             bgImageObj.transform.localPosition = taskObjPos;
 
-            // Reset first so callers polling isBgTextureLoaded wait for this request, including
-            // when it returns early on null.
+            // Reset first so callers polling isBgTextureLoaded wait for this request; with a null
+            // image there is nothing to load, so it completes at once.
             bgTextureLoaded = false;
             if (bgImage == null)
             {
+                bgTextureLoaded = true;
+                mainScript.HideLoadingIndicatorSimple();
                 return;
             }
             bool isDifBgImage = bgImage.Equals(bgImageScrt);
