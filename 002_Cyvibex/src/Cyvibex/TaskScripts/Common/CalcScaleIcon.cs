@@ -100,7 +100,7 @@ namespace Cyvibex.TaskScripts.Common
 				{
 					sizes[j] = objSize;
 				}
-				CenteringPosX(ref objsPosition, rowCount, objsCount, sizes, objsPadding, objsPadding, rectParentArea, TaskUtils.Anchor.MiddleCenter);
+				CenteringPosX(ref objsPosition, (rowCount > 0) ? rowCount : Mathf.CeilToInt((float)objsCount / (float)countColumn), objsCount, sizes, objsPadding, objsPadding, rectParentArea, TaskUtils.Anchor.MiddleCenter);
 			}
 			return scale * startScale;
 		}
@@ -327,23 +327,25 @@ namespace Cyvibex.TaskScripts.Common
 							posX = objsPadding.x;
 							break;
 						}
-						if (lastRetryIndex == j)
+						if (k > 0)
 						{
-							retryCount++;
+							if (lastRetryIndex == j)
+							{
+								retryCount++;
+							}
+							lastRetryIndex = j;
+							continue;
 						}
-						lastRetryIndex = j;
-						continue;
+					}
+					Debug.LogWarning("Word too long !!!");
+					if (Settings.DeveloperMode && !Settings.AutoTest)
+					{
+						Consolation.Console.ShowConsole(false, false);
 					}
 					if (retryCount > 2)
 					{
-						Debug.LogWarning("Word too long !!!");
-						if (Settings.DeveloperMode && !Settings.AutoTest)
-						{
-							Consolation.Console.ShowConsole(false, false);
-						}
 						break;
 					}
-					continue;
 				}
 				positions[j].x = 0f - parentWidth / 2f + posX + objsSizes[j].x / 2f;
 				posX += objsSizes[j].x + objSpacing.x;
@@ -532,13 +534,13 @@ namespace Cyvibex.TaskScripts.Common
 				bool isOverflow = ((i + 1 < count) ? (posX + (isNewLine ? 0f : objsSizes[i + 1].x) + objsPadding.x > rectParentArea.width) : false);
 				if (isOverflow || isNewLine)
 				{
-					if (newLines != null && isOverflow)
+					if (newLines != null && isOverflow && !bNotScale)
 					{
 						needScale = true;
 						break;
 					}
 					posY += objSpacing2.y + maxHieghtIcon;
-					if (posY + objsPadding.y > rectParentArea.height)
+					if (posY + objsPadding.y > rectParentArea.height && !bNotScale)
 					{
 						needScale = true;
 						break;
@@ -546,7 +548,7 @@ namespace Cyvibex.TaskScripts.Common
 					posX = 0f;
 					continue;
 				}
-				if (posY + maxHieghtIcon + objsPadding.y <= rectParentArea.height)
+				if (posY + maxHieghtIcon + objsPadding.y <= rectParentArea.height || bNotScale)
 				{
 					continue;
 				}
@@ -565,7 +567,7 @@ namespace Cyvibex.TaskScripts.Common
 						}
 					}
 				}
-				if (objWidthMax >= rectParentArea.width)
+				if (objWidthMax >= rectParentArea.width && !bNotScale)
 				{
 					needScale = true;
 				}
