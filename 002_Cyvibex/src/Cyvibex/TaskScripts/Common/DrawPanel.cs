@@ -279,7 +279,9 @@ namespace Cyvibex.TaskScripts.Common
 
             // SelectTool must run after isMagicColor is set, because it picks the "Magic" icon
             // variant from that flag.
-            SelectTool(toolName);
+            string initialToolName = toolName;
+            toolName = "none";
+            SelectTool(initialToolName);
             lastSelectedToolName = toolName;
 
             // PanelHeight reports 0 until this point. The static flag is cleared again in
