@@ -264,6 +264,11 @@ namespace Cyvibex.TaskScripts.Common
                 // This builds the scene object first, because its initialization parses the JSON
                 // that the event audio paths are read from.
                 var animCtrl = skAnimCtrls[skeletonIdx] = LoadAnimatedSkeleton(skeletonsDatas[skeletonIdx], atlasAssets[skeletonIdx], skeletonDataAssets[skeletonIdx]);
+                if (animCtrl == null)
+                {
+                    callback(null);
+                    yield break;
+                }
 
                 //audio
                 string[] audioPathsFromEvents = GetAudioPathsFromEvents(skeletonIdx);
@@ -567,12 +572,13 @@ namespace Cyvibex.TaskScripts.Common
                             {
                                 trNeedTimes = 0;
                                 PolygonCollider2D bbColl = boundingBoxFollower.GetComponent<PolygonCollider2D>();
-                                // This waits for the collider to get a nonzero width, up to 500
-                                // frames once the collider exists.
-                                while (bbColl == null || (bbColl.bounds.size.x == 0 && trNeedTimes < 500))
+                                // This waits for the collider to exist and get a nonzero width,
+                                // up to 500 frames.
+                                while ((bbColl == null || bbColl.bounds.size.x == 0) && trNeedTimes < 500)
                                 {
                                     ++trNeedTimes;
                                     yield return null;
+                                    bbColl = boundingBoxFollower.GetComponent<PolygonCollider2D>();
                                 }
 
                                 var alm_obj = TaskUtils.CreateCrystalObj(boundingBoxFollower.transform, visibility: true);
@@ -608,6 +614,7 @@ namespace Cyvibex.TaskScripts.Common
                                 {
                                     ++trNeedTimes;
                                     yield return null;
+                                    bbColl = boundingBoxFollower.GetComponent<PolygonCollider2D>();
                                 }
 
                                 if (bbColl != null)
@@ -626,19 +633,22 @@ namespace Cyvibex.TaskScripts.Common
                                 PolygonCollider2D bbColl = boundingBoxFollower.GetComponent<PolygonCollider2D>();
                                 // The canvas needs at least two polygon points before its shape
                                 // can be read.
-                                while (bbColl == null || bbColl.points.Length < 2)
+                                while ((bbColl == null || bbColl.points.Length < 2) && trNeedTimes++ < 500)
                                 {
                                     yield return null;
+                                    bbColl = boundingBoxFollower.GetComponent<PolygonCollider2D>();
                                 }
+                                trNeedTimes = 0;
 
                                 // Both first points still at zero means the polygon is not filled
                                 // yet. It is retried for up to 500 frames.
-                                while (bbColl.points[0] == default(Vector2) && bbColl.points[1] == default(Vector2) && trNeedTimes++ < 500)
+                                while (bbColl != null && bbColl.points.Length >= 2 && bbColl.points[0] == default(Vector2) && bbColl.points[1] == default(Vector2) && trNeedTimes++ < 500)
                                 {
                                     yield return null;
-                                    while (bbColl == null || bbColl.points.Length < 2)
+                                    while ((bbColl == null || bbColl.points.Length < 2) && trNeedTimes++ < 500)
                                     {
                                         yield return null;
+                                        bbColl = boundingBoxFollower.GetComponent<PolygonCollider2D>();
                                     }
                                 }
 
@@ -685,6 +695,7 @@ namespace Cyvibex.TaskScripts.Common
                                     {
                                         ++trNeedTimes;
                                         yield return null;
+                                        bbColl = boundingBoxFollower.GetComponent<PolygonCollider2D>();
                                     }
 
                                     // One extra frame passes after the collider is ready, before
@@ -978,7 +989,7 @@ namespace Cyvibex.TaskScripts.Common
                             }
                             // The bounds x and size come from the canvas collider, and y comes
                             // from originCentre. The result is handed to canvasBounds.
-                            Bounds bounds = new Bounds(new Vector3(bbBoxCol.bounds.center.x, skeletonData.originCentre.y, -1), bbBoxCol.bounds.size);
+                            Bounds bounds = new Bounds(new Vector3(bbBoxCol.bounds.center.x, oSp[0].skeleton.originCentre.y, -1), bbBoxCol.bounds.size);
                             if (canvasBounds != null)
                             {
                                 canvasBounds(bounds);
