@@ -12,8 +12,8 @@ namespace Cyvibex.TaskScripts.FillBlanksWithImages {
         /// Stores the colour as HSV so Update can rescale only the value part; alpha is kept
         /// separately because HSV drops it.
         /// </summary>
-        public Color BaseColor { set { Color.RGBToHSV(value, out _h, out _s, out _v); _a = value.a; } }
-        public Color TextBaseColor { set { Color.RGBToHSV(value, out _th, out _ts, out _tv); _ta = value.a; } }
+        public Color BaseColor { set { Color.RGBToHSV(value, out _h, out _s, out _v); _a = value.a; _baseColorSet = true; } }
+        public Color TextBaseColor { set { Color.RGBToHSV(value, out _th, out _ts, out _tv); _ta = value.a; _textBaseColorSet = true; } }
         public bool Enable { get { return _enable; } set { _enable = value; } }
 
         private tk2dBaseSprite sprite;
@@ -38,19 +38,26 @@ namespace Cyvibex.TaskScripts.FillBlanksWithImages {
 
         private Vector2 _dimentions;
 
+        private bool _baseColorSet;
+        private bool _textBaseColorSet;
+
         void Start() {
             sprite = GetComponent<tk2dBaseSprite>();
             _spriteColor = sprite.color;
-            Color.RGBToHSV(_spriteColor, out _h, out _s, out _v);
-            _a = _spriteColor.a;
+            if (!_baseColorSet) {
+                Color.RGBToHSV(_spriteColor, out _h, out _s, out _v);
+                _a = _spriteColor.a;
+            }
             // Distances are divided by this collider size, so a zero axis would give an infinite
             // or NaN light.
             _dimentions = (Vector2)sprite.GetComponent<BoxCollider>().size;
             text = GetComponentInChildren<ISunText>();
             if (text != null) {
                 _textColor = text.color;
-                Color.RGBToHSV(_textColor, out _th, out _ts, out _tv);
-                _ta = _textColor.a;
+                if (!_textBaseColorSet) {
+                    Color.RGBToHSV(_textColor, out _th, out _ts, out _tv);
+                    _ta = _textColor.a;
+                }
             }
         }
 
