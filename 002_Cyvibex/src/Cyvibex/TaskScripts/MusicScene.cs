@@ -348,7 +348,8 @@ namespace Cyvibex.TaskScripts
 					CyvibexController.backgrdMusicController.PlayingListMode = BackgrdMusicController.PlayMode.All;
 					// List modes turn off per-clip looping so the end of a clip can advance to the
 					// next track.
-					CyvibexController.backgroundAudio.audioSource.loop = false;
+					if (CyvibexController.backgroundAudio.audioSource != null)
+						CyvibexController.backgroundAudio.audioSource.loop = false;
 				}
 			}
 			else if (playModeBtn.ButtonType == CyvibexController.ButtonTypes.Loop)
@@ -358,7 +359,8 @@ namespace Cyvibex.TaskScripts
 				{
 					playModeBtn.ButtonType = CyvibexController.ButtonTypes.Shuffle;
 					CyvibexController.backgrdMusicController.PlayingListMode = BackgrdMusicController.PlayMode.Shuffle;
-					CyvibexController.backgroundAudio.audioSource.loop = false;
+					if (CyvibexController.backgroundAudio.audioSource != null)
+						CyvibexController.backgroundAudio.audioSource.loop = false;
 					CyvibexController.backgrdMusicController.ShufflePlayList();
 				}
 				else
@@ -366,7 +368,8 @@ namespace Cyvibex.TaskScripts
 					playModeBtn.ButtonType = CyvibexController.ButtonTypes.LoopOne;
 					CyvibexController.backgrdMusicController.PlayingListMode = BackgrdMusicController.PlayMode.One;
 					CyvibexController.backgrdMusicController.ResetPlayList();
-					CyvibexController.backgroundAudio.audioSource.loop = true;
+					if (CyvibexController.backgroundAudio.audioSource != null)
+						CyvibexController.backgroundAudio.audioSource.loop = true;
 				}
 			}
 			else if (playModeBtn.ButtonType == CyvibexController.ButtonTypes.Shuffle)
@@ -374,7 +377,8 @@ namespace Cyvibex.TaskScripts
 				playModeBtn.ButtonType = CyvibexController.ButtonTypes.LoopOne;
 				CyvibexController.backgrdMusicController.PlayingListMode = BackgrdMusicController.PlayMode.One;
 				CyvibexController.backgrdMusicController.ResetPlayList();
-				CyvibexController.backgroundAudio.audioSource.loop = true;
+				if (CyvibexController.backgroundAudio.audioSource != null)
+					CyvibexController.backgroundAudio.audioSource.loop = true;
 			}
 		}
 
@@ -450,12 +454,13 @@ namespace Cyvibex.TaskScripts
 		{
 			if (CyvibexController.isWebGl)
 				CyvibexController.backgroundAudio.PauseAudio();
-			else
+			else if (CyvibexController.backgroundAudio.audioSource != null)
 				CyvibexController.backgroundAudio.audioSource.Pause();
 			if (IsTrackIdxValid(playedMediaIdx))
 			{
 				mediaList[playedMediaIdx].Status = MediaIcon.StatusA.Pause;
-				UpdatePausedAt(mediaList[playedMediaIdx].Id, CyvibexController.backgroundAudio.audioSource.time);
+				if (CyvibexController.backgroundAudio.audioSource != null)
+					UpdatePausedAt(mediaList[playedMediaIdx].Id, CyvibexController.backgroundAudio.audioSource.time);
 			}
 			isPause = true;
 		}
@@ -655,7 +660,7 @@ namespace Cyvibex.TaskScripts
 					// the on-screen mode until the next switch.
 					if (!CyvibexController.backgroundAudio.audioSource.loop) // play only one audio
 					{
-						CyvibexController.backgroundAudio.audioSource.clip = clip;
+						if (clip != null) CyvibexController.backgroundAudio.audioSource.clip = clip;
 						CyvibexController.backgroundAudio.audioSource.loop = true;
 						clip = null;
 						CyvibexController.backgroundAudio.audioSource.Play();
