@@ -574,7 +574,7 @@ namespace Cyvibex.TaskScripts
                 // are marked draggable.
                 if (!visibleAnswersIdxs.Contains(i)) 
                 {
-                    var mat = skeletonAnimCtrls[i].GetComponent<Renderer>().sharedMaterial;
+                    var mat = skeletonAnimCtrls[i].GetComponent<Renderer>().material;
                     mat.shader = Shader.Find("Sprites/GrayScale"); 
                     mat.color = new Color(1, 1, 1, 0.65f);
                 }
