@@ -640,7 +640,7 @@ namespace Cyvibex.TaskScripts
                 // A frame closes its mega frame when it is the last frame or the next frame's
                 // first tag differs. A next frame with no tags compares as null, so it also ends
                 // the group.
-                var frTagIsLast = isLast || task.FramesData[i].frTags[0] != task.FramesData[i + 1].frTags?[0];
+                var frTagIsLast = isLast || task.FramesData[i].frTags[0] != (task.FramesData[i + 1].frTags?.Length > 0 ? task.FramesData[i + 1].frTags[0] : null);
                 //if frameTag changed
                 if (task.FramesData[i].frTags[0] != frameTagLast?[0])
                 {
@@ -1092,7 +1092,8 @@ namespace Cyvibex.TaskScripts
                                     {
                                         if (!framesWithClickAmim.Contains(i))
                                             framesWithClickAmim.Add(i);
-                                        break;
+                                        if (i > 0)
+                                            break;
                                     }
                                 }
                             }
@@ -1119,25 +1120,29 @@ namespace Cyvibex.TaskScripts
         }
 
         /// <summary>
-        /// Returns the smallest distance from midIdx to any punctuation or newline character in the
-        /// text, or -1 if there is none.
+        /// Returns the index in the text of the punctuation or newline character closest to midIdx,
+        /// or -1 if there is none.
         /// </summary>
         private int FindFirstPunct(string text, int midIdx)
         {
             var all = TextUtils.punctuationMarks.Concat(new[] { '\n' });
-            var punctChars = all.ToString();
+            var punctChars = string.Concat(all);
             var firstPunct = text.Length;
+            var punctIdx = -1;
             for (int i = 0; i < text.Length; i++)
             {
                 var punct = punctChars.IndexOf(text[i]);
                 if (punct > -1)
                 {
-                    var nextPuctAc = Mathf.Abs(punct - midIdx);
+                    var nextPuctAc = Mathf.Abs(i - midIdx);
                     if (nextPuctAc < firstPunct)
+                    {
                         firstPunct = nextPuctAc;
+                        punctIdx = i;
+                    }
                 }
             }
-            return firstPunct != text.Length ? firstPunct : -1;
+            return punctIdx;
         }
 
         private void SetTextByTime(float time)
@@ -1177,12 +1182,13 @@ namespace Cyvibex.TaskScripts
                         var lg = (max_line_width + nextPuctAc < txt.Length ? max_line_width + nextPuctAc : txt.Length - 1) - st;
 
                         var secondLine = txt.Substring(st, lg);
-                        var fIdx = FindFirstPunct(secondLine, st + (lg / 2));
+                        var fIdx = FindFirstPunct(secondLine, lg / 2);
 
-                        var nextSpaceIdx = fIdx < 0 ? txt.IndexOf(' ', max_line_width) : fIdx;
+                        var nextSpaceIdx = fIdx < 0 ? txt.IndexOf(' ', max_line_width) : st + fIdx + 1;
 
                         string tyt = nextSpaceIdx > 0 ? txt.Substring(0, nextSpaceIdx) : string.Empty;
-                        var nextEnd = nextSpaceIdx + 1;
+                        // After a punctuation break only a following space is skipped.
+                        var nextEnd = fIdx < 0 || txt[nextSpaceIdx] == ' ' ? nextSpaceIdx + 1 : nextSpaceIdx;
                         if (nextEnd < txt.Length)
                         {
                             txt = txt.Substring(nextEnd);
@@ -1259,7 +1265,8 @@ namespace Cyvibex.TaskScripts
             if (!string.IsNullOrEmpty(uSentence) && phrText != uSentence)
             {
                 phrText = uSentence;
-                Text_FadeOut(PERCENT_WIDTH_TO_MOVE_IN, phrText);
+                if (bgHeaderArea != null)
+                    Text_FadeOut(PERCENT_WIDTH_TO_MOVE_IN, phrText);
             }
         }
 
@@ -1420,7 +1427,8 @@ namespace Cyvibex.TaskScripts
                 {
                     if (task.FramesData[i].phraseText != null)
                     {
-                        phrTextObj.fitMode = task.FramesData[i].fitMode;
+                        if (phrTextObj != null)
+                            phrTextObj.fitMode = task.FramesData[i].fitMode;
                         phrText = task.FramesData[i].phraseText;
                     }
                     else
