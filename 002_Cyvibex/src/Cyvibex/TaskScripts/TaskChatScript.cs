@@ -125,7 +125,7 @@ namespace Cyvibex.TaskScripts
                     int j = s.IndexOf("]");
                     if (i >= 0 && j > 0 && j > i) {
                         AQuestion q;
-                        q.question = s.Substring(0, i - 1) + (j < s.Length - 1 ? s.Substring(j + 1) : "");
+                        q.question = s.Substring(0, i > 0 ? i - 1 : 0) + (j < s.Length - 1 ? s.Substring(j + 1) : "");
                         q.answerWord = s.Substring(i + 1, j - i - 1);
                         questions.Add(q);
                     }
