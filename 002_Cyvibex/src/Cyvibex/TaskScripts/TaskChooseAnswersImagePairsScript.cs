@@ -381,6 +381,7 @@ namespace Cyvibex.TaskScripts
 				{
 					bestResult.CounterText = finishScore.ToString();
 					bestResult.Flags = BestResult.Flag.CounterDefault;
+					bestResult.transform.localScale = scaleOrg;
 				});
 			}
 			else bestResult.IncreaseCounter(start, finishScore, duration, null);
