@@ -209,13 +209,13 @@ namespace Cyvibex.TaskScripts
                 skeletonsProp[i] = skAnimCtrls[i].skeleton; 
             }
 
-            // Skeleton i is paired with item i, so this assumes one loaded skeleton per answer
-            // object, in order.
-            for (int i = 0; i < answerObjects.Length; i++)
+            // Skeleton i belongs to the answer whose index is kept in idImage of story spine i.
+            for (int i = 0; i < skAnimCtrls.Length; i++)
             {
+                int answerIdx = storySpinesLst[i].idImage;
                 var skel = skAnimCtrls[i].skeleton;
                 
-                skeletonAnimCtrls[i].transform.SetParent(answerObjects[i].transform);
+                skeletonAnimCtrls[i].transform.SetParent(answerObjects[answerIdx].transform);
 
                 // A zero canvas would divide by zero in the fit below; 500x500 is used in its
                 // place so layout can still go on.
@@ -238,9 +238,9 @@ namespace Cyvibex.TaskScripts
                         ? skeletonToSpriteDiviHeight
                         : skeletonToSpriteDiviWidth;
                 }
-                else if (answers[i].spineScale != 1f)
+                else if (answers[answerIdx].spineScale != 1f)
                 {
-                    scaleSpine = answers[i].spineScale;
+                    scaleSpine = answers[answerIdx].spineScale;
                 }
                 
                 // siX and siY come out equal to scaleSpine; they are written per axis so the
@@ -263,9 +263,9 @@ namespace Cyvibex.TaskScripts
                     // Half the space left over at the sides moves the skeleton left for anchor x =
                     // 0, keeps it centred for 0.5, and moves it right for any other value.
                     float diffX = (spriteTextureSize.x - texWidth) * 0.5f;
-                    shiftWidht = answers[i].imageAnchor.x == 0f
+                    shiftWidht = answers[answerIdx].imageAnchor.x == 0f
                         ? -diffX
-                        : answers[i].imageAnchor.x == 0.5f
+                        : answers[answerIdx].imageAnchor.x == 0.5f
                             ? 0
                             : diffX;
                 }
@@ -278,7 +278,7 @@ namespace Cyvibex.TaskScripts
                 // A height of -1 is passed so the caption fits only the skeleton's width.
                 var size = new Vector2(texWidth, -1);
                 
-                var itemCaption = answerObjects[i].GetComponentInChildren<BubbleUI_Script>();
+                var itemCaption = answerObjects[answerIdx].GetComponentInChildren<BubbleUI_Script>();
                 if (itemCaption != null)
                 {
                     itemCaption.BubbleUpdateFitText(null, size);
