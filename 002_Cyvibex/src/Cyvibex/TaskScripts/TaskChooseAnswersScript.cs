@@ -456,7 +456,7 @@ namespace Cyvibex.TaskScripts {
 
 			// Scrollable content selects on release, not on press, so a scroll that starts on a
 			// button does not toggle it.
-			isSelectOnUpButton	= false;
+			isSelectOnUpButton	= true;
 		}
 
         protected virtual GameObject GetAreaPrefabs()	{
