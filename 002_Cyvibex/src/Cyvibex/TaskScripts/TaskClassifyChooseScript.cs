@@ -116,13 +116,13 @@ namespace Cyvibex.TaskScripts
 					workAreaData = areasData[i];
 				}
 			}
-			// Rows from the task are used only when the area gives neither rows nor columns;
-			// columns always come from the task, and the product must equal the group count.
-			if (workAreaData.itemsGridRows == 0 && workAreaData.itemsGridCols == 0)
+			// Rows and columns from the task are used unless the area gives both;
+			// the product must equal the group count.
+			if (workAreaData.itemsGridRows == 0 || workAreaData.itemsGridCols == 0)
 			{
 				workAreaData.itemsGridRows = task.rows;
+				workAreaData.itemsGridCols = task.cols;
 			}
-			workAreaData.itemsGridCols = task.cols;
 			if (workAreaData.itemsGridRows * workAreaData.itemsGridCols != task.itemGroups.Length)
 			{
 				Debug.LogWarning("The product of the number of rows by the number of grid columns does not correspond to the number of groups!");
@@ -245,7 +245,16 @@ namespace Cyvibex.TaskScripts
 
 			if (lstSpines != null && lstSpines.Count > 0)
 			{
-				SpineLoader.LoadSpineSkeletons(this.gameObject, lstSpines.ToArray(), SetSpineGO, new Vector2(textures[0].width, textures[0].height), task.animGroups, task.animBindings);
+				Vector2 texSize = Vector2.zero;
+				for (int t = 0; t < textures.Length; t++)
+				{
+					if (textures[t] != null)
+					{
+						texSize = new Vector2(textures[t].width, textures[t].height);
+						break;
+					}
+				}
+				SpineLoader.LoadSpineSkeletons(this.gameObject, lstSpines.ToArray(), SetSpineGO, texSize, task.animGroups, task.animBindings);
 			}
 			else
 			{
