@@ -375,11 +375,15 @@ namespace Cyvibex.TaskScripts
 						continue;
 					}
 
+					bool isOutline = false;
 					for (int p = 0; p < task.nonColorableColors.Length; p++)
+						if ((selectedColor.r == task.nonColorableColors[p].r) &&
+							(selectedColor.g == task.nonColorableColors[p].g) &&
+							(selectedColor.b == task.nonColorableColors[p].b))
+							isOutline = true;
+					for (int p = 0; p < 1; p++)
 					{
-						if ((selectedColor.r != task.nonColorableColors[p].r) &&
-							(selectedColor.g != task.nonColorableColors[p].g) &&
-							(selectedColor.b != task.nonColorableColors[p].b))
+						if (!isOutline)
 						{
 							int colVal = -1;
 							for (int p1 = 0; p1 < colorList.Length; p1++)
@@ -449,9 +453,9 @@ namespace Cyvibex.TaskScripts
 				int w = texsPaint[g].width;
 				int h = texsPaint[g].height;
 
-				// Integer division: a 2048-high texture gives a brush scale of 2, while anything
-				// under 1024 gives 0.
-				brushScale = h / 1024;
+				// A 2048-high texture gives a brush scale of 2, and smaller textures a
+				// proportionally smaller one.
+				brushScale = h / 1024f;
 
 				TexsPixels[g].Pixels = new byte[w * h * 4];
 				Color32[] colorsTex = null;
@@ -1139,7 +1143,7 @@ namespace Cyvibex.TaskScripts
 
 			SharingDialog.CreateAndShow(texsPaint[selectedSlide], false, new Bounds());
 			SharingDialog.instance.isAfterShareGoForward = isAfterGoFwd;
-			SharingDialog.titleTextForSend = rasterMode ? textsRaster[selectedSlide] : (descrTextMeshObj != null ? descrTextMeshObj.GetComponent<ISunText>().text : "");
+			SharingDialog.titleTextForSend = rasterMode ? (textsRaster != null ? textsRaster[selectedSlide] : "") : (descrTextMeshObj != null ? descrTextMeshObj.GetComponent<ISunText>().text : "");
 		}
 
 		byte[] GetPrintTextureBytes(float scale)
@@ -1172,8 +1176,9 @@ namespace Cyvibex.TaskScripts
 		protected override void OnDestroyTask()
 		{
 			base.OnDestroyTask();
-			for (int i = 0; i < goPics.Length; i++)
-				TaskUtils.RemoveTexture(goPics[i].GetComponent<Renderer>());
+			for (int i = 0; goPics != null && i < goPics.Length; i++)
+				if (goPics[i] != null)
+					TaskUtils.RemoveTexture(goPics[i].GetComponent<Renderer>());
 
 			SharingDialog.Hide();
 			DoneBar.DestroyGO();
@@ -1511,9 +1516,8 @@ namespace Cyvibex.TaskScripts
 		}
 
 		/// <summary>
-		/// Percentage of pixels counted as painted or as outline. In the old mode every pixel is
-		/// counted once, and counted again when it is non-outline and not near white, so the result
-		/// can exceed 100. With no texture the result is 0.
+		/// Percentage of pixels counted as painted or as outline. In the old mode fully opaque
+		/// pixels count as outline. With no texture the result is 0.
 		/// </summary>
 		float CheckPercentPixelsPainted(int picIdx)
 		{
@@ -1545,7 +1549,8 @@ namespace Cyvibex.TaskScripts
 					else
 					{
 						isAlphaUse = (pixeColors[p].a >= 254);
-						areaSizesCount++;
+						if (isAlphaUse)
+							areaSizesCount++;
 					}
 					if (!isAlphaUse)
 					{
