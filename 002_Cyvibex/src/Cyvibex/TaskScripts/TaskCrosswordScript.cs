@@ -437,9 +437,9 @@ namespace Cyvibex.TaskScripts
                 cellIdxs = new List<int>();
             }
             
-            // This comparer never returns 1 for a greater number, so it is not a consistent
-            // ordering. The order of equal or reversed pairs depends on the sort's internals.
-            wordNums.Sort((wn1, wn2) => wn1.wordNum < wn2.wordNum ? -1 : 0);
+            // Words are ordered by clue number. The order of equal numbers depends on the sort's
+            // internals.
+            wordNums.Sort((wn1, wn2) => wn1.wordNum.CompareTo(wn2.wordNum));
             for (int i = 0; i < descriptTexts.Length; i++)
             {
                 // With isForceComplete false, this only fills words marked shown or letters listed
@@ -2122,11 +2122,13 @@ namespace Cyvibex.TaskScripts
 
             if (inxWordSel < 0 || CheckWordCorrect(inxWordSel))
             {
+                AnimHelperLetterCo = null;
                 yield break;
             }
 
             if (!base.AnimHelper())
             {
+                AnimHelperLetterCo = null;
                 yield break;
             }
 
