@@ -223,15 +223,14 @@ namespace Cyvibex.TaskScripts
                 // first texture.
                 var index = usedImages.FindIndex(im => { return CompareWords(im.word, task.fbImages[i].word) || CheckForms(im.wordForms, task.fbImages[i].word) || CheckForms(task.fbImages[i].wordForms, im.word); } );
                 // An image with an empty word is never added; if no match exists either (index <
-                // 0), the else branch below would index usedImages with -1, so this relies on data
-                // where an empty word always follows a match.
+                // 0), its word forms are dropped.
                 if (index < 0 && !string.IsNullOrEmpty(task.fbImages[i].word))
                 {
                     usedImages.Add(task.fbImages[i]);
                     usedTextures.Add(textures[i]);
                 }
                 // If same-word image found add wordFoms
-                else if (task.fbImages[i].wordForms != null)
+                else if (index >= 0 && task.fbImages[i].wordForms != null)
                 {
                     var tmpFbImage = usedImages[index];
                     if (tmpFbImage.wordForms == null) tmpFbImage.wordForms = Array.Empty<string>();
@@ -276,7 +275,7 @@ namespace Cyvibex.TaskScripts
 
                 // Each item gets two sprites in the collection: "<name>_sil" for the silhouette
                 // and "<name>" for the picture, in that order.
-                spriteTextures.Add(TaskUtils.GenerateSilhouette(originalTextures[j]));
+                spriteTextures.Add(originalTextures[j] == null ? null : TaskUtils.GenerateSilhouette(originalTextures[j]));
                 spriteNames.Add(oIconsNames[j] + "_sil");
 
                 spriteTextures.Add(originalTextures[j]);
@@ -297,9 +296,9 @@ namespace Cyvibex.TaskScripts
             float maxIconH = 0;
             for (i = 0; i < answItemCount; i++)
             {
-                // This reads width and height before the null test on the next line, so a null
-                // texture throws here rather than falling into the text-tile branch.
-                iconsSize[i] = new Vector2(originalTextures[i].width, originalTextures[i].height);
+                // A null texture gets a zero size here and falls into the text-tile branch
+                // below.
+                iconsSize[i] = originalTextures[i] == null ? Vector2.zero : new Vector2(originalTextures[i].width, originalTextures[i].height);
                 // A texture 4 pixels wide or less counts as empty, and the item becomes a text
                 // tile built from the word instead of a picture.
                 if (originalTextures[i] == null || originalTextures[i].width <= 4) // It is empty
@@ -881,8 +880,12 @@ namespace Cyvibex.TaskScripts
                             idx = hideTS.currentText.IndexOf(blankTextColorTag, pos);
                         } while (epos < hideTS.currentText.Length - closeTagLength);
                     }
-                    FBScoreDiamond scoreDiamond = hideTS.gameObject.AddComponent<FBScoreDiamond>();
-                    scoreDiamond.Init(new Vector2(hideTS.Size.y * 2.4f, hideTS.Size.y * 0.8f), hideTS.score);
+                    FBScoreDiamond scoreDiamond = hideTS.GetComponent<FBScoreDiamond>();
+                    if (scoreDiamond == null)
+                    {
+                        scoreDiamond = hideTS.gameObject.AddComponent<FBScoreDiamond>();
+                        scoreDiamond.Init(new Vector2(hideTS.Size.y * 2.4f, hideTS.Size.y * 0.8f), hideTS.score);
+                    }
                     scoreDiamond.bg.transform.localPosition = new Vector3(0, hideTS.Size.y / 2, -5);
                     
                     hideTS.isDotsReady = true;
@@ -925,9 +928,9 @@ namespace Cyvibex.TaskScripts
                 UpdateText();
                 StartCoroutine(SmokeStart());
                 
-                // itemId is a display slot, so randomIndexes maps it back; this indexes
-                // task.fbImages and so assumes no images were merged away.
-                string voiceoverPath = task.fbImages[randomIndexes[dragObj.GetComponent<ItemAnim>().itemId]].voiceOverPath;
+                // itemId is a display slot; the voiceover comes from the first image with the
+                // tile's word, which is the one kept when images were merged.
+                string voiceoverPath = Array.Find(task.fbImages, im => im.word == iconSilhouettes[dragObj.GetComponent<ItemAnim>().itemId].word).voiceOverPath;
                 if (!string.IsNullOrEmpty(voiceoverPath))
                 {
                     playVoiceover4Answer(voiceoverPath);
@@ -1545,7 +1548,7 @@ namespace Cyvibex.TaskScripts
         private bool CheckIfCurrentIsCorrect(int idx)
         {
             HideTextScript hts = hideBoxes[idx];
-            bool textOk = CompareWords(hts.currentText, hts.correctText) || CheckForms(iconSilhouettes[hts.iconIdx].wordForms, hts.currentText);
+            bool textOk = CompareWords(hts.currentText, hts.correctText) || CheckForms(iconSilhouettes[hts.iconIdx].wordForms, hts.correctText);
             if (textOk)
             {
                 int addScore = hts.score;
