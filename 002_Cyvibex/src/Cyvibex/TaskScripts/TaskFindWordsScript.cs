@@ -206,15 +206,14 @@ namespace Cyvibex.TaskScripts
 
 
 
-            // firstLettersIdxs depends on gridWords being filled for every word: cells[0] must
-            // exist, so straight-mode words that are not found at their given position would fail
-            // here.
+            // firstLettersIdxs takes cells[0] of each word; straight-mode words that are not found
+            // at their given position have null cells and use cell 0, as angled mode does.
             gridWords = FindWordsInGrid(findWordsLetterGrid, words, task, angledSelection);
 
             firstLettersIdxs = new int[gridWords.Length];
             for (int i = 0; i < gridWords.Length; i++)
             {
-                firstLettersIdxs[i] = gridWords[i].cells[0];
+                firstLettersIdxs[i] = gridWords[i].cells != null ? gridWords[i].cells[0] : 0;
             }
 
             var ret = LessonResult.GetTaskResult(task);
