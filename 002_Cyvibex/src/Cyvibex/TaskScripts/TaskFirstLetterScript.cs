@@ -906,8 +906,8 @@ namespace Cyvibex.TaskScripts
                             {
                                 // Only reached when the nearest hit has the same letter as the
                                 // tile. The check above failed, so that picture was already taken;
-                                // it is reset to empty.
-                                scpt.tag1 = "_";
+                                // it keeps the letter placed on it.
+                                scpt.tag1 = scpt.text;
                             }
 
                             this.ReturnDragObjToStartPos();
@@ -1175,7 +1175,7 @@ namespace Cyvibex.TaskScripts
             {
                 if (fLetterRes.words != null && fLetterRes.words.Length > 0)
                 {
-                    for (int k = 0; k < fLetterRes.words.Length; k++)
+                    for (int k = 0; k < fLetterRes.words.Length && k < wordObjs.Length; k++)
                     {
                         for (int i = 0; i < wordObjs[k].transform.childCount; i++)
                         {
