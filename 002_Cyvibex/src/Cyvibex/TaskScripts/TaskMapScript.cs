@@ -463,7 +463,7 @@ namespace Cyvibex.TaskScripts {
                         if (task.storyImages[i].isSelected) {
                             // Selected ids are stored as "id," so save and load can find them by
                             // substring.
-                            if (selectionRes.IndexOf(task.storyImages[i].id + ",") == -1) {
+                            if (("," + selectionRes).IndexOf("," + task.storyImages[i].id + ",") == -1) {
                                 selectionRes += task.storyImages[i].id + ",";
                             }
                             if (strVal != "c")
@@ -570,7 +570,7 @@ namespace Cyvibex.TaskScripts {
 
             if (result != null && !string.IsNullOrEmpty(result.selections)) {
                 for (int i = 0; i < task.storyImages.Length; i++) {
-                    if (result.selections.IndexOf(task.storyImages[i].id + ",") > -1) {
+                    if (("," + result.selections).IndexOf("," + task.storyImages[i].id + ",") > -1) {
                         Models.TaskParts.storyImage item = task.storyImages[i];
                         if (item.animSpineId > -1) {
                             task.storyImages[i].isSelected = true;
