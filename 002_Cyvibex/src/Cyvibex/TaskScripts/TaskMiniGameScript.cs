@@ -461,7 +461,7 @@ namespace Cyvibex.TaskScripts
             {
                 result = new TaskMiniGameResult(task.taskId);
             }
-            result.currentBestResult = newBestRes;
+            result.currentBestResult = Mathf.Max(result.currentBestResult, newBestRes);
 
             // Game progress is copied only when the friends string is set; it also raises the
             // status to at least FullyViewed.
