@@ -1097,7 +1097,7 @@ namespace Cyvibex.TaskScripts {
 				(currentTask != null && !string.IsNullOrEmpty(currentTask.voiceoverAudioPath))) 
 			{
 				float elapsedTime = 0f;
-				while(voiceOverAudio.audioSource == null || voiceOverAudio.audioSource.duration == float.NaN) {
+				while(voiceOverAudio.audioSource == null || float.IsNaN (voiceOverAudio.audioSource.duration)) {
 
 					elapsedTime += Time.deltaTime;
 					if(elapsedTime >= (isLoadFromWeb ? 15 : 5)) {
@@ -2415,7 +2415,7 @@ namespace Cyvibex.TaskScripts {
 
 		    for (int i = 0; i < areasData.Length; ++i) {
 				bool isImage = !string.IsNullOrEmpty (areasData [i].areaImagePath) && areaBgTextures[i] != null;
-				if(isImage && areaContainerImg == null) {
+				if(isImage) {
 					areaContainerImg = new GameObject ("AreaImagesContainer");
 				}
 
