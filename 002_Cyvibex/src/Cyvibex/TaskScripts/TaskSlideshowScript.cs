@@ -404,7 +404,7 @@ namespace Cyvibex.TaskScripts
                 }
             }
             //set up previous slide additionally, it can be not done in FirstTextureLoaded
-            if (task.slides.Length > 2)
+            if (task.slides.Length > 2 && slideTextures[2] != null)
             {
                 TextureForSlideLoaded(2, 0);
             }
@@ -988,7 +988,12 @@ namespace Cyvibex.TaskScripts
             {
                 //beware, that's jump
                 textureToBeShownReady = false;
-                TextureForSlideLoaded(newIdx, isForward ? slIdxs[2] : slIdxs[0]);
+                int jumpSlIdx = isForward ? slIdxs[2] : slIdxs[0];
+                // A texture the start did not get in time is loaded first, as for the next slide below.
+                if (slideTextures[newIdx] == null)
+                    Storage.GetTexture(task.slides[newIdx].imagePath, (Texture2D t) => { slideTextures[newIdx] = t; TextureForSlideLoaded(newIdx, jumpSlIdx); });
+                else
+                    TextureForSlideLoaded(newIdx, jumpSlIdx);
                 isJump = true;
             }
 
@@ -1069,7 +1074,10 @@ namespace Cyvibex.TaskScripts
                     int sliIdx = isForward ? slIdxs[0] : slIdxs[2];
                     if (nextToLoadIdx >= 0 && nextToLoadIdx < task.slides.Length)
                     {
-                        TextureForSlideLoaded(nextToLoadIdx, sliIdx, isPlaySpine: true);
+                        if (slideTextures[nextToLoadIdx] == null)
+                            Storage.GetTexture(task.slides[nextToLoadIdx].imagePath, (Texture2D t) => { slideTextures[nextToLoadIdx] = t; TextureForSlideLoaded(nextToLoadIdx, sliIdx, isPlaySpine: true); });
+                        else
+                            TextureForSlideLoaded(nextToLoadIdx, sliIdx, isPlaySpine: true);
                     }
                 }
 
