@@ -327,7 +327,7 @@ namespace Cyvibex
                                 index = _spineAnimationNames.FindIndex(item => item.spineName == key);
                                 // Uses the configured idle animation when one is listed for this
                                 // key. Otherwise it plays the skeleton's own default.
-                                anim.state.SetAnimation(0, (index >= 0) && (_spineAnimationNames[index].spineName != "") ? 
+                                anim.state.SetAnimation(0, (index >= 0) && !string.IsNullOrEmpty(_spineAnimationNames[index].onIdle) ? 
                                                             _spineAnimationNames[index].onIdle : anim.AnimationName, 
                                                         true);
                                 anim.timeScale = 1f;
@@ -678,11 +678,11 @@ namespace Cyvibex
                         // The tap animation plays once on track 1. When it completes, the idle
                         // animation loops again on the same track.
                         sa.state.ClearTracks();
-                        sa.state.SetAnimation(1, (an.onTap != "") ? an.onTap : sa.AnimationName, false);
+                        sa.state.SetAnimation(1, !string.IsNullOrEmpty(an.onTap) ? an.onTap : sa.AnimationName, false);
                         sa.AnimationState.Complete += (a) =>
                         {
                             sa.state.ClearTracks();
-                            sa.state.SetAnimation(1, (an.onIdle != "") ? an.onIdle : sa.AnimationName, true);
+                            sa.state.SetAnimation(1, !string.IsNullOrEmpty(an.onIdle) ? an.onIdle : sa.AnimationName, true);
                         };
                     }
                     else if (paragraphToMark.words != null && !_flags.HasFlag(Flag.DisableSelection)) {
@@ -1061,6 +1061,7 @@ namespace Cyvibex
                                             if (fWord.from < 0)
                                             {
                                                 fWord.from = n;
+                                                fWord.to = n;
                                                 fWord.bounds = new Bounds();
                                                 // The found range spans the whole view width. Its
                                                 // top comes from the first word's first line, and
