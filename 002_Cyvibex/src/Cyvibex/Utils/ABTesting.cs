@@ -77,10 +77,10 @@ namespace Cyvibex.Utils {
 
                     expirements[ iEx ].bucketsTotal = BucketsDivider;
 
-                    // Masking with total-1 equals modulo only when the total is a power of two;
+                    // The bucket is the key sum modulo the total;
                     // e.g. sum 37, total 16 gives bucket 5.
-                    expirements[ iEx ].userBucketNum = sum & BucketsDivider - 1;
-                    int userBucket = sum & BucketsDivider - 1;
+                    expirements[ iEx ].userBucketNum = BucketsDivider > 0 ? sum % BucketsDivider : sum;
+                    int userBucket = BucketsDivider > 0 ? sum % BucketsDivider : sum;
                     expirements[ iEx ].userBucketNum =
                         userBucket; // stab from algorithm
 
