@@ -688,6 +688,8 @@ namespace Cyvibex.Utils
 
       string verse = string.Empty;
       string paramText = string.Empty;
+      voStart = 0f;
+      voEnd = 0f;
       if ( currTask != null && !string.IsNullOrEmpty( refForSearch ) )
       {
         // find verse for this refForSearch form bible texts
