@@ -90,7 +90,7 @@ namespace Cyvibex.Utils
         {
             initPos = new Vector3(startPos.x, startPos.y, zPos);
 
-            if (!IsShown)
+            if (!IsShown && pickerObject == null)
             {
                 // Stays false until the opening animation ends, so Update ignores input while the
                 // picker is growing.
