@@ -225,6 +225,8 @@ namespace Cyvibex.Utils
         {
             
 
+            if (_type != Type.Default)
+                DestroyInstance();
             // Set before InitDialog, which reads it for the panel height, the entry side and the
             // arrangement of the objects.
             isVerticalScroll = isVertScroll;
@@ -319,6 +321,8 @@ namespace Cyvibex.Utils
                     TaskUtils.OverlayFadeOut(popupOverlay, 0.2f, null);
                     transform.DOLocalMoveY(ScreenHeight, 0.4f).OnComplete(() =>
                     {
+                        if (_LessonScene != null)
+                            _LessonScene.SetPauseTaskAndNavi(false);
                         if (popupAction != null)
                             popupAction(false);
 
@@ -1088,12 +1092,14 @@ namespace Cyvibex.Utils
                 yield break;
 
             TaskUtils.OverlayFadeOut(popupOverlay, 0.2f, null);
-            // The popup is destroyed through Destroy(gameObject), not DestroyObj, so shown,
-            // instance and the lesson pause stay set after a popup closes.
+            // The popup is destroyed through Destroy(gameObject), not DestroyObj, so shown and
+            // instance stay set after a popup closes; the lesson pause is lifted here.
             transform.DOLocalMoveY(ScreenHeight, 0.4f).OnComplete(() =>
             {
                 if (this != null && gameObject != null)
                 {
+                    if (_LessonScene != null)
+                        _LessonScene.SetPauseTaskAndNavi(false);
                     if (popupAction != null)
                         popupAction(true);
 
