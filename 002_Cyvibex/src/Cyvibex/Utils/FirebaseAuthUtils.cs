@@ -254,9 +254,9 @@ namespace Cyvibex.Utils
             {
                 auth.CurrentUser.LinkWithCredentialAsync(credential).ContinueWithOnMainThread(task =>
                 {
-                    // Callback is passed only on success; on failure the error popup is still
-                    // shown, but the caller is never notified.
-                    ProcAuthTask(task, task.Status == TaskStatus.RanToCompletion ? callback : null);
+                    // Callback is passed on success and on failure; on failure it fires after the
+                    // error popup closes, or at once in silent mode.
+                    ProcAuthTask(task, callback);
 
                     if (task.Status == TaskStatus.RanToCompletion)
                         SendEmailVerification();
