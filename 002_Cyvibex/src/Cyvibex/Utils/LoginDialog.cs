@@ -374,16 +374,16 @@ public class LoginDialog : CyvibexController
             btnOk2.name = "RegisterButton";
             btnOk2.gameObject.transform.localScale = nearZeroVector;
             btnOk2.gameObject.SetActive(false);
+            // The subscription is added only when the button is first created.
+            btnOk2.SubscribeOnButtonClick((int n) => {
+                if (callbackOk2 != null)
+                    callbackOk2(_mode);
+          });
         }
         else {
             btnOk2.ButtonCaptionText = regTxt;
             btnOk2.transform.localPosition = new Vector3(0, buttonPosY, -1);
         }
-        // The subscription is added on every CreateObj, including reuse.
-        btnOk2.SubscribeOnButtonClick((int n) => {
-            if (callbackOk2 != null)
-                callbackOk2(_mode);
-      });
     }
     // The overlay is placed just behind the dialog in z and is created only once per dialog
     // lifetime.
@@ -427,23 +427,23 @@ public class LoginDialog : CyvibexController
           if(passNoteObj.gameObj != null) Destroy(passNoteObj.gameObj);
           passNoteObj = null;
           indx = inputs.FindIndex(i => (i.Id == PassId));
-          if (indx >= 0) inputs.RemoveAt(indx);
+          if (indx >= 0) { Destroy(inputs[indx].gameObject); inputs.RemoveAt(indx); }
           break;
         case Mode.SignIn:
           if(passNoteObj.gameObj != null) Destroy(passNoteObj.gameObj);
           if(pass2NoteObj.gameObj != null) Destroy(pass2NoteObj.gameObj);
           passNoteObj = null;pass2NoteObj = null;
           indx = inputs.FindIndex(i => (i.Id == PassId));
-          if (indx >= 0) inputs.RemoveAt(indx);
+          if (indx >= 0) { Destroy(inputs[indx].gameObject); inputs.RemoveAt(indx); }
           indx = inputs.FindIndex(i => (i.Id == Pass2Id));
-          if (indx >= 0) inputs.RemoveAt(indx);
+          if (indx >= 0) { Destroy(inputs[indx].gameObject); inputs.RemoveAt(indx); }
           break;
         case Mode.Name:
           break;
         case Mode.AnonymName:
           break;
       }
-      CreateObj(panel.transform, _shownPos, mode);
+      CreateObj(transform.parent, _shownPos, mode);
     }
   }
 
