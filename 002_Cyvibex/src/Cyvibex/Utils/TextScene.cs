@@ -43,7 +43,7 @@ namespace Cyvibex.Utils {
         private string referStr = string.Empty;
         /// <summary>
         /// Static, so the last search survives closing and reopening the screen. CreateTextScene
-        /// pre-fills the field with it and filters the first listing by it.
+        /// with search pre-fills the field with it and filters the first listing by it.
         /// </summary>
         public static string lastSearchText = string.Empty;
 
@@ -90,9 +90,9 @@ namespace Cyvibex.Utils {
             item.alllessonsInfoList = infoItems;
             item.fontSize = fontSize;
             item.verticalStep = verticalStep;
-            // An empty saved search shows the list as given. Otherwise the saved text is applied
-            // before the first layout.
-            var lessonInfoList = string.IsNullOrEmpty(lastSearchText) ? infoItems : item.FilterLessonsList(infoItems, lastSearchText);
+            // A scene without search, or an empty saved search, shows the list as given. Otherwise
+            // the saved text is applied before the first layout.
+            var lessonInfoList = (!isSearch || string.IsNullOrEmpty(lastSearchText)) ? infoItems : item.FilterLessonsList(infoItems, lastSearchText);
             item.AddTextInfoObjects(lessonInfoList, fontSize, verticalStep);
             item.SetBoxColliders(size);
             item.InitScene();
