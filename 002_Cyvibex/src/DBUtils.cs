@@ -104,6 +104,8 @@ public class DBUtils {
     static DatabaseReference msgAddRef = null;
     static DatabaseReference msgRemRef = null;
     static DatabaseReference msgEdtRef = null;
+    static Query msgAddQuery = null;
+    static DatabaseReference memberAddRef = null;
     public static long onNewMessageEndAt = long.MaxValue;
     public static long onNewMessageStartAt = long.MinValue;
 
@@ -235,7 +237,7 @@ public class DBUtils {
                         if (string.IsNullOrEmpty(currentUser.name)) {
                             currentUser.name = "Unnamed user";
                         }
-                        callback(currentUser);
+                        callback?.Invoke(currentUser);
                     } else {
                         currentUser = new DBUser(FirebaseAuthUtils.user.UserId, FirebaseAuthUtils.user.DisplayName, "", string.IsNullOrEmpty(FirebaseAuthUtils.user.Email) ? DBUser.UserType.Anonymous : DBUser.UserType.Default);
                         InsertUser(currentUser);
@@ -245,7 +247,7 @@ public class DBUtils {
                 });
             }           
         } else {
-            callback(currentUser);
+            callback?.Invoke(currentUser);
         }
     }
 
@@ -1715,8 +1717,8 @@ public class DBUtils {
                             string serJson = prDS.GetRawJsonValue();
 
                             foreach (var p in serJson != null ? Storage.DictionaryFromJson(serJson) : new Dictionary<string, object>())
-                                ali.progress.Add(p.Key, Convert.ToInt32((decimal)p.Value));
-                        } else ali.progress.Add(CurrentLocale, Convert.ToInt32((decimal)prDS.Value));
+                                ali.progress.Add(p.Key, Convert.ToInt32(p.Value));
+                        } else ali.progress.Add(CurrentLocale, Convert.ToInt32(prDS.Value));
                     }
 
                     snapDateVal = item.Child("type").Value;
@@ -2998,14 +3000,15 @@ public class DBUtils {
                 }
             };
 
-            BaseRoot.Child(groupsRoot + room.Id + "/members").ChildAdded += memberAddHandler;
+            memberAddRef = BaseRoot.Child(groupsRoot + room.Id + "/members");
+            memberAddRef.ChildAdded += memberAddHandler;
         }
     }
 
     public static void OnNewMessage(DBChatRoom room, int limit, long endAt, Action<DBMessage> callback) {
         if (BaseRoot != null) {
-            if (msgAddRef != null && msgAddHandler != null) {
-                msgAddRef.ChildAdded -= msgAddHandler;
+            if (msgAddQuery != null && msgAddHandler != null) {
+                msgAddQuery.ChildAdded -= msgAddHandler;
             }
             string path = NewPathToMessages(room);
             msgAddRef = BaseRoot.Child(path);
@@ -3020,7 +3023,8 @@ public class DBUtils {
                 }
             };
 
-            msgAddRef.EndAt((double)endAt).LimitToLast(limit).ChildAdded += msgAddHandler;
+            msgAddQuery = msgAddRef.EndAt((double)endAt).LimitToLast(limit);
+            msgAddQuery.ChildAdded += msgAddHandler;
         }
     }
 
@@ -3070,8 +3074,8 @@ public class DBUtils {
         onNewMessageEndAt = long.MaxValue;
         onNewMessageStartAt = long.MinValue;
         if (BaseRoot != null) {
-            if (msgAddRef != null && msgAddHandler != null) {
-                msgAddRef.ChildAdded -= msgAddHandler;
+            if (msgAddQuery != null && msgAddHandler != null) {
+                msgAddQuery.ChildAdded -= msgAddHandler;
             }
             if (msgRemRef != null && msgRemHandler != null) {
                 msgRemRef.ChildRemoved -= msgRemHandler;
@@ -3079,8 +3083,8 @@ public class DBUtils {
             if (msgEdtRef != null && msgChgHandler != null) {
                 msgEdtRef.ChildChanged -= msgChgHandler;
             }
-            if (room != null) {
-                BaseRoot.Child(groupsRoot + room.Id + "/members").ChildAdded -= memberAddHandler;
+            if (room != null && memberAddRef != null) {
+                memberAddRef.ChildAdded -= memberAddHandler;
             }
         }
 
@@ -3088,9 +3092,11 @@ public class DBUtils {
         msgRemHandler = null;
         msgChgHandler = null;
         msgAddRef = null;
+        msgAddQuery = null;
         msgRemRef = null;
         msgEdtRef = null;
         memberAddHandler = null;
+        memberAddRef = null;
     }
 
     public static void UnsubscribeUserMessageEvents(DBUser user, Action callback = null) {
