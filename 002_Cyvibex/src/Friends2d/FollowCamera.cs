@@ -545,7 +545,7 @@ namespace Friends2d
 
             // When the camera's top-right corner passes the light object, the sky star flies to it
             // once, then follows it after arriving.
-            if (camPos.x + ScreenWidth * 0.5f > SvetaChetaPos.x && camPos.y + ScreenHeight * 0.5f > SvetaChetaPos.y)
+            if (followCamera.svetaChetaTrf != null && camPos.x + ScreenWidth * 0.5f > SvetaChetaPos.x && camPos.y + ScreenHeight * 0.5f > SvetaChetaPos.y)
             {
                 if (Mathf.Abs(followCamera.skyStarTrf.position.x - SvetaChetaPos.x) > padding * 5 && !isInSvSheta)
                 {
