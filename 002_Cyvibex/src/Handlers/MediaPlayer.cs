@@ -62,7 +62,10 @@ namespace Handlers
                     _title.TextContainerSize = new Vector2(ScreenWidth, 40);
                     _title.text = value;
                     _title.TextContainerSize = new Vector2(_title.preferredWidth, 40);
-                    _titleScale = _title.transf.localScale.x;
+                    if (!isCollapsed && !_animating)
+                    {
+                        _titleScale = _title.transf.localScale.x;
+                    }
                     if (isCollapsed)
                     {
                         // When collapsed, the title stays hidden at near-zero scale.
@@ -275,6 +278,7 @@ namespace Handlers
             else
             {
                 isCollapsed = false;
+                _timer = 0;
                 CollapseButtons(isCollapsed, onComplete);
             }
             
@@ -436,7 +440,7 @@ namespace Handlers
 
         private void Update()
         {
-            if (!isCollapsed)
+            if (!isCollapsed || doMoveFromAutoHide)
             {
                 _timer += Time.deltaTime;
             }
@@ -444,7 +448,7 @@ namespace Handlers
             // without a click or a slider drag.
             if (_viewMode == ViewMode.Collapsed && !isCollapsed)
             {
-                if (_timer >= _autoHideTimeout)
+                if (_timer >= _autoHideTimeout && !_animating)
                 {
                     isCollapsed = true;
                     CollapseButtons(isCollapsed);
