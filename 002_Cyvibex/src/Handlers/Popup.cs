@@ -133,7 +133,8 @@ namespace Handlers
 
             var s = DOTween.Sequence();
             
-            // Slides down so the popup's top sits 40 below the screen top edge.
+            // Slides down so the popup's top 40 stay above the screen top edge, leaving the
+            // caption and icon (set 20 lower) centred in the part on screen.
             s.Append(popup.transform.DOLocalMoveY(ScreenHeight / 2 - sizePopup.y / 2 + 40, timeOnAppear)
                 .SetEase(Ease.OutSine));
             s.AppendInterval(showingTime);
