@@ -508,12 +508,20 @@ public class HintsPanel : DraggablePanel
 
     public void ShowBibleHintForce()
     {
-        OnClickOkTaskMessageBox("BibleHint");
+        for (int i = 0; i < _hintsProp.Length; i++)
+        {
+            if (_hintsProp[i].name == HintButtonName.BibleHint)
+            {
+                selectedButtonId = i;
+                OnClickOkTaskMessageBox("BibleHint");
+                return;
+            }
+        }
     }
     /// <summary>
-    /// Free hints apply at once. Priced hints ask for confirmation if the diamond total covers the
-    /// price, or else show a not-enough message. A non-empty description swaps the price prompt for
-    /// that text and removes the Open button.
+    /// Free hints without a description apply at once. Others ask for confirmation if the diamond
+    /// total covers the price, or else show a not-enough message. A non-empty description swaps the
+    /// price prompt for that text and removes the Open button.
     /// </summary>
     void ShowHintDescription(int i,
                              string modeStr = "",
@@ -522,19 +530,20 @@ public class HintsPanel : DraggablePanel
         Vector2 hiddenPos = new Vector2(0, -ScreenHeight / 2 - padding);
         Vector2 shownPos = new Vector2(0, -ScreenHeight / 2 + NaviBarHeight + DraggablePanel.panelHeight);
 
-        // Compares against the full price. The discount is applied only when charging, in
+        // Compares against the price after any discount, the same amount charged in
         // OnClickOkTaskMessageBox.
         needScore = _hintsProp[i].score;
 
-        if (needScore <= 0)
+        if (needScore <= 0 && description == "")
         {
             selectedButtonId = i;
             OnClickOkTaskMessageBox(modeStr);
             return;
         }
+        Settings.ApplyAdditionalScoreDiscount(ref needScore);
         if ((Scores.TotalAdditionalScores + taskScript.TaskAdditionalScoreForGlobal) >= needScore)
         {
-            string mesText = description != "" ? description : Localization.Translate("OpenHintFor") + "\n" + _hintsProp[i].score.ToString() + "#d#";
+            string mesText = description != "" ? description : Localization.Translate("OpenHintFor") + "\n" + needScore.ToString() + "#d#";
             messageBox = MessageBox.ShowAsPanel(mesText, hiddenPos, shownPos, "", modeStr, description == "" ? Localization.Translate("Open") : "");
             messageBox.SubscribeOnClickOkEvent(OnClickOkTaskMessageBox);
             messageBox.SubscribeOnCloseEvent(OnCloseTaskMessageBox);
@@ -542,9 +551,8 @@ public class HintsPanel : DraggablePanel
         else
         {
             messageBox = MessageBox.ShowAsPanel(Localization.Translate("NotEnoughPoints"), hiddenPos, shownPos, "", Localization.Translate("Cancel"));
-            // The not-enough box is wired to the same OK handler, so confirming it also runs
-            // OnClickOkTaskMessageBox.
-            messageBox.SubscribeOnClickOkEvent(OnClickOkTaskMessageBox);
+            // The not-enough box is wired to the close handler, so confirming it applies no hint.
+            messageBox.SubscribeOnClickOkEvent(OnCloseTaskMessageBox);
             messageBox.SubscribeOnCloseEvent(OnCloseTaskMessageBox);
         }
         DiamondScorePanel.Instance.SetVisibilityMode(2);
@@ -553,8 +561,7 @@ public class HintsPanel : DraggablePanel
 
     /// <summary>
     /// Applies the chosen hint for selectedButtonId, then charges and unlocks the achievement. It
-    /// needs a valid selectedButtonId; ShowBibleHintForce reaches here with -1 unless a button was
-    /// tapped before.
+    /// needs a valid selectedButtonId; ShowBibleHintForce sets it to the Bible hint's button.
     /// </summary>
     public void OnClickOkTaskMessageBox(string _modeStr)
     {
