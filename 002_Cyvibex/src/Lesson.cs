@@ -461,7 +461,7 @@ public class Lesson
       {
          foreach (TagProp tagProp in tagsProp)
          {
-            if (tagProp.lessonIds != null)
+            if (tagProp.lessonIds != null && (tagProp.titleKey.Contains(tag) || tagProp.subtitleKey.Contains(tag)))
             {
                foreach (int id in tagProp.lessonIds)
                {
@@ -654,7 +654,7 @@ public class Lesson
       if (tagsPropE == null)
          tagsPropE = Lesson.tagsProp;
 
-      int[] res = new int[tagsPropE.Length];
+      int[] res = new int[tagsPropE != null ? tagsPropE.Length : 1];
 
       int i = 0;
       if (tagsPropE != null)
@@ -924,6 +924,7 @@ public class Lesson
             DownloadScript.DownloadFailedCheckNetworkMessage("empty json downloaded", true);
             if (callback != null)
                callback(null);
+            return;
          }
 
          JSONNode obj;
@@ -974,10 +975,10 @@ public class Lesson
 
       Lesson lesson = lessons.Find((l) => { return l.number == lessonNumber; });
 
-      if (lesson.WasDownloaded)
+      if (lesson != null && lesson.WasDownloaded)
          lesson.WasDownloaded = false;
 
-      RemoveLessonSizeFromDict(lesson.number);
+      RemoveLessonSizeFromDict(lessonNumber);
       if (saveDictionary)
          SaveLessonsSizesDict();
    }
@@ -1624,13 +1625,16 @@ public class Lesson
       if (assetsList != null)
       {
          if (assetsDownloaded)
-            assetsList.Add(lessonNumber);
+         {
+            if (!assetsList.Contains(lessonNumber))
+               assetsList.Add(lessonNumber);
+         }
          else
             assetsList.Remove(lessonNumber);
 
-         // The in-memory list is replaced by the list just written, even when it belongs to
-         // another language.
-         assetsDownloadedForLessonList = assetsList;
+         // The in-memory list is replaced by the list just written only for the current language.
+         if (language == Common.Settings.Language)
+            assetsDownloadedForLessonList = assetsList;
          Storage.SerealizeListInResult<int>(Storage.assetsDnldListFileName, language, assetsList);
       }
    }
@@ -2211,12 +2215,18 @@ public class Lesson
          return;
       }
 
-      // The last lesson of the tag is used. An empty lessonIdxs array makes idx -1.
+      // The last lesson of the tag is used. A tag with no lesson indexes starts nothing.
+      if (tp.lessonIdxs == null || tp.lessonIdxs.Length == 0)
+      {
+         return;
+      }
+
       int idx = tp.lessonIdxs.Length - 1;
 
       Lesson l = Lesson.GetLessonByIndex(tp.lessonIdxs[idx]);
 
-      AddStickersLesson(l);
+      if (l != null)
+         AddStickersLesson(l);
 
       if (l != null && !l.WasDownloaded)
       {
@@ -3736,11 +3746,13 @@ public class Lesson
             AssetType t = (AssetType)type;
             if (isAssetLocalized(t))
             {
+               string savedLanguage = lesson.language;
                foreach (var code in Localization.GetAvailableLangShortCodes())
                {
                   lesson.language = code;
                   PlayerPrefs.DeleteKey(lesson.HashForAssetType(t));
                }
+               lesson.language = savedLanguage;
             }
             else
             {
@@ -4046,6 +4058,7 @@ public class Lesson
                }
                
                JSONNode lessonIdsJson = tagNode["lesson_ids"];
+               tagsL.lessonIds = null;
                if (!lessonIdsJson.IsNull && lessonIdsJson.IsArray)
                {
                   tagsL.lessonIds = new int[lessonIdsJson.AsArray.Count];
