@@ -1928,6 +1928,7 @@ public class Main : AppStateController
         for (int i = 0; !isComplete && i < (Settings.LoadAllFromWeb ? 7777 : 500); i++) {
             yield return null;
         };
+        yield return null;
         TryToUpdateLessonsJsonCo = null;
     }
 
