@@ -73,9 +73,8 @@ public class ProgressIndicator : MonoBehaviour
 			borderSpr.SetSprite("circleR16");
 			indicatorSpr.SetSprite("circleR16");
 
-			// Parented to the shared template, not to this instance, so the highlight does not
-			// move with this bar.
-			highlightSpr = SunSprite.CreateSpriteFromCollection("IndicatorHighlight", prefabObj.transform, Vector2.one * 30f,
+			// Parented to this instance so the highlight moves with this bar.
+			highlightSpr = SunSprite.CreateSpriteFromCollection("IndicatorHighlight", transform, Vector2.one * 30f,
 				"FrameCollection", "circleR16", false, false, 0.5f, 1f, TaskUtils.Anchor.MiddleLeft);
 			highlightSpr.Color = new Color(1f, 1f, 1f, 0.15f);
 		}
@@ -132,6 +131,7 @@ public class ProgressIndicator : MonoBehaviour
 		}
 		else
 		{
+			StopRunningCoroutines();
 			// Uses the unclamped input, so values outside 0..100 give a mask wider than full or
 			// negative. Example: 25 on a 400-wide bar gives a mask width of 300.
 			float newValue = iPercent / 100f;
