@@ -231,6 +231,8 @@ public class ScenesCtrl
 						PlatformAPIs.ExitFromApp();
 						SetUpSceneAndSendEvent(SceneEnum.LangScene);
 					}
+					else
+						CyvibexController.LoadHome();
 				}
 				break;
 
