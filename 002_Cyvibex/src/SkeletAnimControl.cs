@@ -94,7 +94,7 @@ public class SkeletAnimControl : MonoBehaviour
 
             // Preloaded audio ids in the audios table are honoured only when neither the public
             // nor the per-call mute is set. Unloaded clips are fetched by file name with the
-            // platform audio extension, and that path does not check the mute flags.
+            // platform audio extension, and only when neither mute is set either.
             if (audios != null && audios.Contains(audio_path))
             {
                 if ((!MuteSpineAudio) && (!internalMuteSpineAudio) )
@@ -106,7 +106,7 @@ public class SkeletAnimControl : MonoBehaviour
                     }
                 }
             }
-            else
+            else if ((!MuteSpineAudio) && (!internalMuteSpineAudio))
             {
                 audio_path = Path.GetFileNameWithoutExtension(audio_path) + "." + CommonUtils.GetAudioFormatExtension();
 
@@ -239,10 +239,10 @@ public class SkeletAnimControl : MonoBehaviour
                     foreach (var skin in skeleton.Data.Skins)
                     {
                         var skinNames = new List<string>();
-                        skin.FindNamesForSlot(i, skinNames);
+                        skin.FindNamesForSlot(skeleton.DrawOrder.Items[i].data.Index, skinNames);
                         foreach (var skinName in skinNames)
                         {
-                            var att = skin.GetAttachment(i, skinName);
+                            var att = skin.GetAttachment(skeleton.DrawOrder.Items[i].data.Index, skinName);
                             if (att is BoundingBoxAttachment)
                             {
                                 for (var ii = 0; ii < followers.Length; ii++)
@@ -496,7 +496,8 @@ public class SkeletAnimControl : MonoBehaviour
 
                 if (CheckAnimExist(anim_name))
                 {
-                    SetAnimation(ref j, animGroupSkeleton[j].anim_names[animGroupSkeleton[j].inxAnim], false, true);
+                    var groupTrackIndex = j;
+                    SetAnimation(ref groupTrackIndex, animGroupSkeleton[j].anim_names[animGroupSkeleton[j].inxAnim], false, true);
                     setted = true;
                 }
                 else Dbg.LogDevWarning("animation " + anim_name + " not exist!!", "animation not exist", skeletonRenderer.name);
@@ -1256,6 +1257,7 @@ public class SkeletAnimControl : MonoBehaviour
 
             yield return new WaitForSeconds(animTime);
         }
+        skeletonAnimation.state.TimeScale = 1;
 
     }
 

@@ -33,6 +33,7 @@ namespace Spine
 	public class SlotData
 	{
 		internal int index;
+		public int Index => index;
 		internal string attachmentName;
 		public string Name { get; internal set; }
 		public BoneData BoneData { get; internal set; }
