@@ -44,8 +44,8 @@ public class TestScene : MonoBehaviour
             www.SendWebRequest();
 
 
-            // On a failed request progress may stay below 0.2, and this loop would then never end.
-            while (www.downloadProgress < 0.2f)
+            // On a failed request progress may stay below 0.2, so the loop also ends once the request is done.
+            while (www.downloadProgress < 0.2f && !www.isDone)
             {
                 Debug.Log(www.downloadProgress);
                 yield return new WaitForSeconds(0.05f);
@@ -99,9 +99,9 @@ public class TestScene : MonoBehaviour
                 {
                     writer.Write(sampleRateByte);
                 }
-                // Only the first four of the eight granule bytes are kept; reversing then reading
+                // Only the first four of the eight granule bytes are kept; reading them directly
                 // on a little-endian machine keeps the file's byte order.
-                audioDurationIndex = BitConverter.ToInt32(stream.ToArray().Take(4).Reverse().ToArray(), 0);
+                audioDurationIndex = BitConverter.ToInt32(stream.ToArray().Take(4).ToArray(), 0);
                 stream.Close();
             }
         }
@@ -117,14 +117,14 @@ public class TestScene : MonoBehaviour
                 {
                     writer.Write(sampleRateByte);
                 }
-                sampleRateIndex = BitConverter.ToInt32(stream.ToArray().Take(4).Reverse().ToArray(), 0);
+                sampleRateIndex = BitConverter.ToInt32(stream.ToArray().Take(4).ToArray(), 0);
                 stream.Close();
             }
         }
 
-        // Yields 0 when either value is missing; e.g. 441000 samples at 44100 Hz gives 10000 / 100
-        // = 100.
-        float durationSec = (sampleRateIndex > 0 && audioDurationIndex > 0 ? audioDurationIndex * 1000f / sampleRateIndex : 0)/100f;
+        // Yields 0 when either value is missing; e.g. 441000 samples at 44100 Hz gives 10000 / 1000
+        // = 10.
+        float durationSec = (sampleRateIndex > 0 && audioDurationIndex > 0 ? audioDurationIndex * 1000f / sampleRateIndex : 0)/1000f;
         Dbg.Log("durationSec = " + durationSec.RoundUp(2) + "  bytes.length = " + fileln, Color.cyan);
         return durationSec;
     }
