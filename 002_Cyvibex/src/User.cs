@@ -199,7 +199,7 @@ public class User
                 if (classProp.usersDict.ContainsKey(UserID))
                 {
                     string idFromProp = classProp.usersDict[UserID].dbId;
-                    if(string.IsNullOrEmpty(idFromProp))
+                    if(!string.IsNullOrEmpty(idFromProp))
                     {
                         inProp = true;
                     }
