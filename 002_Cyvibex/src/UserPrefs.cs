@@ -82,8 +82,8 @@ public class UserPrefs : MonoBehaviour
 			return  PlayerPrefs.GetInt(key, defaultValue);
 		else {
 			object	value	= GetObject(key);
-			// For signed-in users a missing key returns 0, not defaultValue.
-			return  Convert.ToInt32(value == null ? 0 : value);
+			// For signed-in users a missing key returns defaultValue.
+			return  Convert.ToInt32(value == null ? defaultValue : value);
 		}
 	}
 	public static int GetInt(string key) {
@@ -106,7 +106,7 @@ public class UserPrefs : MonoBehaviour
 			object	value	= GetObject(key);
 			float temp;
 			// A value that fails to parse leaves temp at 0.
-			float.TryParse((value == null ? (object)0.0f : value).ToString(), out temp);
+			float.TryParse((value == null ? (object)defaultValue : value).ToString(), out temp);
 			return temp;
 		}
 	}
@@ -130,7 +130,7 @@ public class UserPrefs : MonoBehaviour
 			return  PlayerPrefs.GetString(key, defaultValue);
 		else {
 			object	value	= GetObject(key);
-			return  Convert.ToString(value == null ? "" : value);
+			return  Convert.ToString(value == null ? defaultValue : value);
 		}
 	}
 	public static string GetString(string key) {
