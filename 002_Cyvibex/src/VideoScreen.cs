@@ -70,6 +70,7 @@ public class VideoScreen : CyvibexController
     const float afterTapTargetTime = 4f;
     float targetTime = startTargetTime;
     bool timerEnable;
+    bool subtitlesShown;
     public bool hideNaviBarOnDestroy = true;
 
     #region _____STATIC_____
@@ -226,9 +227,9 @@ public class VideoScreen : CyvibexController
 
         subTextM.Init(subSize, 10f, 30f, Color.white, "",
             TextAnchor.MiddleCenter, new Vector2(0.5f, 1));
-        // Anchored at the top edge plus its own height, so the strip starts out of view and
-        // EnableSubTitles slides it in.
-        subTextM.transf.localPosition = new Vector3(0, scrH / 2f + subSize.y, -padding * 0.2f);
+        // Anchored at the top edge plus its own height while hidden, so the strip starts out of
+        // view and EnableSubTitles slides it in; shown subtitles stay at the top edge.
+        subTextM.transf.localPosition = new Vector3(0, scrH / 2f + (subtitlesShown ? 0 : subSize.y), -padding * 0.2f);
 
         if (bgrSpr == null)
         {
@@ -256,6 +257,7 @@ public class VideoScreen : CyvibexController
     public void EnableSubTitles(bool value)
     {
         if (subTextM == null) InitSubTitleObj();
+        subtitlesShown = value;
 
         // Shown means the strip's top sits at the screen's top edge; hidden moves it up by the
         // text container height.
@@ -558,6 +560,7 @@ public class VideoScreen : CyvibexController
     void VideoPlayerError(UnityEngine.Video.VideoPlayer source, string message)
     {
         Debug.Log("VideoPlayerError: " + message);
+        HideLoadingIndicatorSimple();
     }
 
 
