@@ -60,5 +60,15 @@ namespace Cyvibex.Tests
 			foreach (var text in new[] { "Which one is an animal?", "Cat", "Chair", "Cup" })
 				Assert.Contains("\"" + text + "\"", screen);
 		}
+
+		[Fact]
+		public void DeepLinkToLessonsOfWhichTheFirstIsUnknownLeavesLaterLinksWorking()
+		{
+			// Lessons 99 (served nowhere) and 1: the app asks about lesson 1's theme; cancelled, a later link is still followed.
+			string screen = Screen(Run(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(FirstStart, new[] {
+				"#/en/level1/99,1", "300", "tap:Cancel", "60", "#/en/level1/1/1", "tap:Go to", "600" }))));
+			Assert.Contains("TaskChooseAnswers", screen);
+			Assert.Contains("\"Which one is an animal?\"", screen);
+		}
 	}
 }
