@@ -70,5 +70,15 @@ namespace Cyvibex.Tests
 			Assert.Contains("TaskChooseAnswers", screen);
 			Assert.Contains("\"Which one is an animal?\"", screen);
 		}
+
+		[Fact]
+		public void LevelBubbleOpenedWhileTheLastOneFadesClosesOnATapOutside()
+		{
+			// Close the first-run bubble, open level 2's within the 0.3 s fade of its dimmed overlay, tap beside it.
+			string screen = Screen(Run(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(FirstStart, new[] {
+				"tap:Button_closeIcon", "5", "tap:LevelLabel_1", "60", "tap:DifficultySelectorOverlay", "60" }))));
+			Assert.DoesNotContain("Bubble", screen);
+			Assert.DoesNotContain("DifficultySelectorOverlay", screen);
+		}
 	}
 }
