@@ -143,6 +143,24 @@ namespace Cyvibex.Tests
 		}
 
 		[Fact]
+		public void MiniGameResultKeepsThePlayersPositionWhenReadBack()
+		{
+			AppHarness.Reset();
+			AppHarness.InitApp("en", 0);
+			Lesson lesson = AppHarness.ParseLesson(5, LessonJson(
+				@"{""id"":1,""type"":""mini_game"",""points"":2,""data"":{""files"":[]},""additional_data"":{""game_name"":""TestLevel""}}"));
+			LessonResult.CreateNewLessonResult(5);
+			var game = new TaskMiniGameResult(1) { status = TaskResult.Status.Opened, lesson = lesson, resultPlayerXpos = 2.5f, resultPlayerYpos = -1.25f };
+			LessonResult.AddTaskResult(lesson.GetTaskById(1), game);
+			LessonResult.currentLessonResult.SaveToLocal();
+
+			LessonResult.currentLessonResult = null;
+			Assert.True(LessonResult.ReadFromLocalByLesson(5));
+			var back = Assert.IsType<TaskMiniGameResult>(LessonResult.GetTaskResult(lesson.GetTaskById(1)));
+			Assert.Equal((2.5f, -1.25f), (back.resultPlayerXpos, back.resultPlayerYpos));
+		}
+
+		[Fact]
 		public void ScoresKeepLevelsAndTotalsPerLanguage()
 		{
 			AppHarness.Reset();

@@ -57,6 +57,20 @@ namespace Cyvibex.Tests
             Assert.Equal(TaskResult.Status.Done, result.status);
         }
 
+        // Letters with no text: the rows are the words of the "words" list.
+        [Fact]
+        public void LettersRowsComeFromTheWordsListWithoutText()
+        {
+            var ts = Play<TaskUnjumbleLettersScript>("{\"unjumble\":\"letters\",\"words\":[\"CAT\",\"DOG\"]}");
+            var shown = SavedResult<TaskUnjumbleResult>(ts).words;
+            Assert.True(shown[1] != "DOG" && shown[1].OrderBy(c => c).SequenceEqual("DGO"));
+            Order(ts, 0, shown[0], "CAT");
+            Order(ts, 1, shown[1], "DOG");
+            var result = SavedResult<TaskUnjumbleResult>(ts);
+            Assert.Equal(new[] { "", "" }, result.words);
+            Assert.Equal(TaskResult.Status.Done, result.status);
+        }
+
         // Images: a row for each image's word, played as the letters view.
         [Fact]
         public void ImagesRowsAreTheImagesWords()
