@@ -35,6 +35,15 @@ namespace Cyvibex.Tests
 			Assert.True(CyvibexController._LessonScene == null);
 		}
 
+		// A system scene whose task has objects but no skeleton (here an audio only) is set up all the same.
+		[Fact]
+		public void LabSceneWithAnAudioObjectAndNoSkeletonShowsItsTitle()
+		{
+			var lab = PlayTask<LabScene>(LabTask.Substring(0, LabTask.Length - 1) + ",\"objects\":[{\"id\":\"1\",\"type\":\"audio\",\"audio\":{\"mp3\":\"music.mp3\"}}]}",
+				prepare: () => Cyvibex.L10n.Localization.Init(Cyvibex.Common.Settings.Language));
+			Assert.Contains("Our lab", lab.GetComponentInChildren<TaskScripts.BubbleUI_Script>().GetComponentInChildren<ISunText>().text);
+		}
+
 		// The notify scene's answer as the user gives it on the device's prompt: allowed, Main schedules the reminders.
 		[Fact]
 		public void AllowedNotificationsScheduleTheReminders()
