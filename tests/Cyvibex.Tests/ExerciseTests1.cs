@@ -150,6 +150,28 @@ namespace Cyvibex.Tests
         }
 
         [Fact]
+        public void ColorizeInTheOldMaskModeStoresAnUntouchedPictureAsNotPainted()
+        {
+            // A 64 x 64 picture: a black outline 4 pixels wide round a transparent inside, coloured in the old mode
+            // (the outline is the picture's opaque pixels).
+            var pic = new Texture2D(64, 64);
+            var px = new Color32[64 * 64];
+            for (int i = 0; i < px.Length; i++)
+                px[i] = (i % 64 < 4 || i % 64 >= 60 || i / 64 < 4 || i / 64 >= 60) ? new Color32(0, 0, 0, 255) : new Color32(255, 255, 255, 0);
+            pic.SetPixels32(px);
+            pic.Apply();
+            var ts = PlayTask<TaskColorizeImageScript>("{\"id\":1,\"type\":\"colorize_image\",\"points\":2,\"additional_data\":{\"new_mask_mode\":false}," +
+                "\"data\":{\"images\":[{\"id\":3,\"image\":{\"raster\":\"pic.png\"}}]}}",
+                "\"multimedia\":{\"images\":{\"raster\":{\"paths\":{\"320\":\"/lessons/images/raster/5/\",\"480\":\"/lessons/images/raster/5/\",\"640\":\"/lessons/images/raster/5/\"," +
+                "\"768\":\"/lessons/images/raster/5/\",\"1024\":\"/lessons/images/raster/5/\",\"1536\":\"/lessons/images/raster/5/\"}}}},",
+                prepare: () => Cyvibex.IO.Storage.WriteBinaryBytes("/lessons/images/raster/5/pic.png", pic.EncodeToPNG()));
+            EngineLoop.Run(60);
+            var r = SavedResult<TaskColorizeImageResult>(ts);
+            // Only the outline counts: (64 * 64 - 56 * 56) / (64 * 64) = 23.4 %, far from the 75 % that pays the full reward.
+            Assert.True(float.Parse(r.paintedPercent, System.Globalization.CultureInfo.InvariantCulture) < 75f, "painted " + r.paintedPercent);
+        }
+
+        [Fact]
         public void AnUnknownTaskTypeShowsTheErrorScreenAndSavesNothing()
         {
             var ts = PlayTask<TaskErrorScript>("{\"id\":1,\"type\":\"no_such_type\",\"points\":2,\"data\":{}}");
