@@ -172,6 +172,24 @@ namespace Cyvibex.Tests
         }
 
         [Fact]
+        public void FillBlanksDoesNotTakeAWrongTileWhoseFormsListItsOwnWord()
+        {
+            var ts = PlayTask<TaskFillBlanksScript>("{\"id\":1,\"type\":\"fill_blanks\",\"points\":2,\"data\":{\"text\":\"A [dog] can bark. A [cow] can moo.\"," +
+                "\"images\":[{\"id\":1,\"word\":\"dog\",\"word_forms\":\"dog,dogs\"},{\"id\":2,\"word\":\"cow\"}]}}");
+            var boxes = ts.GetComponentsInChildren<Cyvibex.TaskScripts.FillBlanksWithImages.HideTextScript>();
+            var dog = Array.Find(ts.GetComponentsInChildren<ItemAnim>(), a => a.text == "dog").transform;
+            Vector3 a = CyvibexController.mainCamera.WorldToScreenPoint(dog.position), b = CyvibexController.mainCamera.WorldToScreenPoint(boxes[1].transform.position);
+            Input.mousePosition = a;
+            Input.SetMouseButton(0, true);
+            for (int i = 0; i <= 20; i++) { EngineLoop.Frame(); Input.mousePosition = Vector3.Lerp(a, b, i / 20f); }
+            Input.SetMouseButton(0, false);
+            EngineLoop.Run(60);
+            // "dog" dropped into the cow blank is wrong: the blank stays open and no point is given for it
+            Assert.False(boxes[1].isDone);
+            Assert.Equal(0, ts.TaskAdditionalScoreForGlobal);
+        }
+
+        [Fact]
         public void AnUnknownTaskTypeShowsTheErrorScreenAndSavesNothing()
         {
             var ts = PlayTask<TaskErrorScript>("{\"id\":1,\"type\":\"no_such_type\",\"points\":2,\"data\":{}}");
