@@ -112,6 +112,18 @@ namespace Cyvibex.Tests
         }
 
         [Fact]
+        public void FindWordsOpensWhenAWordIsNotAtItsGivenPosition()
+        {
+            // "CAT" in the top row; "DOG" is said to start at row 3, column 1, where it is not.
+            var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"find_words\",\"points\":2,\"data\":{" +
+                "\"geometry\":{\"width\":3,\"height\":3},\"letters\":\"CATXYZDQG\",\"words_description\":\"[CAT]\\n[DOG]\"," +
+                "\"words\":[{\"id\":1,\"word\":\"CAT\",\"position\":{\"row\":1,\"col\":1},\"direction\":\"e\"}," +
+                "{\"id\":2,\"word\":\"DOG\",\"position\":{\"row\":3,\"col\":1},\"direction\":\"e\"}]}}");
+            Assert.IsType<TaskFindWordsScript>(ts);
+            Assert.True(ts.IsLoaded);
+        }
+
+        [Fact]
         public void RevealTextDotLeavesATapToItsBox()
         {
             var ts = PlayTask<TaskScript>("{\"id\":1,\"type\":\"find_words\",\"points\":2,\"data\":{\"view\":\"reveal_text\"," +
