@@ -80,5 +80,34 @@ namespace Cyvibex.Tests
 			Assert.DoesNotContain("Bubble", screen);
 			Assert.DoesNotContain("DifficultySelectorOverlay", screen);
 		}
+
+		// A data copy whose lesson list has, after "First words", a tag with no lesson_ids: it gets no lessons, so Home
+		// shows no group for it and each lesson tile once.
+		[Fact]
+		public void TagWithoutLessonIdsGetsNoLessonsOnHome()
+		{
+			string src = Path.Combine(AppContext.BaseDirectory, "data"), data = Directory.CreateTempSubdirectory("tags").FullName;
+			foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(data + f.Substring(src.Length)));
+				File.Copy(f, data + f.Substring(src.Length));
+			}
+			string list = Path.Combine(data, "api/v6/lessons/en-us/level1.json"), json = File.ReadAllText(list);
+			int end = json.LastIndexOf(']', json.IndexOf("\"lessons\"", StringComparison.Ordinal));
+			File.WriteAllText(list, json.Substring(0, end) + ",{\"id\":2,\"name\":\"coming-soon\",\"title_key\":\"regular_coming_soon\","
+				+ "\"subtitle_key\":\"regular_coming_soon_subtitle\",\"title\":\"Coming soon\"}" + json.Substring(end));
+			var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+			foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Server.dll"), "3000", data }) psi.ArgumentList.Add(a);
+			using var server = Process.Start(psi);
+			try
+			{
+				Assert.StartsWith("Serving", server.StandardOutput.ReadLine());
+				string screen = Screen(Run(FirstStart));
+				Assert.Contains("GroupObj_0", screen);
+				Assert.DoesNotContain("GroupObj_1", screen);
+				Assert.Single(System.Text.RegularExpressions.Regex.Matches(screen, "LessonName: \"Animals\""));
+			}
+			finally { server.Kill(); server.WaitForExit(); Directory.Delete(data, true); }
+		}
 	}
 }
