@@ -42,7 +42,7 @@ namespace Cyvibex.Scenes
             if (task.taskObjects != null && task.taskObjects.Length > 0) {
                 for (int i = 0; i < task.taskObjects.Length; i++) {
 
-                    if (task.taskObjects[i].type == "spine") {
+                    if (task.taskObjects[i]?.type == "spine") {
                         prSpine sPine = new prSpine();
                         TEventObjectSpine spineObj = (TEventObjectSpine)task.taskObjects[i];
 
@@ -60,7 +60,7 @@ namespace Cyvibex.Scenes
                         lstSpines.Add(sPine);
                     }
 
-                    if (task.taskObjects[i].type == "audio") {
+                    if (task.taskObjects[i]?.type == "audio") {
                         TEventObjectAudio soundObj = (TEventObjectAudio)task.taskObjects[i];
                         soundsList.Add(soundObj);
                     }

@@ -209,7 +209,7 @@ public class MediaBaseScene : TaskScript
 				{
 					if (imgIdxs[i] < task.taskObjects.Length)
 					{
-						if (task.taskObjects[imgIdxs[i]].type == "audio")
+						if (task.taskObjects[imgIdxs[i]]?.type == "audio")
 						{
 							var tEOA  = (TEventObjectAudio) task.taskObjects[imgIdxs[i]];
 							audios[i] = tEOA.audioPath;

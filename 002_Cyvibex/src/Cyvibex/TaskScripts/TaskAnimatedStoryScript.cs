@@ -487,7 +487,7 @@ namespace Cyvibex.TaskScripts
             {
                 for (int i = 0; i < task.taskObjects.Length; i++)
                 {
-                    if (task.taskObjects[i].type == "spine")
+                    if (task.taskObjects[i]?.type == "spine")
                     {
                         prSpine objSpine = new prSpine();
                         var tss = (TEventObjectSpine)task.taskObjects[i];
