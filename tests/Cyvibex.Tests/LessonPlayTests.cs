@@ -28,30 +28,17 @@ namespace Cyvibex.Tests
 		{
 			// A data copy whose flags switch to the standard reward (disableImprovedRewardDiamond): task 1 right adds its 3
 			// diamonds to the 50 of the start once, also when the task's stars are gone on the way to task 2.
-			string src = Path.Combine(AppContext.BaseDirectory, "data"), data = Directory.CreateTempSubdirectory("reward").FullName;
-			foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+			string screen = StartTests.Screen(StartTests.RunOnChangedData(data =>
 			{
-				Directory.CreateDirectory(Path.GetDirectoryName(data + f.Substring(src.Length)));
-				File.Copy(f, data + f.Substring(src.Length));
-			}
-			string json = Path.Combine(data, "api/v6/additional_data.json");
-			File.WriteAllText(json, File.ReadAllText(json).Replace("\"flags\": []", "\"flags\": [\"disableImprovedRewardDiamond\"]"));
-			File.Delete(json + ".zip");
-			using (var zip = System.IO.Compression.ZipFile.Open(json + ".zip", System.IO.Compression.ZipArchiveMode.Create))
-				System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, json, "additional_data.json");
-			var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-			foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Server.dll"), "3000", data }) psi.ArgumentList.Add(a);
-			using var server = System.Diagnostics.Process.Start(psi);
-			try
-			{
-				Assert.StartsWith("Serving", server.StandardOutput.ReadLine());
-				string screen = StartTests.Screen(StartTests.Run(StartTests.FirstStart.Concat(new[] {
-					"tap:Button_closeIcon", "60", "tap:Animals", "600", "tap:Button_arrowIcon1", "300",
-					"tap:Cat", "900", "tap:Button_arrowIcon1", "300" }).ToArray()));
-				Assert.Contains("\"Which animals can fly?\"", screen);
-				Assert.Matches(new Regex("diamond_score\\s+Text: \"53\""), screen);
-			}
-			finally { server.Kill(); server.WaitForExit(); Directory.Delete(data, true); }
+				string json = Path.Combine(data, "api/v6/additional_data.json");
+				File.WriteAllText(json, File.ReadAllText(json).Replace("\"flags\": []", "\"flags\": [\"disableImprovedRewardDiamond\"]"));
+				File.Delete(json + ".zip");
+				using (var zip = System.IO.Compression.ZipFile.Open(json + ".zip", System.IO.Compression.ZipArchiveMode.Create))
+					System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, json, "additional_data.json");
+			}, StartTests.FirstStart.Concat(new[] { "tap:Button_closeIcon", "60", "tap:Animals", "600", "tap:Button_arrowIcon1", "300",
+				"tap:Cat", "900", "tap:Button_arrowIcon1", "300" }).ToArray()));
+			Assert.Contains("\"Which animals can fly?\"", screen);
+			Assert.Matches(new Regex("diamond_score\\s+Text: \"53\""), screen);
 		}
 
 		[Fact]

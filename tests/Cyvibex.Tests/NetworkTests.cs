@@ -31,23 +31,9 @@ namespace Cyvibex.Tests
 		[Fact]
 		public void AfterAFailedDownloadAnotherLessonDownloadsAndOpens()
 		{
-			string src = Path.Combine(AppContext.BaseDirectory, "data"), data = Directory.CreateTempSubdirectory("net").FullName;
-			foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
-			{
-				Directory.CreateDirectory(Path.GetDirectoryName(data + f.Substring(src.Length)));
-				File.Copy(f, data + f.Substring(src.Length));
-			}
-			File.Delete(Path.Combine(data, "api/v6/lessons/en-us/level1/4.json"));
-			var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-			foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Server.dll"), "3000", data }) psi.ArgumentList.Add(a);
-			using var server = Process.Start(psi);
-			try
-			{
-				Assert.StartsWith("Serving", server.StandardOutput.ReadLine());
-				string screen = StartTests.Screen(StartTests.Run(HomeThen("tap:Crossword", "900", "tap:Colours", "900", "tap:Colours", "900")));
-				Assert.Contains("Title: \"Colours []\"", screen);
-			}
-			finally { server.Kill(); server.WaitForExit(); Directory.Delete(data, true); }
+			string screen = StartTests.Screen(StartTests.RunOnChangedData(data => File.Delete(Path.Combine(data, "api/v6/lessons/en-us/level1/4.json")),
+				HomeThen("tap:Crossword", "900", "tap:Colours", "900", "tap:Colours", "900")));
+			Assert.Contains("Title: \"Colours []\"", screen);
 		}
 	}
 }

@@ -40,6 +40,28 @@ namespace Cyvibex.Tests
 			finally { dataDir.Delete(true); }
 		}
 
+		/// <summary>Run, against a copy of the served data that change has altered, served on 127.0.0.1:3000 before the
+		/// player would start its own backend there.</summary>
+		internal static string RunOnChangedData(Action<string> change, params string[] args)
+		{
+			string src = Path.Combine(AppContext.BaseDirectory, "data"), data = Directory.CreateTempSubdirectory("data").FullName;
+			foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(data + f.Substring(src.Length)));
+				File.Copy(f, data + f.Substring(src.Length));
+			}
+			change(data);
+			var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+			foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Server.dll"), "3000", data }) psi.ArgumentList.Add(a);
+			using var server = Process.Start(psi);
+			try
+			{
+				Assert.StartsWith("Serving", server.StandardOutput.ReadLine());
+				return Run(args);
+			}
+			finally { server.Kill(); server.WaitForExit(); Directory.Delete(data, true); }
+		}
+
 		internal static string Screen(string output) => output.Substring(output.IndexOf("--- screen ---", StringComparison.Ordinal));
 
 		[Fact]
@@ -86,28 +108,16 @@ namespace Cyvibex.Tests
 		[Fact]
 		public void TagWithoutLessonIdsGetsNoLessonsOnHome()
 		{
-			string src = Path.Combine(AppContext.BaseDirectory, "data"), data = Directory.CreateTempSubdirectory("tags").FullName;
-			foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+			string screen = Screen(RunOnChangedData(data =>
 			{
-				Directory.CreateDirectory(Path.GetDirectoryName(data + f.Substring(src.Length)));
-				File.Copy(f, data + f.Substring(src.Length));
-			}
-			string list = Path.Combine(data, "api/v6/lessons/en-us/level1.json"), json = File.ReadAllText(list);
-			int end = json.LastIndexOf(']', json.IndexOf("\"lessons\"", StringComparison.Ordinal));
-			File.WriteAllText(list, json.Substring(0, end) + ",{\"id\":2,\"name\":\"coming-soon\",\"title_key\":\"regular_coming_soon\","
-				+ "\"subtitle_key\":\"regular_coming_soon_subtitle\",\"title\":\"Coming soon\"}" + json.Substring(end));
-			var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-			foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Server.dll"), "3000", data }) psi.ArgumentList.Add(a);
-			using var server = Process.Start(psi);
-			try
-			{
-				Assert.StartsWith("Serving", server.StandardOutput.ReadLine());
-				string screen = Screen(Run(FirstStart));
-				Assert.Contains("GroupObj_0", screen);
-				Assert.DoesNotContain("GroupObj_1", screen);
-				Assert.Single(System.Text.RegularExpressions.Regex.Matches(screen, "LessonName: \"Animals\""));
-			}
-			finally { server.Kill(); server.WaitForExit(); Directory.Delete(data, true); }
+				string list = Path.Combine(data, "api/v6/lessons/en-us/level1.json"), json = File.ReadAllText(list);
+				int end = json.LastIndexOf(']', json.IndexOf("\"lessons\"", StringComparison.Ordinal));
+				File.WriteAllText(list, json.Substring(0, end) + ",{\"id\":2,\"name\":\"coming-soon\",\"title_key\":\"regular_coming_soon\","
+					+ "\"subtitle_key\":\"regular_coming_soon_subtitle\",\"title\":\"Coming soon\"}" + json.Substring(end));
+			}, FirstStart));
+			Assert.Contains("GroupObj_0", screen);
+			Assert.DoesNotContain("GroupObj_1", screen);
+			Assert.Single(System.Text.RegularExpressions.Regex.Matches(screen, "LessonName: \"Animals\""));
 		}
 	}
 }
