@@ -128,7 +128,7 @@ namespace Cyvibex.Scenes
             ShowShortLessonMap(stIdTmp, lessonNum, locale, callback);
         }
 
-#if USERSSCENE4_REPEAT // a repeat of ShowShortLessonMap(int, int, string, Action) in UsersScene.7.cs, which is the one built
+#if SHORT_LESSON_MAP_OTHER_VERSION // another version of ShowShortLessonMap(int, int, string, Action), not built; the one built is in UsersScene.ShortLessonMap.cs
         private void ShowShortLessonMap(int selStudentId, int lessonNum, string locale, Action<int, int, bool, bool> callback)
         {
 

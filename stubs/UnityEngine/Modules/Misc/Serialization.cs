@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Serialization (no serializer here): the app's UsersScene.7.cs imports
+// Stand-in for Unity's UnityEngine.Serialization (no serializer here): the app's UsersScene.ShortLessonMap.cs imports
 // the namespace and uses none of it; the rename marker attribute is the one type it holds.
 using System;
 
