@@ -72,7 +72,7 @@ namespace Cyvibex.Handlers
             {
                 // These codes are treated as an expired session: the key is cleared and the send
                 // is repeated once after a fresh login, and a second failure is not retried again.
-                if (errorCode == 10 || errorCode == 11 || errorCode == 38)
+                if (errorCode == API_ERROR_SESSION_EXPIRED || errorCode == API_ERROR_SESSION_NOT_FOUND || errorCode == API_ERROR_SESSION_INVALID)
                 {
                     // Session key was invalid
                     Settings.SessionKey = null;
