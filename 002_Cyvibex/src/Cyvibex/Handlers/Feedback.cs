@@ -181,7 +181,7 @@ namespace Cyvibex.Handlers
                             // Local codes: 91 for unparsable JSON, 90 for an empty response, 99
                             // for a message that came without a code. Anything above 0 counts as
                             // failure.
-                            errorCode = 91;
+                            errorCode = API_ERROR_INVALID_JSON;
                         }
 
                         if (node != null)
@@ -193,7 +193,7 @@ namespace Cyvibex.Handlers
                     }
                     else
                     {
-                        errorCode = 90;
+                        errorCode = API_ERROR_EMPTY_JSON;
                         errorMessage = "No JSON received.";
                     }
 
@@ -201,7 +201,7 @@ namespace Cyvibex.Handlers
                     {
                         if (errorCode == -1)
                         {
-                            errorCode = 99;
+                            errorCode = API_ERROR_UNKNOWN;
                         }
                     }
 
