@@ -14,7 +14,7 @@ public class ButtonAudioVisual : CyvibexController
     private tk2dSlicedSprite wave1;
     private tk2dSlicedSprite wave2;
     private Transform tSpeaker;
-    private Color tmp0, tmp1, tmp2;
+    private Color wave0Color, wave1Color, wave2Color;
     private tk2dBaseSprite sprSpeaker;
     private bool _enabled = true;
     public bool SoundOnVisual
@@ -49,9 +49,9 @@ public class ButtonAudioVisual : CyvibexController
             wave1 = tSpeaker.Find("wave_2").GetComponent<tk2dSlicedSprite>();
             wave2 = tSpeaker.Find("wave_3").GetComponent<tk2dSlicedSprite>();
         }
-        tmp0 = new Color(1, 1, 1, 1);
-        tmp1 = new Color(1, 1, 1, 1);
-        tmp2 = new Color(1, 1, 1, 1);
+        wave0Color = new Color(1, 1, 1, 1);
+        wave1Color = new Color(1, 1, 1, 1);
+        wave2Color = new Color(1, 1, 1, 1);
         sprSpeaker = tSpeaker.GetComponent<tk2dBaseSprite>();
     }
 
@@ -69,14 +69,14 @@ public class ButtonAudioVisual : CyvibexController
             sprColor.a = 0.0f;
             number = 0.0f;
         }
-        tmp2.a = number;
-        tmp1.a = number;
-        tmp0.a = number;
+        wave2Color.a = number;
+        wave1Color.a = number;
+        wave0Color.a = number;
         if (wave0 != null)
         {
-            wave0.color = tmp0;
-            wave1.color = tmp1;
-            wave2.color = tmp2;
+            wave0.color = wave0Color;
+            wave1.color = wave1Color;
+            wave2.color = wave2Color;
         }
         tSpeaker.GetComponent<tk2dSlicedSprite>().color = sprColor;
         // Inactive visuals also stop Update.
@@ -141,16 +141,16 @@ public class ButtonAudioVisual : CyvibexController
         }
 
         // Outer waves react more strongly. Every wave keeps at least 0.3 alpha and at most 1.
-        tmp2.a = Mathf.Clamp(MicLoudness * 1.0f, 0.3f, 1.0f);
-        tmp1.a = Mathf.Clamp(MicLoudness * 1.5f, 0.3f, 1.0f);
-        tmp0.a = Mathf.Clamp(MicLoudness * 2.0f, 0.3f, 1.0f);
+        wave2Color.a = Mathf.Clamp(MicLoudness * 1.0f, 0.3f, 1.0f);
+        wave1Color.a = Mathf.Clamp(MicLoudness * 1.5f, 0.3f, 1.0f);
+        wave0Color.a = Mathf.Clamp(MicLoudness * 2.0f, 0.3f, 1.0f);
         if (!isPause)
         {
             if (wave0 != null)
             {
-                wave0.color = tmp0;
-                wave1.color = tmp1;
-                wave2.color = tmp2;
+                wave0.color = wave0Color;
+                wave1.color = wave1Color;
+                wave2.color = wave2Color;
             }
         }
     }
@@ -161,20 +161,20 @@ public class ButtonAudioVisual : CyvibexController
     public void SetWaveDisable(bool value)
     {
         isPause = value;
-        tmp2.a = 0.3f;
-        tmp1.a = 0.3f;
-        tmp0.a = 0.3f;
+        wave2Color.a = 0.3f;
+        wave1Color.a = 0.3f;
+        wave0Color.a = 0.3f;
         if (wave0 != null)
         {
-            wave0.color = tmp0;
+            wave0.color = wave0Color;
         }
         if (wave1 != null)
         {
-            wave1.color = tmp1;
+            wave1.color = wave1Color;
         }
         if (wave2 != null)
         {
-            wave2.color = tmp2;
+            wave2.color = wave2Color;
         }
     }
 

@@ -309,26 +309,26 @@ namespace Cyvibex.Scenes
 			// Keys are copied out and sorted so the features list has a stable alphabetical order
 			// between runs.
 			ICollection fkeys = Features.flags.Keys;
-			List<string> fkk = new List<string>();
+			List<string> sortedKeys = new List<string>();
 			foreach (string ee in fkeys)
 			{
-				fkk.Add(ee);
+				sortedKeys.Add(ee);
 			}
-			fkk.Sort();
-			foreach (string ee in fkk)
+			sortedKeys.Sort();
+			foreach (string ee in sortedKeys)
 			{
 				ftrs += ee + "; ";
 			}
 			ftrs += "\n\n";
 			
 			ICollection fkeys2 = Features.numbers.Keys;
-			fkk.Clear();
+			sortedKeys.Clear();
 			foreach (string ee in fkeys2)
 			{
-				fkk.Add(ee);
+				sortedKeys.Add(ee);
 			}
-			fkk.Sort();
-			foreach (string ee in fkk)
+			sortedKeys.Sort();
+			foreach (string ee in sortedKeys)
 			{
 				ftrs += ee + "=" + Features.GetInt(ee, 0) + "; ";
 			}

@@ -223,10 +223,10 @@ namespace Cyvibex.Scenes
 
                 if (!string.IsNullOrEmpty(imageName))
                 {
-                    var markMi6 = SunSprite.CreateSpriteFromAtlas("Mark", dayD[i].transform,
+                    var mark = SunSprite.CreateSpriteFromAtlas("Mark", dayD[i].transform,
                 (float)0.5 * sizeDay, "ButtonIconsAtlas", imageName, false, false, 0f, 1f, TaskUtils.Anchor.MiddleCenter, true);
 
-                    markMi6.transform.localPosition = new Vector3(0f, 0f, -0.1f);
+                    mark.transform.localPosition = new Vector3(0f, 0f, -0.1f);
                 }
 
                 dayNote[i] = UTextCreate.CreateUiTextGO(go, "Day" + i + "note");

@@ -132,10 +132,10 @@ namespace Cyvibex.Scenes
 
                 // Full-screen 3D and 2D colliders catch taps so they do not reach objects behind
                 // this scene.
-                GameObject mmy = new GameObject("ClickProtection3d");
-                mmy.transform.SetParent(transform);
+                GameObject clickProtection3d = new GameObject("ClickProtection3d");
+                clickProtection3d.transform.SetParent(transform);
                 Vector2 boxSize = new Vector2(ScreenWidth, ScreenHeight);
-                mmy.AddComponent<BoxCollider>().size = boxSize;
+                clickProtection3d.AddComponent<BoxCollider>().size = boxSize;
 
                 GameObject tooltipArea = new GameObject("ClickProtection2d");
                 tooltipArea.transform.SetParent(this.transform);

@@ -1186,7 +1186,7 @@ namespace Cyvibex.TaskScripts
 
                         var nextSpaceIdx = fIdx < 0 ? txt.IndexOf(' ', max_line_width) : st + fIdx + 1;
 
-                        string tyt = nextSpaceIdx > 0 ? txt.Substring(0, nextSpaceIdx) : string.Empty;
+                        string line = nextSpaceIdx > 0 ? txt.Substring(0, nextSpaceIdx) : string.Empty;
                         // After a punctuation break only a following space is skipped.
                         var nextEnd = fIdx < 0 || txt[nextSpaceIdx] == ' ' ? nextSpaceIdx + 1 : nextSpaceIdx;
                         if (nextEnd < txt.Length)
@@ -1194,16 +1194,16 @@ namespace Cyvibex.TaskScripts
                             txt = txt.Substring(nextEnd);
                             // A tail shorter than 12 characters, or a line that could not be
                             // split, is joined back onto the current line rather than shown alone.
-                            if (txt.Length < 12 || tyt == string.Empty)
+                            if (txt.Length < 12 || line == string.Empty)
                             {
-                                tyt = tyt + txt;
+                                line = line + txt;
                                 txt = string.Empty;
                             }
                             else if (txt.Length < (wLine * 0.95f))
                                 waitNext = true; // text goif to small. trying to decrease it
                         }
-                        if (!string.IsNullOrEmpty(tyt))
-                            rtexts.Add(tyt);
+                        if (!string.IsNullOrEmpty(line))
+                            rtexts.Add(line);
                     }
                     if (!string.IsNullOrEmpty(txt))
                         rtexts.Add(txt);

@@ -877,8 +877,8 @@ namespace Cyvibex.TaskScripts {
 		            for (int j = 0; j < this.answerObjects.Length; j++) {
 			            if (task.view == TaskChooseAnswers.View.Toggle) {
 				            if (answerObjects[j].GetComponent<ItemAnim>().idMark == Mathf.Abs(result.answerIds[i])) {
-			                    var stogle	= answerObjects[j].GetComponentInChildren<ToggleS>();
-					            if (stogle != null) stogle.SetState(result.answerIds[i] > 0 ? ToggleS.States.On : ToggleS.States.Off, 0.0f, null, true);
+			                    var toggle	= answerObjects[j].GetComponentInChildren<ToggleS>();
+					            if (toggle != null) toggle.SetState(result.answerIds[i] > 0 ? ToggleS.States.On : ToggleS.States.Off, 0.0f, null, true);
 				            }
 		                } else if (this.answerObjects[j].GetComponent<ItemAnim>().idMark == result.answerIds[i]) {
 							SelectButton(j, true);

@@ -2474,10 +2474,10 @@ namespace Cyvibex.TaskScripts {
 							float relHeight = areasData[i].rect.height / (ScreenHeight / 100);
 
 							Rect blankRect;
-							GameObject tyty = TaskUtils.CreateAreaUI("blankArea ", gameObject, posY, relHeight, 100, out blankRect, 0, false);
+							GameObject blankArea = TaskUtils.CreateAreaUI("blankArea ", gameObject, posY, relHeight, 100, out blankRect, 0, false);
 							areasData[i].rect.y = posY;
 							posY -= blankRect.height;
-							areasData[i].oArea = tyty;
+							areasData[i].oArea = blankArea;
 						}
 						break;
 				case Task.AreaType.Work:
