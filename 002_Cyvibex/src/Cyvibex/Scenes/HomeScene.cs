@@ -570,12 +570,12 @@ namespace Cyvibex.Scenes
                                     newMessageMark.Color = ColorUtils.cyvibexColors[CyvibexController.CyvibexColors.Yellow];
                                     newMessageMark.transform.localPosition = new Vector3((btn.Size.x - markSize.x * 1.2f) / 2, (btn.Size.y - markSize.y * 1.2f) / 2, -2.0f);
 
-                                    Cyvibex.Utils.SunSprite madrBorder = Cyvibex.Utils.SunSprite.CreateSpriteFromCollection("markBorder", newMessageMark.transform,
+                                    Cyvibex.Utils.SunSprite markBorder = Cyvibex.Utils.SunSprite.CreateSpriteFromCollection("markBorder", newMessageMark.transform,
                                         new Vector2(markSize.x + 4.0f, markSize.y + 4.0f),
                                            "FrameCollection", "circleR40",
                                            false, false, 0.0f, 1.0f, TaskUtils.Anchor.MiddleCenter);
-                                    madrBorder.Color = ColorUtils.cyvibexColors[CyvibexController.CyvibexColors.Red];
-                                    madrBorder.transform.localPosition = new Vector3(0.0f, 0.0f, 0.2f);
+                                    markBorder.Color = ColorUtils.cyvibexColors[CyvibexController.CyvibexColors.Red];
+                                    markBorder.transform.localPosition = new Vector3(0.0f, 0.0f, 0.2f);
                                 }
                                 break;
                             }

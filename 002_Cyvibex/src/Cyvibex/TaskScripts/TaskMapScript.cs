@@ -206,7 +206,7 @@ namespace Cyvibex.TaskScripts {
                                 // distractor letters are added so the answer is not just the full
                                 // key set.
                                 if (maxHeight >= CyvibexController.ScreenHeight * (keybStr.Length <= 6 ? 0.14f : 0.16f)) {
-                                    keybStr = GetAdditionaleybStr(keybStrAll, keybStr);
+                                    keybStr = GetAdditionalKeybStr(keybStrAll, keybStr);
                                 }
 
                                 Vector2 colliderSize = new Vector2(CyvibexController.ScreenWidth * (CyvibexController.safeAspect < 0.57f ? 0.99f : 0.9f), maxHeight);
@@ -245,7 +245,7 @@ namespace Cyvibex.TaskScripts {
         /// using other letters from the bubble texts, or from the first frame's phrase when those
         /// add fewer than three new letters. Longer key sets are returned unchanged.
         /// </summary>
-        string GetAdditionaleybStr(string keybStrAll, string keybStr) {
+        string GetAdditionalKeybStr(string keybStrAll, string keybStr) {
             // add additonal letters to keyb
             int maxLenDebugKeyb = 0;
             if (keybStr.Length <= 6)

@@ -426,7 +426,7 @@ namespace Cyvibex.TaskScripts
                             m_wordScript.Dragged = true;
                             dragPosLast = dragObj.transform.localPosition;
 
-                            setTmpUJbj(dragObj, dragObjPos);
+                            setTmpUObj(dragObj, dragObjPos);
                             // The dragged tile's own root collider is switched off so the left and
                             // right rays in ProcessCollision don't hit the tile that casts them.
                             dragObj.GetComponent<BoxCollider>().enabled = false;
@@ -803,7 +803,7 @@ namespace Cyvibex.TaskScripts
                     wordObjs[iListWord[i]].transform.localScale = new Vector3(currentDefScale, currentDefScale, currentDefScale);
 
                     if (iListWord[i] != inxWDrag) wordObjs[iListWord[i]].transform.localPosition = wordPosition;
-                    else setTmpUJbj(wordObjs[iListWord[i]], wordPosition);
+                    else setTmpUObj(wordObjs[iListWord[i]], wordPosition);
 
                     wordObjs[iListWord[i]].GetComponent<ItemAnim>().startPosition = wordPosition;
                 }
@@ -885,7 +885,7 @@ namespace Cyvibex.TaskScripts
 
         int indexRepetitionsCount = 0;
         int attemptsCount = 0;
-        void setTmpUJbj(GameObject wordObj, Vector3 pos)
+        void setTmpUObj(GameObject wordObj, Vector3 pos)
         {
             var tmpWord = tmpUObj.transform.Find("tmpSpr").GetComponentInChildren<ISunText>();
             tmpWord.horizontalOverflow = HorizontalWrapMode.Overflow;
