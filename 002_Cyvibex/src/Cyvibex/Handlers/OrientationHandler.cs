@@ -29,9 +29,9 @@ namespace Cyvibex.Handlers
 
 		private static PortraitStatus GetPortraitStatus()
 		{
-			// On a Chromebook an aspect of exactly 1 (within 0.0001) counts as Wrong, not as
+			// On a Chromebook an aspect of exactly 1 (within TOLERANCE) counts as Wrong, not as
 			// landscape.
-			if (CyvibexController.isChromebookMode && Mathf.Abs(CyvibexController.mainCamera.unSafeAspect - 1f) < 0.0001f)
+			if (CyvibexController.isChromebookMode && Mathf.Abs(CyvibexController.mainCamera.unSafeAspect - 1f) < CyvibexController.TOLERANCE)
 				return PortraitStatus.Wrong;
 			else if (CyvibexController.mainCamera.unSafeAspect < 0.75f)
 				return PortraitStatus.Yes;

@@ -191,7 +191,7 @@ namespace Cyvibex.Handlers {
         /// </summary>
         static bool IsPosStable()
         {
-            bool bPosChanged = (Mathf.Abs(_PosY_top - keybPosY_top_prev) > 0.0001f) ? true : false;
+            bool bPosChanged = Mathf.Abs(_PosY_top - keybPosY_top_prev) > CyvibexController.TOLERANCE;
             if (bPosChanged)
             {
                 keybPosY_stable = 0;
