@@ -17,7 +17,7 @@ public class CountdownControl : MonoBehaviour
         GameObject go = new GameObject(name);
         go.transform.SetParent(parentTrf);
 
-        CountdownControl q_control = go.AddComponent<CountdownControl>() as CountdownControl;
+        CountdownControl q_control = go.AddComponent<CountdownControl>();
         // The prefab is built at once, so the returned control can be updated straight away.
         q_control.CreatePrefab(timeCount);
         return q_control;

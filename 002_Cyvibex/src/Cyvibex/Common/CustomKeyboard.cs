@@ -542,7 +542,7 @@ namespace Cyvibex.Common
             {
                 isHitW = true;
             }
-            ISunText colorObjText = colorObj.GetComponentInChildren<ISunText>() as ISunText;
+            ISunText colorObjText = colorObj.GetComponentInChildren<ISunText>();
             ItemAnim item = colorObj.GetComponent<ItemAnim>();
             if (string.IsNullOrEmpty(newLetter))
             {

@@ -66,12 +66,12 @@ namespace Cyvibex.Controllers
             title.Pivot = new Vector2(0.5f, 0.0f);
             title.color = ColorUtils.cyvibexColors[CyvibexColors.MediaIconTitle];
             title.fontStyle = FontStyle.Normal;
-            title.FontSize((int)(40), (int)(15));
+            title.FontSize(40, 15);
 
             description.Pivot = new Vector2(0.5f, 0.0f);
             description.color = ColorUtils.cyvibexColors[CyvibexColors.MediaIconDescription];
             description.fontStyle = FontStyle.Normal;
-            description.FontSize((int)(40), (int)(15));
+            description.FontSize(40, 15);
 
             title.transf.localPosition = new Vector3(0, prefSize.y / 2 + (String.IsNullOrEmpty(descriptionStr) ?13:40), -1);
             description.transf.localPosition = new Vector3(0, prefSize.y / 2 + 13, -1);

@@ -444,7 +444,7 @@ namespace Cyvibex.Handlers
 
 			if (HandHelper.isInAutoTest && LessonResult.IsDoneOrEmpty(_lesson.number) && CyvibexController._LessonNavigation != null) 
 			{
-				CyvibexController._LessonNavigation.AnimHelperToHome ((float)PERCENT_WIDTH_TO_MOVE_IN);
+				CyvibexController._LessonNavigation.AnimHelperToHome (PERCENT_WIDTH_TO_MOVE_IN);
 			}
 
 			if (!CyvibexController.disableRateLesson && lessonProgress > askRatingPercentage
@@ -1334,7 +1334,7 @@ namespace Cyvibex.Handlers
 			// volunteer button added.
 			rateButton.Enabled = false;
 			rateButton.transform.localScale = CyvibexController.nearZeroVector;
-			ls.transform.DOLocalMoveY (posY + 0.9f * pH, (float)PERCENT_WIDTH_TO_MOVE_IN).SetEase (Ease.OutSine).OnComplete (() => 
+			ls.transform.DOLocalMoveY (posY + 0.9f * pH, PERCENT_WIDTH_TO_MOVE_IN).SetEase (Ease.OutSine).OnComplete (() => 
 			{
 				rateButton.transform.DOScale (Vector3.one, 0.4f).SetEase (Ease.OutBounce).OnComplete (() => 
 				{
@@ -1618,7 +1618,7 @@ namespace Cyvibex.Handlers
 					{
 						LessonResult.Feedback = ReportDialog.Instance.Text;
 						LessonResult.SaveTaskResultToLocal ();
-						ReportDialog.Instance.HideAndDestroy((float)PERCENT_WIDTH_TO_MOVE_IN);
+						ReportDialog.Instance.HideAndDestroy(PERCENT_WIDTH_TO_MOVE_IN);
 					});
 			}
 		}

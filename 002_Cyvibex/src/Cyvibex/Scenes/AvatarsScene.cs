@@ -240,8 +240,8 @@ namespace Cyvibex.Scenes
             sunItems = new SunSprite[avatarTextures.Length];
             for(int i = 0; i < avatarTextures.Length; i++)
             {
-               avatarTextures[i] = (Texture2D)Resources.Load<Texture2D>("Avatars/" + AvatarsScene.avatarList[i]);
-               avatarTexturesHl[i] = (Texture2D)Resources.Load<Texture2D>("Avatars/" + AvatarsScene.avatarList[i] + "Hl");
+               avatarTextures[i] = Resources.Load<Texture2D>("Avatars/" + AvatarsScene.avatarList[i]);
+               avatarTexturesHl[i] = Resources.Load<Texture2D>("Avatars/" + AvatarsScene.avatarList[i] + "Hl");
 
                Answer answer = new Answer();
                answer.text = AvatarsScene.avatarList[i];

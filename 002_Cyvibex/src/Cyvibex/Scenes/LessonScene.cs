@@ -409,7 +409,7 @@ namespace Cyvibex.Scenes
 			CyvibexController._NavigationBar = NaviBar.Instance;
 			CyvibexController._NavigationBar.lesson = lesson;
 
-			CyvibexController._LessonNavigation = (LessonNavigation)gameObject.AddComponent<LessonNavigation>();
+			CyvibexController._LessonNavigation = gameObject.AddComponent<LessonNavigation>();
 			CyvibexController._LessonNavigation.Init(lesson, transform);
 
 			taskObj = new GameObject("Task");

@@ -56,7 +56,7 @@ public class PaperScene : SystemScene {
   public int slideNumStartFrom = 2;
   public float btnBackDelay = 1.5f;
   public float slideChangeTime = 0.4f;
-  public float slideMoveStep = (float)ScreenWidth;
+  public float slideMoveStep = ScreenWidth;
   private string head1Txt;
   private string head2Txt;
   private string head3Txt;

@@ -135,7 +135,7 @@ namespace Cyvibex.TaskScripts
 
             try {
                 if (CyvibexController.taskResultChatMode && (!User.IsUserVELVATIX || User.IsTeacher)) {
-                    DBUser u = (DBUser)DBUtils.currentUser;
+                    DBUser u = DBUtils.currentUser;
 
                     if (DBUtils.currentUser == null) {
                         u = new DBUser(FirebaseAuthUtils.user != null ? FirebaseAuthUtils.user.UserId : User.UserID <= 0 ? "localuser" : User.UserID.ToString()); 

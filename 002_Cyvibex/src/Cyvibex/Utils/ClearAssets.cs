@@ -20,7 +20,7 @@ namespace Cyvibex.Utils
             GameObject gObj = new GameObject("ClearAssets");
             gObj.transform.SetParent(pTrfm);
 
-            return gObj.AddComponent<ClearAssets>() as ClearAssets;
+            return gObj.AddComponent<ClearAssets>();
         }
 
         public void ShowClearCacheDialog()

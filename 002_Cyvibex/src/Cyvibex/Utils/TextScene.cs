@@ -392,7 +392,7 @@ namespace Cyvibex.Utils {
             float width = scrollViewSize.x - CyvibexController.padding * 2;
             for (int i = 0; i < buttonsImgs.Length; i++) {
                 var btnGO = Instantiate(sampleBtnGO);
-                ((GameObject)(btnGO)).name = "imgItem";
+                btnGO.name = "imgItem";
                 btnGO.transform.SetParent(oButtonImgScrolled.transform);
                 btnGO.GetComponent<Image>().sprite = buttonsImgs[i];
                 var size = btnGO.GetComponent<RectTransform>().sizeDelta;
