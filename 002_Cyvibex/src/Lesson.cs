@@ -1985,8 +1985,7 @@ public class Lesson
    {
       get
       {
-         bool res = !Common.Settings.LoadAllFromWeb && !isSynthetic && DownloadLessonAssetsController.IsDownloading(this);
-         return res;
+         return !Common.Settings.LoadAllFromWeb && !isSynthetic && DownloadLessonAssetsController.IsDownloading(this);
       }
    }
 
@@ -2015,8 +2014,7 @@ public class Lesson
       {
          // Beyond the stored flag, the JSON must be current (preloaded mode accepts an old
          // version) and all files must be present.
-         bool result = (Common.Settings.LoadAllFromWeb || isSynthetic || IsAssetsDownloaded && jsonPath != null && ((!NeedJsonUpdate || AppConfig.AppPreloadedMode) && AreAllFilesPresent()));
-         return result;
+         return (Common.Settings.LoadAllFromWeb || isSynthetic || IsAssetsDownloaded && jsonPath != null && ((!NeedJsonUpdate || AppConfig.AppPreloadedMode) && AreAllFilesPresent()));
       }
    }
 

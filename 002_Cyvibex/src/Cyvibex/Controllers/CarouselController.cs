@@ -56,8 +56,7 @@ namespace Cyvibex.Controllers
             go.transform.SetParent(parentTrf);
             go.transform.localPosition = new Vector3(0, 0, -1);
 
-            CarouselController scrt = go.AddComponent<CarouselController>();
-            return scrt;
+            return go.AddComponent<CarouselController>();
         }
 
         public void SetRadiusAndPositions(SunItemBase[] items, Vector2 dragCentreShift, Vector2 radius, bool choiceSingle, float anim_speed, bool isCarousel3D, bool isColorEffect = false, bool isFadeEffect = false, int pointCount = 0, int visibleCount = 0)

@@ -155,8 +155,7 @@ namespace Cyvibex.Net
             {
                 host = DownloadScript.IsCFHttpsReachable ? DownloadScript.allApiHosts[0] : ApiHost;
             }
-            var url = proto + "://" + host + path;
-            return url;
+            return proto + "://" + host + path;
         }
 
         public static void SendSomeFields(Dictionary<string, object> fields, string path, string absUrl = null, Dictionary<string, string> headers = null, Action<bool, string> callback = null)

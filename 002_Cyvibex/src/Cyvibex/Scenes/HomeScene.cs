@@ -2036,8 +2036,7 @@ namespace Cyvibex.Scenes
                 }
             }
 
-            var uiPos = new Vector3(posX, icPosY, posZ);
-            return uiPos;
+            return new Vector3(posX, icPosY, posZ);
         }
 
         public void SetGroupSubmitBtnByCourse(string btCourse, bool enable)

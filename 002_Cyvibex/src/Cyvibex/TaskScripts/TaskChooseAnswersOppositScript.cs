@@ -96,8 +96,7 @@ namespace Cyvibex.TaskScripts
         
         protected override GameObject GetAreaPrefabs()
         {
-            var oPref = CreateOppositPref();
-            return oPref;
+            return CreateOppositPref();
         }
         
         protected override void CreateAnswersButtons(GameObject prefObj, GameObject parentArea, Texture2D[] textures, Texture2D[] texturesOpp)

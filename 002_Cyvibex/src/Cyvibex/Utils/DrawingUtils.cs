@@ -12,8 +12,7 @@ namespace Cyvibex.Utils
         public static LineRenderer DrawLine(GameObject instance, List<Vector3> linePosList, Color lineColor,
             float startWidth = 10.0f, float endWidth = -1.0f)
         {
-            LineRenderer lineRenderer = _DrawLine(instance, linePosList, null, 0.0f, lineColor, startWidth, endWidth);
-            return lineRenderer;
+            return _DrawLine(instance, linePosList, null, 0.0f, lineColor, startWidth, endWidth);
         }
 
         /// <summary>
@@ -22,8 +21,7 @@ namespace Cyvibex.Utils
         public static LineRenderer DrawLine(GameObject instance, List<Vector3> linePosList, Texture2D tex,
             float tileAmount, float width = 10.0f)
         {
-            LineRenderer lineRenderer = _DrawLine(instance, linePosList, tex, tileAmount, Color.white, width, width);
-            return lineRenderer;
+            return _DrawLine(instance, linePosList, tex, tileAmount, Color.white, width, width);
         }
 
         /// <summary>
@@ -77,8 +75,7 @@ namespace Cyvibex.Utils
                 // object's local space.
                 circlePositions.Add(new Vector3(x, y, -0.1f));
             }
-            LineRenderer lineRenderer = _DrawLine(instance, circlePositions, null, 0.0f, color, width, width);
-            return lineRenderer;
+            return _DrawLine(instance, circlePositions, null, 0.0f, color, width, width);
         }
 
         public static void SetLineColors(LineRenderer line, Color lineColor)
