@@ -1009,7 +1009,7 @@ namespace Cyvibex.Scenes
                     Task.ClearTasksViews();
 					isHomeSceneNeedRefresh = true;
 					// Do NOT call ClearAllAssets() here.
-					// It triggers procedures which can leave null references to backup files in dict (possible bug #617).
+					// It triggers procedures which can leave null references to backup files in dict.
 					break;
 
 				case 1:

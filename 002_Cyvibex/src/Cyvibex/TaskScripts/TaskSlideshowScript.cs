@@ -580,7 +580,7 @@ namespace Cyvibex.TaskScripts
                                 slideDraggedTrf = hit.collider.transform;
                                 mouseDragStartedPosX = posDrag.x;
 
-                                //causes weird issues where on the tablet it gets stuck in paginating mode, see gitlab #597
+                                //causes weird issues where on the tablet it gets stuck in paginating mode
                                 //if sideways motion credits started and we quickly drag the slide the sideways motion is paused
                                 if (paginate != 0)
                                 {
