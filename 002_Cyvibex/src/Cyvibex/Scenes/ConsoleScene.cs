@@ -309,26 +309,26 @@ namespace Cyvibex.Scenes
 			// Keys are copied out and sorted so the features list has a stable alphabetical order
 			// between runs.
 			ICollection fkeys = Features.flags.Keys;
-			List<string> fkk = new List<string>();
+			List<string> sortedKeys = new List<string>();
 			foreach (string ee in fkeys)
 			{
-				fkk.Add(ee);
+				sortedKeys.Add(ee);
 			}
-			fkk.Sort();
-			foreach (string ee in fkk)
+			sortedKeys.Sort();
+			foreach (string ee in sortedKeys)
 			{
 				ftrs += ee + "; ";
 			}
 			ftrs += "\n\n";
 			
 			ICollection fkeys2 = Features.numbers.Keys;
-			fkk.Clear();
+			sortedKeys.Clear();
 			foreach (string ee in fkeys2)
 			{
-				fkk.Add(ee);
+				sortedKeys.Add(ee);
 			}
-			fkk.Sort();
-			foreach (string ee in fkk)
+			sortedKeys.Sort();
+			foreach (string ee in sortedKeys)
 			{
 				ftrs += ee + "=" + Features.GetInt(ee, 0) + "; ";
 			}
@@ -1009,7 +1009,7 @@ namespace Cyvibex.Scenes
                     Task.ClearTasksViews();
 					isHomeSceneNeedRefresh = true;
 					// Do NOT call ClearAllAssets() here.
-					// It triggers procedures which can leave null references to backup files in dict (possible bug #617).
+					// It triggers procedures which can leave null references to backup files in dict.
 					break;
 
 				case 1:
