@@ -100,6 +100,28 @@ namespace Cyvibex.Tests
         }
 
         [Fact]
+        public void PositionedButtonPressedOnItsRadioAndReleasedOffScreenDoesNotFollowTheNextMove()
+        {
+            var ts = PlayTask<TaskChooseAnswersPositionedButtonsScript>("{\"id\":1,\"type\":\"choose_answers\",\"points\":2,\"data\":{\"view\":\"positioned_buttons\",\"choice\":\"single\",\"areas\":[{\"name\":\"work\",\"height\":100}]," +
+                "\"answers\":[{\"id\":21,\"text\":\"milk\",\"is_correct\":true,\"button\":{\"position\":\"left\"}},{\"id\":22,\"text\":\"stone\",\"is_correct\":false,\"button\":{\"position\":\"left\"}}]}}");
+            var radio = ts.transform.Find("AwButtons").GetChild(0).Find("Radio");
+            Vector3 at = CyvibexController.mainCamera.WorldToScreenPoint(radio.position);
+            Input.mousePosition = at;
+            Input.SetMouseButton(0, true);
+            EngineLoop.Frame();
+            Input.mousePosition = new Vector3(at.x, Screen.height * 2, 0); // straight up and off the screen, where nothing is hit
+            EngineLoop.Frame();
+            Input.SetMouseButton(0, false);
+            EngineLoop.Frame();
+            float x = radio.position.x;
+            Input.mousePosition = new Vector3(at.x + 30, Screen.height * 2, 0); // no button held
+            EngineLoop.Frame();
+            Input.mousePosition = new Vector3(at.x + 90, Screen.height * 2, 0);
+            EngineLoop.Frame();
+            Assert.Equal(x, radio.position.x);
+        }
+
+        [Fact]
         public void DropTakesOnlyACorrectAnswerReleasedOverThePicture()
         {
             var ts = PlayTask<TaskChooseAnswersDropScript>("{\"id\":1,\"type\":\"choose_answers\",\"points\":2,\"data\":{\"view\":\"drop\",\"choice\":\"multiple\",\"choice_options\":{\"min_correct_answers\":1,\"max_correct_answers\":1},\"image\":{\"raster\":\"bowl.png\"}," +

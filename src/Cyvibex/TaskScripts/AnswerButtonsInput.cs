@@ -232,13 +232,12 @@ namespace Cyvibex.TaskScripts
 
                         buttonAnim.IsEnabled = true;
                     }
-                    
-                    // Reset only when the release hits some collider; a release over empty space
-                    // leaves buttonCoreDown set.
-                    buttonCoreDown = false;
-                    buttonCoreUp = false;
 
                 }
+
+                // Reset on every release, also over empty space, so no later move starts a drag.
+                buttonCoreDown = false;
+                buttonCoreUp = false;
 
                 if (dragBegan)
                 {
