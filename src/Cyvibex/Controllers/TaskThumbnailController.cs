@@ -82,8 +82,8 @@ namespace Cyvibex.Controllers
         }
 
         /// <summary>
-        /// Non-locked statuses only hide the object and leave its sprite unchanged; GetStatus reads
-        /// the sprite name, so after unlocking it can still report Locked.
+        /// Non-locked statuses hide the object but still set its sprite, because GetStatus reads
+        /// the status back from the sprite name. Open is shown as Viewed, as the callers pass it.
         /// </summary>
         public override void SetStatus(DoneStatus doneStatus) {
 
@@ -92,6 +92,7 @@ namespace Cyvibex.Controllers
                 statusSpr.SetSprite("icon-lock");
             } else {
                 statusTrf.gameObject.SetActive(false);
+                statusSpr.SetSprite(doneStatus == DoneStatus.Done ? "icon-star-gold" : "icon-star-gray");
             }
         }
 
