@@ -107,10 +107,10 @@ namespace Cyvibex.TaskScripts
         public void PlayAudio() { if (isTLMode) { _playing = true; _pause = false; } else voiceOverAudio.PlayAudio(); }
         public void Stop() { if (isTLMode) { _playing = false; _pause = false; _stop = true; } else voiceOverAudio.audioSource.Stop(); }
         /// <summary>
-        /// Outside timeline mode this is true only when audio is paused and not playing, not when
-        /// it was never started.
+        /// True when the audio neither plays nor is paused: never started or stopped, as in
+        /// timeline mode.
         /// </summary>
-        public bool IsStop { get { if (!isTLMode) return !voiceOverAudio.IsPlaying() && voiceOverAudio.IsPausing(); else return _stop; } }
+        public bool IsStop { get { if (!isTLMode) return !voiceOverAudio.IsPlaying() && !voiceOverAudio.IsPausing(); else return _stop; } }
 
         public void PauseAudio() { if (isTLMode) { _pause = true; _playing = false; } else voiceOverAudio.PauseAudio(); }
         /// <summary>
