@@ -165,8 +165,8 @@ public class HintsPanel : DraggablePanel
 
         for (int i = 0; i < _hintsProp.Length; i++)
         {
-            // Always true after the filter above. WebHelp has no branch, so it keeps a null icon
-            // name and a null label.
+            // Always true after the filter above. WebHelp shows its text like HelpText, so it
+            // gets the same icon and label.
             if (!_hintsProp[i].isDisable)
             {
                 if (_hintsProp[i].name == HintButtonName.FriendHelp)
@@ -179,7 +179,7 @@ public class HintsPanel : DraggablePanel
                     hintIconsNames[i] = "bible_hint";
                     hintNames[i] = Localization.Translate("ShowBibleHint");
                 }
-                else if (_hintsProp[i].name == HintButtonName.HelpText)
+                else if (_hintsProp[i].name == HintButtonName.HelpText || _hintsProp[i].name == HintButtonName.WebHelp)
                 {
                     hintIconsNames[i] = "hints_help";
                     hintIconsNames[i] = "hints_help";
